@@ -1,0 +1,9 @@
+namespace CommonLib.utils
+{
+    public enum SemaphoreStatus
+    {
+        FREE,
+        EVENT,
+        KEEP_ALIVE
+    }
+}

@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CommonLib.Models;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using Lorrevio.CommonLib;
+using Lorrevio.Database;
+using WebInterface.Models.Attributes;
+using WebInterface.Models.Commons;
+using WebInterface.Models.Requests.Unauthenticated;
+using WebInterface.Models.Responses;
+using WebInterface.Models.Views;
+using WebInterface.WebSocketComm;
+using WebReceiverCore;
+
+namespace WebInterface.Controllers.Firmware
+{
+    /// <summary>
+    /// This class is responsible manage client requests
+    /// </summary>
+    [ApiController]
+    [Authorize(AuthenticationSchemes = "Bearer")]
+    [Route(template: "api/central/fw")]
+    public class FirmwareController : Controller
+    {
+
+        [HttpPost(template: "updateFwCentrais")]
+        public IActionResult updateFwCentrais(dynamic json)
+        {
+            string arqFulFilePath;
+            byte[] fileFulFw;
+            int threadNum = 0;
+            int nOfThreads = System.Diagnostics.Process.GetCurrentProcess().Threads.Count;
+            List<int> listIdIni = new List<int>();
+            WebSocketObject webSocketObject = null;
+            List<WebSocketObject> websocketConnectionList = WebSocketConnection.GetInstance().GetList();
+            for (int i = 0; i < websocketConnectionList.Count; i++)
+            {
+                string webConnId = websocketConnectionList[i].ConnectionId.ToString();
+                if (webConnId == (string)json.connId)
+                {
+                    webSocketObject = websocketConnectionList[i];
+                    break;
+                }
+            }
+            if (webSocketObject == null)
+            {
+                throw new InternalException("Conexão inválida");
+            }
+            var centralList = new List<CentralConnection>();
+            if (!CentralController.GetList(centralList))
+            {
+                return Ok("OK");
+            }
+            var fwPath = Utils.ReadFwCentraisJsonStr();
+            if (fwPath == null)
+            {
+                return Ok("OK");
+            }
+
+            JObject fwObject = JObject.Parse(fwPath);
+            if (json.atuFwIdCen.Count > 0)
+            {
+                int[] PidCen = new int[0];
+                int[] pidd = new int[0];
+                dynamic tmpJson = new JObject();
+                tmpJson.cmd = "fw_listIdIini";
+                tmpJson.listIdCenAtuIni = new JArray();
+                tmpJson.listIdCenAtuIni.Add(9999);
+                AppController.SendReportToWebPageListIni(typeof(FirmwareThreadBurst), webSocketObject, tmpJson);
+                if (json.atuFwIdCen.Count > 0)
+                {
+                    PidCen = new int[json.atuFwIdCen.Count];
+                    pidd = new int[json.atuFwIdCen.Count];
+                    for (int i = 0; i < json.atuFwIdCen.Count; i++)
+                    {
+                        int idCen = (int) json.atuFwIdCen[i];
+                        PidCen[i] = idCen;
+                        CentralConnection central = centralList.First(c => c.IdCentral == idCen);
+                        pidd[i] = (int)central.Central.ProductID;
+                    }
+                }
+
+                for (int i = 0; i < fwObject["centrais"].Count(); i++)
+                {
+                    string model = (string)fwObject["centrais"][i]["modelo"];
+                    int pid = Model.GetProductIdByModel(model);
+                    int FwVersionCen = Utils.ConvertFwVersionToInt((string)fwObject["centrais"][i]["fwVersion"]);
+                    Central central = null;
+                    arqFulFilePath = (string)fwObject["centrais"][i]["arqRad"];
+                    fileFulFw = Utils.ReturnFwRadInByteArray(arqFulFilePath);
+                    if (pid != -1 && Array.IndexOf(pidd, pid) > -1)
+                    {
+                        for (int j = 0; j < pidd.Length; j++)
+                        {
+                            if (pidd[j] == pid)
+                            {
+                                int idCentral = PidCen[j];
+                                CentralConnection centralConn = centralList.First(c => c.IdCentral == idCentral);
+                                central = Central.GetCentralByOrigin_1_2(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.CLIENT_1, bestConn: CommonLib.Models.CentralConn.CLIENT_2);
+                                if (central == null)
+                                {
+                                    if ((bool)json.atuFwGPRS)
+                                    {
+                                        central = Central.GetCentralByOrigin_1_2(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.GPRS, bestConn: CommonLib.Models.CentralConn.GPRS);
+                                    }
+                                }
+
+                                if (central != null)
+                                {
+                                    listIdIni.Add(idCentral);
+                                    using (MemoryStream fileStreamAux = new MemoryStream())
+                                    {
+                                        FirmwareThreadBurst fwt = new FirmwareThreadBurst(fileFulFw, centralId: idCentral, centralUuid: central.Uuid, wso: webSocketObject, threadNum, nOfThreads);
+                                    }
+                                    threadNum++;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            int[] listIdCenIni = listIdIni.ToArray();
+            dynamic tmpJsonInitFlashCentrais = new JObject();
+            tmpJsonInitFlashCentrais.cmd = "fw_listIdIini";
+            tmpJsonInitFlashCentrais.listIdCenAtuIni = new JArray();
+            for (int i = 0; i < listIdCenIni.Length; i++)
+            {
+                tmpJsonInitFlashCentrais.listIdCenAtuIni.Add(listIdCenIni[i]);
+            }
+
+            AppController.SendReportToWebPageListIni(typeof(FirmwareThreadBurst), webSocketObject, tmpJsonInitFlashCentrais);
+
+            return Ok("OK");
+        }
+
+        /// <summary>
+        /// This API Method is responsible for updating the central firmware via OTA
+        /// </summary>
+        /// <returns>OK if success</returns>
+        [HttpPost]
+        public IActionResult UploadFirmware(IFormFile file, [FromForm] string connId, [FromForm] int centralId)
+        {
+            WebSocketObject webSocketObject = null;
+            Central central = null;
+            try
+            {
+                if (connId == null || connId.Length > 64)
+                {
+                    throw new InternalException("Central Inválida");
+                }
+
+                if (file == null)
+                {
+                    throw new InternalException("Arquivo Inválido");
+                }
+
+                List<WebSocketObject> websocketConnectionList = WebSocketConnection.GetInstance().GetList();
+                for (int i = 0; i < websocketConnectionList.Count; i++)
+                {
+                    string webConnId = websocketConnectionList[i].ConnectionId.ToString();
+                    if (webConnId == connId)
+                    {
+                        webSocketObject = websocketConnectionList[i];
+                        break;
+                    }
+                }
+                if (webSocketObject == null)
+                {
+                    throw new InternalException("Conexão inválida");
+                }
+                var centralList = new List<CentralConnection>();
+                CentralController.GetList(centralList);
+                var centralConn = centralList.First(c => c.IdCentral == centralId);
+                central = Central.GetCentralByOrigin(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.CLIENT_1);
+                if (central == null)
+                {
+                    throw new InternalException($"Central inválida");
+                }
+                using (MemoryStream fileStreamAux = new MemoryStream())
+                {
+                    file.CopyTo(fileStreamAux);
+                    FirmwareThread fwt = new FirmwareThread(fileStreamAux.ToArray(), centralId: centralId, centralUuid: central.Uuid, wso: webSocketObject);
+                }
+                return Ok("OK");
+            }
+            catch (InternalException e)
+            {
+                return InternalExceptionResponse.GetResponse(e);
+            }
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using COREutils;
+using COREutils.COMMON_DATASTRUCT;
+
+namespace WebReceiverCore.Core.ServerToCentral.Config
+{
+    internal partial class ZoneConfig
+    {
+        private static void SetMagOptions(ConfigUtils config, ref int pos)
+        {
+            bool setGot = false;
+            byte value = 0;
+
+            if (!config.GetJson().ContainsKey("magnetico"))
+            {
+                return;
+            }
+
+            if (config.HasField(config.GetJson().magnetico, "anularExterno", 0x1000))
+            {
+                // Bit 0x01 is set only when the external input is not annulled, so a field that is
+                // present but true leaves the bit clear.
+                value |= (byte)(config.GetJson().magnetico.anularExterno == false ? 0x01 : 0x00);
+                setGot = true;
+            }
+
+            //Em alguns casos o reed vem possuir skewness e acaba sendo ativado de forma inadequada, esse field impede que  reedswitch atue na tarifacao
+            if (config.HasField(config.GetJson().magnetico, "anularReedSwitch", 0x2000))
+            {
+                value |= (byte)(config.GetJson().magnetico.anularReedSwitch == false ? 0x02 : 0x00);
+                setGot = true;
+            }
+
+            if (config.HasField(config.GetJson().magnetico, "contato", 0x4000))
+            {
+                // Only the exact string "NA" sets 0x04; for example, anularExterno false with
+                // contato "NA" gives 0x05.
+                value |= (byte)(config.GetJson().magnetico.contato == "NA" ? 0x04 : 0x00);
+                setGot = true;
+            }
+
+            // With no field present nothing is written and pos is not advanced, so the next
+            // setting takes this position.
+            if (setGot)
+            {
+                config.SetByte(pos, value);
+                pos += 1;
+            }
+        }
+    }
+}

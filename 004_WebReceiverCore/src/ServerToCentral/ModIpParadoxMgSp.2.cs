@@ -1,0 +1,64 @@
+using Fleck;
+using Newtonsoft.Json.Linq;
+using Lorrevio.CommonLib;
+using Lorrevio.Database;
+using Lorrevio.ServerToCentral;
+using System;
+
+namespace WebReceiverCore.ServerToCentral
+{
+    partial class ModIpParadoxMgSp
+    {
+        public static byte[] CmdArmDisarm(Central central, dynamic json)
+        {
+            var zero = new byte[0];
+            try
+            {
+                // Ids must run from 1 to the model's partition count, though 255 is also allowed.
+                if ((json["id"] < 1 || json["id"] > Lorrevio.Database.Model.ProductParams[(int)central.ProductID.Value].partitions)
+                    && json["id"] != 255)
+                {
+                    ErrorCmd(central, "update_partition", "wrong_cmd");
+                    return zero;
+                }
+
+                var stay = new byte[37];
+                stay[0] = 64;
+                stay[1] = 0;
+                // Input ids are 1-based and frame indices 0-based, so id 1 becomes 0.
+                if (json["id"] == 255)
+                    stay[3] = 2;
+                else
+                    stay[3] = (byte)(((byte)json.id & byte.MaxValue) - 1);
+
+                // Disarm ignores "modo". With no "modo" the partition is fully armed, and an
+                // unknown "modo" is rejected.
+                if (json["cmd"] == "desarma_particao")
+                    stay[2] = 5;
+                else if (!Utils.HasOwnProperty(json, "modo"))
+                    stay[2] = 4;
+                else if (json["modo"] == "stay")
+                    stay[2] = 2;
+                else if (json["modo"] == "sleep")
+                    stay[2] = 3;
+                else
+                {
+                    ErrorCmd(central, "update_partition", "wrong_cmd");
+                    return zero;
+                }
+
+                stay = CoreUtils.CalcChecksumParadox(stay);
+                var array = CoreUtils.CmdCabecalhoModIp(central);
+                // The header must hold at least 7 + 37 bytes, since the checksummed body is copied
+                // in after its first 7.
+                Array.Copy(stay, 0, array, 7, stay.Length);
+                return array;
+            }
+            catch
+            {
+                // Any exception returns an empty frame without calling ErrorCmd.
+                return zero;
+            }
+        }
+    }
+}
