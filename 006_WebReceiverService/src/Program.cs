@@ -1,0 +1,11 @@
+using System;
+
+namespace WebReceiverService
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}

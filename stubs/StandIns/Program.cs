@@ -1,0 +1,21 @@
+// Stand-ins for the hosts this receiver talks to but that cannot run here: an alarm panel, the monitoring
+// station and the cloud. One program, a mode per host: `StandIns panel|station|cloud [options]`.
+using System;
+using System.Linq;
+
+namespace StandIns
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var rest = args.Skip(1).ToArray();
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                default:
+                    Console.Error.WriteLine("uso: StandIns panel|station|cloud [opcoes]");
+                    return 2;
+            }
+        }
+    }
+}
