@@ -12,6 +12,8 @@ namespace StandIns
             var rest = args.Skip(1).ToArray();
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "station":
+                    return StationStandIn.Main(rest);
                 default:
                     Console.Error.WriteLine("uso: StandIns panel|station|cloud [opcoes]");
                     return 2;
