@@ -2,9 +2,10 @@ namespace CommonLib.Models
 {
     public enum CentralConn
     {
-        MON_1,
-        MON_2,
-        MON_GPRS,
+        CLIENT_1,
+        CLIENT_2,
+        GPRS,
+        XAMEIRO,
         INVALID,
         SIZE
     }

@@ -1,4 +1,4 @@
 namespace CommonLib.Settings
 {
-    public enum SERVER_PORT { HTTP_PORT, HTTPS_PORT, MAIN_MONITORING_PORT, DEVICES_PORT };
+    public enum SERVER_PORT { HTTP, HTTPS, Monitoring, DEVICES_SOCKET };
 }

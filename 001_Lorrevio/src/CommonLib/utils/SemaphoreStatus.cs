@@ -4,6 +4,9 @@ namespace CommonLib.utils
     {
         FREE,
         EVENT,
-        KEEP_ALIVE
+        KEEP_ALIVE,
+        TIMEOUT,
+        ONGOING,
+        WAITING_ACK
     }
 }

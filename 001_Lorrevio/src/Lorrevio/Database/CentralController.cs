@@ -51,7 +51,7 @@ namespace Lorrevio.Database
                             command.Parameters.AddWithValue("@IdCentral", idCentral);
                         }
 
-                        command.Parameters.AddWithValue("@IdProduto", central.ProductID);
+                        command.Parameters.AddWithValue("@idProduto", central.ProductID);
                         command.Parameters.AddWithValue("@verH", central.VersaoHW);
                         command.Parameters.AddWithValue("@verF", central.VersaoFW);
                         command.Parameters.AddWithValue("@apelido", central.Apelido);
@@ -499,7 +499,7 @@ namespace Lorrevio.Database
                         DeleteCentral(id, transaction);
 
                         var timestamp = Convert.ToInt64(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
-                        var backupDir = DatabaseAccess.GetInstance().Path + "\\backup";
+                        var backupDir = Path.Combine(DatabaseAccess.GetInstance().Path, "backup");
 
 
                         var name = "central " + c.IdCentral + " - " + c.Central.MacAddr.Replace(":", "-") + " " + timestamp + ".log";
@@ -509,7 +509,7 @@ namespace Lorrevio.Database
                             Directory.CreateDirectory(backupDir);
                         }
 
-                        File.Move(t, backupDir + "\\" + name);
+                        File.Move(t, Path.Combine(backupDir, name));
 
                         transaction.Commit();
 
@@ -539,7 +539,7 @@ namespace Lorrevio.Database
             try
             {
                 /* Cria pasta onde será salvo o json das versões dos firmwares das centrais */
-                var caminho = DatabaseAccess.GetInstance().Path + "\\fw_centrais";
+                var caminho = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais");
                 if (!Directory.Exists(caminho))
                 {
                     Directory.CreateDirectory(caminho);
@@ -552,7 +552,7 @@ namespace Lorrevio.Database
                 dynamic array = new JArray();
                 for (int i = 0; i < Utils.linkCentraisSite.Length; i++)
                 {
-                    var httpsLinkLorrevio = "https://www.vendor.example";
+                    var httpsLinkLorrevio = global::CommonLib.Settings.Settings.GetInstance().FwCentraisSite;
 
                     try
                     {
@@ -603,7 +603,7 @@ namespace Lorrevio.Database
                     }
                 }
 
-                var path = caminho + "\\fw_centrais.json";
+                var path = Path.Combine(caminho, "fw_centrais.json");
                 if (File.Exists(path))
                 {
                     contLinkComplet = 0;
@@ -641,7 +641,7 @@ namespace Lorrevio.Database
                                 contLinkEsperado = contLinkEsperado + 1;
 
                                 // Deleta o arquivo .rad se já existir
-                                var arqRadTemp = caminho + "\\" + arqRad[i];
+                                var arqRadTemp = Path.Combine(caminho, arqRad[i]);
                                 if (File.Exists(arqRadTemp))
                                 {
                                     File.Delete(arqRadTemp);
@@ -649,7 +649,7 @@ namespace Lorrevio.Database
 
                                 // Modelo não existe entao faz download do firmware
                                 string link = linkZip[i];
-                                string dest = caminho + "\\firmaware" + i + ".zip";
+                                string dest = Path.Combine(caminho, "firmaware" + i + ".zip");
 
                                 Uri uri = new Uri(link);
                                 webClient = new WebClient();
@@ -664,19 +664,19 @@ namespace Lorrevio.Database
                                 {
                                     contLinkEsperado = contLinkEsperado + 1;
                                     var link = linkZip[i];
-                                    string dest = caminho + "\\firmaware" + i + ".zip";
+                                    string dest = Path.Combine(caminho, "firmaware" + i + ".zip");
 
                                     Uri uri = new Uri(link);
 
                                     // Deleta o arquivo .rad se já existir
-                                    var arqRadTemp = caminho + "\\" + arqRad[i];
+                                    var arqRadTemp = Path.Combine(caminho, arqRad[i]);
                                     if (File.Exists(arqRadTemp))
                                     {
                                         File.Delete(arqRadTemp);
                                     }
 
                                     // Deleta o arquivo .rad do json se já existir
-                                    arqRadTemp = caminho + "\\" + (string)centraisfw["centrais"][foundIndex]["arqRad"];
+                                    arqRadTemp = Path.Combine(caminho, (string)centraisfw["centrais"][foundIndex]["arqRad"]);
                                     if (File.Exists(arqRadTemp))
                                     {
                                         File.Delete(arqRadTemp);
@@ -720,7 +720,7 @@ namespace Lorrevio.Database
                         }
 
                         var link = linkZip[i];
-                        string dest = caminho + "\\firmaware" + i + ".zip";
+                        string dest = Path.Combine(caminho, "firmaware" + i + ".zip");
 
                         Uri uri = new Uri(link);
                         webClient = new WebClient();
@@ -731,7 +731,7 @@ namespace Lorrevio.Database
                     }
                 }
                 json.centrais = array;
-                var path2 = caminho + "\\fw_centrais.json";
+                var path2 = Path.Combine(caminho, "fw_centrais.json");
                 using (var file = System.IO.File.CreateText(path2))
                 {
                     file.WriteLine(JsonConvert.SerializeObject(json));
@@ -753,7 +753,7 @@ namespace Lorrevio.Database
 
             if (contLinkComplet == contLinkEsperado)
             {
-                var caminho = DatabaseAccess.GetInstance().Path + "\\fw_centrais";
+                var caminho = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais");
                 string[] files = Directory.GetFiles(caminho, "*.zip");
                 foreach (string file in files)
                 {
@@ -767,7 +767,7 @@ namespace Lorrevio.Database
         {
             try
             {
-                string path2 = DatabaseAccess.GetInstance().Path + "\\fw_centrais" + "\\fw_centrais.json";
+                string path2 = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais", "fw_centrais.json");
 
                 if (!File.Exists(path2))
                 {

@@ -18,8 +18,7 @@ namespace Lorrevio.Database
         public DatabaseAccess(string path, string file)
         {
             Path = path;
-            // The path is joined with a backslash, so the layout assumes Windows paths.
-            File = path + "\\" + file;
+            File = System.IO.Path.Combine(path, file);
             sqlite = new SQLiteConnection("Data Source=" + File + "; Version=3");
 
             // Each construction replaces the static instance; before the first one, GetInstance

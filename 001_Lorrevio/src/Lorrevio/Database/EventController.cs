@@ -181,8 +181,8 @@ namespace Lorrevio.Database
             {
                 using (var eventCounter = DatabaseAccess.GetInstance().GetConnection().CreateCommand())
                 {
-                    eventCounter.CommandText = "SELECT counter FROM EventosCentral WHERE idCentral = @idCentral AND counter =  @evtcounter;";
-                    eventCounter.Parameters.AddWithValue("@idcentral", idCentral);
+                    eventCounter.CommandText = "SELECT COUNT(*) FROM EventosCentral WHERE idCentral = @idCentral AND counter =  @evtcounter;";
+                    eventCounter.Parameters.AddWithValue("@idCentral", idCentral);
                     eventCounter.Parameters.AddWithValue("@evtcounter", evtCounter);
 
                     var count = Convert.ToInt32(eventCounter.ExecuteScalar());
@@ -333,7 +333,7 @@ namespace Lorrevio.Database
                             var affected = sqlVer.ExecuteNonQuery();
 
                             var dateFormated = date.ToString("yyy-MM-dd");
-                            var directory = DatabaseAccess.GetInstance().Path + "\\backup";
+                            var directory = System.IO.Path.Combine(DatabaseAccess.GetInstance().Path, "backup");
                             var name = $"eventos {dateFormated}.log";
 
                             if (!Directory.Exists(directory))
@@ -342,7 +342,7 @@ namespace Lorrevio.Database
                             // File.Move throws when the target exists, for example on a second
                             // purge with the same date. The rows are then rolled back and the temp
                             // file stays behind.
-                            File.Move(file, $"{directory}\\{name}");
+                            File.Move(file, System.IO.Path.Combine(directory, name));
 
                             // The commit comes after the move, so a failed move leaves the rows in
                             // the table.

@@ -10,6 +10,8 @@ namespace Lorrevio.Database
         CWR_32i, // 5
         MODULO_GPRS_CID, // 6
         CWR_128i, // 7
+        Pro = CWR_32, // familia _32 com valor de chamada da sirene
+        BellCalibration = CWR_32, // familia _32 com calibracao da sirene
     };
     public struct ProductParams_t
     {
