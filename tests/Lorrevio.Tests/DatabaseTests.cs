@@ -53,9 +53,9 @@ namespace Lorrevio.Tests
             return CentralController.GetIdCentral(uuid);
         }
 
-        private static Evento Save(string uuid, int counter, int confirmado = 0)
+        private static Evento Save(string uuid, int counter, int confirmado = 0, string conta = "1234")
         {
-            var evt = new Evento { Uuid = uuid, Conta = "1234", Event = "E130", Particao = 1, Zona = 3, Timestamp = -1, EventCounter = counter };
+            var evt = new Evento { Uuid = uuid, Conta = conta, Event = "E130", Particao = 1, Zona = 3, Timestamp = -1, EventCounter = counter };
             Assert.True(EventController.SaveEventToDB(ref evt, confirmado));
             return evt;
         }
@@ -144,6 +144,13 @@ namespace Lorrevio.Tests
             Assert.Null(ContaController.GetContas("no-such-uuid"));
             Assert.Equal("0042", CentralController.GetContaPartCentral(id, 2));
             Assert.Equal("0000", CentralController.GetContaPartCentral(id, 5));
+
+            // accounts seen in events: the latest event of each partition gives its account
+            Save("acc-uuid-1", 1, 1, "1111");
+            Save("acc-uuid-1", 2, 1, "2222");
+            var seen = new System.Collections.Generic.List<ContaCentral>();
+            Assert.True(CentralController.GetContas(seen));
+            Assert.Equal("2222", seen.Single(c => c.IdCentral == id && c.Particao == 1).Conta);
         }
 
         [Fact]
