@@ -31,6 +31,7 @@ namespace Lorrevio.Tests
         public void Dispose()
         {
             DatabaseAccess.GetInstance().Disconnect();
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
 
@@ -47,7 +48,7 @@ namespace Lorrevio.Tests
             this.fx = fx;
         }
 
-        private static int Register(string uuid, uint productId = 2)
+        private static int Register(string uuid, uint productId = 0)
         {
             Assert.True(CentralController.AddOrUpdate(new CentralObject { Uuid = uuid, ProductID = productId, VersaoFW = "1.0.33", IdModIpCentral = -1 }, false));
             return CentralController.GetIdCentral(uuid);

@@ -82,6 +82,7 @@ namespace Lorrevio.Tests
                 if (!proc.HasExited)
                     proc.Kill(true);
                 proc.WaitForExit(5000);
+                try { Directory.Delete(data, true); } catch (IOException) { }
             }
         }
     }

@@ -713,7 +713,7 @@ namespace Lorrevio.Database
 
                     for (int i = 0; i < linkZip.Length; i++)
                     {
-                        if (linkZip[i] == "null")
+                        if (linkZip[i] == null)
                         {
                             contLinkEsperado--;
                             continue;
