@@ -21,7 +21,15 @@ namespace Launcher
             mutex = new Mutex(false, mutexId);
             try
             {
-                hasHandle = mutex.WaitOne(10, false);
+                try
+                {
+                    hasHandle = mutex.WaitOne(10, false);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // Um mutex abandonado passa a pertencer a este processo
+                    hasHandle = true;
+                }
                 if (!hasHandle)
                 {
                     MessageBox.Show("O WebReceiver já está em execução", "Lorrevio WebReceiver", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -37,11 +45,6 @@ namespace Launcher
                     pr.WaitForExit();
                     // ExitCode != 0: processo encerrado com erro e deve ser reiniciado
                 } while (pr.ExitCode != 0);
-            }
-            catch (AbandonedMutexException)
-            {
-                // Um mutex abandonado passa a pertencer a este processo
-                hasHandle = true;
             }
             finally
             {

@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+using Xunit.Sdk;
+
+namespace Launcher.Tests
+{
+    /// <summary>
+    /// J25: Launcher.exe under mono (as the README starts it) against the built service, in its own data folder
+    /// (LORREVIO_PATH) with free loopback ports.
+    /// </summary>
+    public class LauncherTests
+    {
+        private readonly StringBuilder output = new StringBuilder();
+        private Process launcher;
+
+        [Fact]
+        public void RestartsTheServiceAfterANonZeroExit()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"HttpPort\":" + FreePort() + ",\"HttpsPort\":0,\"DevicesWebsocketPort\":"
+                + FreePort() + ",\"MainServerPort\":" + FreePort() + ",\"ListenAddress\":\"127.0.0.1\"}");
+            var psi = new ProcessStartInfo("mono", "Launcher.exe")
+            {
+                WorkingDirectory = LauncherDir(),
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            psi.Environment["LORREVIO_PATH"] = dir;
+            launcher = Process.Start(psi);
+            launcher.OutputDataReceived += (s, e) => Note(e.Data);
+            launcher.ErrorDataReceived += (s, e) => Note(e.Data);
+            launcher.BeginOutputReadLine();
+            launcher.BeginErrorReadLine();
+            try
+            {
+                int first = Service(0);
+                Check(() => File.Exists(Path.Combine(dir, "WebReceiver.db")), "service start (database in LORREVIO_PATH)");
+
+                // SIGKILL: the service ends with a non-zero code, so the launcher starts it again
+                Process.GetProcessById(first).Kill();
+                Service(first);
+            }
+            finally
+            {
+                launcher.Kill(true);
+                launcher.WaitForExit(10000);
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+
+        /// <summary>Waits for the launcher's child running WebReceiverService.exe, other than pid old.</summary>
+        private int Service(int old)
+        {
+            int found = 0;
+            Check(() =>
+            {
+                foreach (var d in Directory.GetDirectories("/proc"))
+                {
+                    int pid;
+                    if (!int.TryParse(Path.GetFileName(d), out pid) || pid == old)
+                        continue;
+                    try
+                    {
+                        string stat = File.ReadAllText(d + "/stat");
+                        string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                        if (fields[1] == launcher.Id.ToString() && File.ReadAllText(d + "/cmdline").Contains("WebReceiverService.exe"))
+                        {
+                            found = pid;
+                            return true;
+                        }
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+                return false;
+            }, old == 0 ? "service start" : "service restart");
+            return found;
+        }
+
+        private void Check(Func<bool> cond, string what)
+        {
+            var end = DateTime.UtcNow.AddSeconds(60);
+            while (!cond())
+            {
+                if (DateTime.UtcNow > end || launcher.HasExited)
+                    lock (output)
+                        throw new XunitException(what + " not seen; launcher output:\n" + output);
+                Thread.Sleep(200);
+            }
+        }
+
+        private void Note(string line)
+        {
+            if (line != null)
+                lock (output)
+                    output.AppendLine(line);
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static string LauncherDir()
+        {
+            // tests/Launcher.Tests/bin/<Configuration>/net10.0 -> 002_Launcher/bin/<Configuration>/net48
+            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string config = dir.Parent.Name;
+            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
+                dir = dir.Parent;
+            return Path.Combine(dir.FullName, "002_Launcher", "bin", config, "net48");
+        }
+    }
+}
