@@ -105,9 +105,9 @@ namespace WebReceiverLegacy
                                         break;
                                     default:
                                         e.cmd = "get_status";
+                                        SendJSON(e);
                                         break;
                                 }
-                                SendJSON(e);
                             }
                             else if ((int)json.particao == 3)
                             {
@@ -294,11 +294,6 @@ namespace WebReceiverLegacy
                             this.dralelinResponse[6] = ToBCD((byte)System.DateTime.Now.Day);
                             this.dralelinResponse[7] = ToBCD((byte)System.DateTime.Now.Month);
                             this.dralelinResponse[8] = ToBCD((byte)(System.DateTime.Now.Year - 2000));
-                            byte checksum = 0;
-                            // XOR of every byte except the last, which holds the result.
-                            for (int i = 0; i < dralelinResponse.Length - 1; i++)
-                                checksum ^= dralelinResponse[i];
-                            dralelinResponse[dralelinResponse.Length - 1] = checksum;
                             int id_central = Lorrevio.Database.CentralController.GetIdCentral(this.dralelinConnection.Central.Uuid);
 
                             string conta = this.dralelinResponse[19].ToString("X2") + this.dralelinResponse[20].ToString("X2");
@@ -323,6 +318,11 @@ namespace WebReceiverLegacy
                                     this.dralelinResponse[20] = newCommand[1];
                                 }
 
+                                byte checksum = 0;
+                                // XOR of every byte except the last, which holds the result.
+                                for (int i = 0; i < dralelinResponse.Length - 1; i++)
+                                    checksum ^= dralelinResponse[i];
+                                dralelinResponse[dralelinResponse.Length - 1] = checksum;
                                 Lorrevio.CommonLib.Utils.PrintDebug("Conexão Monitoramento-Central ID: " + id_central + " - Conta: " + conta + " - Pacote respostas enviado");
                                 this.dralelinConnection.SendComando(dralelinResponse);
 

@@ -1,13 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Lorrevio.CommonLib;
-using Lorrevio.CommonLib.Enums;
-using Lorrevio.SimpleTcp;
-using Lorrevio.SimpleTcp.ControlID;
-using Lorrevio.SimpleTcp.DRALELIN;
-using Lorrevio.SimpleTcp.DRALELIN.Serializer;
-using Lorrevio.SimpleTcp.DRALELIN.Serializer.Command;
-using Lorrevio.SimpleTcp.DRALELIN.Serializer.Requests;
-using Lorrevio.SimpleTcp.Types;
 using System;
 using System.Security.Claims;
 using System.Security.Policy;

@@ -36,7 +36,7 @@ namespace WebReceiverLegacy
                         answer.option = options;
 
                         Print("arme particao " + answer.id);
-                        SendJSON(this, answer);
+                        SendJSON(answer);
                         break;
 
                     case 0x02: // Desarma partição
@@ -45,7 +45,7 @@ namespace WebReceiverLegacy
                         answer.id = data[3];
 
                         Print("desarme particao " + answer.id);
-                        SendJSON(this, answer);
+                        SendJSON(answer);
                         break;
 
                     case 0x03: // Ativa PGM
@@ -55,7 +55,7 @@ namespace WebReceiverLegacy
                         answer.ativar = true;
 
                         Print("ativacao PGM " + answer.pgm);
-                        SendJSON(this, answer);
+                        SendJSON(answer);
                         break;
 
                     case 0x04: // Desativa PGM
@@ -65,7 +65,7 @@ namespace WebReceiverLegacy
                         answer.ativar = false;
 
                         Print("desativacao PGM " + answer.pgm);
-                        SendJSON(this, answer);
+                        SendJSON(answer);
                         break;
 
                     case 0x05: // Bypass Zona

@@ -1,13 +1,12 @@
 using CommonLib.Interfaces;
 using CommonLib.Models;
 using CommonLib.Settings;
-using DRALELINProcessEvento;
 using Lorrevio.CommonLib;
 using Lorrevio.Database;
 using SimpleTcp;
 using System;
 using System.Timers;
-using static DRALELINProcessEvento.SoftwareConnection;
+using static WebReceiverLegacy.DRALELINProcessEvento;
 
 namespace WebReceiverLegacy
 {

@@ -8,7 +8,6 @@ using System.Timers;
 using CommonLib.utils;
 using System.Text;
 using CommonLib.Models;
-using Lorrevio.CommonLib.Interfaces;
 using WebReceiverCore;
 
 namespace WebReceiverLegacy {
@@ -278,7 +277,7 @@ namespace WebReceiverLegacy {
                 // Before that, they are dropped.
                 if (!firstCommand && (json.cmd == "get_particao"
                         || (json.cmd == "get_status" || json.cmd == "get_status_zonas")
-                        || json.cmd == "get_pgm")) {
+                        || json.cmd == "get_pgm" || json.cmd == "bypass")) {
                     json.Remove("device");
                     commandProcess.MountPacket(json);
                 } else if (json.cmd == "get_model") {
