@@ -13,6 +13,8 @@ namespace StandIns
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "station":
+                    if (rest.Length > 0 && rest[0] == "dralelin")
+                        return StationLegacyStandIn.Main(rest.Skip(1).ToArray());
                     return StationStandIn.Main(rest);
                 default:
                     Console.Error.WriteLine("uso: StandIns panel|station|cloud [opcoes]");
