@@ -1,14 +1,21 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Hosting;
+using Lorrevio.CommonLib;
+using Lorrevio.Database;
+using WebReceiverCore;
 
 namespace WebInterface
 {
     public class Program
     {
         /// <summary>
-        /// Main calls none of the WebInterface setters, so its static members keep their defaults
-        /// and only plain HTTP on port 80 is served.
+        /// Main runs the web interface alone: it opens the database in the data folder and gives it an
+        /// empty event queue and panel list (no panel server runs here); only plain HTTP on port 80 is
+        /// served.
         /// </summary>
         public static void Main(string[] args)
         {
@@ -16,6 +23,12 @@ namespace WebInterface
             {
                 Console.WriteLine("OK");
             }
+
+            Directory.CreateDirectory(Utils.Path);
+            new DatabaseAccess(Utils.Path, "WebReceiver.db").Init();
+            var webInterface = new WebInterface();
+            webInterface.SetEventQueue(new BlockingCollection<Evento>());
+            webInterface.SetCentralList(new List<Central>());
 
             WebHost.CreateDefaultBuilder().UseKestrel()
                 .UseStartup<WebInterface>()

@@ -92,17 +92,17 @@ namespace WebInterface
             var host = WebHost.CreateDefaultBuilder()
                 .ConfigureKestrel((context, options) =>
                 {
-                    options.Listen(IPAddress.Any, httpPort);
+                    options.Listen(IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress), httpPort);
 
                     // HTTPS is opened only when a nonzero port differs from the HTTP port. Only
                     // then is the redirect flag copied, so redirection never points at an HTTPS
                     // listener that was not opened.
-                    if (httpsPort > 0 && httpPort != httpsPort)
+                    if (httpsPort > 0 && httpPort != httpsPort && File.Exists(Path.Combine(CurrentFolder, "certificate.pfx")))
                     {
                         redirect = sRedirect;
 
-                        options.Listen(IPAddress.Any, httpsPort,
-                            opts => opts.UseHttps(CurrentFolder + "\\certificate.pfx", "CERTIFICATE_PASSWORD"));
+                        options.Listen(IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress), httpsPort,
+                            opts => opts.UseHttps(Path.Combine(CurrentFolder, "certificate.pfx"), "CERTIFICATE_PASSWORD"));
                     }
                 })
                 .ConfigureLogging((ctx, builder) =>
@@ -184,9 +184,10 @@ namespace WebInterface
             services.AddMvc(options =>
             {
                 options.Filters.Add(new HttpResponseExceptionFilter());
+                options.EnableEndpointRouting = false;
             })
             // Add the `Newtonsoft.Json` based JSON serializer.
-            .AddJsonOptions(options =>
+            .AddNewtonsoftJson(options =>
             {
                 // Dates in JSON responses use day/month/year with a 24-hour time, and null
                 // properties are left out.
@@ -199,7 +200,7 @@ namespace WebInterface
         public void Configure(IApplicationBuilder app, IHostingEnvironment env)
         {
             // Files are served from CurrentFolder, so SetCurrentFolder must be called before Run.
-            env.ContentRootPath = CurrentFolder;
+            env.ContentRootPath = CurrentFolder ?? AppContext.BaseDirectory;
 
             Utils.PrintDebug("Starting Webreceiver");
 

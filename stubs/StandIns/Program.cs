@@ -16,6 +16,8 @@ namespace StandIns
                     if (rest.Length > 0 && rest[0] == "dralelin")
                         return StationLegacyStandIn.Main(rest.Skip(1).ToArray());
                     return StationStandIn.Main(rest);
+                case "cloud":
+                    return CloudStandIn.Main(rest);
                 default:
                     Console.Error.WriteLine("uso: StandIns panel|station|cloud [opcoes]");
                     return 2;

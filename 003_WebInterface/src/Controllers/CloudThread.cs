@@ -75,10 +75,10 @@ namespace WebInterface.Controllers
                 }
 
                 string content = Connection.GetFirebaseRequestContent(credential.Email, credential.Password);
-                string response = Connection.SendPostRequest("https://www.googleapis.com/identitytoolkit/v3/relyingparty/verifyPassword?key=YOUR_FIREBASE_API_KEY", content).Result;
+                string response = Connection.SendPostRequest((CommonLib.Settings.Settings.GetInstance().CloudUrl ?? "https://www.googleapis.com") + "/identitytoolkit/v3/relyingparty/verifyPassword?key=YOUR_FIREBASE_API_KEY", content).Result;
                 dynamic infoToken = JObject.Parse(response);
 
-                string url = "https://cloud.example/web/central/create";
+                string url = (CommonLib.Settings.Settings.GetInstance().CloudUrl ?? "https://cloud.example") + "/web/central/create";
                 string cloudContent = Connection.GetCloudAPIRequestContent(this.token);
 
                 string id = (string)infoToken.idToken;
@@ -105,7 +105,7 @@ namespace WebInterface.Controllers
             {
                 // Every report carries disp_id so the page can tell which unit it concerns.
                 msg.disp_id = this.centralId;
-                EndpointsManager.SendToWebPage(typeof(WebSocketConnection), ws, msg);
+                WebSocketConnection.SendToWebPage(ws, msg);
             }
             catch (Exception ex)
             {

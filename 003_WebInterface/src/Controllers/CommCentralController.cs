@@ -91,7 +91,7 @@ namespace WebInterface.Controllers
 
                 if (portAtual != tcpPort)
                 {
-                    WebInterface.Reset.Invoke();
+                    WebInterface.Reset?.Invoke();
                     reset = true;
                 }
 

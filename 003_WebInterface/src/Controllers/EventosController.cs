@@ -1,9 +1,6 @@
 using System;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Lorrevio.JwtAuthentication;
-using CommonLib.Logs;
-using CommonLib.Control;
 
 namespace WebInterface.Controllers
 {

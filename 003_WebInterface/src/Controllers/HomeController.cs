@@ -16,12 +16,12 @@ namespace WebInterface.Controllers
         [HttpGet("status")]
         public IActionResult Get()
         {
-            int eventQueueCount = EventQueue.Count;
+            int eventQueueCount = WebInterface.EventQueue.Count;
             int eventsCount = CentralController.GetCount();
 
             // Total count minus queued events; e.g. 120 total with 20 queued gives 100.
             int progress = eventsCount - eventQueueCount;
-            int messageQueueCount = EventQueue.Count;
+            int messageQueueCount = WebInterface.EventQueue.Count;
 
             // These property names become the JSON field names that clients read.
             var returnValue = new

@@ -34,7 +34,7 @@ namespace WebInterface.Controllers
             {
                 // A null user means the credentials failed; this path yields a 400 rather than
                 // reaching the generic catch.
-                var user = WebInterface.Auth.Login(data.User, data.Password);
+                var user = Auth.Login(data.User, data.Password);
                 if(user == null)
                 {
                     throw new InternalException ("Invalid user");

@@ -128,11 +128,10 @@ namespace WebInterface.Controllers
 
                 try
                 {
-                    backupEnabled = (bool)((dynamic)json).enableBackupPort;
                     monitoringURL = (string)((dynamic)json).monitoringURL;
                     monitoringPort = (ushort)((dynamic)json).monitoringPort;
                     backupURL = (string)((dynamic)json).backupURL;
-                    backupPort = (ushort)((dynamic)json).backupPort;
+                    backupPort = (ushort?)((dynamic)json).backupPort ?? 0;
                     keepAlive = (string)((dynamic)json).keepAlive;
                 }
                 catch (FormatException)
@@ -212,7 +211,7 @@ namespace WebInterface.Controllers
                 // values.
                 if (reset)
                 {
-                    WebInterface.Reset.Invoke();
+                    WebInterface.Reset?.Invoke();
                 }
 
                 return Ok(new

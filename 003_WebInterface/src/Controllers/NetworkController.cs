@@ -1,3 +1,4 @@
+using System;
 using CommonLib.Settings;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -22,12 +23,12 @@ namespace WebInterface.Controllers
                 valid.httpPort = settings.HttpPort;
                 valid.httpsEnabled = false;
                 // A stored HTTPS port of 0 means HTTPS is disabled, and httpsPort and
-                // httpsRedirect are then left out of the response.
+                // httpsRedirection are then left out of the response.
                 if (settings.HttpsPort > 0)
                 {
                     valid.httpsEnabled = true;
                     valid.httpsPort = settings.HttpsPort;
-                    valid.httpsRedirect = settings.HttpsRedirection;
+                    valid.httpsRedirection = settings.HttpsRedirection;
                 }
                 return Ok(valid);
             }
@@ -117,7 +118,7 @@ namespace WebInterface.Controllers
                 if (!Settings.GetInstance().Commit())
                     throw new InternalException("Falha ao salvar a configuração");
                 if(reset)
-                    WebInterface.Reset();
+                    WebInterface.Reset?.Invoke();
 
                 // reset tells the caller whether the web server is being restarted with the new
                 // values.

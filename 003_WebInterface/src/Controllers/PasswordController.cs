@@ -8,8 +8,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Lorrevio.CommonLib;
-using WebReceiverCore.Auth;
-using WebReceiverCore.TableConfig;
 
 namespace WebInterface.Controllers {
     [Route("api/[controller]")]

@@ -7,8 +7,6 @@ using WebInterface.WebSocketComm;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using System.Collections.Generic;
-using Microsoft.AspNetCore.Mvc.ViewFeatures.Internal;
-using WebReceiverCore.Auth;
 
 namespace WebInterface.Controllers {
     /// <summary>
@@ -56,11 +54,11 @@ namespace WebInterface.Controllers {
                     throw new InternalException("API key inválida");
                 }
 
-                // This awaits the whole socket session; the Ok result is produced only after it
-                // ends.
+                // This awaits the whole socket session; the response has already gone out as the
+                // upgrade, so nothing more is written after it ends.
                 await WebSocketConnection.GetInstance().APIRecv(this.ControllerContext.HttpContext);
 
-                return Ok("");
+                return new EmptyResult();
             }
             catch (InternalException ex) {
                 return InternalExceptionResponse.GetResponse(ex);

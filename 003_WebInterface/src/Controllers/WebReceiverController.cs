@@ -83,7 +83,7 @@ namespace WebInterface.Controllers {
                 // The reset runs only after a successful commit. The response reports it so the
                 // client knows the service restarted.
                 if (configChanged) {
-                    WebInterface.Reset();
+                    WebInterface.Reset?.Invoke();
                 }
 
                 return Ok(new {

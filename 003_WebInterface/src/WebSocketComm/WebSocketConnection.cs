@@ -223,7 +223,8 @@ namespace WebInterface.WebSocketComm
             var conn = new WebSocketObject
             {
                 WebSocket = await context.WebSockets.AcceptWebSocketAsync(),
-                SendEvent = false
+                SendEvent = false,
+                ConnectionId = Guid.NewGuid(),
             };
             wsList.Add(conn);
             try

@@ -38,8 +38,8 @@ namespace WebInterface.WebSocketComm
 
                 if (json.cmd == "fw_ack" && json.result == "ack")
                 {
-                    WebInterface.Controllers.Firmware.FirmwareThread.Ack((int)json.disp_id);
-                    WebInterface.Controllers.Firmware.FirmwareThreadBurst.Ack((int)json.disp_id);
+                    global::WebInterface.Controllers.Firmware.FirmwareThread.Ack((int)json.disp_id);
+                    global::WebInterface.Controllers.Firmware.FirmwareThreadBurst.Ack((int)json.disp_id);
                 }
                 else
                 {
@@ -54,7 +54,7 @@ namespace WebInterface.WebSocketComm
             List<CentralConnection> list = new List<CentralConnection>();
             CentralData.GetList(list);
 
-            string tes = JsonConvert.SerializeObject(list, WebInterface.Controllers.JsonSettings.JsonFormat);
+            string tes = JsonConvert.SerializeObject(list, global::WebInterface.Controllers.JsonSettings.JsonFormat);
             json.result = JArray.Parse(tes);
 
             WebSocketConnection.SendToSocket(webSocket, json);

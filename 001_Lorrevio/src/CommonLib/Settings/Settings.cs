@@ -46,6 +46,10 @@ namespace CommonLib.Settings
         public string[] LinkCentraisSite { get; set; } = new string[0];
         /// <summary>Início dos links .zip dos firmwares nas páginas acima.</summary>
         public string FwCentraisSite { get; set; } = "https://www.vendor.example";
+        /// <summary>Endereço da nuvem (login e cadastro de centrais); null usa os endereços de fábrica.</summary>
+        public string CloudUrl { get; set; } = null;
+        /// <summary>Endereço onde os servidores deste programa escutam ("0.0.0.0" = todas as interfaces).</summary>
+        public string ListenAddress { get; set; } = "0.0.0.0";
 
         [JsonProperty]
         private string Password { get; set; } = "1234";

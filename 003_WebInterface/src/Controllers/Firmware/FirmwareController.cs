@@ -11,11 +11,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Lorrevio.CommonLib;
 using Lorrevio.Database;
-using WebInterface.Models.Attributes;
-using WebInterface.Models.Commons;
-using WebInterface.Models.Requests.Unauthenticated;
-using WebInterface.Models.Responses;
-using WebInterface.Models.Views;
 using WebInterface.WebSocketComm;
 using WebReceiverCore;
 
@@ -73,7 +68,7 @@ namespace WebInterface.Controllers.Firmware
                 tmpJson.cmd = "fw_listIdIini";
                 tmpJson.listIdCenAtuIni = new JArray();
                 tmpJson.listIdCenAtuIni.Add(9999);
-                AppController.SendReportToWebPageListIni(typeof(FirmwareThreadBurst), webSocketObject, tmpJson);
+                FirmwareThreadBurst.SendReportToWebPageListIni(webSocketObject, tmpJson);
                 if (json.atuFwIdCen.Count > 0)
                 {
                     PidCen = new int[json.atuFwIdCen.Count];
@@ -117,7 +112,7 @@ namespace WebInterface.Controllers.Firmware
                                     listIdIni.Add(idCentral);
                                     using (MemoryStream fileStreamAux = new MemoryStream())
                                     {
-                                        FirmwareThreadBurst fwt = new FirmwareThreadBurst(fileFulFw, centralId: idCentral, centralUuid: central.Uuid, wso: webSocketObject, threadNum, nOfThreads);
+                                        FirmwareThreadBurst fwt = new FirmwareThreadBurst(fileFulFw, centralId: idCentral, uuid: central.Uuid, ws: webSocketObject, threadNum, nOfThreads);
                                     }
                                     threadNum++;
                                 }
@@ -135,7 +130,7 @@ namespace WebInterface.Controllers.Firmware
                 tmpJsonInitFlashCentrais.listIdCenAtuIni.Add(listIdCenIni[i]);
             }
 
-            AppController.SendReportToWebPageListIni(typeof(FirmwareThreadBurst), webSocketObject, tmpJsonInitFlashCentrais);
+            FirmwareThreadBurst.SendReportToWebPageListIni(webSocketObject, tmpJsonInitFlashCentrais);
 
             return Ok("OK");
         }
@@ -186,7 +181,7 @@ namespace WebInterface.Controllers.Firmware
                 using (MemoryStream fileStreamAux = new MemoryStream())
                 {
                     file.CopyTo(fileStreamAux);
-                    FirmwareThread fwt = new FirmwareThread(fileStreamAux.ToArray(), centralId: centralId, centralUuid: central.Uuid, wso: webSocketObject);
+                    FirmwareThread fwt = new FirmwareThread(fileStreamAux.ToArray(), centralId: centralId, uuid: central.Uuid, ws: webSocketObject);
                 }
                 return Ok("OK");
             }
