@@ -8,7 +8,7 @@ using WebReceiverCore.ServerToCentral;
 
 namespace WebReceiverCore
 {
-    class JsonProcess
+    public class JsonProcess
     {
         public static WebReceiver.CommandCallback CommandCallback;
 
@@ -113,7 +113,7 @@ namespace WebReceiverCore
                 {
                     if (central.CentralModIP.ToUpper().Contains("PARADOX MG"))
                     {
-                        if (ModIpParadoxMgSp.ProcessCommand(central, json)) return true;
+                        if (ServerToCentral.ModIpParadoxMgSp.ProcessCommand(central, json)) return true;
                         return SendError();
                     }
 
@@ -124,7 +124,7 @@ namespace WebReceiverCore
 
                     if (central.CentralModIP.ToUpper().Contains("DRALELIN"))
                     {
-                        if (ModIpDRALELIN.ProcessCommand(central, json)) return true;
+                        if (ServerToCentral.ModIpDRALELIN.ProcessCommand(central, json)) return true;
                         return SendError();
                     }
 
@@ -145,32 +145,32 @@ namespace WebReceiverCore
                 switch ((string)json.cmd)
                 {
                     case "get_particao":
-                        Partition.GetPartition(central, json);
+                        ServerToCentral.Partition.GetPartition(central, json);
                         break;
                     case "get_particoes":
-                        Partition.GetPartitions(central, json);
+                        ServerToCentral.Partition.GetPartitions(central, json);
                         break;
                     case "arma_particao":
                     case "desarma_particao":
-                        Partition.ArmDisarm(central, json);
+                        ServerToCentral.Partition.ArmDisarm(central, json);
                         break;
                     case "get_zonas":
-                        Zone.GetZonas(central, json);
+                        ServerToCentral.Zone.GetZonas(central, json);
                         break;
                     case "get_zona":
-                        Zone.GetZona(central, json);
+                        ServerToCentral.Zone.GetZona(central, json);
                         break;
                     case "set_bypass":
-                        Zone.SetBypass(central, json);
+                        ServerToCentral.Zone.SetBypass(central, json);
                         break;
                     case "token":
                         Token.GetToken(central, json);
                         break;
                     case "get_pgm":
-                        PGM.GetPGM(central, json);
+                        ServerToCentral.PGM.GetPGM(central, json);
                         break;
                     case "set_pgm":
-                        PGM.SetPGM(central, json);
+                        ServerToCentral.PGM.SetPGM(central, json);
                         break;
                     case "get_model":
                         ModelInfo.GetInfoCentral(central);

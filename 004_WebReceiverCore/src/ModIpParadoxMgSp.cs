@@ -2,7 +2,6 @@ using System;
 using WebReceiverCore;
 using Newtonsoft.Json.Linq;
 using System.Dynamic;
-using WebReceiver;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
 

@@ -17,7 +17,7 @@ namespace WebReceiverCore
 
 
             /*Quantidade de Zonas*/
-            int quantZones = Model.ProductParams[(int)central.ProductID.Value].zones;
+            int quantZones = (int)Model.ProductParams[(int)central.ProductID.Value].zones;
 
             if (data[7] != 0)
             {

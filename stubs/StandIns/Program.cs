@@ -12,6 +12,8 @@ namespace StandIns
             var rest = args.Skip(1).ToArray();
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "panel":
+                    return PanelStandIn.Main(rest);
                 case "station":
                     if (rest.Length > 0 && rest[0] == "dralelin")
                         return StationLegacyStandIn.Main(rest.Skip(1).ToArray());

@@ -1,13 +1,6 @@
-using CommonLib.CentralDomain.Device;
-using CommonLib.Connection;
-using CommonLib.CoreDomain;
-using CommonLib.Integration;
-using CommonLib.Log;
 using Fleck;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using WebReceiver;
-using static CommonLib.CommonLegacy.RetornoExtenso;
 
 namespace WebReceiverCore.ServerToCentral
 {

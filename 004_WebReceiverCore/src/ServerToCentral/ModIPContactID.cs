@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 using Lorrevio.CommonLib;
 using Lorrevio.Database;
 using System;
-using WebReceiver;
+using static WebReceiverCore.WebReceiver;
 using WebReceiverCore.Core.ServerToCentral;
 using WebReceiverCore.Errors;
 

@@ -2,7 +2,6 @@ using Fleck;
 using Newtonsoft.Json.Linq;
 using Lorrevio.CommonLib;
 using Lorrevio.Database;
-using Lorrevio.ServerToCentral;
 using System;
 
 namespace WebReceiverCore.ServerToCentral

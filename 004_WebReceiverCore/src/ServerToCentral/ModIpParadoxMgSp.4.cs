@@ -1,5 +1,4 @@
 using Lorrevio.CommonLib;
-using WebReceiverCore.Managers;
 using WebReceiverCore.Errors;
 
 namespace WebReceiverCore.ServerToCentral

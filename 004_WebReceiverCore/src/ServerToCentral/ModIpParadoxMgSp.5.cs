@@ -1,6 +1,5 @@
 using System.Timers;
 using CommonLib;
-using CommonLib.Enums;
 using WebReceiverCore.Errors;
 
 namespace WebReceiverCore.ServerToCentral

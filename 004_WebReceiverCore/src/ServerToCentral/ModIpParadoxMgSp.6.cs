@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using CommonLib;
 using Fleck;
 using Lorrevio.Database;
-using WebReceiver;
 
 namespace WebReceiverCore.ServerToCentral
 {

@@ -1,6 +1,5 @@
 using CommonLib;
 using Newtonsoft.Json.Linq;
-using WebReceiver;
 using WebReceiverCore.Core.ServerToCentral;
 
 namespace WebReceiverCore.ServerToCentral

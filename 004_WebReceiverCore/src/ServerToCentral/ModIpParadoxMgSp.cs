@@ -3,7 +3,7 @@ namespace WebReceiverCore.ServerToCentral
     /// <summary>
     /// Classe responsável por montar os comandos paradox
     /// </summary>
-    internal class ModIpParadoxMgSp
+    internal partial class ModIpParadoxMgSp
     {
         /// <summary>
         /// Monta o comando com 37 bytes e seus parâmetros.

@@ -11,7 +11,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
         {
             // Name occupies bytes 15 to 30, so 31 bytes is the minimum; the two index checks keep
             // the table lookups below in range.
-            if (data.Length < 31 || data[8] >= Const.TIPO_ARRAY.Length || data[11] >= Const.DISP_TIPO_ARRAY.Length)
+            if (data.Length < 31 || data[8] >= Const.TIPO_ARRAY.Count || data[11] >= Const.DISP_TIPO_ARRAY.Length)
             {
                 return null;
             }
@@ -35,7 +35,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                 else cfg.zonaPorFio = Const.ZONE_WIRE_MODE[1];
             }
             else cfg.zonaPorFio = Const.ZONE_WIRE_MODE[0];
-            cfg.zonasPorFioEnable = Model.ProductParams[(int)central.ProductID].WireZonesNumber > cfg.zona;
+            cfg.zonasPorFioEnable = Model.ProductParams[(int)central.ProductID].WireZonesNumber > (int)cfg.zona;
             // Sensor kinds 0x01 and 0x08 always report tamper as bypassed and not editable.
             if (data[11] != 0x01 && data[11] != 0x08)
             {

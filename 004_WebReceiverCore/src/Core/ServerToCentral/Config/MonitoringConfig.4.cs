@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using WebReceiverCore.Errors;
-using CommonLib.Processing;
 
 namespace WebReceiverCore.Core.ServerToCentral.Config
 {

@@ -1,10 +1,5 @@
 using System.Linq;
-using static WebReceiverCore.Db;
-using Lorrevio.Common;
-using WebReceiverCore.Core.CentralCommunication;
-using Lorrevio.Database.Model;
-using Lorrevio.Utils;
-using Lorrevio.Database.Repositories;
+using static Lorrevio.Database.Model;
 
 namespace WebReceiverCore.Core.ServerToCentral.Config {
     partial class ZoneConfig {

@@ -1,5 +1,3 @@
-using COREutils;
-using COREutils.COMMON_DATASTRUCT;
 
 namespace WebReceiverCore.Core.ServerToCentral.Config
 {

@@ -1,4 +1,3 @@
-using WebReceiverCore.Entity;
 
 namespace WebReceiverCore.Core.ServerToCentral.Config
 {
