@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using CommonLib.Interfaces;
 using CommonLib.Models;
+using CommonLib.Settings;
 using Fleck;
 using Lorrevio.CommonLib;
 
@@ -30,7 +31,7 @@ namespace WebReceiverCore
             this.password = password;
             instance = this;
 
-            server = new WebSocketServer("ws://127.0.0.1:" + port);
+            server = new WebSocketServer("ws://" + Settings.GetInstance().ListenAddress + ":" + port);
             server.Start(socket =>
             {
                 var central = new Central(socket);

@@ -30,6 +30,10 @@ namespace StandIns
         public string Password { get; }
         public byte[] Mac { get; set; } = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06 };
         public byte[] Fw { get; set; } = { 1, 2, 3 };
+        public byte ModIp { get; set; }
+        public int Zonas => ProductId == 2 ? 32 : 128;
+        public int Particoes => ProductId == 2 ? 2 : 8;
+        public int Pgms => ProductId == 2 ? 1 : 4;
 
         /// <summary>Event counters acknowledged by the receiver (cmd 3, sub 3), in arrival order.</summary>
         public BlockingCollection<int> Acks { get; } = new BlockingCollection<int>();
@@ -221,6 +225,70 @@ namespace StandIns
                 p[24] = 0x34; p[25] = 0x12; // conta 1234
                 return (1, p);
             };
+            // get_model of a panel with an IP module (0,2): module id at 12, timestamp at 17
+            r[(0, 2)] = req =>
+            {
+                var p = new byte[28];
+                p[0] = 1;
+                Fw.CopyTo(p, 2);
+                p[5] = ModIp;
+                BitConverter.GetBytes((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()).CopyTo(p, 10);
+                Mac.CopyTo(p, 18);
+                p[24] = 0x34; p[25] = 0x12;
+                return (2, p);
+            };
+            // get_zonas (1,0): a nibble per zone (8 = present, 4 = open), zone 1 open; then the new-firmware maps
+            r[(1, 0)] = req =>
+            {
+                var p = new byte[Zonas == 128 ? 129 : 33];
+                for (int i = 0; i < Zonas / 2; i++)
+                    p[1 + i] = 0x88;
+                p[1] = 0x8C;
+                return (0, p);
+            };
+            // get_zona (1,1): type 1, partition 1, enabled, wired, battery 100, rssi, name
+            r[(1, 1)] = req =>
+            {
+                var p = new byte[25];
+                p[1] = req[0];
+                p[2] = 1;
+                p[4] = 0x80;
+                p[6] = 100;
+                p[7] = 40;
+                p[8] = 50;
+                Encoding.ASCII.GetBytes("Zona " + (req[0] + 1)).CopyTo(p, 9);
+                return (1, p);
+            };
+            r[(1, 4)] = req => (4, new byte[] { 0, req[0], 1 }); // set_bypass
+            // get_particoes (2,0): [status|0x40 present, disparada] per partition, partition 1 armed
+            r[(2, 0)] = req =>
+            {
+                var p = new byte[1 + 2 * Particoes];
+                for (int i = 0; i < Particoes; i++)
+                    p[1 + 2 * i] = 0x40;
+                p[1] = 0x47;
+                return (0, p);
+            };
+            // get_particao (2,1): enabled, disarmed, account "1234", entry/exit delays
+            r[(2, 1)] = req => (1, new byte[] { 0, req[0], 1, 0, 0, (byte)'1', (byte)'2', (byte)'3', (byte)'4', 30, 0, 60, 0, 45, 0 });
+            for (int sub = 2; sub <= 5; sub++)
+            {
+                int s = sub;
+                r[(2, s)] = req => (s, new byte[] { 0, req[0] }); // arm/stay/sleep/disarm one partition
+            }
+            r[(2, 7)] = req => (7, new byte[1 + Particoes]); // all partitions, each status 0
+            r[(4, 0)] = req => (1, Encoding.ASCII.GetBytes("TOKEN123456789")); // token
+            r[(8, 4)] = req => (4, new byte[] { 0 }); // fw_upload ack
+            r[(9, 0)] = req => (0, new byte[] { 120, 125, 130, 130, 135, 140, 30, 33, 35 }); // get_voltages
+            // get_pgm (10,2): PGM 1 on
+            r[(10, 2)] = req =>
+            {
+                var p = new byte[1 + Pgms];
+                p[1] = 1;
+                return (2, p);
+            };
+            r[(10, 0)] = req => (0, new byte[] { 0, req[3], req[4] }); // set_pgm
+            r[(12, 0)] = req => (0, new byte[Zonas == 128 ? 62 : 14]); // get_status (no troubles)
             return r;
         }
 

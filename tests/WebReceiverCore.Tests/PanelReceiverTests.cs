@@ -39,6 +39,7 @@ namespace WebReceiverCore.Tests
         {
             var dir = Path.Combine(Path.GetTempPath(), "wrcore-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"ListenAddress\":\"127.0.0.1\"}");
             Environment.SetEnvironmentVariable("LORREVIO_PATH", dir);
             new DatabaseAccess(dir, "WebReceiver.db").Init();
             CoreUtils.ModRunnerWebReceiver = 1;
@@ -155,9 +156,15 @@ namespace WebReceiverCore.Tests
             Assert.Equal("06:05:04:03:02:01", (string)modelo["mac_addr"]);
             Assert.Equal("1234", (string)modelo["contas"][0]["conta"]);
 
+            // A boolean JSON value ("ativar") reaches the panel as 1 and its reply comes back decoded.
+            f.Receiver.SendCommand(JObject.Parse("{'cmd':'set_pgm','pgm':1,'ativar':true,'password':'1234','device':'0C0B0C0D0E0F101112131415'}"));
+            Assert.True(respostas.TryTake(out var pgm, 3000));
+            Assert.Equal(("update_pgm", 1, true), ((string)pgm["cmd"], (int)pgm["pgm"], (bool)pgm["ativada"]));
+
             // A password given as a JSON value (not a string) reaches the panel as bytes, padded with FF.
             f.Receiver.SendCommand(JObject.Parse("{'cmd':'config_bell_get','bell':2,'password':'1234','device':'0C0B0C0D0E0F101112131415'}"));
             Assert.True(panel.Received.TryTake(out _, 1000)); // get_model request
+            Assert.True(panel.Received.TryTake(out _, 1000)); // set_pgm request
             Assert.True(panel.Received.TryTake(out var bell, 2000));
             Assert.Equal(new byte[] { 0x8B, 0, 4, 1, 0x12, 0x34, 0xFF }, bell.Take(3).Concat(bell.Skip(7)));
 

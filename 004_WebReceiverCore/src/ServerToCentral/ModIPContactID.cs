@@ -37,7 +37,7 @@ namespace WebReceiverCore.ServerToCentral
                 byte[] bytes = new byte[2];
                 // The client numbers PGMs from 1 and the panel from 0, so pgm 1 becomes byte 0.
                 bytes[0] = (byte)(json.pgm - 1);
-                bytes[1] = (byte)(json.ativar ? 1 : 0);
+                bytes[1] = (byte)((bool)json.ativar ? 1 : 0);
                 byte[] data = CoreUtils.CmdCabecalhoLorrevio(0x0A, 0, bytes.Length, central);
                 // The payload goes at offset 7, after the header, and its size was passed to the
                 // header call above. For pgm 3, ativar true, the payload is {2, 1}.

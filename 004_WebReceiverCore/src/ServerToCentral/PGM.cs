@@ -41,7 +41,7 @@ namespace WebReceiverCore.ServerToCentral
                 byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
                 Array.Copy(obj, (byte[])buff, obj.Length);
                 buff[3] = (byte)(json.pgm - 1);
-                buff[4] = (byte)(json.ativar ? 1 : 0);
+                buff[4] = (byte)((bool)json.ativar ? 1 : 0);
 
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(10, 0, buff.Length, central);
 
