@@ -52,7 +52,14 @@ namespace WebReceiverCore
                         central.ConnectedAt = DateTime.Now;
                         central.LastKeepAlive = central.ConnectedAt;
                         Central.Add(central);
-                        IProcessConnection.GetInstance()?.ConnectionCallback(central, socket.ConnectionInfo.Id);
+                        try
+                        {
+                            IProcessConnection.GetInstance()?.ConnectionCallback(central, socket.ConnectionInfo.Id);
+                        }
+                        catch (Exception ex)
+                        {
+                            Utils.PrintError("ConnectionCallback(): " + ex.Message);
+                        }
                     }
                     else
                     {
@@ -65,7 +72,14 @@ namespace WebReceiverCore
                     // Conexões duplicadas já saíram da lista (RemoveDuplicatedConnection)
                     if (Central.Remove(central))
                     {
-                        IProcessConnection.GetInstance()?.CloseCallback(central, socket.ConnectionInfo.Id);
+                        try
+                        {
+                            IProcessConnection.GetInstance()?.CloseCallback(central, socket.ConnectionInfo.Id);
+                        }
+                        catch (Exception ex)
+                        {
+                            Utils.PrintError("CloseCallback(): " + ex.Message);
+                        }
                     }
                 };
             });

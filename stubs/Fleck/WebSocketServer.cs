@@ -1,7 +1,6 @@
 // Replacement for the Fleck package's WebSocketServer: a small WebSocket server on a TcpListener, with the
 // HTTP upgrade done by hand and the frames handled by System.Net.WebSockets (WebSocket.CreateFromStream).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -17,21 +16,18 @@ namespace Fleck
     {
         Guid Id { get; }
         string ClientIpAddress { get; }
-        int ClientPort { get; }
     }
 
     public interface IWebSocketConnection
     {
-        Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<byte[]> OnBinary { get; set; }
         Task Send(byte[] message);
         void Close();
         IWebSocketConnectionInfo ConnectionInfo { get; }
-        bool IsAvailable { get; }
     }
 
-    public class WebSocketServer : IDisposable
+    public class WebSocketServer
     {
         private readonly Uri location;
         private TcpListener listener;
@@ -41,8 +37,6 @@ namespace Fleck
         {
             this.location = new Uri(location);
         }
-
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         public void Start(Action<IWebSocketConnection> config)
         {
@@ -68,18 +62,12 @@ namespace Fleck
                 }
             });
         }
-
-        public void Dispose()
-        {
-            listener?.Stop();
-        }
     }
 
     internal class ConnectionInfo : IWebSocketConnectionInfo
     {
         public Guid Id { get; } = Guid.NewGuid();
         public string ClientIpAddress { get; set; }
-        public int ClientPort { get; set; }
     }
 
     internal class WebSocketConnection : IWebSocketConnection
@@ -89,17 +77,16 @@ namespace Fleck
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         private int closed;
 
-        public Action OnOpen { get; set; } = () => { };
         public Action OnClose { get; set; } = () => { };
         public Action<byte[]> OnBinary { get; set; } = x => { };
         public IWebSocketConnectionInfo ConnectionInfo { get; }
-        public bool IsAvailable => socket != null && socket.State == WebSocketState.Open;
+        private bool IsAvailable => socket != null && socket.State == WebSocketState.Open;
 
         public WebSocketConnection(TcpClient client)
         {
             this.client = client;
             var ep = (IPEndPoint)client.Client.RemoteEndPoint;
-            ConnectionInfo = new ConnectionInfo { ClientIpAddress = ep.Address.ToString(), ClientPort = ep.Port };
+            ConnectionInfo = new ConnectionInfo { ClientIpAddress = ep.Address.ToString() };
         }
 
         internal async Task Run()
@@ -113,7 +100,6 @@ namespace Fleck
                     return;
                 }
                 socket = WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
-                OnOpen();
                 var buffer = new byte[64 * 1024];
                 while (socket.State == WebSocketState.Open)
                 {
