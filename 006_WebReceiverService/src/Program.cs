@@ -24,17 +24,42 @@ namespace WebReceiverService
             var webReceiver = new WebReceiver(Settings.GetInstance().DevicesWebsocketPort, Settings.GetInstance().HashPassword);
             webReceiver.UpdateDefaultPassword(Settings.GetInstance().PasswordDefault);
 
+            // 7. Interface web (criada aqui porque as respostas das centrais também vão para ela)
+            var webInterface = new global::WebInterface.WebInterface(Reiniciar);
+
             // 5. Eventos das centrais e respostas aos comandos (cada destino recebe sua cópia)
             PacketProcess.EventCallback = evt => IProcessConnection.GetInstance().GetEvento(evt);
             WebReceiver.CommandCallback respostaCentral = json =>
             {
+                webInterface.SendCommand(((JObject)json).DeepClone());
                 IProcessConnection.GetInstance()?.CommandCallback(((JObject)json).DeepClone());
             };
             PacketProcess.CommandCallback = respostaCentral;
             JsonProcess.CommandCallback = respostaCentral;
 
+            // 7. Interface web na porta HTTP (e HTTPS quando houver certificado)
+            webInterface.SetCurrentFolder(AppContext.BaseDirectory);
+            webInterface.SetDatabaseAccess(DatabaseAccess.GetInstance());
+            webInterface.SetCentralList(Central.GetListInstance());
+            webInterface.SetWebReceiver(webReceiver);
+            webInterface.Run(Settings.GetInstance().HttpPort, Settings.GetInstance().HttpsPort, Settings.GetInstance().HttpsRedirection);
+
             // Bloqueia até o processo ser encerrado
             new ManualResetEvent(false).WaitOne();
+        }
+
+        /// <summary>
+        /// 8. Reinício pedido pela interface web (configuração alterada): sai com código diferente de zero um pouco
+        /// depois, para a resposta HTTP ainda sair; o Launcher reinicia o serviço com as novas configurações.
+        /// </summary>
+        static void Reiniciar()
+        {
+            Utils.PrintDebug("Reinício pedido pela interface web");
+            new Thread(() =>
+            {
+                Thread.Sleep(1000);
+                Environment.Exit(1);
+            }) { IsBackground = true }.Start();
         }
     }
 }

@@ -329,3 +329,67 @@ namespace WebInterfaceTests
         }
     }
 }
+
+namespace WebInterfaceTests
+{
+    public class ServiceTests
+    {
+        /// <summary>The built service (006) as a child process in its own data folder, serving the API on HttpPort.</summary>
+        [Fact]
+        public void Service_ServesApiOnHttpPortAndExitsNonZeroWhenASettingAsksRestart()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "wis-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            int http = Host.FreePort();
+            File.WriteAllText(Path.Combine(dir, "settings.json"), new JObject
+            {
+                ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Host.FreePort(), ["MainServerPort"] = Host.FreePort(),
+                ["ListenAddress"] = "127.0.0.1",
+            }.ToString());
+
+            // tests/WebInterface.Tests/bin/<Configuration>/net10.0 -> 006_WebReceiverService/bin/<Configuration>/net10.0
+            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            var root = bin;
+            while (!File.Exists(Path.Combine(root.FullName, "WebReceiver.sln")))
+                root = root.Parent;
+            var dll = Path.Combine(root.FullName, "006_WebReceiverService", "bin", bin.Parent.Name, bin.Name, "WebReceiverService.dll");
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.Environment["LORREVIO_PATH"] = dir;
+            using (var service = Process.Start(psi))
+            using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + http) })
+            {
+                service.OutputDataReceived += (s, e) => { };
+                service.ErrorDataReceived += (s, e) => { };
+                service.BeginOutputReadLine();
+                service.BeginErrorReadLine();
+                try
+                {
+                    string token = null;
+                    for (var end = DateTime.UtcNow.AddSeconds(60); token == null && DateTime.UtcNow < end && !service.HasExited; Thread.Sleep(300))
+                    {
+                        try
+                        {
+                            token = (string)Host.Call(client, "POST", "api/login", new { user = "admin", password = "1234" }, null).Json["accessToken"];
+                        }
+                        catch (AggregateException)
+                        {
+                        }
+                    }
+                    Assert.NotNull(token);
+                    Assert.Contains("WebReceiver", (string)Host.Call(client, "GET", "/", null, null).Json);
+
+                    var res = Host.Call(client, "POST", "api/settings/webreceiv/update", new { inicializaWebxWin = true, descartaEvt412Paradox = false, descartaEvt354Paradox = false }, token);
+                    Assert.True((bool)res.Json["reset"]);
+                    Assert.True(service.WaitForExit(15000));
+                    Assert.NotEqual(0, service.ExitCode);
+                }
+                finally
+                {
+                    if (!service.HasExited)
+                        service.Kill(true);
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+    }
+}
