@@ -2,8 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using Xunit;
 using Xunit.Sdk;
@@ -20,11 +23,12 @@ namespace Launcher.Tests
         private Process launcher;
 
         [Fact]
-        public void RestartsTheServiceAfterANonZeroExit()
+        public void RestartsTheServiceWhenASettingsChangeAsksForIt()
         {
             string dir = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
+            int http = FreePort();
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"HttpPort\":" + FreePort() + ",\"HttpsPort\":0,\"DevicesWebsocketPort\":"
+            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"HttpPort\":" + http + ",\"HttpsPort\":0,\"DevicesWebsocketPort\":"
                 + FreePort() + ",\"MainServerPort\":" + FreePort() + ",\"ListenAddress\":\"127.0.0.1\"}");
             var psi = new ProcessStartInfo("mono", "Launcher.exe")
             {
@@ -42,11 +46,20 @@ namespace Launcher.Tests
             try
             {
                 int first = Service(0);
-                Check(() => File.Exists(Path.Combine(dir, "WebReceiver.db")), "service start (database in LORREVIO_PATH)");
+                Check(() => Listening(http), "web interface");
+                using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + http + "/"), Timeout = TimeSpan.FromSeconds(20) })
+                {
+                    var login = Post(client, "api/login", "{\"user\":\"admin\",\"password\":\"1234\"}");
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
+                    var reply = Post(client, "api/settings/webreceiv/update",
+                        "{\"inicializaWebxWin\":true,\"descartaEvt412Paradox\":false,\"descartaEvt354Paradox\":false}");
+                    Assert.True(reply.GetProperty("reset").GetBoolean());
+                }
 
-                // SIGKILL: the service ends with a non-zero code, so the launcher starts it again
-                Process.GetProcessById(first).Kill();
+                // The service exits with a non-zero code to take the new settings: the launcher starts it again
                 Service(first);
+                Check(() => Listening(http), "web interface after the restart");
+                Assert.True(JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "settings.json"))).RootElement.GetProperty("InicializaWbxWin").GetBoolean());
             }
             finally
             {
@@ -84,6 +97,28 @@ namespace Launcher.Tests
                 return false;
             }, old == 0 ? "service start" : "service restart");
             return found;
+        }
+
+        private static JsonElement Post(HttpClient client, string url, string body)
+        {
+            var r = client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+            return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement;
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (var c = new TcpClient())
+                {
+                    c.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         private void Check(Func<bool> cond, string what)
