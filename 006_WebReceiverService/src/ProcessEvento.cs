@@ -422,7 +422,8 @@ namespace WebReceiverService
                 centralOnline.contas = contas;
             }
 
-            var produto = Model.GetByModelName(json.modelo);
+            // A module panel's "model" ends in " (<module>)"; the product is the name before it.
+            var produto = Model.GetByModelName(((string)json.model)?.Split(" (")[0]);
             // If the model name matches no product, the previous ProductID is kept.
             if (produto is ProductParams_t)
             {

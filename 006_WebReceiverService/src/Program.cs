@@ -7,6 +7,7 @@ using Lorrevio.Database;
 using CommonLib.Interfaces;
 using Newtonsoft.Json.Linq;
 using WebReceiverCore;
+using WebReceiverService.Monitoramento;
 
 namespace WebReceiverService
 {
@@ -20,9 +21,15 @@ namespace WebReceiverService
             Settings.GetInstance();
             Utils.PrintDebug("WebReceiverService iniciado - pasta de dados: " + Utils.Path);
 
+            // 2. Eventos ainda não entregues ao monitoramento voltam para a fila
+            EventController.LoadEventsFromDB(MessageQueue.GetInstance().GetQueue());
+
             // 3. Servidor das centrais (WebSocket) com a chave da senha de comunicação
             var webReceiver = new WebReceiver(Settings.GetInstance().DevicesWebsocketPort, Settings.GetInstance().HashPassword);
             webReceiver.UpdateDefaultPassword(Settings.GetInstance().PasswordDefault);
+
+            // 4. Modo 1 (3.X): eventos guardados no banco e enviados ao monitoramento
+            new ProcessEvento(webReceiver);
 
             // 7. Interface web (criada aqui porque as respostas das centrais também vão para ela)
             var webInterface = new global::WebInterface.WebInterface(Reiniciar);
@@ -37,10 +44,15 @@ namespace WebReceiverService
             PacketProcess.CommandCallback = respostaCentral;
             JsonProcess.CommandCallback = respostaCentral;
 
+            // 6. Modo 1: link com o monitoramento e as filas de eventos e keep-alive
+            new Manager();
+
             // 7. Interface web na porta HTTP (e HTTPS quando houver certificado)
             webInterface.SetCurrentFolder(AppContext.BaseDirectory);
             webInterface.SetDatabaseAccess(DatabaseAccess.GetInstance());
+            webInterface.SetEventQueue(MessageQueue.GetInstance().GetQueue());
             webInterface.SetCentralList(Central.GetListInstance());
+            webInterface.SetCentralAccountList(AccountProcess.GetInstance().GetList());
             webInterface.SetWebReceiver(webReceiver);
             webInterface.Run(Settings.GetInstance().HttpPort, Settings.GetInstance().HttpsPort, Settings.GetInstance().HttpsRedirection);
 

@@ -308,7 +308,7 @@ namespace WebReceiverService.Monitoramento
                 if (listener == null)
                 {
                     listener = new Socket(IPAddress.Any.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                    listener.Bind(new IPEndPoint(IPAddress.Any, connection[currentConnection].Port));
+                    listener.Bind(new IPEndPoint(IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress), connection[currentConnection].Port));
                     listener.Listen(1);
 
                     while (true)
