@@ -33,6 +33,7 @@ namespace WebInterfaceTests
         public readonly HttpClient Client;
         public readonly string Token;
         public int Resets;
+        private readonly WebInterface.WebInterface web;
 
         public Host()
         {
@@ -43,7 +44,7 @@ namespace WebInterfaceTests
             new DatabaseAccess(Dir, "WebReceiver.db").Init();
             var webReceiver = new WebReceiver(global::CommonLib.Settings.Settings.GetInstance().DevicesWebsocketPort,
                 global::CommonLib.Settings.Settings.GetInstance().HashPassword);
-            var web = new WebInterface.WebInterface(() => Interlocked.Increment(ref Resets));
+            web = new WebInterface.WebInterface(() => Interlocked.Increment(ref Resets));
             web.SetCurrentFolder(AppContext.BaseDirectory);
             web.SetEventQueue(Queue);
             web.SetCentralList(Central.GetListInstance());
@@ -123,6 +124,15 @@ namespace WebInterfaceTests
         public void Dispose()
         {
             Cloud.Dispose();
+            web.Stop();
+            Client.Dispose();
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 
