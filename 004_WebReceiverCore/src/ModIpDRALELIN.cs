@@ -417,7 +417,7 @@ namespace WebReceiverCore
                         if (index_zona_aberta >= central.DRALELINNumZonas)
                             break;
 
-                        if ((data[9 + i] & (1 << j)) != 0)
+                        if ((data[10 + i] & (1 << j)) != 0)
                             central.DRALELINMascZonesOpen[index_zona_aberta] = true;
                         else
                             central.DRALELINMascZonesOpen[index_zona_aberta] = false;
@@ -462,7 +462,7 @@ namespace WebReceiverCore
                         if (index_zona_aberta >= central.DRALELINNumZonas)
                             break;
 
-                        if ((data[9 + i] & (1 << j)) != 0)
+                        if ((data[10 + i] & (1 << j)) != 0)
                             central.DRALELINMascZonesDisp[index_zona_aberta] = true;
                         else
                             central.DRALELINMascZonesDisp[index_zona_aberta] = false;

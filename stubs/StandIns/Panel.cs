@@ -2,7 +2,7 @@
 // communication password (IV + identity + check block + AES-CMAC), sends events in both layouts, waits for
 // the event ACK (3,3) and answers the receiver's commands from a table of replies per (cmd, sub).
 // Usage: StandIns panel --url ws://127.0.0.1:8081 [--password 123456] [--uuid 24 hex] [--product 0]
-//        [--origin 0] [--event 0|2] [--seconds 10]
+//        [--origin 0] [--event 0|2] [--seconds 10] [--modip 0|2|3 (product 1/3: Contact ID, DRALELIN, Paradox MG/SP)]
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace StandIns
 {
-    public class PanelStandIn : IDisposable
+    public partial class PanelStandIn : IDisposable
     {
         // Chave do CMAC do pacote de login (a mesma do receptor)
         private static readonly byte[] CMAC_KEY = new byte[16];
@@ -62,6 +62,7 @@ namespace StandIns
             }
             var panel = new PanelStandIn(Opt("uuid", "0A0B0C0D0E0F101112131415"), Opt("password", "123456"),
                                          byte.Parse(Opt("product", "0")), int.Parse(Opt("origin", "0")));
+            panel.ModIp = byte.Parse(Opt("modip", "0"));
             using (panel)
             {
                 if (!panel.Connect(Opt("url", "ws://127.0.0.1:8081")))
@@ -287,8 +288,9 @@ namespace StandIns
                 p[1] = 1;
                 return (2, p);
             };
-            r[(10, 0)] = req => (0, new byte[] { 0, req[3], req[4] }); // set_pgm
+            r[(10, 0)] = req => (0, new byte[] { 0, req[req.Length - 2], req[req.Length - 1] }); // set_pgm ([password,] pgm, ativar)
             r[(12, 0)] = req => (0, new byte[Zonas == 128 ? 62 : 14]); // get_status (no troubles)
+            AddReplies(r);
             return r;
         }
 

@@ -167,6 +167,7 @@ namespace WebReceiverCore.Tests
             Assert.True(panel.Received.TryTake(out _, 1000)); // set_pgm request
             Assert.True(panel.Received.TryTake(out var bell, 2000));
             Assert.Equal(new byte[] { 0x8B, 0, 4, 1, 0x12, 0x34, 0xFF }, bell.Take(3).Concat(bell.Skip(7)));
+            Assert.True(respostas.TryTake(out var bellResp, 2000) && (string)bellResp["cmd"] == "config_bell_get"); // the panel's reply
 
             f.Receiver.SendCommand(JObject.Parse("{'cmd':'get_model','device':'FFFF'}"));
             Assert.True(respostas.TryTake(out var offline, 1000));

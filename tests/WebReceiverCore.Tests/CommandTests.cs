@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using StandIns;
+using WebReceiverCore;
+using Xunit;
+
+// The receiver's callbacks and panel list are static: test classes take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WebReceiverCore.Tests
+{
+    // Panel commands (J15, J17-J22): JSON command -> WebReceiver.SendCommand -> panel stand-in on loopback ->
+    // the receiver's decoder -> the JSON reply handed to the command callbacks.
+    public class CommandTests : IClassFixture<ReceiverFixture>
+    {
+        private readonly ReceiverFixture f;
+        private readonly BlockingCollection<JObject> respostas = new BlockingCollection<JObject>();
+
+        public CommandTests(ReceiverFixture f)
+        {
+            this.f = f;
+            PacketProcess.CommandCallback = json => respostas.Add((JObject)json);
+            JsonProcess.CommandCallback = json => respostas.Add((JObject)json);
+        }
+
+        private PanelStandIn Painel(string uuid, byte produto = 0, byte modIp = 0)
+        {
+            var p = new PanelStandIn(uuid, "segredo1", produto) { ModIp = modIp };
+            Assert.True(p.Connect(f.Url));
+            return p;
+        }
+
+        // Sends the command (with password 1234) and returns the first reply named `resposta` that follows it.
+        private JObject Cmd(PanelStandIn p, string json, string resposta, int ms = 4000)
+        {
+            var j = JObject.Parse(json);
+            j["device"] = p.Uuid;
+            j["password"] ??= "1234";
+            while (respostas.TryTake(out _)) { }
+            f.Receiver.SendCommand(j);
+            var fim = DateTime.Now.AddMilliseconds(ms);
+            while (respostas.TryTake(out var r, Math.Max(0, (int)(fim - DateTime.Now).TotalMilliseconds)))
+            {
+                if ((string)r["cmd"] == resposta)
+                    return r;
+            }
+            throw new Xunit.Sdk.XunitException("no " + resposta + " reply to " + json);
+        }
+
+        private static string[] Status(JObject r) => r["result"].Select(x => (string)x["status"]).ToArray();
+
+        [Fact]
+        public void J17_Partitions_StatusOneAndAll_ArmAndDisarm()
+        {
+            using var p = Painel("1A0B0C0D0E0F101112131415");
+            var todas = Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes");
+            Assert.Equal(p.Uuid, (string)todas["device"]);
+            Assert.Equal(new[] { "armada" }.Concat(Enumerable.Repeat("desarmada", 7)), Status(todas));
+            var uma = Cmd(p, "{'cmd':'get_particao','particao':2}", "get_particao");
+            Assert.Equal((2, true, "desarmada", "1234", 45), ((int)uma["particao"], (bool)uma["ativada"], (string)uma["status"], (string)uma["conta"], (int)uma["t_saida"]));
+            var arme = Cmd(p, "{'cmd':'arma_particao','id':2,'modo':'stay','option':['instant']}", "update_partition");
+            Assert.Equal((2, "stay"), ((int)arme["part"], (string)arme["status"]));
+            var desarme = Cmd(p, "{'cmd':'desarma_particao','id':255}", "update_partition");
+            Assert.Equal(Enumerable.Repeat("desarmada", 8), Status(desarme));
+        }
+
+        [Fact]
+        public void J18_Zones_StatusOneZoneAndBypass()
+        {
+            using var p = Painel("1B0B0C0D0E0F101112131415");
+            var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas");
+            Assert.Equal(128, zonas["result"].Count());
+            Assert.Equal(("aberta", "fechada"), (Status(zonas)[0], Status(zonas)[1]));
+            var zona = Cmd(p, "{'cmd':'get_zona','id_zona':3}", "get_zona");
+            Assert.Equal((3, "imediata", 1, "Zona 3", true), ((int)zona["zona"], (string)zona["tipo"], (int)zona["particao"], (string)zona["name"], (bool)zona["enabled"]));
+            var bypass = Cmd(p, "{'cmd':'set_bypass','zona':2}", "bypass");
+            Assert.Equal((2, true), ((int)bypass["zona"], (bool)bypass["bypassed"]));
+        }
+
+        [Fact]
+        public void J19_Pgm_GetAndSet()
+        {
+            using var p = Painel("1C0B0C0D0E0F101112131415");
+            var pgms = Cmd(p, "{'cmd':'get_pgm'}", "get_pgm");
+            Assert.Equal(new[] { true, false, false, false }, pgms["result"].Select(x => (bool)x["ativada"]));
+            var set = Cmd(p, "{'cmd':'set_pgm','pgm':2,'ativar':false}", "update_pgm");
+            Assert.Equal((2, false, p.Uuid), ((int)set["pgm"], (bool)set["ativada"], (string)set["device"]));
+        }
+
+        [Fact]
+        public void J20_StatusVoltagesToken_ThenDisconnect()
+        {
+            using var p = Painel("1D0B0C0D0E0F101112131415");
+            var status = Cmd(p, "{'cmd':'get_status'}", "get_status");
+            Assert.Equal(("ok", "ok", "ok"), ((string)status["systemBattery"][0], (string)status["communication"][0], (string)status["powerSupply"]));
+            Assert.Empty(status["zoneTamper"]);
+            var v = Cmd(p, "{'cmd':'get_voltages'}", "get_voltages");
+            Assert.Equal((12.5, 13.5), ((double)v["v12"], (double)v["vbat"]));
+            Assert.Equal("TOKEN123456789", (string)Cmd(p, "{'cmd':'token'}", "token")["token"]);
+
+            f.Receiver.SendCommand(JObject.Parse("{'cmd':'disconnect','device':'" + p.Uuid + "'}"));
+            for (int i = 0; i < 50 && p.IsOpen; i++)
+                System.Threading.Thread.Sleep(20);
+            Assert.False(p.IsOpen);
+        }
+
+        [Fact]
+        public void J15_FirmwareUploadAcked_CommitReachesThePanel()
+        {
+            using var p = Painel("1E0B0C0D0E0F101112131415");
+            var ack = Cmd(p, "{'cmd':'fw_upload','payload':'" + Convert.ToBase64String(new byte[] { 1, 2, 3, 4 }) + "','size':4,'packetNumber':0}", "fw_ack");
+            Assert.Equal("ack", (string)ack["result"]);
+            f.Receiver.SendCommand(JObject.Parse("{'cmd':'fw_commit','device':'" + p.Uuid + "'}"));
+            byte[] pacote = null;
+            while (p.Received.TryTake(out var r, 2000) && (pacote = r)[1] != 5) { }
+            Assert.Equal(new byte[] { 8, 5, 0 }, pacote.Take(3));
+        }
+
+        [Fact]
+        public void J21_ConfigGets_EachAreaDecoded()
+        {
+            using var p = Painel("1F0B0C0D0E0F101112131415");
+            (string req, string campo, JToken valor)[] casos =
+            {
+                ("{'cmd':'config_zona_get','zona':2}", "nome", "Zona 2"),
+                ("{'cmd':'config_part_get','particao':1}", "delaySaida", 45),
+                ("{'cmd':'config_user_get','user':1}", "privilege", "mestre"),
+                ("{'cmd':'config_pgm_get','pgm':1}", "pulseDuration", 5),
+                ("{'cmd':'config_bell_get','bell':2}", "deviceID", 0x030201),
+                ("{'cmd':'config_keypad_get','keypad':1}", "displayMsgLine1", "Lorrevio"),
+                ("{'cmd':'config_network_get'}", "ip", "192.168.0.50"),
+                ("{'cmd':'config_time_get_timezone'}", "timezone", -3),
+                ("{'cmd':'config_system_get'}", "periodicTestInterval", 60),
+                ("{'cmd':'config_privilege_get'}", "privilege", "mestre"),
+                ("{'cmd':'config_monitoring_get'}", "monitM1Porta", "9001"),
+            };
+            foreach (var (req, campo, valor) in casos)
+            {
+                string cmd = (string)JObject.Parse(req)["cmd"];
+                var r = Cmd(p, req, cmd);
+                Assert.True(JToken.DeepEquals(valor, r[campo]), cmd + ": " + r[campo]);
+                Assert.Equal(p.Uuid, (string)r["device"]);
+            }
+        }
+
+        [Fact]
+        public void J21_ConfigSetsAndResets_ReachThePanel_ValuesReadBack()
+        {
+            using var p = Painel("200B0C0D0E0F101112131415");
+            Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_zona_set','zona':2,'tipo':'temporizada','particao':1,'nome':'Porta'}", "config_zona_set")["result"]);
+            var frame = p.Received.Last(x => x[0] == 0x80);
+            Assert.Equal(new byte[] { 1, 0x12, 0x34, 0xFF }, frame.Skip(7).Take(4));
+            Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_part_reset','particao':1}", "config_part_reset")["result"]);
+
+            Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.test'}", "config_time_set_ntp");
+            Assert.Equal("a.ntp.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
+
+            var mon = Cmd(p, "{'cmd':'config_monitoring_set','disp_id':7,'monitM1Url':'10.0.0.9'}", "config_monitoring_set", 6000);
+            Assert.Equal(("ok", 7), ((string)mon["result"], (int)mon["disp_id"]));
+            Assert.Equal("10.0.0.9", (string)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1Url"]);
+        }
+
+        [Fact]
+        public void J22_ParadoxModule_LoginThenArmZonesBypass()
+        {
+            using var p = Painel("210B0C0D0E0F101112131415", 3, 3);
+            Assert.EndsWith("(Paradox MG/SP)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);
+            var desarme = Cmd(p, "{'cmd':'desarma_particao','id':1}", "update_partition", 6000);
+            Assert.Equal((1, "desarmada"), ((int)desarme["part"], (string)desarme["status"]));
+            Assert.Equal(new[] { "desarmada", "desarmada" }, Status(Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes")));
+            var bypass = Cmd(p, "{'cmd':'set_bypass','zona':2}", "bypass");
+            Assert.Equal((2, true), ((int)bypass["zona"], (bool)bypass["bypassed"]));
+            var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas");
+            Assert.Equal(("aberta", false, true), (Status(zonas)[0], (bool)zonas["result"][0]["bypass"], (bool)zonas["result"][1]["bypass"]));
+            var pgm = Cmd(p, "{'cmd':'set_pgm','pgm':2,'ativar':true}", "update_pgm");
+            Assert.Equal((2, true), ((int)pgm["pgm"], (bool)pgm["ativada"]));
+        }
+
+        [Fact]
+        public void J22_DralelinModule_PartitionsArmZones()
+        {
+            using var p = Painel("220B0C0D0E0F101112131415", 3, 2);
+            Assert.EndsWith("(DRALELIN)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);
+            Assert.Equal(new[] { "armada", "desarmada" }, Status(Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes", 6000)));
+            var arme = Cmd(p, "{'cmd':'arma_particao','id':2}", "update_partition", 6000);
+            Assert.Equal((2, "armada"), ((int)arme["part"], (string)arme["status"]));
+            p.ZonasAbertas[2] = true;
+            var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas", 6000);
+            Assert.Equal(new[] { "aberta", "fechada", "aberta", "fechada" }, Status(zonas));
+        }
+
+        [Fact]
+        public void J22_ContactIdModule_PgmThroughThePanel_RestAnsweredLocally()
+        {
+            using var p = Painel("230B0C0D0E0F101112131415", 3, 0);
+            Assert.EndsWith("(Contact ID)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);
+            var set = Cmd(p, "{'cmd':'set_pgm','pgm':2,'ativar':true}", "update_pgm");
+            Assert.Equal((2, true), ((int)set["pgm"], (bool)set["ativada"]));
+            Assert.Equal(2, Cmd(p, "{'cmd':'get_pgm'}", "get_pgm")["result"].Count());
+            Assert.Empty(Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes")["result"]);
+        }
+    }
+}
