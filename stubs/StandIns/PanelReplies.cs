@@ -81,7 +81,9 @@ namespace StandIns
             r[(0x80, 0)] = req => (0, Bytes(req[0], 1, 0x01, 0, 1, 1, 2, 3, Nome("Zona " + (req[0] + 1)), 0x03, 0, 0, 0xFF));
             r[(0x81, 0)] = req => (0, Bytes(req[0], req[0] < Particoes ? 1 : 0, Encoding.ASCII.GetBytes("1234"), Le16(30), Le16(60), Le16(45), Le16(0),
                 22, 0, 21, 0, 6, 0, 0, 0, 0, 0, 0, Nome("Particao " + (req[0] + 1)), 0, 0, 0, 6, 30, 0));
-            r[(0x82, 0)] = req => (0, Bytes(req[0], 0x03, 0x03, req[0] == 0 ? 1 : 0, new byte[12], Nome("Usuario " + (req[0] + 1)), 0, 0, 23, 59, 0x7F, 0));
+            // usuário 1 mestre; usuário 2 com controle remoto 915 (tipo 0x20, id, funções armar/desarmar na partição 1)
+            r[(0x82, 0)] = req => (0, Bytes(req[0], 0x03, 0x03, req[0] == 0 ? 1 : req[0] == 1 ? 0x20 : 0,
+                req[0] == 1 ? new byte[] { 0x0C, 0x0B, 0x0A, 0, 0, 0, 0x21, 0, 1, 1, 0, 0 } : new byte[12], Nome("Usuario " + (req[0] + 1)), 0, 0, 23, 59, 0x7F, 0));
             r[(0x83, 0)] = req => (0, Bytes(req[0], 1, Le16(5), Le16(130), Le16(1), 1, 1, 0x01, Le16(0), Le16(0), 0, 0, 0));
             r[(0x84, 0)] = req => (0, Bytes(0, 50, 0, 168, 192, 0, 255, 255, 255, 1, 0, 168, 192, 8, 8, 8, 8, 30, 0));
             r[(0x86, 0)] = req => (0, Bytes(Le32((int)DateTimeOffset.UtcNow.ToUnixTimeSeconds()), Le32(agora)));

@@ -127,6 +127,7 @@ namespace WebReceiverCore.Tests
                 ("{'cmd':'config_zona_get','zona':2}", "nome", "Zona 2"),
                 ("{'cmd':'config_part_get','particao':1}", "delaySaida", 45),
                 ("{'cmd':'config_user_get','user':1}", "privilege", "mestre"),
+                ("{'cmd':'config_user_get','user':2}", "remote.button[0].name", "cadeado fechado"),
                 ("{'cmd':'config_pgm_get','pgm':1}", "pulseDuration", 5),
                 ("{'cmd':'config_bell_get','bell':2}", "deviceID", 0x030201),
                 ("{'cmd':'config_keypad_get','keypad':1}", "displayMsgLine1", "Lorrevio"),
@@ -140,7 +141,7 @@ namespace WebReceiverCore.Tests
             {
                 string cmd = (string)JObject.Parse(req)["cmd"];
                 var r = Cmd(p, req, cmd);
-                Assert.True(JToken.DeepEquals(valor, r[campo]), cmd + ": " + r[campo]);
+                Assert.True(JToken.DeepEquals(valor, r.SelectToken(campo)), cmd + ": " + r.SelectToken(campo));
                 Assert.Equal(p.Uuid, (string)r["device"]);
             }
         }
@@ -153,6 +154,8 @@ namespace WebReceiverCore.Tests
             var frame = p.Received.Last(x => x[0] == 0x80);
             Assert.Equal(new byte[] { 1, 0x12, 0x34, 0xFF }, frame.Skip(7).Take(4));
             Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_part_reset','particao':1}", "config_part_reset")["result"]);
+            var bind = Cmd(p, "{'cmd':'config_user_bind','user':2}", "config_user_bind");
+            Assert.Equal(("ok", 2), ((string)bind["result"], (int)bind["user"]));
 
             Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.test'}", "config_time_set_ntp");
             Assert.Equal("a.ntp.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
@@ -160,6 +163,19 @@ namespace WebReceiverCore.Tests
             var mon = Cmd(p, "{'cmd':'config_monitoring_set','disp_id':7,'monitM1Url':'10.0.0.9'}", "config_monitoring_set", 6000);
             Assert.Equal(("ok", 7), ((string)mon["result"], (int)mon["disp_id"]));
             Assert.Equal("10.0.0.9", (string)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1Url"]);
+        }
+
+        [Fact]
+        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoSemSenhaFrame()
+        {
+            using var p = Painel("240B0C0D0E0F101112131415", 2);
+            Central.GetCentral(p.Uuid)[0].VersaoFW = "0.4.5";
+            Assert.Equal(false, (bool)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1DRALELINMode"]);
+            Assert.False(respostas.TryTake(out var outra, 500), "second reply: " + outra);
+            var mon = Cmd(p, "{'cmd':'config_monitoring_set','disp_id':7,'monitM1Url':'10.0.0.8','monitM1SemSenha':true,'monitM2SemSenha':false}", "config_monitoring_set", 6000);
+            Assert.Equal("ok", (string)mon["result"]);
+            Assert.Contains(p.Received, x => x[0] == 0x85 && x[1] == 3);
+            Assert.DoesNotContain(p.Received, x => x[0] == 0x85 && x[1] == 34);
         }
 
         [Fact]

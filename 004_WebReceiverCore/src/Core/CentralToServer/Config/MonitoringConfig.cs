@@ -514,7 +514,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                 (central.ProductID == 4 && data[1] == 29) ||
                 (central.ProductID == 5 && data[1] == 29) ||
                 (central.ProductID == 7 && data[1] == 29) ||
-                (central.ProductID == 2 && data[1] == 16 && Utils.ConvertFwVersionToInt(central.VersaoFW) < 1280) ||
+                (central.ProductID == 2 && data[1] == 16 && Utils.ConvertFwVersionToInt(central.VersaoFW) <= 1024) ||
                 (central.ProductID == 2 && data[1] == 29 && Utils.ConvertFwVersionToInt(central.VersaoFW) > 1024))
             {
                 return Get(central, data);

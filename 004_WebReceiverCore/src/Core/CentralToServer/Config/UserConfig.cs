@@ -76,7 +76,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                     jsonButton.id = 2 * bK;
                     jsonFunction.id = 2 * bK + 1;
 
-                    if (bTipo == 32)
+                    if (bTipo == 2)
                     {
                         jsonButton.name = Const.CR_BUTTON_TYPE[2 * bK];
                         jsonFunction.name = Const.CR_BUTTON_TYPE[2 * bK + 1];
@@ -153,7 +153,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             dynamic json = new JObject();
 
             json.cmd = "config_user_bind";
-            json.zona = data[7] + 1;
+            json.user = data[7] + 1;
 
             json.result = data[8] == 0 ? "ok" : "erro";
 
