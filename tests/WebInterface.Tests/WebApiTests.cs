@@ -27,7 +27,7 @@ namespace WebInterfaceTests
     public sealed class Host : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wi-" + Guid.NewGuid().ToString("N"));
-        public readonly int Http = FreePort();
+        public readonly int Http = FreePort(), Devices = FreePort();
         public readonly CloudStandIn Cloud = new CloudStandIn(0, "admin@example.com", "nuvem123");
         public readonly BlockingCollection<Evento> Queue = new BlockingCollection<Evento>();
         public readonly HttpClient Client;
@@ -40,27 +40,28 @@ namespace WebInterfaceTests
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("LORREVIO_PATH", Dir);
             Cloud.Start();
-            File.WriteAllText(Path.Combine(Dir, "settings.json"), Settings(Http).ToString());
+            File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
+            {
+                ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices, ["MainServerPort"] = FreePort(),
+                ["ListenAddress"] = "127.0.0.1", ["CloudUrl"] = Cloud.Url,
+            }.ToString());
             new DatabaseAccess(Dir, "WebReceiver.db").Init();
-            var webReceiver = new WebReceiver(global::CommonLib.Settings.Settings.GetInstance().DevicesWebsocketPort,
-                global::CommonLib.Settings.Settings.GetInstance().HashPassword);
+            var webReceiver = new WebReceiver(Devices, global::CommonLib.Settings.Settings.GetInstance().HashPassword);
             web = new WebInterface.WebInterface(() => Interlocked.Increment(ref Resets));
             web.SetCurrentFolder(AppContext.BaseDirectory);
             web.SetEventQueue(Queue);
             web.SetCentralList(Central.GetListInstance());
             web.SetWebReceiver(webReceiver);
+            // As the service routes them: the panels' replies go to the browsers.
+            WebReceiver.CommandCallback reply = json => web.SendCommand(json);
+            PacketProcess.CommandCallback = reply;
+            JsonProcess.CommandCallback = reply;
             web.Run((ushort)Http, 0, false);
             Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Http) };
             for (var end = DateTime.UtcNow.AddSeconds(30); !Answers(Client) && DateTime.UtcNow < end;)
                 Thread.Sleep(200);
             Token = (string)Call("POST", "api/login", new { user = "admin", password = "1234" }, null).Json["accessToken"];
         }
-
-        public JObject Settings(int http) => new JObject
-        {
-            ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = FreePort(), ["MainServerPort"] = FreePort(),
-            ["ListenAddress"] = "127.0.0.1", ["CloudUrl"] = Cloud.Url,
-        };
 
         public static int FreePort()
         {
@@ -113,12 +114,18 @@ namespace WebInterfaceTests
             return ws;
         }
 
-        public static JObject Ask(ClientWebSocket ws, object msg)
+        /// <summary>Sends msg and returns the next message (with cmd == expect, when given).</summary>
+        public static JObject Ask(ClientWebSocket ws, object msg, string expect = null)
         {
             ws.SendAsync(Encoding.UTF8.GetBytes(JObject.FromObject(msg).ToString()), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             var buf = new byte[16384];
-            var got = ws.ReceiveAsync(buf, new CancellationTokenSource(10000).Token).Result;
-            return JObject.Parse(Encoding.UTF8.GetString(buf, 0, got.Count));
+            while (true)
+            {
+                var got = ws.ReceiveAsync(buf, new CancellationTokenSource(10000).Token).Result;
+                var reply = JObject.Parse(Encoding.UTF8.GetString(buf, 0, got.Count));
+                if (expect == null || (string)reply["cmd"] == expect)
+                    return reply;
+            }
         }
 
         public void Dispose()
@@ -292,13 +299,25 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void Cloud_CredentialsStoredOnlyAfterSignIn()
+        public void Cloud_AccountStoredAfterSignInThenPanelJoinedWithItsToken()
         {
             var bad = Call("POST", "api/settings/cloud", new { email = "admin@example.com", password = "errada" });
             Assert.Equal("Login inválido", (string)bad.Json["message"]);
             Assert.Equal("Email inválido", (string)Call("POST", "api/settings/cloud", new { email = "admin", password = "x" }).Json["message"]);
             Assert.Equal("ok", (string)Call("POST", "api/settings/cloud", new { email = "admin@example.com", password = "nuvem123" }).Json["message"]);
             Assert.Equal("admin@example.com", (string)Call("GET", "api/settings/cloud").Json["email"]);
+
+            using (var panel = new PanelStandIn("0A0B0C0D0E0F101112131499"))
+            using (var ws = Host.Socket(host.Http, "api/ws", host.Token))
+            {
+                CentralController.AddOrUpdate(new CentralObject { Uuid = panel.Uuid, ProductID = 0 }, false);
+                Assert.True(panel.Connect("ws://127.0.0.1:" + host.Devices));
+                int id = CentralController.GetIdCentral(panel.Uuid);
+                var join = Host.Ask(ws, new { cmd = "cloud_join", disp_id = id }, "cloud_join");
+                Assert.Equal("ok", (string)join["result"]);
+                Assert.Equal(id, (int)join["disp_id"]);
+                Assert.Equal(new[] { "TOKEN123456789" }, host.Cloud.Pins);
+            }
         }
 
         [Fact]

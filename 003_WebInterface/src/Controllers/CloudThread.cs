@@ -40,6 +40,9 @@ namespace WebInterface.Controllers
             dynamic resLogin = new JObject();
             resLogin.cmd = "token";
             resLogin.device = device;
+            // The panel answers the token request only with the master password, as for the other commands the
+            // server itself sends (005 CommandProcess.SendJSON).
+            resLogin.password = CommonLib.Settings.Settings.GetInstance().GetPassword();
             WebReceiver.GetInstance().SendCommand(resLogin);
 
             dynamic cloudJoin = new JObject();
