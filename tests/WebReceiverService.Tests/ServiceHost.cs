@@ -1,0 +1,246 @@
+using System;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using StandIns;
+
+namespace WebReceiverService.Tests
+{
+    /// <summary>
+    /// The built service as a child process in its own data folder (LORREVIO_PATH) with free loopback ports, and the
+    /// monitoring station stand-in on its monitoring port.
+    /// </summary>
+    public sealed class ServiceHost : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "wrs-" + Guid.NewGuid().ToString("N"));
+        public readonly int Http = FreePort(), Devices = FreePort(), Monitoring = FreePort();
+        public readonly StationStandIn Station;
+        public const string ApiKey = "chave-de-teste";
+        private readonly StringBuilder output = new StringBuilder();
+        private Process process;
+
+        public ServiceHost(string mode = "moni", int disconnectionEventDelay = 5)
+        {
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
+            {
+                ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices,
+                ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Monitoring, ["SoftwareAutomacao"] = mode,
+                ["DisconnectionEventDelay"] = disconnectionEventDelay, ["ApiKey"] = ApiKey,
+            }.ToString());
+            Station = new StationStandIn(mode, Monitoring) { Log = Note };
+            if (mode == "moni")
+                Station.Start();
+            Start();
+            if (mode != "moni")
+                Station.Start();
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static string ServiceDll()
+        {
+            // tests/WebReceiverService.Tests/bin/<Configuration>/net10.0 -> 006_WebReceiverService/bin/<Configuration>/net10.0
+            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            string tfm = dir.Name, config = dir.Parent.Name;
+            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
+                dir = dir.Parent;
+            return Path.Combine(dir.FullName, "006_WebReceiverService", "bin", config, tfm, "WebReceiverService.dll");
+        }
+
+        public void Note(string line)
+        {
+            lock (output)
+                output.AppendLine(line);
+        }
+
+        public void Start()
+        {
+            var dll = ServiceDll();
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
+            {
+                WorkingDirectory = Path.GetDirectoryName(dll),
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            psi.Environment["LORREVIO_PATH"] = Dir;
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var end = DateTime.UtcNow.AddSeconds(60);
+            while (!(Listening(Http) && Listening(Devices)))
+            {
+                Check(!process.HasExited && DateTime.UtcNow < end, "service start");
+                Thread.Sleep(200);
+            }
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (var c = new TcpClient())
+                {
+                    c.Connect(IPAddress.Loopback, port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Stop()
+        {
+            if (process != null && !process.HasExited)
+            {
+                process.Kill(true);
+                process.WaitForExit(10000);
+            }
+        }
+
+        /// <summary>Fails with the service's output when cond is false.</summary>
+        public void Check(bool cond, string what)
+        {
+            if (!cond)
+                lock (output)
+                    throw new Xunit.Sdk.XunitException(what + " failed; service output:\n" + output);
+        }
+
+        /// <summary>Waits for a station frame (from index from on) matching prefix; returns its index.</summary>
+        public int Frame(string prefix, int from = 0, int timeoutMs = 20000)
+        {
+            int i = Station.WaitFrame(f => f.StartsWith(prefix), from, timeoutMs);
+            Check(i >= 0, "station frame " + prefix);
+            return i;
+        }
+
+        public long Scalar(string sql, params object[] args)
+        {
+            using (var c = new SQLiteConnection("Data Source=" + Path.Combine(Dir, "WebReceiver.db")))
+            {
+                c.Open();
+                using (var cmd = c.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    for (int i = 0; i < args.Length; i++)
+                        cmd.Parameters.AddWithValue("@p" + i, args[i]);
+                    return Convert.ToInt64(cmd.ExecuteScalar() ?? -1L);
+                }
+            }
+        }
+
+        /// <summary>GET api/status with a JWT of the seeded admin.</summary>
+        public JObject Status()
+        {
+            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Http + "/"), Timeout = TimeSpan.FromSeconds(20) })
+            {
+                var login = http.PostAsync("api/login", new StringContent("{\"user\":\"admin\",\"password\":\"1234\"}", Encoding.UTF8, "application/json")).Result;
+                var token = (string)JObject.Parse(login.Content.ReadAsStringAsync().Result)["accessToken"];
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                return JObject.Parse(http.GetStringAsync("api/status").Result);
+            }
+        }
+
+        /// <summary>The API-key WebSocket (api/ws/auth): collects what the service pushes.</summary>
+        public ApiSocket OpenApiSocket()
+        {
+            var ws = new ClientWebSocket();
+            ws.ConnectAsync(new Uri("ws://127.0.0.1:" + Http + "/api/ws/auth?apikey=" + ApiKey), CancellationToken.None).Wait(20000);
+            Check(ws.State == WebSocketState.Open, "api websocket");
+            return new ApiSocket(ws, this);
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Station.Dispose();
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+
+    public sealed class ApiSocket : IDisposable
+    {
+        private readonly ClientWebSocket ws;
+        private readonly ServiceHost host;
+        private readonly List<JObject> messages = new List<JObject>();
+
+        public ApiSocket(ClientWebSocket ws, ServiceHost host)
+        {
+            this.ws = ws;
+            this.host = host;
+            new Thread(Receive) { IsBackground = true }.Start();
+        }
+
+        private void Receive()
+        {
+            var buf = new byte[65536];
+            try
+            {
+                while (ws.State == WebSocketState.Open)
+                {
+                    var r = ws.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).Result;
+                    if (r.MessageType == WebSocketMessageType.Close)
+                        break;
+                    var text = Encoding.UTF8.GetString(buf, 0, r.Count);
+                    host.Note("ws: " + text);
+                    lock (messages)
+                    {
+                        messages.Add(JObject.Parse(text));
+                        Monitor.PulseAll(messages);
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>Waits for a pushed message with this cmd that satisfies match.</summary>
+        public JObject Wait(string cmd, Func<JObject, bool> match = null, int timeoutMs = 20000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            lock (messages)
+            {
+                while (true)
+                {
+                    foreach (var m in messages)
+                        if ((string)m["cmd"] == cmd && (match == null || match(m)))
+                            return m;
+                    var left = end - DateTime.UtcNow;
+                    host.Check(left > TimeSpan.Zero, "pushed " + cmd);
+                    Monitor.Wait(messages, left);
+                }
+            }
+        }
+
+        public void Send(JObject json)
+        {
+            ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json.ToString())), WebSocketMessageType.Text, true, CancellationToken.None).Wait(10000);
+        }
+
+        public void Dispose()
+        {
+            ws.Abort();
+        }
+    }
+}
