@@ -27,11 +27,6 @@ namespace WebInterface
             }
 
             byte[] stored = Convert.FromBase64String(user.Password);
-            if (stored.Length != SALT_SIZE + HASH_SIZE)
-            {
-                return null;
-            }
-
             byte[] salt = new byte[SALT_SIZE];
             Array.Copy(stored, 0, salt, 0, SALT_SIZE);
             byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, ITERATIONS, HashAlgorithmName.SHA1, HASH_SIZE);

@@ -40,8 +40,8 @@ namespace WebInterface.Controllers
             dynamic resLogin = new JObject();
             resLogin.cmd = "token";
             resLogin.device = device;
-            // The panel answers the token request only with the master password, as for the other commands the
-            // server itself sends (005 CommandProcess.SendJSON).
+            // The token request needs the panel's master password (004 Token.GetToken); the server adds it to
+            // the commands it sends itself, as 005 CommandProcess.SendJSON does.
             resLogin.password = CommonLib.Settings.Settings.GetInstance().GetPassword();
             WebReceiver.GetInstance().SendCommand(resLogin);
 
