@@ -7,6 +7,7 @@ using Lorrevio.Database;
 using CommonLib.Interfaces;
 using Newtonsoft.Json.Linq;
 using WebReceiverCore;
+using WebReceiverLegacy;
 using WebReceiverService.Monitoramento;
 
 namespace WebReceiverService
@@ -28,8 +29,13 @@ namespace WebReceiverService
             var webReceiver = new WebReceiver(Settings.GetInstance().DevicesWebsocketPort, Settings.GetInstance().HashPassword);
             webReceiver.UpdateDefaultPassword(Settings.GetInstance().PasswordDefault);
 
-            // 4. Modo 1 (3.X): eventos guardados no banco e enviados ao monitoramento
-            new ProcessEvento(webReceiver);
+            // 4. Modo 1 (3.X): eventos guardados no banco e enviados ao monitoramento; modo 2 (2.X, argumento
+            // "legacy"): cada central com seu próprio link ao monitoramento (005), sem Manager
+            bool legado = Array.IndexOf(args, "legacy") >= 0;
+            if (legado)
+                new DRALELINProcessEvento(webReceiver).SetSettings(Settings.GetInstance(), global::WebInterface.WebSocketComm.WebSocketConnection.GetInstance());
+            else
+                new ProcessEvento(webReceiver);
 
             // 7. Interface web (criada aqui porque as respostas das centrais também vão para ela)
             var webInterface = new global::WebInterface.WebInterface(Reiniciar);
@@ -45,7 +51,8 @@ namespace WebReceiverService
             JsonProcess.CommandCallback = respostaCentral;
 
             // 6. Modo 1: link com o monitoramento e as filas de eventos e keep-alive
-            new Manager();
+            if (!legado)
+                new Manager();
 
             // 7. Interface web na porta HTTP (e HTTPS quando houver certificado)
             webInterface.SetCurrentFolder(AppContext.BaseDirectory);
