@@ -146,7 +146,7 @@ namespace WebReceiverLegacy.Tests
         }
 
         [Fact]
-        public void Link_HandshakeAnsweredAndKeepAliveEvery55s()
+        public void Link_HandshakeAnsweredThenKeepAlive()
         {
             var hs = svc.Station.Frames.First(f => f.Kind == "handshake").Data;
             // 0x21, 15 x FF, the panel id in 6 decimal digits, the accounts 1234 and 0000, 10 A2 06 08
