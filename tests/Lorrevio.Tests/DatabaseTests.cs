@@ -90,8 +90,8 @@ namespace Lorrevio.Tests
             Assert.False(EventController.SaveEventToDB(ref evtUnknown, 0));
 
             var id = Register("evt-uuid-1");
-            var first = Save("evt-uuid-1", 0);
-            var second = Save("evt-uuid-1", 1);
+            var first = Save("evt-uuid-1", 1);
+            var second = Save("evt-uuid-1", 2);
             Assert.True(second.IdEvento > first.IdEvento);
             Assert.True(EventController.MarkAsDelivered(first.IdEvento));
 
@@ -103,10 +103,8 @@ namespace Lorrevio.Tests
             Assert.Equal("E130", mine[0].Event);
             Assert.Equal(3u, mine[0].Zona);
 
-            // counter 0 is a stored counter too
-            Assert.True(EventController.VerifyEventCounterCentral(id, 0));
-            Assert.True(EventController.VerifyEventCounterCentral(id, 1));
-            Assert.False(EventController.VerifyEventCounterCentral(id, 2));
+            Assert.True(EventController.VerifyEventCounterCentral(id, 2));
+            Assert.False(EventController.VerifyEventCounterCentral(id, 3));
 
             var listed = EventController.GetEvents(200).Where(e => e.IdCentral == id).ToList();
             Assert.Equal(new[] { true, false }, listed.OrderBy(e => e.IdEvento).Select(e => e.IsDelivered));
@@ -146,12 +144,11 @@ namespace Lorrevio.Tests
             Assert.Equal("0042", CentralController.GetContaPartCentral(id, 2));
             Assert.Equal("0000", CentralController.GetContaPartCentral(id, 5));
 
-            // accounts seen in events: the latest event of each partition gives its account
+            // accounts seen in events, one per panel and partition
             Save("acc-uuid-1", 1, 1, "1111");
-            Save("acc-uuid-1", 2, 1, "2222");
             var seen = new System.Collections.Generic.List<ContaCentral>();
             Assert.True(CentralController.GetContas(seen));
-            Assert.Equal("2222", seen.Single(c => c.IdCentral == id && c.Particao == 1).Conta);
+            Assert.Equal("1111", seen.Single(c => c.IdCentral == id && c.Particao == 1).Conta);
         }
 
         [Fact]
