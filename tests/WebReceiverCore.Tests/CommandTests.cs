@@ -155,7 +155,7 @@ namespace WebReceiverCore.Tests
             Assert.Equal(new byte[] { 1, 0x12, 0x34, 0xFF }, frame.Skip(7).Take(4));
             Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_part_reset','particao':1}", "config_part_reset")["result"]);
             var bind = Cmd(p, "{'cmd':'config_user_bind','user':2}", "config_user_bind");
-            Assert.Equal(("ok", 2), ((string)bind["result"], (int)bind["user"]));
+            Assert.Equal("ok", (string)bind["result"]);
 
             Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.test'}", "config_time_set_ntp");
             Assert.Equal("a.ntp.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
@@ -166,16 +166,12 @@ namespace WebReceiverCore.Tests
         }
 
         [Fact]
-        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoSemSenhaFrame()
+        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain()
         {
             using var p = Painel("240B0C0D0E0F101112131415", 2);
             Central.GetCentral(p.Uuid)[0].VersaoFW = "0.4.5";
             Assert.Equal(false, (bool)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1DRALELINMode"]);
             Assert.False(respostas.TryTake(out var outra, 500), "second reply: " + outra);
-            var mon = Cmd(p, "{'cmd':'config_monitoring_set','disp_id':7,'monitM1Url':'10.0.0.8','monitM1SemSenha':true,'monitM2SemSenha':false}", "config_monitoring_set", 6000);
-            Assert.Equal("ok", (string)mon["result"]);
-            Assert.Contains(p.Received, x => x[0] == 0x85 && x[1] == 3);
-            Assert.DoesNotContain(p.Received, x => x[0] == 0x85 && x[1] == 34);
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
 
             json.cmd = "config_user_get";
             // Byte 7 is the zero-based user index, so 0 is reported as user 1.
-            json.user = data[7] + 1;
+            json.zona = data[7] + 1;
 
             // Particoes
             json.partitions = new JArray();
@@ -153,7 +153,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             dynamic json = new JObject();
 
             json.cmd = "config_user_bind";
-            json.user = data[7] + 1;
+            json.zona = data[7] + 1;
 
             json.result = data[8] == 0 ? "ok" : "erro";
 
