@@ -4,10 +4,10 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using TestSupport;
 using Xunit;
 using Xunit.Sdk;
 
@@ -26,27 +26,15 @@ namespace Launcher.Tests
         public void RestartsTheServiceWhenASettingsChangeAsksForIt()
         {
             string dir = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
-            int http = FreePort();
+            int http = ChildProcess.FreePort();
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"HttpPort\":" + http + ",\"HttpsPort\":0,\"DevicesWebsocketPort\":"
-                + FreePort() + ",\"MainServerPort\":" + FreePort() + ",\"ListenAddress\":\"127.0.0.1\"}");
-            var psi = new ProcessStartInfo("mono", "Launcher.exe")
-            {
-                WorkingDirectory = LauncherDir(),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            psi.Environment["LORREVIO_PATH"] = dir;
-            launcher = Process.Start(psi);
-            launcher.OutputDataReceived += (s, e) => Note(e.Data);
-            launcher.ErrorDataReceived += (s, e) => Note(e.Data);
-            launcher.BeginOutputReadLine();
-            launcher.BeginErrorReadLine();
+                + ChildProcess.FreePort() + ",\"MainServerPort\":" + ChildProcess.FreePort() + ",\"ListenAddress\":\"127.0.0.1\"}");
+            launcher = ChildProcess.Start("mono", "Launcher.exe", Path.GetDirectoryName(ChildProcess.Built("002_Launcher", "net48", "Launcher.exe")), dir, Note);
             try
             {
                 int first = Service(0);
-                Check(() => Listening(http), "web interface");
+                Check(() => ChildProcess.Listening(http), "web interface");
                 using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + http + "/"), Timeout = TimeSpan.FromSeconds(20) })
                 {
                     var login = Post(client, "api/login", "{\"user\":\"admin\",\"password\":\"1234\"}");
@@ -58,7 +46,7 @@ namespace Launcher.Tests
 
                 // The service exits with a non-zero code to take the new settings: the launcher starts it again
                 Service(first);
-                Check(() => Listening(http), "web interface after the restart");
+                Check(() => ChildProcess.Listening(http), "web interface after the restart");
                 Assert.True(JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "settings.json"))).RootElement.GetProperty("InicializaWbxWin").GetBoolean());
             }
             finally
@@ -105,22 +93,6 @@ namespace Launcher.Tests
             return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement;
         }
 
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using (var c = new TcpClient())
-                {
-                    c.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         private void Check(Func<bool> cond, string what)
         {
             var end = DateTime.UtcNow.AddSeconds(60);
@@ -135,28 +107,8 @@ namespace Launcher.Tests
 
         private void Note(string line)
         {
-            if (line != null)
-                lock (output)
-                    output.AppendLine(line);
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        private static string LauncherDir()
-        {
-            // tests/Launcher.Tests/bin/<Configuration>/net10.0 -> 002_Launcher/bin/<Configuration>/net48
-            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string config = dir.Parent.Name;
-            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "002_Launcher", "bin", config, "net48");
+            lock (output)
+                output.AppendLine(line);
         }
     }
 }

@@ -1,52 +1,23 @@
 using System;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
+using TestSupport;
 using Xunit;
 
 namespace Lorrevio.Tests
 {
     public class ServiceStartTests
     {
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        /// <summary>
-        /// The built WebReceiverService.dll: same configuration as this test assembly.
-        /// </summary>
-        private static string ServiceDll()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            var config = dir.Parent.Name;
-            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "006_WebReceiverService", "bin", config, "net10.0", "WebReceiverService.dll");
-        }
-
         [Fact]
         public void Service_CreatesDatabaseWritesLogAndKeepsRunning()
         {
             var data = Directory.CreateTempSubdirectory("lorrevio-svc-").FullName;
             File.WriteAllText(Path.Combine(data, "settings.json"),
-                $"{{\"HttpPort\":{FreePort()},\"HttpsPort\":0,\"DevicesWebsocketPort\":{FreePort()},\"MainServerPort\":{FreePort()}}}");
+                $"{{\"HttpPort\":{ChildProcess.FreePort()},\"HttpsPort\":0,\"DevicesWebsocketPort\":{ChildProcess.FreePort()},\"MainServerPort\":{ChildProcess.FreePort()}}}");
 
-            var psi = new ProcessStartInfo("dotnet", $"\"{ServiceDll()}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.Environment["LORREVIO_PATH"] = data;
-            using var proc = Process.Start(psi);
-            proc.OutputDataReceived += (s, e) => { };
-            proc.ErrorDataReceived += (s, e) => { };
-            proc.BeginOutputReadLine();
-            proc.BeginErrorReadLine();
+            using var proc = ChildProcess.StartService("", data, _ => { });
             try
             {
                 var db = Path.Combine(data, "WebReceiver.db");

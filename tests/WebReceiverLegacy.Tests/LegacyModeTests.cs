@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using StandIns;
+using TestSupport;
 using Xunit;
 
 namespace WebReceiverLegacy.Tests
@@ -29,35 +30,17 @@ namespace WebReceiverLegacy.Tests
         public LegacyService()
         {
             Station = new StationLegacyStandIn(0) { Log = Note }.Start();
-            int http = FreePort(), devices = FreePort();
+            int http = ChildProcess.FreePort(), devices = ChildProcess.FreePort();
             File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
             {
                 ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = devices,
                 ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Station.Port,
             }.ToString());
 
-            // tests/WebReceiverLegacy.Tests/bin/<Configuration>/net10.0 -> 006_WebReceiverService/bin/<Configuration>/net10.0
-            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string tfm = dir.Name, config = dir.Parent.Name;
-            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
-                dir = dir.Parent;
-            var dll = Path.Combine(dir.FullName, "006_WebReceiverService", "bin", config, tfm, "WebReceiverService.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" legacy")
-            {
-                WorkingDirectory = Path.GetDirectoryName(dll),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            psi.Environment["LORREVIO_PATH"] = Dir;
-            process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = ChildProcess.StartService("legacy", Dir, Note);
 
             var end = DateTime.UtcNow.AddSeconds(60);
-            while (!Listening(devices))
+            while (!ChildProcess.Listening(devices))
             {
                 Check(!process.HasExited && DateTime.UtcNow < end, "service start");
                 Thread.Sleep(200);
@@ -65,29 +48,6 @@ namespace WebReceiverLegacy.Tests
             Check(Panel.Connect("ws://127.0.0.1:" + devices), "panel login");
             Check(Station.WaitFrame("handshake", 0, 15000) != null, "handshake");
             LinkedAt = DateTime.UtcNow;
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using (var c = new TcpClient())
-                    c.Connect(IPAddress.Loopback, port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
 
         public void Note(string line)

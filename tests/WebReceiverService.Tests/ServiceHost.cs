@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using StandIns;
+using TestSupport;
 
 namespace WebReceiverService.Tests
 {
@@ -21,7 +22,7 @@ namespace WebReceiverService.Tests
     public sealed class ServiceHost : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wrs-" + Guid.NewGuid().ToString("N"));
-        public readonly int Http = FreePort(), Devices = FreePort(), Monitoring = FreePort();
+        public readonly int Http = ChildProcess.FreePort(), Devices = ChildProcess.FreePort(), Monitoring = ChildProcess.FreePort();
         public readonly StationStandIn Station;
         public const string ApiKey = "chave-de-teste";
         private readonly StringBuilder output = new StringBuilder();
@@ -44,25 +45,6 @@ namespace WebReceiverService.Tests
                 Station.Start();
         }
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        private static string ServiceDll()
-        {
-            // tests/WebReceiverService.Tests/bin/<Configuration>/net10.0 -> 006_WebReceiverService/bin/<Configuration>/net10.0
-            var dir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string tfm = dir.Name, config = dir.Parent.Name;
-            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "006_WebReceiverService", "bin", config, tfm, "WebReceiverService.dll");
-        }
-
         public void Note(string line)
         {
             lock (output)
@@ -71,41 +53,12 @@ namespace WebReceiverService.Tests
 
         public void Start()
         {
-            var dll = ServiceDll();
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
-            {
-                WorkingDirectory = Path.GetDirectoryName(dll),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            psi.Environment["LORREVIO_PATH"] = Dir;
-            process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Note(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = ChildProcess.StartService("", Dir, Note);
             var end = DateTime.UtcNow.AddSeconds(60);
-            while (!(Listening(Http) && Listening(Devices)))
+            while (!(ChildProcess.Listening(Http) && ChildProcess.Listening(Devices)))
             {
                 Check(!process.HasExited && DateTime.UtcNow < end, "service start");
                 Thread.Sleep(200);
-            }
-        }
-
-        private static bool Listening(int port)
-        {
-            try
-            {
-                using (var c = new TcpClient())
-                {
-                    c.Connect(IPAddress.Loopback, port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
             }
         }
 
