@@ -143,7 +143,8 @@ namespace WebInterfaceTests
         }
     }
 
-    public class WebApiTests : IClassFixture<Host>
+    [Collection("web")]
+    public class WebApiTests
     {
         private readonly Host host;
 
