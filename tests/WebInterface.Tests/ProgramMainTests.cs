@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
+using TestSupport;
 using Xunit;
 
 namespace WebInterfaceTests
@@ -32,11 +33,7 @@ finally:
         [Fact]
         public async Task ProgramMain_ServesPageAndLoginOnPort80()
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            var config = dir.Parent.Name;
-            while (!File.Exists(Path.Combine(dir.FullName, "WebReceiver.sln")))
-                dir = dir.Parent;
-            var dll = Path.Combine(dir.FullName, "003_WebInterface", "bin", config, "net10.0", "WebInterface.dll");
+            var dll = ChildProcess.Built("003_WebInterface", "net10.0", "WebInterface.dll");
             var data = Directory.CreateTempSubdirectory("wi-main-").FullName;
             var psi = new ProcessStartInfo("unshare") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { "-n", "python3", "-c", Script, dll })

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -16,6 +15,7 @@ using Lorrevio.Database;
 using Newtonsoft.Json.Linq;
 using StandIns;
 using WebReceiverCore;
+using TestSupport;
 using Xunit;
 
 namespace WebInterfaceTests
@@ -27,7 +27,7 @@ namespace WebInterfaceTests
     public sealed class Host : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wi-" + Guid.NewGuid().ToString("N"));
-        public readonly int Http = FreePort(), Devices = FreePort();
+        public readonly int Http = ChildProcess.FreePort(), Devices = ChildProcess.FreePort();
         public readonly CloudStandIn Cloud = new CloudStandIn(0, "admin@example.com", "nuvem123");
         public readonly BlockingCollection<Evento> Queue = new BlockingCollection<Evento>();
         public readonly HttpClient Client;
@@ -42,7 +42,7 @@ namespace WebInterfaceTests
             Cloud.Start();
             File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
             {
-                ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices, ["MainServerPort"] = FreePort(),
+                ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices, ["MainServerPort"] = ChildProcess.FreePort(),
                 ["ListenAddress"] = "127.0.0.1", ["CloudUrl"] = Cloud.Url,
             }.ToString());
             new DatabaseAccess(Dir, "WebReceiver.db").Init();
@@ -61,15 +61,6 @@ namespace WebInterfaceTests
             for (var end = DateTime.UtcNow.AddSeconds(30); !Answers(Client) && DateTime.UtcNow < end;)
                 Thread.Sleep(200);
             Token = (string)Call("POST", "api/login", new { user = "admin", password = "1234" }, null).Json["accessToken"];
-        }
-
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private static bool Answers(HttpClient client)
@@ -222,7 +213,7 @@ namespace WebInterfaceTests
         [Fact]
         public void Network_SavedReadBackAndAsksRestart()
         {
-            int https = Host.FreePort(), resets = host.Resets;
+            int https = ChildProcess.FreePort(), resets = host.Resets;
             var set = Call("POST", "api/settings/network/update", new { httpPort = host.Http, httpsEnabled = true, httpsPort = https, httpsRedirection = false });
             Assert.True((bool)set.Json["reset"]);
             Assert.Equal(resets + 1, host.Resets);
@@ -237,7 +228,7 @@ namespace WebInterfaceTests
         [Fact]
         public void Monitoring_ServerModeNeedsNoBackupFields()
         {
-            int port = Host.FreePort();
+            int port = ChildProcess.FreePort();
             var set = Call("POST", "api/settings/monitoring/update", new { monitoring = "server", monitoringPort = port, keepAlive = "1011" });
             Assert.Equal(200, set.Status);
             Assert.True((bool)set.Json["reset"]);
@@ -267,7 +258,7 @@ namespace WebInterfaceTests
         [Fact]
         public void CentralConfig_PortDelayAndCommPasswords()
         {
-            int port = Host.FreePort();
+            int port = ChildProcess.FreePort();
             var set = Call("POST", "api/settings/centralConfig", new { tcpPort = port, discEventDelay = 7 });
             Assert.True((bool)set.Json["reset"]);
             Assert.Equal(400, Call("POST", "api/settings/centralConfig", new { tcpPort = port, discEventDelay = 61 }).Status);
@@ -370,28 +361,16 @@ namespace WebInterfaceTests
         {
             var dir = Path.Combine(Path.GetTempPath(), "wis-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            int http = Host.FreePort();
+            int http = ChildProcess.FreePort();
             File.WriteAllText(Path.Combine(dir, "settings.json"), new JObject
             {
-                ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Host.FreePort(), ["MainServerPort"] = Host.FreePort(),
+                ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = ChildProcess.FreePort(), ["MainServerPort"] = ChildProcess.FreePort(),
                 ["ListenAddress"] = "127.0.0.1",
             }.ToString());
 
-            // tests/WebInterface.Tests/bin/<Configuration>/net10.0 -> 006_WebReceiverService/bin/<Configuration>/net10.0
-            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var root = bin;
-            while (!File.Exists(Path.Combine(root.FullName, "WebReceiver.sln")))
-                root = root.Parent;
-            var dll = Path.Combine(root.FullName, "006_WebReceiverService", "bin", bin.Parent.Name, bin.Name, "WebReceiverService.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\"") { RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.Environment["LORREVIO_PATH"] = dir;
-            using (var service = Process.Start(psi))
+            using (var service = ChildProcess.StartService("", dir, _ => { }))
             using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + http) })
             {
-                service.OutputDataReceived += (s, e) => { };
-                service.ErrorDataReceived += (s, e) => { };
-                service.BeginOutputReadLine();
-                service.BeginErrorReadLine();
                 try
                 {
                     string token = null;
