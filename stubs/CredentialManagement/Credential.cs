@@ -1,28 +1,22 @@
 // Replacement for the CredentialManagement package (Windows Credential Manager), which NuGet does not serve
-// here: a Credential is kept in the file credentials.json in the data folder (LORREVIO_PATH, else
-// C:\Lorrevio\WebReceiver on Windows, else <AppContext.BaseDirectory>/data), keyed by Target.
+// here: a Credential's Username and Password are kept in the file credentials.json in the data folder
+// (LORREVIO_PATH, else C:\Lorrevio\WebReceiver on Windows, else <AppContext.BaseDirectory>/data), keyed by Target.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 
 namespace CredentialManagement
 {
     public enum CredentialType
     {
-        Generic = 1,
-        DomainPassword,
-        DomainCertificate,
-        DomainVisiblePassword
+        Generic = 1
     }
 
     public enum PersistanceType
     {
-        Session = 1,
-        LocalComputer,
-        Enterprise
+        LocalComputer = 2
     }
 
     public class Credential
@@ -32,8 +26,14 @@ namespace CredentialManagement
         public string Username { get; set; }
         public string Password { get; set; }
         public string Target { get; set; }
-        public CredentialType Type { get; set; } = CredentialType.Generic;
-        public PersistanceType PersistanceType { get; set; } = PersistanceType.Session;
+        public CredentialType Type { get; set; }
+        public PersistanceType PersistanceType { get; set; }
+
+        private class Entry
+        {
+            public string Username { get; set; }
+            public string Password { get; set; }
+        }
 
         private static string FileName
         {
@@ -46,25 +46,21 @@ namespace CredentialManagement
             }
         }
 
-        private static Dictionary<string, string[]> Read()
+        private static Dictionary<string, Entry> Read()
         {
             if (!File.Exists(FileName))
-                return new Dictionary<string, string[]>();
-            return JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(FileName)) ?? new Dictionary<string, string[]>();
+                return new Dictionary<string, Entry>();
+            return JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(FileName));
         }
 
         public bool Save()
         {
-            if (string.IsNullOrEmpty(Target))
-                throw new InvalidOperationException("Target must be specified to save a credential.");
             lock (fileLock)
             {
                 var all = Read();
-                all[Target] = new[] { Username, Convert.ToBase64String(Encoding.UTF8.GetBytes(Password ?? "")), Type.ToString() };
+                all[Target] = new Entry { Username = Username, Password = Password };
                 Directory.CreateDirectory(Path.GetDirectoryName(FileName));
                 File.WriteAllText(FileName, JsonSerializer.Serialize(all));
-                if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    File.SetUnixFileMode(FileName, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 return true;
             }
         }
@@ -73,11 +69,10 @@ namespace CredentialManagement
         {
             lock (fileLock)
             {
-                if (!Read().TryGetValue(Target ?? "", out var c))
+                if (!Read().TryGetValue(Target, out var c))
                     return false;
-                Username = c[0];
-                Password = Encoding.UTF8.GetString(Convert.FromBase64String(c[1]));
-                Type = Enum.Parse<CredentialType>(c[2]);
+                Username = c.Username;
+                Password = c.Password;
                 return true;
             }
         }

@@ -40,8 +40,7 @@ namespace Fleck
 
         public void Start(Action<IWebSocketConnection> config)
         {
-            var address = location.Host == "0.0.0.0" ? IPAddress.Any : IPAddress.Parse(location.Host);
-            listener = new TcpListener(address, location.Port);
+            listener = new TcpListener(IPAddress.Parse(location.Host), location.Port);
             listener.Start();
             Task.Run(async () =>
             {
@@ -77,8 +76,8 @@ namespace Fleck
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         private int closed;
 
-        public Action OnClose { get; set; } = () => { };
-        public Action<byte[]> OnBinary { get; set; } = x => { };
+        public Action OnClose { get; set; }
+        public Action<byte[]> OnBinary { get; set; }
         public IWebSocketConnectionInfo ConnectionInfo { get; }
         private bool IsAvailable => socket != null && socket.State == WebSocketState.Open;
 
@@ -130,7 +129,7 @@ namespace Fleck
             var one = new byte[1];
             while (!header.ToString().EndsWith("\r\n\r\n"))
             {
-                if (await stream.ReadAsync(one, 0, 1) != 1 || header.Length > 8192)
+                if (await stream.ReadAsync(one, 0, 1) != 1)
                     return false;
                 header.Append((char)one[0]);
             }

@@ -1,6 +1,6 @@
 // Replacement for the Karambolo.Extensions.Logging.File package (not served by NuGet): only what 003 WebInterface.cs
-// calls. AddFile(options) writes every log line to <RootPath>/<BasePath>/<file Path>, where <counter> is the file number
-// (CounterFormat) and <date> today's date (DateFormat); when a file reaches MaxFileSize the next counter is used.
+// calls. AddFile(options) writes every log line, in UTF-8, to <RootPath>/<BasePath>/<file Path>, where <counter> is the
+// file number (CounterFormat); when a file reaches MaxFileSize the next counter is used.
 using System;
 using System.Globalization;
 using System.IO;
@@ -44,18 +44,12 @@ namespace Karambolo.Extensions.Logging.File
             this.options = options;
             pathTemplate = file.Path;
             encoding = new UTF8Encoding(false);
-            if (!string.IsNullOrEmpty(options.FileEncodingName) && !options.FileEncodingName.Equals("utf-8", StringComparison.OrdinalIgnoreCase))
-            {
-                encoding = Encoding.GetEncoding(options.FileEncodingName);
-            }
         }
 
         private string FilePath(int n)
         {
-            string name = pathTemplate
-                .Replace("<counter>", n.ToString(options.CounterFormat ?? "0", CultureInfo.InvariantCulture))
-                .Replace("<date>", DateTime.Now.ToString(options.DateFormat ?? "yyyyMMdd", CultureInfo.InvariantCulture).Replace('/', '-'));
-            return Path.Combine(options.RootPath ?? AppContext.BaseDirectory, options.BasePath ?? "", name);
+            string name = pathTemplate.Replace("<counter>", n.ToString(options.CounterFormat, CultureInfo.InvariantCulture));
+            return Path.Combine(options.RootPath, options.BasePath, name);
         }
 
         public void Write(string line)
@@ -64,7 +58,7 @@ namespace Karambolo.Extensions.Logging.File
             {
                 try
                 {
-                    if (writer == null || (options.MaxFileSize > 0 && writer.BaseStream.Length >= options.MaxFileSize))
+                    if (writer == null || writer.BaseStream.Length >= options.MaxFileSize)
                     {
                         Open();
                     }
@@ -85,13 +79,13 @@ namespace Karambolo.Extensions.Logging.File
             {
                 // Continue with the newest file left by an earlier run.
                 counter = 0;
-                while (pathTemplate.Contains("<counter>") && System.IO.File.Exists(FilePath(counter + 1)))
+                while (System.IO.File.Exists(FilePath(counter + 1)))
                 {
                     counter++;
                 }
             }
             string path = FilePath(counter);
-            while (options.MaxFileSize > 0 && System.IO.File.Exists(path) && new FileInfo(path).Length >= options.MaxFileSize && pathTemplate.Contains("<counter>"))
+            while (System.IO.File.Exists(path) && new FileInfo(path).Length >= options.MaxFileSize)
             {
                 path = FilePath(++counter);
             }
@@ -121,8 +115,7 @@ namespace Microsoft.Extensions.Logging
 
         public FileLoggerProvider(FileLoggerOptions options)
         {
-            var list = options.Files ?? new[] { new LogFileOptions { Path = "default.log" } };
-            files = Array.ConvertAll(list, f => new LogFile(options, f));
+            files = Array.ConvertAll(options.Files, f => new LogFile(options, f));
         }
 
         public ILogger CreateLogger(string categoryName)

@@ -10,26 +10,24 @@ namespace SimpleTcp
 {
     public class SimpleTcpClientSettings
     {
-        public int ConnectTimeoutSeconds { get; set; } = 5;
+        public int ConnectTimeoutSeconds { get; set; }
     }
 
     public class SimpleTcpClientKeepaliveSettings
     {
         public bool EnableTcpKeepAlives { get; set; }
-        public int TcpKeepAliveInterval { get; set; } = 5;
-        public int TcpKeepAliveTime { get; set; } = 5;
-        public int TcpKeepAliveRetryCount { get; set; } = 5;
+        public int TcpKeepAliveInterval { get; set; }
+        public int TcpKeepAliveTime { get; set; }
+        public int TcpKeepAliveRetryCount { get; set; }
     }
 
     public class DataReceivedFromServerEventArgs : EventArgs
     {
-        public DataReceivedFromServerEventArgs(string ipPort, byte[] data)
+        public DataReceivedFromServerEventArgs(byte[] data)
         {
-            IpPort = ipPort;
             Data = data;
         }
 
-        public string IpPort { get; }
         public byte[] Data { get; }
     }
 
@@ -57,7 +55,7 @@ namespace SimpleTcp
         public SimpleTcpClientEvents Events { get; } = new SimpleTcpClientEvents();
         public SimpleTcpClientKeepaliveSettings Keepalive { get; } = new SimpleTcpClientKeepaliveSettings();
 
-        public bool IsConnected => client != null && client.Connected;
+        private bool IsConnected => client != null && client.Connected;
 
         public SimpleTcpClient(string serverIpOrHostname, int port, bool ssl, string pfxCertFilename, string pfxPassword)
         {
@@ -119,7 +117,7 @@ namespace SimpleTcp
                 {
                     var data = new byte[n];
                     Buffer.BlockCopy(buf, 0, data, 0, n);
-                    Events.RaiseDataReceived(this, new DataReceivedFromServerEventArgs(serverIp + ":" + serverPort, data));
+                    Events.RaiseDataReceived(this, new DataReceivedFromServerEventArgs(data));
                 }
             }
             catch
