@@ -127,6 +127,7 @@ namespace WebReceiverCore.Tests
                 ("{'cmd':'config_zona_get','zona':2}", "nome", "Zona 2"),
                 ("{'cmd':'config_part_get','particao':1}", "delaySaida", 45),
                 ("{'cmd':'config_user_get','user':1}", "privilege", "mestre"),
+                ("{'cmd':'config_user_get','user':2}", "user", 2),
                 ("{'cmd':'config_user_get','user':2}", "remote.button[0].name", "cadeado fechado"),
                 ("{'cmd':'config_pgm_get','pgm':1}", "pulseDuration", 5),
                 ("{'cmd':'config_bell_get','bell':2}", "deviceID", 0x030201),

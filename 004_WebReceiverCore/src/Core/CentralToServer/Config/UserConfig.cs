@@ -14,7 +14,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
 
             json.cmd = "config_user_get";
             // Byte 7 is the zero-based user index, so 0 is reported as user 1.
-            json.zona = data[7] + 1;
+            json.user = data[7] + 1;
 
             // Particoes
             json.partitions = new JArray();
