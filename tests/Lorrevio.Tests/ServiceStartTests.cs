@@ -15,7 +15,7 @@ namespace Lorrevio.Tests
         {
             var data = Directory.CreateTempSubdirectory("lorrevio-svc-").FullName;
             File.WriteAllText(Path.Combine(data, "settings.json"),
-                $"{{\"HttpPort\":{ChildProcess.FreePort()},\"HttpsPort\":0,\"DevicesWebsocketPort\":{ChildProcess.FreePort()},\"MainServerPort\":{ChildProcess.FreePort()}}}");
+                $"{{\"HttpPort\":{ChildProcess.FreePort()},\"HttpsPort\":0,\"DevicesWebsocketPort\":{ChildProcess.FreePort()},\"MainServerPort\":{ChildProcess.FreePort()},\"ListenAddress\":\"127.0.0.1\"}}");
 
             using var proc = ChildProcess.StartService("", data, _ => { });
             try

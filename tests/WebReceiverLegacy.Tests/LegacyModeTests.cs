@@ -34,7 +34,7 @@ namespace WebReceiverLegacy.Tests
             File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
             {
                 ["HttpPort"] = http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = devices,
-                ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Station.Port,
+                ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Station.Port, ["ListenAddress"] = "127.0.0.1",
             }.ToString());
 
             process = ChildProcess.StartService("legacy", Dir, Note);
