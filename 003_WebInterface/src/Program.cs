@@ -27,6 +27,7 @@ namespace WebInterface
             Directory.CreateDirectory(Utils.Path);
             new DatabaseAccess(Utils.Path, "WebReceiver.db").Init();
             var webInterface = new WebInterface();
+            webInterface.SetCurrentFolder(AppContext.BaseDirectory);
             webInterface.SetEventQueue(new BlockingCollection<Evento>());
             webInterface.SetCentralList(new List<Central>());
 

@@ -92,16 +92,17 @@ namespace WebInterface
             var host = WebHost.CreateDefaultBuilder()
                 .ConfigureKestrel((context, options) =>
                 {
-                    options.Listen(IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress), httpPort);
+                    var endereco = IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress);
+                    options.Listen(endereco, httpPort);
 
-                    // HTTPS is opened only when a nonzero port differs from the HTTP port. Only
-                    // then is the redirect flag copied, so redirection never points at an HTTPS
-                    // listener that was not opened.
+                    // HTTPS is opened only when a nonzero port differs from the HTTP port and
+                    // certificate.pfx is in CurrentFolder. Only then is the redirect flag copied, so
+                    // redirection never points at an HTTPS listener that was not opened.
                     if (httpsPort > 0 && httpPort != httpsPort && File.Exists(Path.Combine(CurrentFolder, "certificate.pfx")))
                     {
                         redirect = sRedirect;
 
-                        options.Listen(IPAddress.Parse(CommonLib.Settings.Settings.GetInstance().ListenAddress), httpsPort,
+                        options.Listen(endereco, httpsPort,
                             opts => opts.UseHttps(Path.Combine(CurrentFolder, "certificate.pfx"), "CERTIFICATE_PASSWORD"));
                     }
                 })
@@ -200,7 +201,7 @@ namespace WebInterface
         public void Configure(IApplicationBuilder app, IHostingEnvironment env)
         {
             // Files are served from CurrentFolder, so SetCurrentFolder must be called before Run.
-            env.ContentRootPath = CurrentFolder ?? AppContext.BaseDirectory;
+            env.ContentRootPath = CurrentFolder;
 
             Utils.PrintDebug("Starting Webreceiver");
 

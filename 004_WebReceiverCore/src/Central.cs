@@ -180,7 +180,7 @@ namespace WebReceiverCore
 
         public void ResetCriptoKey(byte[] key)
         {
-            cryptoKey = (byte[])key.Clone();
+            SetCryptoKey(key);
         }
 
         public void SetCryptoKey(byte[] key)
@@ -202,8 +202,6 @@ namespace WebReceiverCore
         /// </summary>
         public bool CheckCMAC(byte[] packet)
         {
-            if (packet == null || packet.Length < 32)
-                return false;
             var mac = ComputeCMAC(cmacKey, packet, packet.Length - 16);
             return CryptographicOperations.FixedTimeEquals(mac, new ReadOnlySpan<byte>(packet, packet.Length - 16, 16));
         }

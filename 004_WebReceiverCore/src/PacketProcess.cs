@@ -34,6 +34,7 @@ namespace WebReceiverCore
             try
             {
                 JObject resposta = null;
+                var modIp = central.CentralModIP?.ToUpper() ?? "";
                 switch (data[0])
                 {
                     case 0x00:
@@ -52,9 +53,9 @@ namespace WebReceiverCore
                         resposta = Token.Process(data);
                         break;
                     case 0x05:
-                        if (central.CentralModIP != null && central.CentralModIP.ToUpper().Contains("PARADOX MG"))
+                        if (modIp.Contains("PARADOX MG"))
                             resposta = PayloadModIpParadox.Process(central, data);
-                        else if (central.CentralModIP != null && central.CentralModIP.ToUpper().Contains("DRALELIN"))
+                        else if (modIp.Contains("DRALELIN"))
                             resposta = PayloadModIpDRALELIN.Process(central, data);
                         break;
                     case 0x08:
@@ -64,7 +65,7 @@ namespace WebReceiverCore
                         resposta = Diagnostics.Process(central, data);
                         break;
                     case 0x0A:
-                        if (central.CentralModIP != null && central.CentralModIP.ToUpper().Contains("CONTACT ID"))
+                        if (modIp.Contains("CONTACT ID"))
                             resposta = PayloadModIpContactID.Process(central, data);
                         else
                             resposta = PGM.Process(central, data);

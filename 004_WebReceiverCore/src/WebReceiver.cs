@@ -1,6 +1,5 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
+using CommonLib.Crypto;
 using CommonLib.Interfaces;
 using CommonLib.Models;
 using CommonLib.Settings;
@@ -20,7 +19,7 @@ namespace WebReceiverCore
         private static WebReceiver instance;
 
         // Chave da senha de comunicação padrão ("123456")
-        private static readonly byte[] DEFAULT_PASSWORD = MD5.HashData(Encoding.UTF8.GetBytes("123456"));
+        private static readonly byte[] DEFAULT_PASSWORD = Hash.KeyPwCom("123456");
 
         private readonly WebSocketServer server;
         private byte[] password;
@@ -125,9 +124,7 @@ namespace WebReceiverCore
 
         public bool SendEventAck(CentralObject central, int eventCounter)
         {
-            if (central == null) return false;
-            var c = central as Central ?? Central.GetCentralByOrigin(central.Uuid, central.Origin);
-            return EventPacket.SendEventAck(c, eventCounter);
+            return EventPacket.SendEventAck(central as Central, eventCounter);
         }
 
         public bool SendEventAck(Evento evt, int eventCounter)

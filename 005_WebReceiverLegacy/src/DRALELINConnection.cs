@@ -273,7 +273,7 @@ namespace WebReceiverLegacy {
                     return;
                 }
 
-                // Status and PGM commands are forwarded only after the handshake has been sent.
+                // Status, PGM and bypass commands are forwarded only after the handshake has been sent.
                 // Before that, they are dropped.
                 if (!firstCommand && (json.cmd == "get_particao"
                         || (json.cmd == "get_status" || json.cmd == "get_status_zonas")

@@ -422,8 +422,7 @@ namespace WebReceiverService
                 centralOnline.contas = contas;
             }
 
-            // A module panel's "model" ends in " (<module>)"; the product is the name before it.
-            var produto = Model.GetByModelName(((string)json.model)?.Split(" (")[0]);
+            var produto = Model.GetByModelName((string)json.model);
             // If the model name matches no product, the previous ProductID is kept.
             if (produto is ProductParams_t)
             {

@@ -179,7 +179,7 @@ namespace Lorrevio.Tests
             var file = JObject.Parse(File.ReadAllText(Path.Combine(fx.Dir, "settings.json")));
             Assert.Equal(8123, (int)file["HttpPort"]);
             Assert.Equal("segredo99", Hash.DecryptPwCom((string)file["CryptPassword"]));
-            Assert.Equal(MD5.HashData(Encoding.UTF8.GetBytes("segredo99")), Convert.FromBase64String((string)file["HashPassword"]));
+            Assert.Equal(MD5.HashData(Encoding.UTF8.GetBytes("segredo99")), s.HashPassword);
 
             s.HttpPort = 9999;
             s.SetPassword("1111");

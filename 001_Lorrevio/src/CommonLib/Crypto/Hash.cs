@@ -35,7 +35,7 @@ namespace CommonLib.Crypto
             }
         }
 
-        internal static byte[] KeyPwCom(string password)
+        public static byte[] KeyPwCom(string password)
         {
             return MD5.HashData(Encoding.UTF8.GetBytes(password));
         }

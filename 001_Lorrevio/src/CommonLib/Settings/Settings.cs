@@ -40,7 +40,12 @@ namespace CommonLib.Settings
         public bool DescartaEvt354Paradox { get; set; } = false;
         public string ApiKey { get; set; } = null;
         public string CryptPassword { get; set; } = Hash.EncryptPwCom("123456");
-        public byte[] HashPassword { get; set; } = Hash.KeyPwCom("123456");
+        /// <summary>Chave (MD5) da senha de comunicação, usada no login das centrais.</summary>
+        [JsonIgnore]
+        public byte[] HashPassword
+        {
+            get { return Hash.KeyPwCom(Hash.DecryptPwCom(CryptPassword)); }
+        }
         public bool PasswordDefault { get; set; } = false;
         /// <summary>Páginas das centrais no site do fabricante, de onde sai o catálogo de firmwares.</summary>
         public string[] LinkCentraisSite { get; set; } = new string[0];
@@ -188,14 +193,13 @@ namespace CommonLib.Settings
         }
 
         /// <summary>
-        /// Guarda a senha de comunicação na forma reversível e a chave MD5 usada no login das centrais.
+        /// Guarda a senha de comunicação na forma reversível.
         /// </summary>
         public bool SetCommPassword(string password)
         {
             try
             {
                 CryptPassword = Hash.EncryptPwCom(password);
-                HashPassword = Hash.KeyPwCom(password);
                 return true;
             }
             catch (Exception e)
