@@ -32,7 +32,7 @@ namespace WebReceiverCore.ServerToCentral
             {
                 // Any failure is reported to the listener first, then thrown as
                 // InvalidCommandException with the panel's Uuid.
-                ErrorCmd(central, "get_partitions", "wrong_cmd");
+                ErrorCmd(central, "get_status_particoes", "wrong_cmd");
                 throw new InvalidCommandException("Error Cmd Paradox GetPartitions() UUid: " + central.Uuid);
             }
 
@@ -60,7 +60,7 @@ namespace WebReceiverCore.ServerToCentral
             }
             catch
             {
-                ErrorCmd(central, "get_zonas", "wrong_cmd");
+                ErrorCmd(central, "get_status_zonas", "wrong_cmd");
                 throw new InvalidCommandException("Error Cmd Paradox GetZonas() UUid: " + central.Uuid);
             }
         }

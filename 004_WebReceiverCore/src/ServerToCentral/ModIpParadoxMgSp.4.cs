@@ -31,10 +31,6 @@ namespace WebReceiverCore.ServerToCentral
                     {
                         command = 3;
                     }
-                    else if (json["modo"] != "sleep" && json["modo"] != "stay")
-                    {
-                        command = 4;
-                    }
                     else
                     {
                         ErrorCmd(central, "update_partition", "wrong_cmd");

@@ -43,13 +43,13 @@ namespace WebReceiverCore.ServerToCentral
                     return;
                 }
 
-                ErrorCmd(central, "set_bypass", "wrong_cmd");
+                ErrorCmd(central, "bypass", "wrong_cmd");
             }
             catch
             {
                 // Any failure reports wrong_cmd to the client before the exception reaches the
                 // caller.
-                ErrorCmd(central, "set_bypass", "wrong_cmd");
+                ErrorCmd(central, "bypass", "wrong_cmd");
                 throw new InvalidCommandException("Error Cmd Paradox SetBypass() UUid: " + central.Uuid);
             }
         }
@@ -98,11 +98,11 @@ namespace WebReceiverCore.ServerToCentral
                     return;
                 }
 
-                ErrorCmd(central, "set_pgm", "wrong_cmd");
+                ErrorCmd(central, "update_pgm", "wrong_cmd");
             }
             catch
             {
-                ErrorCmd(central, "set_pgm", "wrong_cmd");
+                ErrorCmd(central, "update_pgm", "wrong_cmd");
                 throw new InvalidCommandException("Error Cmd Paradox SetBypass() UUid: " + central.Uuid);
             }
         }

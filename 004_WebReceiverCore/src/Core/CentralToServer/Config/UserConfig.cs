@@ -153,7 +153,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             dynamic json = new JObject();
 
             json.cmd = "config_user_bind";
-            json.zona = data[7] + 1;
+            json.user = data[7] + 1;
 
             json.result = data[8] == 0 ? "ok" : "erro";
 

@@ -34,13 +34,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     case 3:
                         if (config.HasField("monitM1Url", 1) && ((string)json.monitM1Url) != (WebReceiverCore.Core.CentralToServer.Config.MonitoringConfig.Param.monitM1Url))
                         {
-                            // The NUL terminator is appended before measuring, so the length
-                            // counts it. For example, "abc" becomes 4 chars, making a 7-byte frame
-                            // with bytes 3..6 = 'a','b','c',0. The terminator is appended to the
-                            // json value itself, so later reads of this field in the same object
-                            // include it.
-                            json.monitM1Url += (char)0;
-                            int tamBytes = ((string)json.monitM1Url).Length + 3;
+                            // One byte more than the text holds its NUL terminator, left zero.
+                            // For example, "abc" makes a 7-byte frame with bytes 3..6 =
+                            // 'a','b','c',0. The json value is left as it is, so a resend of this
+                            // key builds the same frame.
+                            int tamBytes = ((string)json.monitM1Url).Length + 4;
                             bytesConfig = MontCmdPasswd(json, tamBytes);
 
                             // ASCII encoding gives one byte per char here, so aux fills exactly
@@ -109,8 +107,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                         // Receiver 2 uses the same NUL-terminated layout as subcommand 3.
                         if (config.HasField("monitM2Url", 1) && ((string)json.monitM2Url) != (WebReceiverCore.Core.CentralToServer.Config.MonitoringConfig.Param.monitM2Url))
                         {
-                            json.monitM2Url += (char)0;
-                            int tamBytes = ((string)json.monitM2Url).Length + 3;
+                            int tamBytes = ((string)json.monitM2Url).Length + 4;
                             bytesConfig = MontCmdPasswd(json, tamBytes);
 
                             byte[] aux = Encoding.ASCII.GetBytes((string)json.monitM2Url);
@@ -190,8 +187,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                         {
                             if(((string)json.monitGPRS_APN) != WebReceiverCore.Core.CentralToServer.Config.MonitoringConfig.Param.monitGPRS_APN)
                             {
-                                json.monitGPRS_APN += (char)0;
-                                int tamBytes = ((string)json.monitGPRS_APN).Length + 3;
+                                int tamBytes = ((string)json.monitGPRS_APN).Length + 4;
                                 bytesConfig = MontCmdPasswd(json, tamBytes);
 
                                 Byte[] aux = Encoding.ASCII.GetBytes((string)json.monitGPRS_APN);
@@ -208,8 +204,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                         {
                             if(((string)json.monitGPRS_Login) != WebReceiverCore.Core.CentralToServer.Config.MonitoringConfig.Param.monitGPRS_Login)
                             {
-                                json.monitGPRS_Login += (char)0;
-                                int tamBytes = ((string)json.monitGPRS_Login).Length + 3;
+                                int tamBytes = ((string)json.monitGPRS_Login).Length + 4;
                                 bytesConfig = MontCmdPasswd(json, tamBytes);
 
                                 Byte[] aux = Encoding.ASCII.GetBytes((string)json.monitGPRS_Login);
@@ -226,8 +221,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                         {
                             if(((string)json.monitGPRS_Pwd) != WebReceiverCore.Core.CentralToServer.Config.MonitoringConfig.Param.monitGPRS_Pwd)
                             {
-                                json.monitGPRS_Pwd += (char)0;
-                                int tamBytes = ((string)json.monitGPRS_Pwd).Length + 3;
+                                int tamBytes = ((string)json.monitGPRS_Pwd).Length + 4;
                                 bytesConfig = MontCmdPasswd(json, tamBytes);
 
                                 Byte[] aux = Encoding.ASCII.GetBytes((string)json.monitGPRS_Pwd);

@@ -20,11 +20,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 
                 for (int j = 0; j < comandosDescritos; j++)
                 {   
-                    // A key is skipped only when it is above 16, is neither 17 nor 34, and the
-                    // unit's product ID and converted firmware version match one of the listed
-                    // cases. Keys up to 16 are never skipped here.
+                    // A key is skipped only when it is above 16, is not 17, and the unit's
+                    // product ID and converted firmware version match one of the listed cases.
+                    // Keys up to 16 are never skipped here.
                     if  (
-                        (keys[j] > 16) && (keys[j] != 34) &&
+                        (keys[j] > 16) &&
                         (
                             ((central.ProductID == (uint) Const.DevType.ET100) && ((keys[j] == 28) || (keys[j] == 30)) && (Lorrevio.CommonLib.Utils.ConvertFwVersionToInt(central.VersaoFW) <= 1024) && (keys[j] != 34)) ||
                             ((central.ProductID == (uint) Const.DevType.ET100) && (keys[j] == 34) && (Lorrevio.CommonLib.Utils.ConvertFwVersionToInt(central.VersaoFW) < 1034)) ||

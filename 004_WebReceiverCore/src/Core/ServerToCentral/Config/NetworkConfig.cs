@@ -182,22 +182,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
         public static void ResetAll(Central central, dynamic json)
         {
-            try
-            {
-                byte[] buffer = new byte[4];
-                byte[] pass = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
-
-                // Byte 0 stays zero. A password longer than 3 bytes makes Array.Copy throw.
-                Array.Copy(pass, 0, buffer, 1, pass.Length);
-
-                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x83, 0x04, buffer.Length, central);
-                Array.Copy(buffer, 0, buff, 7, buffer.Length);
-                central.Send(buff);
-            }
-            catch (Exception e)
-            {
-                throw new InvalidCommandException("PgmConfig.ResetAll(): " + e.Message);
-            }
+            // The network has a single configuration, so resetting all of it is its reset to
+            // default (0x84/2).
+            ResetDefault(central, json);
         }
 
         public static void Process(Central central, dynamic json)

@@ -136,7 +136,6 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     for (int i = 0; i < (int)json.remote.Count; i++)
                     {
                         var idCount = (int)json.remote[i].id;
-                        remoteButtonMask[idCount] = true;
 
                         // The mask bit for button n is B0_FUNC shifted by n, so button 2 uses 1 <<
                         // 8, which is B2_FUNC. An id outside 0 to 3 throws on the arrays.
@@ -156,6 +155,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                         if (util.HasField(json.remote[i], "partitions", (int)MASK.B0_PART << idCount))
                         {
+                            remoteButtonMask[idCount] = true;
                             for (int j = 0; j < json.remote[i].partitions.Count; j++)
                             {
                                 remoteButtonPartitionsBytes[idCount] |= (byte)(1 << (int)(json.remote[i].partitions[j] - 1));
@@ -174,8 +174,8 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                     var nPartitions = new byte[2];
                     nPartitions[0] = 0xff;
-                    // Each button listed in "remote" gets a two-byte partition block (0xff, then
-                    // its bitmask), even when it has no "partitions".
+                    // Each button with "partitions" (its B(n)_PART mask bit set) gets a two-byte
+                    // partition block: 0xff, then its bitmask.
                     for (int i = 0; i < remoteButtonPartitionsBytes.Length; i++)
                     {
                         if (remoteButtonMask[i])
