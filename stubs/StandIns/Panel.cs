@@ -261,9 +261,12 @@ namespace StandIns
                 return (1, p);
             };
             r[(1, 4)] = req => (4, new byte[] { 0, req[0], 1 }); // set_bypass
-            // get_particoes (2,0): [status|0x40 present, disparada] per partition, partition 1 armed
+            // get_particoes (2,0): [status|0x40 present, disparada] per partition, partition 1 armed; status 2 (wrong
+            // password) unless the request carries the user code 1234
             r[(2, 0)] = req =>
             {
+                if (!req.Take(3).SequenceEqual(new byte[] { 0x12, 0x34, 0xFF }))
+                    return (0, new byte[] { 2 });
                 var p = new byte[1 + 2 * Particoes];
                 for (int i = 0; i < Particoes; i++)
                     p[1 + 2 * i] = 0x40;

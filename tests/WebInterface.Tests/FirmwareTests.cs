@@ -23,11 +23,11 @@ namespace WebInterfaceTests
     }
 
     [Collection("web")]
-    public class FirmwareAndCommandTests
+    public class FirmwareTests
     {
         private readonly Host host;
 
-        public FirmwareAndCommandTests(Host host)
+        public FirmwareTests(Host host)
         {
             this.host = host;
         }
@@ -133,21 +133,6 @@ namespace WebInterfaceTests
             typeof(WebInterface.Controllers.Status.StatusController).GetField("timeStampCheckFWVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
             var fw = Assert.Single(host.Call("GET", "api/status", null, host.Token).Json["fwCentrais"]);
             Assert.Equal(("CHR-128", 1, 2), ((string)fw["modelo"], (int)fw["atualizadas"], (int)fw["desatualizadas"]));
-        }
-
-        [Fact]
-        public void J17_BrowserCommand_ReachesThePanelByDispIdAndItsReplyComesBack()
-        {
-            using var panel = new PanelStandIn("0A0B0C0D0E0F1011121314F4");
-            using var ws = Host.Socket(host.Http, "api/ws", host.Token);
-            int id = Online(panel);
-            var arme = Host.Ask(ws, new { cmd = "arma_particao", disp_id = id, id = 2, modo = "stay", password = "1234" }, "update_partition");
-            Assert.Equal((id, 2, "stay", null), ((int)arme["disp_id"], (int)arme["part"], (string)arme["status"], arme["device"]));
-
-            Assert.Equal("disp_not_found", (string)Host.Ask(ws, new { cmd = "get_particoes", disp_id = 999999 })["cmd"]);
-            CentralController.AddOrUpdate(new CentralObject { Uuid = "cmd-offline", ProductID = 0 }, false);
-            int off = CentralController.GetIdCentral("cmd-offline");
-            Assert.Equal(off, (int)Host.Ask(ws, new { cmd = "get_particoes", disp_id = off, password = "1234" }, "disp_offline")["disp_id"]);
         }
     }
 }

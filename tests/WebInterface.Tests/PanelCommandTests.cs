@@ -1,45 +1,81 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CommonLib.Models;
+using Lorrevio.Database;
 using Newtonsoft.Json.Linq;
 using StandIns;
 using WebReceiverCore;
 using Xunit;
 
-// The receiver's callbacks and panel list are static: test classes take turns.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-namespace WebReceiverCore.Tests
+namespace WebInterfaceTests
 {
-    // Panel commands (J15, J17-J22): JSON command -> WebReceiver.SendCommand -> panel stand-in on loopback ->
-    // the receiver's decoder -> the JSON reply handed to the command callbacks.
-    public class CommandTests : IClassFixture<ReceiverFixture>
+    // Panel commands (J17-J22) as the browser sends them: JSON with disp_id on /api/ws -> WebSocketProcess ->
+    // WebReceiver.SendCommand -> panel stand-in on loopback -> the receiver's decoder -> the reply on the socket.
+    [Collection("web")]
+    public sealed class PanelCommandTests : IDisposable
     {
-        private readonly ReceiverFixture f;
+        private readonly Host host;
+        private readonly ClientWebSocket ws;
         private readonly BlockingCollection<JObject> respostas = new BlockingCollection<JObject>();
 
-        public CommandTests(ReceiverFixture f)
+        public PanelCommandTests(Host host)
         {
-            this.f = f;
-            PacketProcess.CommandCallback = json => respostas.Add((JObject)json);
-            JsonProcess.CommandCallback = json => respostas.Add((JObject)json);
+            this.host = host;
+            ws = Host.Socket(host.Http, "api/ws", host.Token);
+            _ = Task.Run(async () =>
+            {
+                var buf = new byte[1 << 16];
+                try
+                {
+                    while (true)
+                    {
+                        int n = 0;
+                        WebSocketReceiveResult r;
+                        do
+                        {
+                            r = await ws.ReceiveAsync(new ArraySegment<byte>(buf, n, buf.Length - n), CancellationToken.None);
+                            n += r.Count;
+                        } while (!r.EndOfMessage);
+                        respostas.Add(JObject.Parse(Encoding.UTF8.GetString(buf, 0, n)));
+                    }
+                }
+                catch (Exception)
+                {
+                    // socket closed at the end of the test
+                }
+            });
         }
 
+        public void Dispose()
+        {
+            ws.Dispose();
+        }
+
+        // Registers the panel and logs its stand-in in.
         private PanelStandIn Painel(string uuid, byte produto = 0, byte modIp = 0)
         {
-            var p = new PanelStandIn(uuid, "segredo1", produto) { ModIp = modIp };
-            Assert.True(p.Connect(f.Url));
+            var p = new PanelStandIn(uuid, productId: produto) { ModIp = modIp };
+            CentralController.AddOrUpdate(new CentralObject { Uuid = uuid, ProductID = produto }, false);
+            Assert.True(p.Connect("ws://127.0.0.1:" + host.Devices));
             return p;
         }
 
-        // Sends the command (with password 1234) and returns the first reply named `resposta` that follows it.
+        // The panel's id in the database: the browser's disp_id.
+        private static int Id(PanelStandIn p) => CentralController.GetIdCentral(p.Uuid);
+
+        // Sends the command to the panel (with password 1234) and returns the first reply named `resposta` that follows it.
         private JObject Cmd(PanelStandIn p, string json, string resposta, int ms = 4000)
         {
             var j = JObject.Parse(json);
-            j["device"] = p.Uuid;
+            j["disp_id"] = Id(p);
             j["password"] ??= "1234";
             while (respostas.TryTake(out _)) { }
-            f.Receiver.SendCommand(j);
+            ws.SendAsync(Encoding.UTF8.GetBytes(j.ToString()), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             var fim = DateTime.Now.AddMilliseconds(ms);
             while (respostas.TryTake(out var r, Math.Max(0, (int)(fim - DateTime.Now).TotalMilliseconds)))
             {
@@ -56,7 +92,7 @@ namespace WebReceiverCore.Tests
         {
             using var p = Painel("1A0B0C0D0E0F101112131415");
             var todas = Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes");
-            Assert.Equal(p.Uuid, (string)todas["device"]);
+            Assert.Equal(Id(p), (int)todas["disp_id"]);
             Assert.Equal(new[] { "armada" }.Concat(Enumerable.Repeat("desarmada", 7)), Status(todas));
             var uma = Cmd(p, "{'cmd':'get_particao','particao':2}", "get_particao");
             Assert.Equal((2, true, "desarmada", "1234", 45), ((int)uma["particao"], (bool)uma["ativada"], (string)uma["status"], (string)uma["conta"], (int)uma["t_saida"]));
@@ -64,6 +100,23 @@ namespace WebReceiverCore.Tests
             Assert.Equal((2, "stay"), ((int)arme["part"], (string)arme["status"]));
             var desarme = Cmd(p, "{'cmd':'desarma_particao','id':255}", "update_partition");
             Assert.Equal(Enumerable.Repeat("desarmada", 8), Status(desarme));
+        }
+
+        [Fact]
+        public void Errors_WrongPasswordBadPartitionUnknownCmd_OfflineAndUnknownPanel()
+        {
+            using var p = Painel("250B0C0D0E0F101112131415");
+            Assert.Equal("wrong password", (string)Cmd(p, "{'cmd':'get_particoes','password':'9999'}", "password")["error"]);
+            var invalida = Cmd(p, "{'cmd':'arma_particao','id':9}", "update_partition");
+            Assert.Equal(("invalid", Id(p)), ((string)invalida["error"], (int)invalida["disp_id"]));
+            Assert.DoesNotContain(p.Received, x => x[0] == 2 && x[1] != 0); // nothing armed
+            Cmd(p, "{'cmd':'xyz'}", "wrong_cmd");
+
+            // Registered but not connected; then not registered at all (disp_id -1).
+            var desligado = new PanelStandIn("cmd-offline");
+            CentralController.AddOrUpdate(new CentralObject { Uuid = desligado.Uuid, ProductID = 0 }, false);
+            Assert.Equal(Id(desligado), (int)Cmd(desligado, "{'cmd':'get_particoes'}", "disp_offline")["disp_id"]);
+            Cmd(new PanelStandIn("desconhecido"), "{'cmd':'get_particoes'}", "disp_not_found");
         }
 
         [Fact]
@@ -86,7 +139,7 @@ namespace WebReceiverCore.Tests
             var pgms = Cmd(p, "{'cmd':'get_pgm'}", "get_pgm");
             Assert.Equal(new[] { true, false, false, false }, pgms["result"].Select(x => (bool)x["ativada"]));
             var set = Cmd(p, "{'cmd':'set_pgm','pgm':2,'ativar':false}", "update_pgm");
-            Assert.Equal((2, false, p.Uuid), ((int)set["pgm"], (bool)set["ativada"], (string)set["device"]));
+            Assert.Equal((2, false, Id(p)), ((int)set["pgm"], (bool)set["ativada"], (int)set["disp_id"]));
         }
 
         [Fact]
@@ -100,22 +153,10 @@ namespace WebReceiverCore.Tests
             Assert.Equal((12.5, 13.5), ((double)v["v12"], (double)v["vbat"]));
             Assert.Equal("TOKEN123456789", (string)Cmd(p, "{'cmd':'token'}", "token")["token"]);
 
-            f.Receiver.SendCommand(JObject.Parse("{'cmd':'disconnect','device':'" + p.Uuid + "'}"));
+            ws.SendAsync(Encoding.UTF8.GetBytes("{'cmd':'disconnect','disp_id':" + Id(p) + "}"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             for (int i = 0; i < 50 && p.IsOpen; i++)
                 System.Threading.Thread.Sleep(20);
             Assert.False(p.IsOpen);
-        }
-
-        [Fact]
-        public void J15_FirmwareUploadAcked_CommitReachesThePanel()
-        {
-            using var p = Painel("1E0B0C0D0E0F101112131415");
-            var ack = Cmd(p, "{'cmd':'fw_upload','payload':'" + Convert.ToBase64String(new byte[] { 1, 2, 3, 4 }) + "','size':4,'packetNumber':0}", "fw_ack");
-            Assert.Equal("ack", (string)ack["result"]);
-            f.Receiver.SendCommand(JObject.Parse("{'cmd':'fw_commit','device':'" + p.Uuid + "'}"));
-            byte[] pacote = null;
-            while (p.Received.TryTake(out var r, 2000) && (pacote = r)[1] != 5) { }
-            Assert.Equal(new byte[] { 8, 5, 0 }, pacote.Take(3));
         }
 
         [Fact]
@@ -143,7 +184,7 @@ namespace WebReceiverCore.Tests
                 string cmd = (string)JObject.Parse(req)["cmd"];
                 var r = Cmd(p, req, cmd);
                 Assert.True(JToken.DeepEquals(valor, r.SelectToken(campo)), cmd + ": " + r.SelectToken(campo));
-                Assert.Equal(p.Uuid, (string)r["device"]);
+                Assert.Equal(Id(p), (int)r["disp_id"]);
             }
         }
 
@@ -155,24 +196,33 @@ namespace WebReceiverCore.Tests
             var frame = p.Received.Last(x => x[0] == 0x80);
             Assert.Equal(new byte[] { 1, 0x12, 0x34, 0xFF }, frame.Skip(7).Take(4));
             Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_part_reset','particao':1}", "config_part_reset")["result"]);
+            // Only button 0 has partitions: one [FF, mask] block, then the name.
+            Cmd(p, "{'cmd':'config_user_set','user':2,'remote':[{'id':0,'function':'armar','partitions':[1]},{'id':3,'function':'desarmar'}],'nome':'Ana'}", "config_user_set");
+            var user = p.Received.Last(x => x[0] == 0x82).Skip(7).ToArray();
+            int nome = user.Length - 16;
+            Assert.Equal(new byte[] { 0xFF, 1, (byte)'A' }, user.Skip(nome - 2).Take(3));
             var bind = Cmd(p, "{'cmd':'config_user_bind','user':2}", "config_user_bind");
-            Assert.Equal("ok", (string)bind["result"]);
+            Assert.Equal(("ok", 2), ((string)bind["result"], (int)bind["user"]));
 
             Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.test'}", "config_time_set_ntp");
             Assert.Equal("a.ntp.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
 
-            var mon = Cmd(p, "{'cmd':'config_monitoring_set','disp_id':7,'monitM1Url':'10.0.0.9'}", "config_monitoring_set", 6000);
-            Assert.Equal(("ok", 7), ((string)mon["result"], (int)mon["disp_id"]));
+            var mon = Cmd(p, "{'cmd':'config_monitoring_set','monitM1Url':'10.0.0.9'}", "config_monitoring_set", 6000);
+            Assert.Equal(("ok", Id(p)), ((string)mon["result"], (int)mon["disp_id"]));
             Assert.Equal("10.0.0.9", (string)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1Url"]);
         }
 
         [Fact]
-        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain()
+        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoKey34Set()
         {
             using var p = Painel("240B0C0D0E0F101112131415", 2);
             Central.GetCentral(p.Uuid)[0].VersaoFW = "0.4.5";
             Assert.Equal(false, (bool)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1DRALELINMode"]);
-            Assert.False(respostas.TryTake(out var outra, 500), "second reply: " + outra);
+            Thread.Sleep(500);
+            Assert.DoesNotContain(respostas, r => (string)r["cmd"] == "config_monitoring_get");
+            // This model takes the "sem senha" flags (key 34) from firmware 0.4.10 on: not sent to 0.4.5.
+            Cmd(p, "{'cmd':'config_monitoring_set','monitM1SemSenha':true,'monitM2SemSenha':true}", "config_monitoring_set", 6000);
+            Assert.DoesNotContain(p.Received, x => x[0] == 0x85 && x[1] == 34);
         }
 
         [Fact]
@@ -183,6 +233,9 @@ namespace WebReceiverCore.Tests
             var desarme = Cmd(p, "{'cmd':'desarma_particao','id':1}", "update_partition", 6000);
             Assert.Equal((1, "desarmada"), ((int)desarme["part"], (string)desarme["status"]));
             Assert.Equal(new[] { "desarmada", "desarmada" }, Status(Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes")));
+            // An unknown mode and a zone out of 1..32 are refused under the reply names.
+            Assert.Equal("wrong_cmd", (string)Cmd(p, "{'cmd':'arma_particao','id':1,'modo':'xyz'}", "update_partition")["error"]);
+            Assert.Equal("wrong_cmd", (string)Cmd(p, "{'cmd':'set_bypass','zona':33}", "bypass")["error"]);
             var bypass = Cmd(p, "{'cmd':'set_bypass','zona':2}", "bypass");
             Assert.Equal((2, true), ((int)bypass["zona"], (bool)bypass["bypassed"]));
             var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas");

@@ -140,7 +140,7 @@ namespace WebReceiverCore.Tests
         }
 
         [Fact]
-        public void Command_RoundTripThroughThePanel_ReplyCarriesDevice_OfflineAndBadRequests()
+        public void Command_RoundTripThroughThePanel_ReplyCarriesDevice_ValuesReachThePanelEncoded()
         {
             var respostas = new BlockingCollection<JObject>();
             PacketProcess.CommandCallback = json => respostas.Add((JObject)json);
@@ -169,12 +169,6 @@ namespace WebReceiverCore.Tests
             Assert.Equal(new byte[] { 0x8B, 0, 4, 1, 0x12, 0x34, 0xFF }, bell.Take(3).Concat(bell.Skip(7)));
             Assert.True(respostas.TryTake(out var bellResp, 2000) && (string)bellResp["cmd"] == "config_bell_get"); // the panel's reply
 
-            f.Receiver.SendCommand(JObject.Parse("{'cmd':'get_model','device':'FFFF'}"));
-            Assert.True(respostas.TryTake(out var offline, 1000));
-            Assert.Equal("{\"cmd\":\"disp_offline\",\"device\":\"FFFF\"}", offline.ToString(Newtonsoft.Json.Formatting.None));
-            f.Receiver.SendCommand(JObject.Parse("{'cmd':'xyz','device':'0C0B0C0D0E0F101112131415'}"));
-            Assert.True(respostas.TryTake(out var errado, 1000));
-            Assert.Equal("wrong_cmd", (string)errado["cmd"]);
         }
     }
 }
