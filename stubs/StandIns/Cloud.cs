@@ -1,5 +1,5 @@
 // Stand-in for the cloud hosts the web interface calls (the sign-in service, the cloud API and the vendor's firmware
-// catalogue): plain HTTP on 127.0.0.1. Settings.CloudUrl and Settings.FwCentraisSite/LinkCentraisSite point at it.
+// catalogue): plain HTTP on 127.0.0.1. Settings.CloudUrl points at it.
 //   POST .../verifyPassword       {email,password,returnSecureToken} -> 200 {idToken} for the known account, else 400
 //   POST .../web/central/create   {pin} + "Authorization: Bearer <idToken>" -> 200 {result}, else 401 {erro}
 //   GET  /fw/<MODEL>_v1r0p33.zip  a zip holding <MODEL>_v1r0p33.rad
@@ -47,7 +47,7 @@ namespace StandIns
 
         public int Port { get; }
 
-        /// <summary>Base address: the value for Settings.CloudUrl and Settings.FwCentraisSite.</summary>
+        /// <summary>Base address: the value for Settings.CloudUrl.</summary>
         public string Url => "http://127.0.0.1:" + Port;
 
         /// <summary>Panel tokens (pins) received by central/create with a valid sign-in, oldest first.</summary>

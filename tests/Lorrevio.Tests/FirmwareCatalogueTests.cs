@@ -1,17 +1,11 @@
-using System;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using CommonLib.Models;
 using CommonLib.Settings;
 using Lorrevio.CommonLib;
 using Lorrevio.Database;
 using Newtonsoft.Json.Linq;
+using StandIns;
 using Xunit;
 
 namespace Lorrevio.Tests
@@ -29,59 +23,31 @@ namespace Lorrevio.Tests
         [Fact]
         public void Catalogue_ReadsProductPagesDownloadsFirmwareAndCountsPanels()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var site = $"http://127.0.0.1:{port}";
-
-            var zip = new MemoryStream();
-            using (var a = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(a.CreateEntry("CWR-32_v1r4p40.rad").Open()))
-                w.Write("RADFW");
-
-            using var http = new HttpListener();
-            http.Prefixes.Add(site + "/");
-            http.Start();
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            _ = Task.Run(() =>
+            using var cloud = new CloudStandIn(0, "admin@example.com", "nuvem123").Start();
+            Settings.GetInstance().CloudUrl = cloud.Url;
+            try
             {
-                while (!cts.IsCancellationRequested)
-                {
-                    var ctx = http.GetContext();
-                    var body = ctx.Request.Url.AbsolutePath switch
-                    {
-                        "/produtos/cwr-32" => Encoding.UTF8.GetBytes($"<a href=\"{site}/fw/CWR-32_v1r4p40.zip\">baixar</a>"),
-                        "/fw/CWR-32_v1r4p40.zip" => zip.ToArray(),
-                        _ => null
-                    };
-                    ctx.Response.StatusCode = body == null ? 404 : 200;
-                    if (body != null)
-                        ctx.Response.OutputStream.Write(body);
-                    ctx.Response.Close();
-                }
-            });
+                CentralController.AddOrUpdate(new CentralObject { Uuid = "fw-old", ProductID = 2, VersaoFW = "1.0.30" }, false);
+                CentralController.AddOrUpdate(new CentralObject { Uuid = "fw-new", ProductID = 2, VersaoFW = "1.0.33" }, false);
 
-            Settings.GetInstance().LinkCentraisSite = new[] { site + "/produtos/cwr-32", site + "/produtos/chr-128" };
-            Settings.GetInstance().FwCentraisSite = site;
-            CentralController.AddOrUpdate(new CentralObject { Uuid = "fw-old", ProductID = 2, VersaoFW = "1.4.33" }, false);
-            CentralController.AddOrUpdate(new CentralObject { Uuid = "fw-new", ProductID = 2, VersaoFW = "1.4.40" }, false);
+                CentralController.GetStatusVersionFWCentrais();
+                var json = JObject.Parse(Utils.ReadFwCentraisJsonStr());
+                Assert.Equal(new[] { "CWR-32", "CWR-128i", "CWR-128", "CHR-128" }, json["centrais"].Select(c => (string)c["modelo"]));
+                var cwr32 = json["centrais"][0];
+                Assert.Equal(("1.0.33", "CWR-32_v1r0p33.rad"), ((string)cwr32["fwVersion"], (string)cwr32["arqRad"]));
 
-            CentralController.GetStatusVersionFWCentrais();
-            var json = JObject.Parse(Utils.ReadFwCentraisJsonStr());
-            var cwr32 = json["centrais"].Single(c => (string)c["modelo"] == "CWR-32");
-            Assert.Equal("1.4.40", (string)cwr32["fwVersion"]);
-            Assert.Equal("null", (string)json["centrais"].Single(c => (string)c["modelo"] == "CHR-128")["fwVersion"]);
+                for (var i = 0; i < 50 && Utils.ReturnFwRadInByteArray("CWR-32_v1r0p33.rad") == null; i++)
+                    Thread.Sleep(100);
+                Assert.Equal(1024, Utils.ReturnFwRadInByteArray("CWR-32_v1r0p33.rad").Length);
 
-            for (var i = 0; i < 50 && Utils.ReturnFwRadInByteArray("CWR-32_v1r4p40.rad") == null; i++)
-                Thread.Sleep(100);
-            Assert.Equal("RADFW", Encoding.UTF8.GetString(Utils.ReturnFwRadInByteArray((string)cwr32["arqRad"])));
-
-            CentralController.GetStatusVersionFWCentrais();
-            var status = SoftwareStatus.GetInstance().fwCentrais.Single(f => f.modelo == "CWR-32");
-            Assert.Equal(1, status.desatualizadas);
-            Assert.Equal(1, status.atualizadas);
-            cts.Cancel();
+                CentralController.GetStatusVersionFWCentrais();
+                var status = SoftwareStatus.GetInstance().fwCentrais.Single(f => f.modelo == "CWR-32");
+                Assert.Equal((1, 1), (status.desatualizadas, status.atualizadas));
+            }
+            finally
+            {
+                Settings.GetInstance().CloudUrl = null;
+            }
         }
     }
 }

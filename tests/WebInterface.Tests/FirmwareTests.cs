@@ -131,7 +131,7 @@ namespace WebInterfaceTests
 
             // api/status reads the catalogue at most every 30 s: the wait is cleared here.
             typeof(WebInterface.Controllers.Status.StatusController).GetField("timeStampCheckFWVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
-            var fw = Assert.Single(host.Call("GET", "api/status", null, host.Token).Json["fwCentrais"]);
+            var fw = host.Call("GET", "api/status", null, host.Token).Json["fwCentrais"].Single(f => (string)f["modelo"] == "CHR-128");
             Assert.Equal(("CHR-128", 1, 2), ((string)fw["modelo"], (int)fw["atualizadas"], (int)fw["desatualizadas"]));
         }
     }

@@ -36,6 +36,7 @@ namespace WebReceiverService.Tests
                 ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices,
                 ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Monitoring, ["SoftwareAutomacao"] = mode,
                 ["DisconnectionEventDelay"] = disconnectionEventDelay, ["ApiKey"] = ApiKey, ["ListenAddress"] = "127.0.0.1",
+                ["CloudUrl"] = "http://127.0.0.1:" + ChildProcess.FreePort(), // outside hosts: a closed loopback port
             }.ToString());
             Station = new StationStandIn(mode, Monitoring) { Log = Note };
             if (mode == "moni")

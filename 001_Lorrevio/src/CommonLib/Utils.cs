@@ -44,11 +44,16 @@ namespace Lorrevio.CommonLib
         }
 
         /// <summary>
-        /// Páginas das centrais no site do fabricante (lidas das configurações; vazio quando não há).
+        /// Páginas das centrais no site do fabricante, de onde sai o catálogo de firmwares.
         /// </summary>
         public static string[] linkCentraisSite
         {
-            get { return global::CommonLib.Settings.Settings.GetInstance().LinkCentraisSite ?? new string[0]; }
+            get
+            {
+                return new[] { "https://www.vendor.example/produtos/cwr-32", "https://www.vendor.example/produtos/cwr-128i",
+                    "https://www.vendor.example/produtos/cwr-128", "https://www.vendor.example/produtos/chr-128" }
+                    .Select(global::Lorrevio.Cloud.Connection.Url).ToArray();
+            }
         }
 
         private static bool Log(string level, string message, ConsoleColor color)

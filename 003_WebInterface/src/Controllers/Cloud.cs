@@ -63,7 +63,7 @@ namespace WebInterface.Controllers
 
                     // .Result blocks until the request completes; a faulted task throws, which is
                     // reported as "Login inválido".
-                    var result = Connection.SendPostRequest((CommonLib.Settings.Settings.GetInstance().CloudUrl ?? "https://www.googleapis.com") + "/identitytoolkit/v3/relyingparty/verifyPassword?key=YOUR_FIREBASE_API_KEY", requestContent).Result;
+                    var result = Connection.SendPostRequest(Connection.Url(Connection.GOOGLE_API_URL), requestContent).Result;
 
                     var credmanager = new CloudCredential();
 

@@ -78,10 +78,10 @@ namespace WebInterface.Controllers
                 }
 
                 string content = Connection.GetFirebaseRequestContent(credential.Email, credential.Password);
-                string response = Connection.SendPostRequest((CommonLib.Settings.Settings.GetInstance().CloudUrl ?? "https://www.googleapis.com") + "/identitytoolkit/v3/relyingparty/verifyPassword?key=YOUR_FIREBASE_API_KEY", content).Result;
+                string response = Connection.SendPostRequest(Connection.Url(Connection.GOOGLE_API_URL), content).Result;
                 dynamic infoToken = JObject.Parse(response);
 
-                string url = (CommonLib.Settings.Settings.GetInstance().CloudUrl ?? "https://cloud.example") + "/web/central/create";
+                string url = Connection.Url(Connection.LORREVIO_API_URL);
                 string cloudContent = Connection.GetCloudAPIRequestContent(this.token);
 
                 string id = (string)infoToken.idToken;

@@ -47,11 +47,10 @@ namespace CommonLib.Settings
             get { return Hash.KeyPwCom(Hash.DecryptPwCom(CryptPassword)); }
         }
         public bool PasswordDefault { get; set; } = false;
-        /// <summary>Páginas das centrais no site do fabricante, de onde sai o catálogo de firmwares.</summary>
-        public string[] LinkCentraisSite { get; set; } = new string[0];
-        /// <summary>Início dos links .zip dos firmwares nas páginas acima.</summary>
-        public string FwCentraisSite { get; set; } = "https://www.vendor.example";
-        /// <summary>Endereço da nuvem (login e cadastro de centrais); null usa os endereços de fábrica.</summary>
+        /// <summary>
+        /// Endereço que substitui o dos servidores externos (login, nuvem e site do fabricante com o catálogo
+        /// de firmwares); null usa os endereços de fábrica.
+        /// </summary>
         public string CloudUrl { get; set; } = null;
         /// <summary>Endereço onde os servidores deste programa escutam ("0.0.0.0" = todas as interfaces).</summary>
         public string ListenAddress { get; set; } = "0.0.0.0";

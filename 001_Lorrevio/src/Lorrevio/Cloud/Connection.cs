@@ -15,6 +15,18 @@ namespace Lorrevio.Cloud
         public const string GOOGLE_API_URL = "https://www.googleapis.com/identitytoolkit/v3/relyingparty/verifyPassword?key=YOUR_FIREBASE_API_KEY";
         public const string LORREVIO_API_URL = "https://cloud.vendor.example/web/central/create";
 
+        /// <summary>
+        /// O endereço com a origem (esquema, host e porta) trocada por Settings.CloudUrl, quando configurado;
+        /// senão o próprio endereço.
+        /// </summary>
+        public static string Url(string url)
+        {
+            var cloudUrl = global::CommonLib.Settings.Settings.GetInstance().CloudUrl;
+            if (string.IsNullOrEmpty(cloudUrl))
+                return url;
+            return cloudUrl.TrimEnd('/') + url.Substring(new Uri(url).GetLeftPart(UriPartial.Authority).Length);
+        }
+
         public static async Task<string> SendPostRequest(string Url, string content)
         {
             return await SendPostRequest(Url, content, string.Empty);

@@ -552,7 +552,7 @@ namespace Lorrevio.Database
                 dynamic array = new JArray();
                 for (int i = 0; i < Utils.linkCentraisSite.Length; i++)
                 {
-                    var httpsLinkLorrevio = global::CommonLib.Settings.Settings.GetInstance().FwCentraisSite;
+                    var httpsLinkLorrevio = global::Lorrevio.Cloud.Connection.Url("https://www.vendor.example");
 
                     try
                     {
