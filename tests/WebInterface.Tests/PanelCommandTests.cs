@@ -213,6 +213,30 @@ namespace WebInterfaceTests
         }
 
         [Fact]
+        public void J21_ConfigSetsAndResets_EveryArea_ReplyComesBack()
+        {
+            using var p = Painel("260B0C0D0E0F101112131415");
+            (string req, string resposta)[] casos =
+            {
+                ("{'cmd':'config_zona_reset_all'}", "config_zona_reset_all"),
+                ("{'cmd':'config_part_set','particao':1,'nome':'Sala'}", "config_part_set"),
+                ("{'cmd':'config_user_reset','user':2}", "config_user_reset"),
+                ("{'cmd':'config_pgm_set','pgm':1,'contact':'NA'}", "config_pgm_set"),
+                ("{'cmd':'config_pgm_reset','pgm':1}", "config_pgm_reset"),
+                ("{'cmd':'config_pgm_reset_all'}", "config_pgm_reset_all"),
+                ("{'cmd':'config_bell_set','bell':1,'enable':true}", "config_bell_set"),
+                ("{'cmd':'config_keypad_bind','keypad':1}", "config_keypad_bind"),
+                ("{'cmd':'config_network_set','ip':'192.168.0.60'}", "config_network_set"),
+                ("{'cmd':'config_network_reset'}", "config_network_reset"),
+                ("{'cmd':'config_time_set_time','timestamp':1700000000}", "config_time_set_time"),
+                ("{'cmd':'config_system_set','resetLock':true}", "config_system_set"),
+                ("{'cmd':'config_monitoring_reset'}", "config_monitoring_reset"),
+            };
+            foreach (var (req, resposta) in casos)
+                Assert.Equal("ok", (string)Cmd(p, req, resposta)["result"]);
+        }
+
+        [Fact]
         public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoKey34Set()
         {
             using var p = Painel("240B0C0D0E0F101112131415", 2);

@@ -68,6 +68,15 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             return j;
         }
 
+        public static JObject ResetAll()
+        {
+            dynamic j = new JObject();
+            j.cmd = "config_pgm_reset_all";
+            j.result = "ok";
+
+            return j;
+        }
+
         /// <summary>
         /// Analisa os dados recebidos da central referente ao set de um programa de controles actuadores.
         /// </summary>
@@ -98,6 +107,8 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                     return Set();
                 case 0x03:
                     return Reset();
+                case 0x04:
+                    return ResetAll();
                 default:
                     return null;
             }
