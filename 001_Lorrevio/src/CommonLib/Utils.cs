@@ -46,15 +46,11 @@ namespace Lorrevio.CommonLib
         /// <summary>
         /// Páginas das centrais no site do fabricante, de onde sai o catálogo de firmwares.
         /// </summary>
-        public static string[] linkCentraisSite
+        public static readonly string[] linkCentraisSite =
         {
-            get
-            {
-                return new[] { "https://www.vendor.example/produtos/cwr-32", "https://www.vendor.example/produtos/cwr-128i",
-                    "https://www.vendor.example/produtos/cwr-128", "https://www.vendor.example/produtos/chr-128" }
-                    .Select(global::Lorrevio.Cloud.Connection.Url).ToArray();
-            }
-        }
+            "https://www.vendor.example/produtos/cwr-32", "https://www.vendor.example/produtos/cwr-128i",
+            "https://www.vendor.example/produtos/cwr-128", "https://www.vendor.example/produtos/chr-128"
+        };
 
         private static bool Log(string level, string message, ConsoleColor color)
         {

@@ -574,7 +574,7 @@ namespace Lorrevio.Database
                         }
                         else continue; //Equip desconhecido
 
-                        string html = webClient.DownloadString(Utils.linkCentraisSite[i]);
+                        string html = webClient.DownloadString(global::Lorrevio.Cloud.Connection.Url(Utils.linkCentraisSite[i]));
                         linkZip[i] = Utils.GetSubstringBetweenTwoStringBySubstring(html, httpsLinkLorrevio, ".zip");
                         arqRad[i] = linkZip[i].Substring(linkZip[i].LastIndexOf('/') + 1).Replace(".zip", ".rad");
                         int pIni = linkZip[i].IndexOf("_v") + 1;
