@@ -32,14 +32,6 @@ namespace WebInterfaceTests
             this.host = host;
         }
 
-        // Registers the panel, logs its stand-in in and gives its id (the browser's disp_id).
-        private int Online(PanelStandIn panel, string versaoFw = null)
-        {
-            CentralController.AddOrUpdate(new CentralObject { Uuid = panel.Uuid, ProductID = panel.ProductId, VersaoFW = versaoFw }, false);
-            Assert.True(panel.Connect("ws://127.0.0.1:" + host.Devices));
-            return CentralController.GetIdCentral(panel.Uuid);
-        }
-
         // Browser messages until done(list) holds (20 s at most).
         private static List<JObject> Read(ClientWebSocket ws, Func<List<JObject>, bool> done)
         {
@@ -77,7 +69,7 @@ namespace WebInterfaceTests
         {
             using var panel = new PanelStandIn("0A0B0C0D0E0F1011121314F1");
             using var ws = Host.Socket(host.Http, "api/ws", host.Token);
-            int id = Online(panel);
+            int id = host.Online(panel);
             var connId = (string)Host.Ask(ws, new { cmd = "get_conn_id" })["connId"];
             var file = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
             (int, string) Upload(string conn)
@@ -114,7 +106,7 @@ namespace WebInterfaceTests
             using var a = new PanelStandIn("0A0B0C0D0E0F1011121314F2", productId: 4);
             using var b = new PanelStandIn("0A0B0C0D0E0F1011121314F3", productId: 4);
             using var ws = Host.Socket(host.Http, "api/ws", host.Token);
-            int ia = Online(a, "2.0.1"), ib = Online(b, "1.9.9");
+            int ia = host.Online(a, "2.0.1"), ib = host.Online(b, "1.9.9");
             var connId = (string)Host.Ask(ws, new { cmd = "get_conn_id" })["connId"];
             var res = host.Call("POST", "api/central/fw/updateFwCentrais", new { connId, atuFwIdCen = new[] { ia, ib }, atuFwGPRS = false }, host.Token);
             Assert.Equal("OK", (string)res.Json);

@@ -60,8 +60,7 @@ namespace WebInterfaceTests
         private PanelStandIn Painel(string uuid, byte produto = 0, byte modIp = 0)
         {
             var p = new PanelStandIn(uuid, productId: produto) { ModIp = modIp };
-            CentralController.AddOrUpdate(new CentralObject { Uuid = uuid, ProductID = produto }, false);
-            Assert.True(p.Connect("ws://127.0.0.1:" + host.Devices));
+            host.Online(p);
             return p;
         }
 

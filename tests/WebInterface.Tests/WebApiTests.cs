@@ -75,6 +75,14 @@ namespace WebInterfaceTests
             }
         }
 
+        /// <summary>Registers the panel, logs its stand-in in and gives its id (the browser's disp_id).</summary>
+        public int Online(PanelStandIn panel, string versaoFw = null)
+        {
+            CentralController.AddOrUpdate(new CentralObject { Uuid = panel.Uuid, ProductID = panel.ProductId, VersaoFW = versaoFw }, false);
+            Assert.True(panel.Connect("ws://127.0.0.1:" + Devices));
+            return CentralController.GetIdCentral(panel.Uuid);
+        }
+
         public (int Status, JToken Json) Call(string method, string path, object body, string token)
         {
             return Call(Client, method, path, body, token);
@@ -302,9 +310,7 @@ namespace WebInterfaceTests
             using (var panel = new PanelStandIn("0A0B0C0D0E0F101112131499"))
             using (var ws = Host.Socket(host.Http, "api/ws", host.Token))
             {
-                CentralController.AddOrUpdate(new CentralObject { Uuid = panel.Uuid, ProductID = 0 }, false);
-                Assert.True(panel.Connect("ws://127.0.0.1:" + host.Devices));
-                int id = CentralController.GetIdCentral(panel.Uuid);
+                int id = host.Online(panel);
                 var join = Host.Ask(ws, new { cmd = "cloud_join", disp_id = id }, "cloud_join");
                 Assert.Equal("ok", (string)join["result"]);
                 Assert.Equal(id, (int)join["disp_id"]);
