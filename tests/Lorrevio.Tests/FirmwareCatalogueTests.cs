@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using CommonLib.Models;
@@ -36,7 +37,8 @@ namespace Lorrevio.Tests
                 var cwr32 = json["centrais"][0];
                 Assert.Equal(("1.0.33", "CWR-32_v1r0p33.rad"), ((string)cwr32["fwVersion"], (string)cwr32["arqRad"]));
 
-                for (var i = 0; i < 50 && Utils.ReturnFwRadInByteArray("CWR-32_v1r0p33.rad") == null; i++)
+                var pasta = Path.Combine(fx.Dir, "fw_centrais");
+                for (var i = 0; i < 50 && (!File.Exists(Path.Combine(pasta, "CWR-32_v1r0p33.rad")) || Directory.GetFiles(pasta, "*.zip").Length > 0); i++)
                     Thread.Sleep(100);
                 Assert.Equal(1024, Utils.ReturnFwRadInByteArray("CWR-32_v1r0p33.rad").Length);
 
