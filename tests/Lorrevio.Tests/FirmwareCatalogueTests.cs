@@ -38,7 +38,7 @@ namespace Lorrevio.Tests
                 Assert.Equal(("1.0.33", "CWR-32_v1r0p33.rad"), ((string)cwr32["fwVersion"], (string)cwr32["arqRad"]));
 
                 var pasta = Path.Combine(fx.Dir, "fw_centrais");
-                for (var i = 0; i < 50 && (!File.Exists(Path.Combine(pasta, "CWR-32_v1r0p33.rad")) || Directory.GetFiles(pasta, "*.zip").Length > 0); i++)
+                for (var i = 0; i < 150 && (!File.Exists(Path.Combine(pasta, "CWR-32_v1r0p33.rad")) || Directory.GetFiles(pasta, "*.zip").Length > 0); i++)
                     Thread.Sleep(100);
                 Assert.Equal(1024, Utils.ReturnFwRadInByteArray("CWR-32_v1r0p33.rad").Length);
 

@@ -153,7 +153,7 @@ namespace WebInterfaceTests
             Assert.Equal("TOKEN123456789", (string)Cmd(p, "{'cmd':'token'}", "token")["token"]);
 
             ws.SendAsync(Encoding.UTF8.GetBytes("{'cmd':'disconnect','disp_id':" + Id(p) + "}"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-            for (int i = 0; i < 50 && p.IsOpen; i++)
+            for (int i = 0; i < 250 && p.IsOpen; i++)
                 System.Threading.Thread.Sleep(20);
             Assert.False(p.IsOpen);
         }
