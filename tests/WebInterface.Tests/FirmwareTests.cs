@@ -86,7 +86,8 @@ namespace WebInterfaceTests
             Assert.Equal((200, "OK"), Upload(connId));
 
             var progress = Read(ws, l => l.Any(m => (int?)m["percent"] == 100)).Where(m => (string)m["cmd"] == "fw_progress").ToList();
-            Assert.Equal(new[] { 0, 100 }, progress.Select(m => (int)m["percent"]));
+            // 0% goes out only when the panel's first ack comes after the check (FirmwareThread.Run).
+            Assert.Equal(100, (int)progress.Last()["percent"]);
             Assert.All(progress, m => Assert.Equal(id, (int)m["disp_id"]));
             var up = Uploaded(panel);
             Assert.Equal(file, up.Data);
