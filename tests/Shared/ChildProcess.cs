@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -12,13 +13,21 @@ namespace TestSupport
     /// </summary>
     public static class ChildProcess
     {
+        private static readonly HashSet<int> given = new HashSet<int>();
+
+        // A free loopback port, never one handed out before in this test run.
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            lock (given)
+                while (true)
+                {
+                    var l = new TcpListener(IPAddress.Loopback, 0);
+                    l.Start();
+                    int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                    l.Stop();
+                    if (given.Add(port))
+                        return port;
+                }
         }
 
         public static bool Listening(int port)
