@@ -215,6 +215,14 @@ namespace WebInterfaceTests
             var purge = Call("POST", "api/settings/eventos/delete", new { data = tomorrow });
             Assert.Equal("1 evento removido", (string)purge.Json["success"]);
             Assert.Empty(Call("GET", "api/evento").Json);
+            // A second purge with the same date: its list is added to that date's backup.
+            evento = new Evento { Uuid = "evento-1", Conta = "8765", Event = "1130", Particao = 1, Zona = 5 };
+            Assert.True(EventController.SaveEventToDB(ref evento, 0));
+            Assert.Equal("1 evento removido", (string)Call("POST", "api/settings/eventos/delete", new { data = tomorrow }).Json["success"]);
+            Assert.Empty(Call("GET", "api/evento").Json);
+            var backup = File.ReadAllText(Path.Combine(host.Dir, "backup", $"eventos {DateTime.Now.AddDays(1):yyyy-MM-dd}.log"));
+            Assert.Contains("4321", backup);
+            Assert.Contains("8765", backup);
             Assert.Equal("Data inválida", (string)Call("POST", "api/settings/eventos/delete", new { data = "2020-01-01" }).Json["message"]);
         }
 

@@ -306,7 +306,7 @@ namespace Lorrevio.Database
                 try
                 {
                     var tempFolder = System.IO.Path.GetTempPath();
-                    // The report goes to a temp file first and is moved into the backup folder
+                    // The report goes to a temp file first and is added to the backup folder
                     // only after the delete has run.
                     var file = tempFolder + System.Guid.NewGuid().ToString() + ".log";
 
@@ -320,7 +320,7 @@ namespace Lorrevio.Database
                             return 0;
                         }
 
-                        // The writer is disposed before the move so that the file is flushed and
+                        // The writer is disposed before the file is read so that it is flushed and
                         // closed.
                         using (var writer = new StreamWriter(file))
                         {
@@ -339,12 +339,11 @@ namespace Lorrevio.Database
                             if (!Directory.Exists(directory))
                                 Directory.CreateDirectory(directory);
 
-                            // File.Move throws when the target exists, for example on a second
-                            // purge with the same date. The rows are then rolled back and the temp
-                            // file stays behind.
-                            File.Move(file, System.IO.Path.Combine(directory, name));
+                            // A second purge with the same date adds its list to that date's backup.
+                            File.AppendAllText(System.IO.Path.Combine(directory, name), File.ReadAllText(file));
+                            File.Delete(file);
 
-                            // The commit comes after the move, so a failed move leaves the rows in
+                            // The commit comes after the backup, so a failed backup leaves the rows in
                             // the table.
                             trans.Commit();
                             return affected;
