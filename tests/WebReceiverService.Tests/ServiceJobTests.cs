@@ -30,7 +30,10 @@ namespace WebReceiverService.Tests
                 long id = h.Scalar("SELECT idCentral FROM Central WHERE uidCentral = @p0 AND idProduto = 2", panel.Uuid);
                 Assert.True(id > 0);
                 Assert.Equal(id, (long)online["disp_id"]);
-                Assert.Equal(1, h.Scalar("SELECT COUNT(*) FROM Central WHERE macAddr = '06:05:04:03:02:01'"));
+                Assert.Equal(1, h.Scalar("SELECT COUNT(*) FROM Central WHERE macAddr = '06:05:04:03:02:01' AND versaoFirm = '1.2.3'"));
+                // the first session already has the firmware of get_model: get_zonas carries the fields that need it
+                ws.Send(new JObject { ["cmd"] = "get_zonas", ["disp_id"] = id, ["password"] = "1234" });
+                Assert.NotNull(ws.Wait("get_status_zonas")["zoneSupervision"]);
                 var st = h.Status();
                 Assert.Equal(1, Get(st, "central", "online"));
                 Assert.Equal(1, Get(st, "central", "cadastradas"));

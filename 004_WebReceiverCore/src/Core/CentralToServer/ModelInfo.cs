@@ -73,6 +73,8 @@ namespace WebReceiverCore.Core.CentralToServer
                     Utils.PrintDebug((string)dataRetorno["mac_addr"] + " -  ModelInfo - Connected");
                 }
 
+                // A first connection has no MacAddr yet: the reply gives it, so the lookup finds it.
+                central.MacAddr = dataRetorno["mac_addr"];
                 var c = centrals.Find(x => x.MacAddr == (string)dataRetorno["mac_addr"]);
 
 
@@ -85,6 +87,7 @@ namespace WebReceiverCore.Core.CentralToServer
 
                     if (c.VersaoFW != (string)dataRetorno["fw_version"] || c.FwGprs != (string)dataRetorno["fw_gprs"] || (int)dataRetorno["origin"] == 2)
                     {
+                        c.VersaoFW = dataRetorno["fw_version"];
                         c.FwGprs = dataRetorno["fw_gprs"];
                         CentralController.UpdateFwVersion(c);
                     }
