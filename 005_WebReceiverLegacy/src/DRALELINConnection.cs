@@ -72,23 +72,24 @@ namespace WebReceiverLegacy {
 
         private void SendKeepAlive(object source, ElapsedEventArgs e) {
             semaphore.WaitOne();
+            try {
+                if ((DateTime.Now - LastSent).TotalSeconds > 4.0)
+                    status = SemaphoreStatus.TIMEOUT;
 
-            if ((DateTime.Now - LastSent).TotalSeconds > 4.0)
-                status = SemaphoreStatus.TIMEOUT;
+                // No keep-alive goes out while an event is waiting for its ack. A keep-alive sets
+                // WAITING_ACK, which holds back events until its reply arrives or 4 s pass.
+                if (status != SemaphoreStatus.ONGOING) {
+                    status = SemaphoreStatus.WAITING_ACK;
+                    byte[] buf = new byte[] { 0x40 };
+                    connection.Send(buf);
 
-            // No keep-alive goes out while an event is waiting for its ack. A keep-alive sets
-            // WAITING_ACK, which holds back events until its reply arrives or 4 s pass.
-            if (status != SemaphoreStatus.ONGOING) {
-                status = SemaphoreStatus.WAITING_ACK;
-                byte[] buf = new byte[] { 0x40 };
-                connection.Send(buf);
+                    LastSent = DateTime.Now;
 
-                LastSent = DateTime.Now;
-
-                SoftwareStatus.GetInstance().Monitoring.LastKeepAliveSent = DateTime.Now;
+                    SoftwareStatus.GetInstance().Monitoring.LastKeepAliveSent = DateTime.Now;
+                }
+            } finally {
+                semaphore.Release();
             }
-
-            semaphore.Release();
         }
 
         public void EndConnection() {
@@ -116,45 +117,47 @@ namespace WebReceiverLegacy {
 
         public void SendEvento(Lorrevio.CommonLib.Evento evt) {
             semaphore.WaitOne();
+            try {
+                // If more than 4 s have passed since the last send, any pending ack is treated as
+                // lost. Without this, a missing ack would block every later event.
+                if ((DateTime.Now - LastSent).TotalSeconds > 4.0)
+                    status = SemaphoreStatus.TIMEOUT;
 
-            // If more than 4 s have passed since the last send, any pending ack is treated as
-            // lost. Without this, a missing ack would block every later event.
-            if ((DateTime.Now - LastSent).TotalSeconds > 4.0)
-                status = SemaphoreStatus.TIMEOUT;
+                // When an ack is still pending, the call returns without sending this event.
+                if (status == SemaphoreStatus.TIMEOUT) {
+                    Utils.PrintDebug((((macAddr == null) ? evt.Uuid : (BitConverter.ToString(macAddr).Replace("-", ":"))) + " (GUID: " + ConnectionId + " on " + Central.GetOrigin() + ") -> " + evt.ToString()));
+                    status = SemaphoreStatus.ONGOING;
+                    // Only the first character changes: 'E' becomes '1' and anything else becomes '3'.
+                    // For example, "E130" becomes "1130".
+                    evt.Event = (evt.Event[0] == 'E' ? '1' : '3') + evt.Event.Substring(1); // Envio em formado DRALELIN pra central InterIP
+                    // The frame is '$', account, event code, 2-digit partition, 3-digit zone, one
+                    // counter character, then '0'. The counter character is '0' plus EventCounter mod
+                    // 16, so counter 26 gives 26 % 16 = 10, which is ':'.
+                    string str = (string.Format("${0}{1}{2:D2}{3:D3}{4}0", evt.Conta, evt.Event, evt.Particao, evt.Zona, (char)(0x30 + (evt.EventCounter % 16))));
+                    byte[] buf = Encoding.UTF8.GetBytes(str);
+                    // Assumes a 4-character account and a 4-character event code, so the frame is
+                    // exactly 16 bytes and index 15 is the trailing '0'. That byte is replaced by a
+                    // NUL terminator. With a shorter account or code, this index would fall outside
+                    // the buffer and throw.
+                    buf[15] = 0;
+                    eventCounter = evt.EventCounter;
 
-            // When an ack is still pending, the call returns without sending this event.
-            if (status == SemaphoreStatus.TIMEOUT) {
-                Utils.PrintDebug((((macAddr == null) ? evt.Uuid : (BitConverter.ToString(macAddr).Replace("-", ":"))) + " (GUID: " + ConnectionId + " on " + Central.GetOrigin() + ") -> " + evt.ToString()));
-                status = SemaphoreStatus.ONGOING;
-                // Only the first character changes: 'E' becomes '1' and anything else becomes '3'.
-                // For example, "E130" becomes "1130".
-                evt.Event = (evt.Event[0] == 'E' ? '1' : '3') + evt.Event.Substring(1); // Envio em formado DRALELIN pra central InterIP
-                // The frame is '$', account, event code, 2-digit partition, 3-digit zone, one
-                // counter character, then '0'. The counter character is '0' plus EventCounter mod
-                // 16, so counter 26 gives 26 % 16 = 10, which is ':'.
-                string str = (string.Format("${0}{1}{2:D2}{3:D3}{4}0", evt.Conta, evt.Event, evt.Particao, evt.Zona, (char)(0x30 + (evt.EventCounter % 16))));
-                byte[] buf = Encoding.UTF8.GetBytes(str);
-                // Assumes a 4-character account and a 4-character event code, so the frame is
-                // exactly 16 bytes and index 15 is the trailing '0'. That byte is replaced by a
-                // NUL terminator. With a shorter account or code, this index would fall outside
-                // the buffer and throw.
-                buf[15] = 0;
-                eventCounter = evt.EventCounter;
+                    // Counters at or below the last one the station acknowledged are not sent again.
+                    // The ack is replayed toward the panel instead, so a retransmitted event is not
+                    // duplicated at the station.
+                    if(eventCounter > dralelinLastEventCounter){
+                        connection.Send(buf);
+                    } else {
+                        Utils.PrintError("Reenvia o ACK para a central-módulo-IP - conta:" + evt.Conta + "  eventCounter: " + eventCounter + " - CodEv: "+evt.Event);
+                        DRALELINProcessEvento.webReceiver.SendEventAck(this.Central,eventCounter);
+                    }               
+                    LastSent = DateTime.Now;
 
-                // Counters at or below the last one the station acknowledged are not sent again.
-                // The ack is replayed toward the panel instead, so a retransmitted event is not
-                // duplicated at the station.
-                if(eventCounter > dralelinLastEventCounter){
-                    connection.Send(buf);
-                } else {
-                    Utils.PrintError("Reenvia o ACK para a central-módulo-IP - conta:" + evt.Conta + "  eventCounter: " + eventCounter + " - CodEv: "+evt.Event);
-                    DRALELINProcessEvento.webReceiver.SendEventAck(this.Central,eventCounter);
-                }               
-                LastSent = DateTime.Now;
-
-                SoftwareStatus.GetInstance().Monitoring.LastSentEvent = DateTime.Now;
+                    SoftwareStatus.GetInstance().Monitoring.LastSentEvent = DateTime.Now;
+                }
+            } finally {
+                semaphore.Release();
             }
-            semaphore.Release();
         }
 
         /// <summary>
