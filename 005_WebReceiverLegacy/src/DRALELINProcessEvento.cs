@@ -20,8 +20,8 @@ namespace WebReceiverLegacy
     public class DRALELINProcessEvento : IProcessConnection
     {
         /// <summary>
-        /// Static, so every instance shares one lock for adding to and removing from the connection
-        /// list.
+        /// Static, so every instance shares one lock for adding to, removing from and searching the
+        /// connection list.
         /// </summary>
         internal static readonly object connectionLock = new object();
         private readonly List<DRALELINConnection> connection;
@@ -73,7 +73,12 @@ namespace WebReceiverLegacy
                 // exception is caught below and only logged.
                 if (json.cmd == "get_model")
                 {
-                    foreach (var conn in connection.FindAll(x => x.Central.Uuid == json.device.ToString()))
+                    List<DRALELINConnection> conns;
+                    lock (connectionLock)
+                    {
+                        conns = connection.FindAll(x => x.Central.Uuid == json.device.ToString());
+                    }
+                    foreach (var conn in conns)
                     {
                         conn.ProcessCommand(json);
                         Utils.PrintDebug("Conexão Monitoramento-Central ID conn: " + json.device + " Origin: " + conn.Central.Origin);
@@ -81,7 +86,12 @@ namespace WebReceiverLegacy
                 }
                 else
                 {
-                    connection.Find(x => x.Central.Uuid == json.device.ToString()).ProcessCommand(json);
+                    DRALELINConnection conn;
+                    lock (connectionLock)
+                    {
+                        conn = connection.Find(x => x.Central.Uuid == json.device.ToString());
+                    }
+                    conn.ProcessCommand(json);
 
                 }
             }
@@ -96,7 +106,11 @@ namespace WebReceiverLegacy
             var s = Settings.GetInstance();
             // The connection whose Origin matches the event takes it; only the first such match is
             // handled.
-            List<DRALELINConnection> conns = connection.FindAll(conn => conn.Central.Uuid == evt.Uuid);
+            List<DRALELINConnection> conns;
+            lock (connectionLock)
+            {
+                conns = connection.FindAll(conn => conn.Central.Uuid == evt.Uuid);
+            }
             if (conns == null || conns.Count == 0) return;
 
             for (var i = 0; i < conns.Count; i++)
