@@ -288,12 +288,13 @@ namespace WebReceiverLegacy
 
                             // Hour to year occupy bytes 3-8. The year is stored as years since
                             // 2000.
-                            this.dralelinResponse[3] = ToBCD((byte)System.DateTime.Now.Hour);
-                            this.dralelinResponse[4] = ToBCD((byte)System.DateTime.Now.Minute);
-                            this.dralelinResponse[5] = ToBCD((byte)System.DateTime.Now.Second);
-                            this.dralelinResponse[6] = ToBCD((byte)System.DateTime.Now.Day);
-                            this.dralelinResponse[7] = ToBCD((byte)System.DateTime.Now.Month);
-                            this.dralelinResponse[8] = ToBCD((byte)(System.DateTime.Now.Year - 2000));
+                            var agora = System.DateTime.Now;
+                            this.dralelinResponse[3] = ToBCD((byte)agora.Hour);
+                            this.dralelinResponse[4] = ToBCD((byte)agora.Minute);
+                            this.dralelinResponse[5] = ToBCD((byte)agora.Second);
+                            this.dralelinResponse[6] = ToBCD((byte)agora.Day);
+                            this.dralelinResponse[7] = ToBCD((byte)agora.Month);
+                            this.dralelinResponse[8] = ToBCD((byte)(agora.Year - 2000));
                             int id_central = Lorrevio.Database.CentralController.GetIdCentral(this.dralelinConnection.Central.Uuid);
 
                             string conta = this.dralelinResponse[19].ToString("X2") + this.dralelinResponse[20].ToString("X2");

@@ -21,6 +21,8 @@ namespace WebReceiverLegacy
         public string MacAddr { get; set; }
 
         private readonly object _lock = new object();
+        // Guards the shared counter numConnectDRALELIN and the monitoring flag it drives.
+        private static readonly object counterLock = new object();
         private SimpleTcpClient client;
 
         private readonly Timer timer;
@@ -63,8 +65,9 @@ namespace WebReceiverLegacy
             }
             catch (Exception)
             {
-                // Any other failure rebuilds the client from the current server settings before
-                // the next retry.
+                // Any other failure disposes the client and rebuilds it from the current server
+                // settings before the next retry.
+                client?.Dispose();
                 client = null;
                 InitConnection();
                 timer.Enabled = true;
@@ -103,11 +106,14 @@ namespace WebReceiverLegacy
                 this.client = null;
                 // The counter is shared by every connection; the floor of zero keeps it from going
                 // negative. Monitoring is marked disconnected only when the last link closes.
-                if (Utils.numConnectDRALELIN > 0)
-                    Utils.numConnectDRALELIN--;
-                if (Utils.numConnectDRALELIN <= 0)
+                lock (counterLock)
                 {
-                    SoftwareStatus.GetInstance().Monitoring.IsConnected = false;
+                    if (Utils.numConnectDRALELIN > 0)
+                        Utils.numConnectDRALELIN--;
+                    if (Utils.numConnectDRALELIN <= 0)
+                    {
+                        SoftwareStatus.GetInstance().Monitoring.IsConnected = false;
+                    }
                 }
 
             }
@@ -144,9 +150,12 @@ namespace WebReceiverLegacy
                 Utils.PrintDebug("(WebReceiverLegacy-Connected()) Update apelido => " + Central.Apelido + " - MacAddr: " + Central.MacAddr);
                 CentralController.AddOrUpdate(Central, false);
             }
-            SoftwareStatus.GetInstance().Monitoring.IsConnected = true;
-            // Paired with the decrement in CloseConnection.
-            Utils.numConnectDRALELIN++;
+            lock (counterLock)
+            {
+                SoftwareStatus.GetInstance().Monitoring.IsConnected = true;
+                // Paired with the decrement in CloseConnection.
+                Utils.numConnectDRALELIN++;
+            }
             int ID = CentralController.GetIdCentral(Central.Uuid);
             string Conta = CentralController.GetContaPartCentral(ID, 1);
             Utils.PrintDebug(
