@@ -48,12 +48,24 @@ namespace WebReceiverLegacy.Tests
             Check(Panel.Connect("ws://127.0.0.1:" + devices), "panel login");
             Check(Station.WaitFrame("handshake", 0, 15000) != null, "handshake");
             LinkedAt = DateTime.UtcNow;
+            // the station's 0x2B read on its own, before a test's station command can share its read
+            while (!Output().Contains("has authenticated on Moni"))
+            {
+                Check(DateTime.UtcNow < LinkedAt.AddSeconds(15), "0x2B taken");
+                Thread.Sleep(100);
+            }
         }
 
         public void Note(string line)
         {
             lock (output)
                 output.AppendLine(line);
+        }
+
+        private string Output()
+        {
+            lock (output)
+                return output.ToString();
         }
 
         /// <summary>Fails with the service's and the stand-ins' output when cond is false.</summary>
