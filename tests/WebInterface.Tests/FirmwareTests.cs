@@ -126,6 +126,11 @@ namespace WebInterfaceTests
             typeof(WebInterface.Controllers.Status.StatusController).GetField("timeStampCheckFWVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0L);
             var fw = host.Call("GET", "api/status", null, host.Token).Json["fwCentrais"].Single(f => (string)f["modelo"] == "CHR-128");
             Assert.Equal(("CHR-128", 1, 2), ((string)fw["modelo"], (int)fw["atualizadas"], (int)fw["desatualizadas"]));
+
+            // The outdated online panels, from a catalogue that lists the model twice: each panel once.
+            File.WriteAllText(Path.Combine(dir, "fw_centrais.json"), "{'centrais':[{'modelo':'CHR-128','fwVersion':'2.0.5'},{'modelo':'CHR-128','fwVersion':'2.0.5'}]}");
+            var outdated = WebInterface.Controllers.CentralData.GeFwList(new List<CentralConnection>());
+            Assert.Equal(new[] { ia, ib }.OrderBy(i => i), outdated.Select(c => c.IdCentral).Where(i => i == ia || i == ib).OrderBy(i => i));
         }
     }
 }

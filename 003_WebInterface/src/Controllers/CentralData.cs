@@ -100,8 +100,8 @@ namespace WebInterface.Controllers
                 var fwInt = Utils.ConvertFwVersionToInt((string)fwCentrais["centrais"][i]["fwVersion"]);
                 var productId = Model.GetProductIdByModel(modelo);
                 // The comparison is strict, so a panel already on the configured version is left
-                // out. A model listed twice in the file adds the same panel twice.
-                List<CentralConnection> selected = temp.FindAll(c => c.Central.ProductID == productId && Utils.ConvertFwVersionToInt(c.Central.VersaoFW) < fwInt);
+                // out. A model listed twice in the file adds each panel once.
+                List<CentralConnection> selected = temp.FindAll(c => c.Central.ProductID == productId && Utils.ConvertFwVersionToInt(c.Central.VersaoFW) < fwInt && !listSelec.Contains(c));
                 listSelec.AddRange(selected);
             }
 
