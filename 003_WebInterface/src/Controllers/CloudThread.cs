@@ -28,7 +28,8 @@ namespace WebInterface.Controllers
             this.token = "";
             // Registered before the token command is sent, so SetToken can find this instance even
             // if the device answers quickly.
-            list.Add(this);
+            lock (list)
+                list.Add(this);
 
             lockCloud = new ManualResetEvent(false);
             lockCloud.Reset();            
@@ -60,8 +61,11 @@ namespace WebInterface.Controllers
                 SendReportToWebPage(cloudJoin);
             }
 
-            // Removed on both paths, so a later token for this unit is not routed here.
-            list.Remove(this);
+            // Removed on both paths, so a later token for this unit is not routed here and the
+            // event can be released.
+            lock (list)
+                list.Remove(this);
+            lockCloud.Dispose();
         }
 
         private void ProcessResponse(dynamic res)
@@ -128,14 +132,17 @@ namespace WebInterface.Controllers
             if (list == null)
                 return false;
 
-            for (int i = 0; i < CloudThread.list.Count; i++)
+            lock (list)
             {
-                // The first pending request for this unit gets the token. Returns false when none
-                // is waiting.
-                if (CloudThread.list[i].centralId == (int)json.disp_id)
+                for (int i = 0; i < CloudThread.list.Count; i++)
                 {
-                    list[i].UnlockThread((string)json.token);
-                    return true;
+                    // The first pending request for this unit gets the token. Returns false when none
+                    // is waiting.
+                    if (CloudThread.list[i].centralId == (int)json.disp_id)
+                    {
+                        list[i].UnlockThread((string)json.token);
+                        return true;
+                    }
                 }
             }
 

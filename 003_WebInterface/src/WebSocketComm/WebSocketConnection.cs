@@ -28,12 +28,14 @@ namespace WebInterface.WebSocketComm
 
         public void Add(WebSocketObject connection)
         {
-            wsList.Add(connection);
+            lock (wsList)
+                wsList.Add(connection);
         }
 
         public void Remove(WebSocketObject connection)
         {
-            wsList.Remove(connection);
+            lock (wsList)
+                wsList.Remove(connection);
         }
         public static WebSocketConnection GetInstance()
         {
@@ -93,30 +95,34 @@ namespace WebInterface.WebSocketComm
                 if (FilterToken(msg))
                     return;
 
-                wsList.ForEach(ws =>
+                // Connections open and close on other threads, so the list is locked while it is walked.
+                lock (wsList)
                 {
-
-                    // A connection bound to a device gets only messages whose disp_id matches that
-                    // device, and the event rule below does not apply to it.
-                    if (ws.FilterDeviceId > 0)
+                    wsList.ForEach(ws =>
                     {
-                        FilterDispId(ws, msg);
-                        return;
-                    }
+
+                        // A connection bound to a device gets only messages whose disp_id matches that
+                        // device, and the event rule below does not apply to it.
+                        if (ws.FilterDeviceId > 0)
+                        {
+                            FilterDispId(ws, msg);
+                            return;
+                        }
 
 
-                    // Event messages go only to connections with SendEvent set: browser
-                    // connections from Recv set it, API connections from APIRecv do not.
-                    if (msg.ContainsKey("cmd") && ((string)msg.cmd == "event")) // SIGLE API CMD CODE
-                    {
-                        if (ws.SendEvent)
+                        // Event messages go only to connections with SendEvent set: browser
+                        // connections from Recv set it, API connections from APIRecv do not.
+                        if (msg.ContainsKey("cmd") && ((string)msg.cmd == "event")) // SIGLE API CMD CODE
+                        {
+                            if (ws.SendEvent)
+                                SendToSocket(ws.WebSocket, msg);
+                        }
+                        else
+                        {
                             SendToSocket(ws.WebSocket, msg);
-                    }
-                    else
-                    {
-                        SendToSocket(ws.WebSocket, msg);
-                    }
-                });
+                        }
+                    });
+                }
 
                 
             }
@@ -142,7 +148,8 @@ namespace WebInterface.WebSocketComm
             
                 if (isBurst)
                 {
-                    wsList.ForEach(c => WebSocketConnection.SendToSocket(c.WebSocket, msg));
+                    lock (wsList)
+                        wsList.ForEach(c => WebSocketConnection.SendToSocket(c.WebSocket, msg));
                 }
                 else
                 {
@@ -188,7 +195,8 @@ namespace WebInterface.WebSocketComm
             };
             // The connection is registered before the first receive, so broadcasts can reach it at
             // once; the finally block unregisters it on close or error.
-            wsList.Add(conn);
+            lock (wsList)
+                wsList.Add(conn);
             try
             {
                 Utils.PrintDebug(name + " has logged in 1");
@@ -211,7 +219,8 @@ namespace WebInterface.WebSocketComm
             }
             finally
             {
-                wsList.Remove(conn);
+                lock (wsList)
+                    wsList.Remove(conn);
                 Utils.PrintDebug("Remove Websocket - Recv");
             }
         }
@@ -226,7 +235,8 @@ namespace WebInterface.WebSocketComm
                 SendEvent = false,
                 ConnectionId = Guid.NewGuid(),
             };
-            wsList.Add(conn);
+            lock (wsList)
+                wsList.Add(conn);
             try
             {
                 Utils.PrintDebug("Monitoring API has logged in 2");
@@ -246,7 +256,8 @@ namespace WebInterface.WebSocketComm
             }
             finally
             {
-                wsList.Remove(conn);
+                lock (wsList)
+                    wsList.Remove(conn);
                 Utils.PrintDebug("Remove Websocket - APIRecv");
             }
         }

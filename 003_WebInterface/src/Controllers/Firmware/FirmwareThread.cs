@@ -34,8 +34,12 @@ namespace WebInterface.Controllers.Firmware
             // Derived bank count: a 10000-byte file gives ceil(10000/4096)=3, doubled to 6. It is
             // sent only with the first packet.
             packets = (int)(2*Math.Ceiling(file.Length/4096.0));
+            // The wait event exists before the upload is registered, so an Ack(centralId) that
+            // reaches it early finds the event.
+            lockUpdate  = new System.Threading.ManualResetEvent(false);
             // Registered before the thread starts so Ack(centralId) can reach it.
-            list.Add(this);
+            lock (list)
+                list.Add(this);
             System.Threading.Thread t = new System.Threading.Thread(Run);
             t.Start();
 
@@ -56,7 +60,6 @@ namespace WebInterface.Controllers.Firmware
 
         public void Run()
         {
-            lockUpdate  = new System.Threading.ManualResetEvent(false);
             dynamic msg = new JObject();
             while (remaining > 0)
             {
@@ -92,8 +95,10 @@ namespace WebInterface.Controllers.Firmware
                 SendReportToWebPage(msg);
                 SendCommit();
             }
-            // Removed on success and on timeout alike.
-            list.Remove(this);
+            // Removed on success and on timeout alike; no Ack reaches the event after that.
+            lock (list)
+                list.Remove(this);
+            lockUpdate.Dispose();
         }
 
         public void Ack()
@@ -116,11 +121,14 @@ namespace WebInterface.Controllers.Firmware
             {
                 return;
             }
-            for(int i = 0;i < list.Count;i++)
+            lock (list)
             {
-                if(list[i].centralId == centralId)
+                for(int i = 0;i < list.Count;i++)
                 {
-                    list[i].Ack();
+                    if(list[i].centralId == centralId)
+                    {
+                        list[i].Ack();
+                    }
                 }
             }
         }

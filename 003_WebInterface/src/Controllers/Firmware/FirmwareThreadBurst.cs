@@ -67,7 +67,10 @@ namespace WebInterface.Controllers.Firmware
             // packets, 2.44 banks of 32, rounded up to 3, doubled to 6.
             this.packets = (int)(2 * Math.Ceiling(file.Length / (double)FW_PACKET_SIZE / 32));
 
-            list.Add(this);
+            // The wait event exists before the upload is listed, so an early Ack finds it.
+            lockUpdate = new System.Threading.ManualResetEvent(false);
+            lock (list)
+                list.Add(this);
 
             System.Threading.Thread thread = new System.Threading.Thread(Run);
             thread.Start();
@@ -101,7 +104,6 @@ namespace WebInterface.Controllers.Firmware
 
         public void Run()
         {
-            lockUpdate = new System.Threading.ManualResetEvent(false);
             dynamic current = new JObject();
 
             while (remaining > 0)
@@ -149,8 +151,10 @@ namespace WebInterface.Controllers.Firmware
             }
 
             // Removed whether or not the upload finished, so later acknowledgements for this
-            // central are no longer delivered here.
-            list.Remove(this);
+            // central are no longer delivered here and the event can be released.
+            lock (list)
+                list.Remove(this);
+            lockUpdate.Dispose();
         }
 
         public void Ack()
@@ -174,11 +178,14 @@ namespace WebInterface.Controllers.Firmware
                 return;
             }
 
-            for (int i = 0; i < list.Count; i++)
+            lock (list)
             {
-                if (list[i].centralId == centralId)
+                for (int i = 0; i < list.Count; i++)
                 {
-                    list[i].Ack();
+                    if (list[i].centralId == centralId)
+                    {
+                        list[i].Ack();
+                    }
                 }
             }
         }
