@@ -31,7 +31,7 @@ namespace WebInterface.Controllers
                     string message = $"{(count > 0 ? count.ToString() : "Nenhum")} evento{plural} removido{plural}";
                     return Ok(new { success = message });
                 }
-                catch
+                catch (Exception e) when (!(e is InternalException))
                 {
                     throw new InternalException("Data inválida");
                 }

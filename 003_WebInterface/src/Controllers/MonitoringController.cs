@@ -134,7 +134,7 @@ namespace WebInterface.Controllers
                     backupPort = (ushort?)((dynamic)json).backupPort ?? 0;
                     keepAlive = (string)((dynamic)json).keepAlive;
                 }
-                catch (FormatException)
+                catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
                     throw new InternalException("JSON inválido");
                 }

@@ -59,7 +59,7 @@ namespace WebInterface.Controllers
                     httpPort = (ushort)json.httpPort;
                     httpsEnabled = (bool)json.httpsEnabled;
                 }
-                catch (FormatException)
+                catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
                     throw new InternalException("JSON inválido");
                 }
@@ -79,7 +79,7 @@ namespace WebInterface.Controllers
                         httpsRedirection = (bool)json.httpsRedirection;
                         httpsPort = (ushort)json.httpsPort;
                     }
-                    catch (FormatException)
+                    catch (Exception e) when (e is FormatException || e is OverflowException)
                     {
                         throw new InternalException("JSON inválido");
                     }

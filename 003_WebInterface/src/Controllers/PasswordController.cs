@@ -31,7 +31,7 @@ namespace WebInterface.Controllers {
                 }
 
                 uint number;
-                if (!uint.TryParse(newPassword, out number)) {
+                if (!uint.TryParse(newPassword, System.Globalization.NumberStyles.None, null, out number)) {
                     throw new InternalException("A senha deve conter apenas números");
                 }
 

@@ -61,7 +61,7 @@ namespace WebInterface.Controllers {
                     iniciaWindows = (bool)json.inicializaWebxWin;
                     decarta412 = (bool)json.descartaEvt412Paradox;
                     decarta354 = (bool)json.descartaEvt354Paradox;
-                } catch (FormatException) {
+                } catch (Exception) {
                     throw new InternalException("JSON inválido");
                 }
 

@@ -77,8 +77,9 @@ namespace WebInterface.Controllers.Firmware
                     {
                         int idCen = (int) json.atuFwIdCen[i];
                         PidCen[i] = idCen;
-                        CentralConnection central = centralList.First(c => c.IdCentral == idCen);
-                        pidd[i] = (int)central.Central.ProductID;
+                        // A panel no longer registered matches no model (-1) and is skipped.
+                        CentralConnection central = centralList.FirstOrDefault(c => c.IdCentral == idCen);
+                        pidd[i] = central == null ? -1 : (int)central.Central.ProductID;
                     }
                 }
 
@@ -172,8 +173,8 @@ namespace WebInterface.Controllers.Firmware
                 }
                 var centralList = new List<CentralConnection>();
                 CentralController.GetList(centralList);
-                var centralConn = centralList.First(c => c.IdCentral == centralId);
-                central = Central.GetCentralByOrigin(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.CLIENT_1);
+                var centralConn = centralList.FirstOrDefault(c => c.IdCentral == centralId);
+                central = centralConn == null ? null : Central.GetCentralByOrigin(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.CLIENT_1);
                 if (central == null)
                 {
                     throw new InternalException($"Central inválida");
