@@ -43,8 +43,8 @@ namespace WebInterface.Controllers.Firmware
             numberOfThreads = Process.GetCurrentProcess().Threads.Count;
 
             // Wait while the process has more than 10 threads above numOfTreadsIni, or more than
-            // 900 in total. On timeout the constructor returns before the upload is listed or
-            // started.
+            // 900 in total. On timeout the constructor reports fw_update_error to the page and
+            // returns before the upload is listed or started.
             while (numberOfThreads > numOfTreadsIni + NUM_THREADS_SIMULTANEAS || numberOfThreads > NUM_MAX_THREADS)
             {
                 System.Threading.Thread.Sleep(numThreadAtu * 10000);
@@ -53,6 +53,10 @@ namespace WebInterface.Controllers.Firmware
 
                 if (Convert.ToInt64(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalMinutes) > dataInicioFim)
                 {
+                    dynamic errorMsg = new JObject();
+                    errorMsg.cmd = "fw_update_error";
+                    errorMsg.disp_id = centralId;
+                    SendReportToWebPageListIni(ws, errorMsg);
                     return;
                 }
             }
