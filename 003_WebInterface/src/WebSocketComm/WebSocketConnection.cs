@@ -183,8 +183,8 @@ namespace WebInterface.WebSocketComm
 
         public async Task Recv(HttpContext context, string privilege, string name)
         {
-            // With a 4 KB buffer, a message longer than 4096 bytes arrives over several receives,
-            // and each part is processed on its own with its own Count.
+            // With a 4 KB buffer, a message longer than 4096 bytes arrives over several receives;
+            // its parts are gathered (the buffer doubles when full) and processed once, at its end.
             var buffer = new byte[1024 * 4];
             var conn = new WebSocketObject
             {
@@ -203,10 +203,16 @@ namespace WebInterface.WebSocketComm
                 WebSocketReceiveResult result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
                 // The loop ends only when the client sends a close frame, which is then answered
                 // with the same status and description.
+                int count = 0;
                 while (!result.CloseStatus.HasValue)
                 {
-                    WebSocketProcess.ProcessRequest(conn, buffer, result.Count);
-                    result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                    count += result.Count;
+                    if (result.EndOfMessage)
+                        WebSocketProcess.ProcessRequest(conn, buffer, count);
+                    count = result.EndOfMessage ? 0 : count;
+                    if (count == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+                    result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), System.Threading.CancellationToken.None);
                 }
                 Utils.PrintDebug(name + " has logged out 1");
                 await conn.WebSocket.CloseAsync(result.CloseStatus.Value, result.CloseStatusDescription, System.Threading.CancellationToken.None);
@@ -241,18 +247,25 @@ namespace WebInterface.WebSocketComm
             {
                 Utils.PrintDebug("Monitoring API has logged in 2");
                 WebSocketReceiveResult result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                int count = 0;
                 while (!result.CloseStatus.HasValue)
                 {
-                    WebSocketProcess.ProcessRequest(conn, buffer, result.Count);
-                    result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                    count += result.Count;
+                    if (result.EndOfMessage)
+                        WebSocketProcess.ProcessRequest(conn, buffer, count);
+                    count = result.EndOfMessage ? 0 : count;
+                    if (count == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+                    result = await conn.WebSocket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), System.Threading.CancellationToken.None);
                 }
                 Utils.PrintDebug("Monitoring API has logged out 2");
                 await conn.WebSocket.CloseAsync(result.CloseStatus.Value, result.CloseStatusDescription, System.Threading.CancellationToken.None);
 
             }
-            catch
+            catch (Exception e)
             {
-
+                Utils.PrintError(e.Message);
+                Utils.PrintError(e.StackTrace);
             }
             finally
             {
