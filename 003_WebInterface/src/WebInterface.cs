@@ -130,8 +130,8 @@ namespace WebInterface
                 .Build();
 
             // RunAsync is not awaited, so RunServer returns at once and the host runs until the
-            // token is cancelled.
-            host.RunAsync(token);
+            // token is cancelled; a failure to start (a port in use) is logged when it happens.
+            host.RunAsync(token).ContinueWith(t => SomethingWentWrong(t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public static void SomethingWentWrong(string error)
