@@ -162,9 +162,13 @@ namespace WebInterfaceTests
         public void J21_ConfigGets_EachAreaDecoded()
         {
             using var p = Painel("1F0B0C0D0E0F101112131415");
+            // Zone 4 (a 915 MHz magnetic sensor) answers with the shortest reply: 31 bytes, the name last.
+            var zona = p.Replies[(0x80, 0)];
+            p.Replies[(0x80, 0)] = req => (0, zona(req).Value.payload.Take(req[0] == 3 ? 24 : 99).ToArray());
             (string req, string campo, JToken valor)[] casos =
             {
                 ("{'cmd':'config_zona_get','zona':2}", "nome", "Zona 2"),
+                ("{'cmd':'config_zona_get','zona':4}", "nome", "Zona 4"),
                 ("{'cmd':'config_part_get','particao':1}", "delaySaida", 45),
                 ("{'cmd':'config_user_get','user':1}", "privilege", "mestre"),
                 ("{'cmd':'config_user_get','user':2}", "user", 2),

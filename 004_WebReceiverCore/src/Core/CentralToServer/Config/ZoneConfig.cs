@@ -57,7 +57,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             }
             // Trailing NUL padding is stripped from the fixed 16-byte name.
             cfg.nome = Encoding.ASCII.GetString(data, 15, 16).Trim('\0');
-            if (data.Length > 30 && ((string)cfg.tipoSensor == "mag915" || ((string)cfg.tipoSensor).Contains("pir915")))
+            if (data.Length > 31 && ((string)cfg.tipoSensor == "mag915" || ((string)cfg.tipoSensor).Contains("pir915")))
             {
                 // Read as signed, so 0xF6 gives -10.
                 cfg.snr = Convert.ToInt32((sbyte)data[31]);
