@@ -206,13 +206,18 @@ namespace WebInterfaceTests
             Assert.Equal(new byte[] { 0xFF, 1, (byte)'A' }, user.Skip(nome - 2).Take(3));
             var bind = Cmd(p, "{'cmd':'config_user_bind','user':2}", "config_user_bind");
             Assert.Equal(("ok", 2), ((string)bind["result"], (int)bind["user"]));
+            Cmd(p, "{'cmd':'config_user_set','user':2,'userPassword':'12345'}", "wrong_cmd");
 
-            Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.test'}", "config_time_set_ntp");
-            Assert.Equal("a.ntp.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
+            Cmd(p, "{'cmd':'config_time_set_ntp','ntp':'a.ntp.servidor.test'}", "config_time_set_ntp");
+            Assert.Equal("a.ntp.servidor.test", (string)Cmd(p, "{'cmd':'config_time_get_ntp'}", "config_time_get_ntp")["url"]);
 
             var mon = Cmd(p, "{'cmd':'config_monitoring_set','monitM1Url':'10.0.0.9'}", "config_monitoring_set", 6000);
             Assert.Equal(("ok", Id(p)), ((string)mon["result"], (int)mon["disp_id"]));
             Assert.Equal("10.0.0.9", (string)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitM1Url"]);
+            // Model 0 below firmware 1024 ends its read at 25 with the cellular values it read.
+            Central.GetCentral(p.Uuid)[0].VersaoFW = "0.3.0";
+            Cmd(p, "{'cmd':'config_monitoring_set','monitGPRS_APN':'apn.test'}", "config_monitoring_set", 6000);
+            Assert.Equal("apn.test", (string)Cmd(p, "{'cmd':'config_monitoring_get'}", "config_monitoring_get")["monitGPRS_APN"]);
         }
 
         [Fact]

@@ -236,18 +236,13 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                 {
                     MonitoringConfig.Param.monitGPRS_PIN = "";
                     // Any model other than 0, and model 0 from 1024 on, continues to 27. Model 0
-                    // below 1024 ends its chain at this reply, and these fields are reported
-                    // cleared.
+                    // below 1024 ends its chain at this reply, keeping the cellular fields just
+                    // read; the modes of 27 and 29 are reported cleared.
                     if ((central.ProductID == 0 && Utils.ConvertFwVersionToInt(central.VersaoFW) >= 1024) ||
                         central.ProductID != 0)
                         sendCmdMonitoring(central, 27);
                     else
                     {
-                        MonitoringConfig.Param.monitHabGprs = false;
-                        MonitoringConfig.Param.monitGPRS_APN = "";
-                        MonitoringConfig.Param.monitGPRS_Login = "";
-                        MonitoringConfig.Param.monitGPRS_Pwd = "";
-                        MonitoringConfig.Param.monitGPRS_PIN = "";
                         MonitoringConfig.Param.monitM1DRALELINMode = false;
                         MonitoringConfig.Param.monitM2DRALELINMode = false;
                     }
@@ -273,17 +268,12 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                 }
 
                 // This is the same continuation as after reply 25: either the 27/29 reads follow,
-                // or the chain ends with these fields cleared.
+                // or the chain ends with the modes of 27 and 29 cleared.
                 if ((central.ProductID == 0 && Utils.ConvertFwVersionToInt(central.VersaoFW) >= 1024) ||
                     central.ProductID != 0)
                     sendCmdMonitoring(central, 27);
                 else
                 {
-                    MonitoringConfig.Param.monitHabGprs = false;
-                    MonitoringConfig.Param.monitGPRS_APN = "";
-                    MonitoringConfig.Param.monitGPRS_Login = "";
-                    MonitoringConfig.Param.monitGPRS_Pwd = "";
-                    MonitoringConfig.Param.monitGPRS_PIN = "";
                     MonitoringConfig.Param.monitM1DRALELINMode = false;
                     MonitoringConfig.Param.monitM2DRALELINMode = false;
                 }

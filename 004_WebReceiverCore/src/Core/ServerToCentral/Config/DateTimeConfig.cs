@@ -71,15 +71,15 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                // The layout is 3 password bytes, then the server name in bytes 3 to 18. Unused
+                // The layout is 3 password bytes, then the server name in bytes 3 to 35. Unused
                 // bytes stay zero, so a short name arrives zero-padded.
                 byte[] payload = new byte[36];
                 byte[] password = Utils.HexToByteArray((string)json.password);
                 Array.Copy(password, 0, payload, 0, password.Length);
 
                 byte[] url_bytes = Encoding.ASCII.GetBytes((string)json.ntp);
-                // Names longer than 16 ASCII bytes are cut to their first 16.
-                Array.Copy(url_bytes, 0, payload, 3, (url_bytes.Length > 16 ? 16 : url_bytes.Length));
+                // Names longer than the 33 bytes after the password are cut to their first 33.
+                Array.Copy(url_bytes, 0, payload, 3, (url_bytes.Length > 33 ? 33 : url_bytes.Length));
 
                 byte[] command = CoreUtils.CmdCabecalhoLorrevio(134, 3, payload.Length, central);
                 Array.Copy(payload, 0, command, 7, payload.Length);

@@ -118,9 +118,8 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     {
                         userPassword += "FF";
                     }
-                    // Any other length ends the method without sending anything and without an
-                    // error.
-                    if (userPassword.Length != 6) return;
+                    // Any other length sends nothing and is refused like a bad command.
+                    if (userPassword.Length != 6) throw new InvalidCommandException("userPassword: " + userPassword.Length + " digits");
                     var nPassword = Utils.HexToByteArray(userPassword);
                     util.SetArray(nPassword, 0, pos, nPassword.Length);
                     pos += SIZE_PASSWORD;
