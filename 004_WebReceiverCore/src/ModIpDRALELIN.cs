@@ -51,7 +51,7 @@ namespace WebReceiverCore
                     // Each account takes two bytes, low byte first. It is printed as four hex
                     // digits, high byte first, so 0x34, 0x12 gives "1234". No more than
                     // DRALELINNumParticoes accounts are listed.
-                    for (int i = 31; i < data.Length; i += 2)
+                    for (int i = 31; i + 1 < data.Length; i += 2)
                     {
                         if (particao > central.DRALELINNumParticoes)
                             break;

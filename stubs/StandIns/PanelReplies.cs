@@ -193,9 +193,12 @@ namespace StandIns
         }
 
         // Frame DRALELIN [tamanho, tipo, dados..., soma]: 0xCA info, 0xC2 partições, 0xC4/0xC5 zonas
-        // abertas/disparadas [nº de bytes, máscaras], 0xC6 PGMs; comandos 0xC1/0xC3/0xC7 -> 0xC0 resultado 190
+        // abertas/disparadas [nº de bytes, máscaras], 0xC6 PGMs; comandos 0xC1/0xC3/0xC7 -> 0xC0 resultado 190;
+        // um frame cuja soma não confere fica sem resposta
         private byte[] Dralelin(byte[] req)
         {
+            if (req[req[0]] != (byte)req.Take(req[0]).Sum(b => b))
+                return null;
             byte[] dados;
             byte tipo = req[1];
             int Mascara(Func<int, bool> bit, int de) => Enumerable.Range(de, 8).Where(bit).Sum(i => 1 << (i - de));

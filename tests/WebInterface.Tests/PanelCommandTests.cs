@@ -280,13 +280,18 @@ namespace WebInterfaceTests
         public void J22_DralelinModule_PartitionsArmZones()
         {
             using var p = Painel("220B0C0D0E0F101112131415", 3, 2);
-            Assert.EndsWith("(DRALELIN)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);
+            var modelo = p.Replies[(0, 2)];
+            p.Replies[(0, 2)] = req => (2, modelo(req).Value.payload.Append((byte)0).ToArray()); // a reply of even length
+            var model = Cmd(p, "{'cmd':'get_model'}", "get_model");
+            Assert.EndsWith("(DRALELIN)", (string)model["model"]);
+            Assert.Equal("1234", (string)model["contas"][0]["conta"]);
             Assert.Equal(new[] { "armada", "desarmada" }, Status(Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes", 6000)));
             var arme = Cmd(p, "{'cmd':'arma_particao','id':2}", "update_partition", 6000);
             Assert.Equal((2, "armada"), ((int)arme["part"], (string)arme["status"]));
             p.ZonasAbertas[2] = true;
             var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas", 6000);
             Assert.Equal(new[] { "aberta", "fechada", "aberta", "fechada" }, Status(zonas));
+            Assert.DoesNotContain(zonas["result"], z => (bool)z["disparada"]);
         }
 
         [Fact]

@@ -75,8 +75,9 @@ namespace WebReceiverCore.ServerToCentral
                 // counts the header, command, three password bytes and parameters, but not the
                 // checksum. With both parameters it is 7, with one it is 6, and with none it is 5.
                 msg[0] = (byte)msg.Count;
+                // The checksum is not in the list yet, so every byte so far is summed.
                 int checksum = 0;
-                for (int i = 0; i < msg.Count - 1; ++i)
+                for (int i = 0; i < msg.Count; ++i)
                 {
                     checksum += msg[i];
                 }

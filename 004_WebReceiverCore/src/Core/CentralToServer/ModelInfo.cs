@@ -181,7 +181,7 @@ namespace WebReceiverCore.Core.CentralToServer
                     {
                         // Accounts for this model family start at byte 33. At most two are taken,
                         // and zero accounts are kept.
-                        for (int i = 33; i < data.Length; i += 2)
+                        for (int i = 33; i + 1 < data.Length; i += 2)
                         {
                             if (iAccount > 2) break;
 
@@ -204,7 +204,7 @@ namespace WebReceiverCore.Core.CentralToServer
                         // The counters are reset and the raw reply is stored on the central. Up to
                         // four non-zero accounts are taken, as in the panel-only reply.
                         central.DRALELINRespGetInfo = data;
-                        for (int i = 31; i < data.Length; i += 2)
+                        for (int i = 31; i + 1 < data.Length; i += 2)
                         {
                             if (iAccount > 4) break;
 
@@ -221,7 +221,7 @@ namespace WebReceiverCore.Core.CentralToServer
                     }
                     else
                     {
-                        for (int i = 31; i < data.Length; i += 2)
+                        for (int i = 31; i + 1 < data.Length; i += 2)
                         {
                             // Other models take every byte pair to the end of the reply. Only the
                             // model name tested here is capped at two accounts.
