@@ -180,6 +180,7 @@ namespace WebReceiverCore
                     GetPartition(data, ref response);
                     break;
                 case 6: // Armar/Desarmar partições
+                    ArmDisarmPartition(ref response);
                     break;
                 default:
                     if ((data[1] >= 2) && (data[1] <= 5) || data[1] == 7)
