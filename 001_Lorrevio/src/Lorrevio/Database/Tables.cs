@@ -47,8 +47,11 @@ namespace Lorrevio.Database
                         ALTER TABLE Central RENAME TO Central_tmp;
                         CREATE TABLE Central(" + TABLE_CENTRAL + ");";
                             command.ExecuteNonQuery();
-                            command.CommandText = " INSERT INTO Central(idCentral, idProduto, uidCentral, apelido, versaoHard, versaoFirm)" +
-                            @" SELECT idCentral, idProduto, uidCentral, apelido, versaoHard, versaoFirm FROM Central_tmp;";
+                            // copia todas as colunas que a tabela antiga já tem
+                            command.CommandText = "SELECT group_concat(name) FROM pragma_table_info('Central_tmp') WHERE name IN (SELECT name FROM pragma_table_info('Central'))";
+                            var colunas = (string)command.ExecuteScalar();
+                            command.CommandText = " INSERT INTO Central(" + colunas + ")" +
+                            @" SELECT " + colunas + " FROM Central_tmp;";
                             command.ExecuteNonQuery();
                             command.CommandText = @"DROP TABLE Central_tmp;";
                             command.ExecuteNonQuery();
