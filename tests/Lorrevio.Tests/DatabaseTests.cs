@@ -116,7 +116,12 @@ namespace Lorrevio.Tests
             var id = Register("del-uuid-1");
             var evt = Save("del-uuid-1", 5);
 
-            Assert.Equal(0, EventController.DeleteEventsBefore(DateTime.Now.AddDays(-30)));
+            // events saved while purges that find nothing old run are kept
+            var saver = new System.Threading.Thread(() => { for (var i = 10; i < 110; i++) Save("del-uuid-1", i); });
+            saver.Start();
+            while (saver.IsAlive)
+                Assert.Equal(0, EventController.DeleteEventsBefore(DateTime.Now.AddDays(-30)));
+            Assert.Equal(101, EventController.GetEventsFromCentral(id).Count);
             var cut = DateTime.Now.AddDays(2);
             Assert.True(EventController.DeleteEventsBefore(cut) >= 1);
             Assert.Empty(EventController.GetEventsFromCentral(id));

@@ -301,17 +301,18 @@ namespace Lorrevio.Database
         /// </summary>
         public static int DeleteEventsBefore(DateTime date)
         {
-            using (var trans = DatabaseAccess.GetInstance().GetConnection().BeginTransaction())
+            // The transaction begins under the lock, so an event saved meanwhile is not inside it.
+            lock (eventLock)
             {
-                try
+                using (var trans = DatabaseAccess.GetInstance().GetConnection().BeginTransaction())
                 {
-                    var tempFolder = System.IO.Path.GetTempPath();
-                    // The report goes to a temp file first and is added to the backup folder
-                    // only after the delete has run.
-                    var file = tempFolder + System.Guid.NewGuid().ToString() + ".log";
-
-                    lock (eventLock)
+                    try
                     {
+                        var tempFolder = System.IO.Path.GetTempPath();
+                        // The report goes to a temp file first and is added to the backup folder
+                        // only after the delete has run.
+                        var file = tempFolder + System.Guid.NewGuid().ToString() + ".log";
+
                         var events = GetEventsBeforeDate(date);
 
                         if (events.Count == 0)
@@ -349,14 +350,14 @@ namespace Lorrevio.Database
                             return affected;
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    Utils.PrintError(e.Message);
-                }
+                    catch (Exception e)
+                    {
+                        Utils.PrintError(e.Message);
+                    }
 
-                trans?.Rollback();
-                return -1;
+                    trans?.Rollback();
+                    return -1;
+                }
             }
         }
 
