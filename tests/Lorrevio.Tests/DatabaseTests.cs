@@ -149,11 +149,12 @@ namespace Lorrevio.Tests
             Assert.Equal("0042", CentralController.GetContaPartCentral(id, 2));
             Assert.Equal("0000", CentralController.GetContaPartCentral(id, 5));
 
-            // accounts seen in events, one per panel and partition
+            // accounts seen in events: the latest event of each panel and partition gives its account
             Save("acc-uuid-1", 1, 1, "1111");
+            Save("acc-uuid-1", 2, 1, "2222");
             var seen = new System.Collections.Generic.List<ContaCentral>();
             Assert.True(CentralController.GetContas(seen));
-            Assert.Equal("1111", seen.Single(c => c.IdCentral == id && c.Particao == 1).Conta);
+            Assert.Equal("2222", seen.Single(c => c.IdCentral == id && c.Particao == 1).Conta);
         }
 
         [Fact]

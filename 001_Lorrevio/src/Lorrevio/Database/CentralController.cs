@@ -313,7 +313,7 @@ namespace Lorrevio.Database
             {
                 using (SQLiteCommand command = DatabaseAccess.GetInstance().GetConnection().CreateCommand())
                 {
-                    command.CommandText = "SELECT idCentral, conta, particao, estampa " +
+                    command.CommandText = "SELECT idCentral, conta, particao, estampa, MAX(idEvento) " +
                     "FROM (Select * FROM EventosCentral order by idEvento desc) " +
 
                     "WHERE codEvento != 'R890' AND " +

@@ -181,7 +181,7 @@ namespace Lorrevio.Database
             {
                 using (var eventCounter = DatabaseAccess.GetInstance().GetConnection().CreateCommand())
                 {
-                    eventCounter.CommandText = "SELECT counter FROM EventosCentral WHERE idCentral = @idCentral AND counter =  @evtcounter;";
+                    eventCounter.CommandText = "SELECT COUNT(*) FROM EventosCentral WHERE idCentral = @idCentral AND counter =  @evtcounter;";
                     eventCounter.Parameters.AddWithValue("@idCentral", idCentral);
                     eventCounter.Parameters.AddWithValue("@evtcounter", evtCounter);
 
