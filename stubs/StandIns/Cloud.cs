@@ -4,6 +4,7 @@
 //   POST .../web/central/create   {pin} + "Authorization: Bearer <idToken>" -> 200 {result}, else 401 {erro}
 //   GET  /fw/<MODEL>_v1r0p33.zip  a zip holding <MODEL>_v1r0p33.rad
 //   GET  any other path           a product page whose .zip link names the model found in the path
+//   GET  a path holding a string of Missing: 404 (a product page or a zip that fails)
 // `StandIns cloud <port> [email password] [seconds]`
 using System;
 using System.Collections.Generic;
@@ -29,6 +30,9 @@ namespace StandIns
         private readonly List<string> pins = new List<string>();
 
         public Action<string> Log = s => { };
+
+        /// <summary>Parts of paths answered with 404, e.g. "/produtos/chr-128" or "/fw/CWR-128_".</summary>
+        public readonly List<string> Missing = new List<string>();
 
         public CloudStandIn(int port, string email, string password)
         {
@@ -127,6 +131,10 @@ namespace StandIns
                 }
                 lock (pins) pins.Add(pin);
                 Send(ctx, 200, new JObject { ["result"] = "ok" });
+            }
+            else if (ctx.Request.HttpMethod == "GET" && Missing.Exists(path.Contains))
+            {
+                ctx.Response.StatusCode = 404;
             }
             else if (ctx.Request.HttpMethod == "GET" && path.StartsWith("/fw/") && path.EndsWith(".zip"))
             {

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.ComponentModel;
 using System.IO.Compression;
+using System.Threading;
 
 namespace Lorrevio.Database
 {
@@ -534,8 +535,11 @@ namespace Lorrevio.Database
         //-------------------------- outros -------------------------------
         private static WebClient webClient = new WebClient();
         private static int contLinkComplet = 0, contLinkEsperado = Utils.linkCentraisSite.Length;
+        private static readonly object fwLock = new object();
         public static void GetVersionFWCentrais() //retorna a versão do firmware das centrais
         {
+            // Os downloads concluídos só são contados depois que todos foram iniciados
+            Monitor.Enter(fwLock);
             try
             {
                 /* Cria pasta onde será salvo o json das versões dos firmwares das centrais */
@@ -574,7 +578,7 @@ namespace Lorrevio.Database
                         }
                         else continue; //Equip desconhecido
 
-                        string html = webClient.DownloadString(global::Lorrevio.Cloud.Connection.Url(Utils.linkCentraisSite[i]));
+                        string html = new WebClient().DownloadString(global::Lorrevio.Cloud.Connection.Url(Utils.linkCentraisSite[i]));
                         linkZip[i] = Utils.GetSubstringBetweenTwoStringBySubstring(html, httpsLinkLorrevio, ".zip");
                         arqRad[i] = linkZip[i].Substring(linkZip[i].LastIndexOf('/') + 1).Replace(".zip", ".rad");
                         int pIni = linkZip[i].IndexOf("_v") + 1;
@@ -638,6 +642,8 @@ namespace Lorrevio.Database
 
                             if (foundIndex == -1)
                             {
+                                if (linkZip[i] == null)
+                                    continue;
                                 contLinkEsperado = contLinkEsperado + 1;
 
                                 // Deleta o arquivo .rad se já existir
@@ -655,7 +661,7 @@ namespace Lorrevio.Database
                                 webClient = new WebClient();
 
                                 webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
-                                webClient.DownloadFileAsync(uri, dest);
+                                webClient.DownloadFileAsync(uri, dest, dest);
                                 Console.WriteLine("Download : " + link + " - Dest: " + dest);
                             }
                             else if (fwVersion[i] != (string)centraisfw["centrais"][foundIndex]["fwVersion"])
@@ -685,15 +691,16 @@ namespace Lorrevio.Database
                                     webClient = new WebClient();
 
                                     webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
-                                    webClient.DownloadFileAsync(uri, dest);
+                                    webClient.DownloadFileAsync(uri, dest, dest);
                                     Console.WriteLine("Download : " + link + " - Dest: " + dest);
                                 }
                                 else
                                 {
                                     // Atualiza as informções no json novo pelas do json antigo
-                                    array[i]["fwVersion"] = (string)centraisfw["centrais"][foundIndex]["fwVersion"];
-                                    array[i]["linkRad"] = (string)centraisfw["centrais"][foundIndex]["linkRad"];
-                                    array[i]["arqRad"] = (string)centraisfw["centrais"][foundIndex]["arqRad"];
+                                    var entrada = ((JArray)array).First(c => (string)c["modelo"] == modelos[i]);
+                                    entrada["fwVersion"] = (string)centraisfw["centrais"][foundIndex]["fwVersion"];
+                                    entrada["linkRad"] = (string)centraisfw["centrais"][foundIndex]["linkRad"];
+                                    entrada["arqRad"] = (string)centraisfw["centrais"][foundIndex]["arqRad"];
                                 }
                             }
                         }
@@ -702,6 +709,7 @@ namespace Lorrevio.Database
                 else
                 {
                     webClient = null;
+                    contLinkComplet = 0;
                     contLinkEsperado = Utils.linkCentraisSite.Length;
                     
                     // Deleta os aquivos .rad existentes
@@ -726,7 +734,7 @@ namespace Lorrevio.Database
                         webClient = new WebClient();
 
                         webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
-                        webClient.DownloadFileAsync(uri, dest);
+                        webClient.DownloadFileAsync(uri, dest, dest);
                         Console.WriteLine("Download : " + link + " - Dest: " + dest);
                     }
                 }
@@ -743,22 +751,36 @@ namespace Lorrevio.Database
                 Utils.PrintError("GetVersionFWCentrais(): " + ex.Message);
                 Console.WriteLine("GetVersionFWCentrais(): " + ex.Message);
             }
+            finally
+            {
+                Monitor.Exit(fwLock);
+            }
         }
 
         private static void Completed(object sender, AsyncCompletedEventArgs e)
         {
-            webClient = null;
-            Console.WriteLine("Download completed!");
-            contLinkComplet = contLinkComplet + 1;
-
-            if (contLinkComplet == contLinkEsperado)
+            lock (fwLock)
             {
-                var caminho = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais");
-                string[] files = Directory.GetFiles(caminho, "*.zip");
-                foreach (string file in files)
+                webClient = null;
+                Console.WriteLine("Download completed!");
+                contLinkComplet = contLinkComplet + 1;
+
+                // Um download que falhou não deixa um zip quebrado para a extração
+                if (e.Error != null)
                 {
-                    ZipFile.ExtractToDirectory(file, caminho);
-                    File.Delete(file);
+                    Utils.PrintError("GetVersionFWCentrais() - Falha no download: " + e.UserState + " - " + e.Error.Message);
+                    File.Delete((string)e.UserState);
+                }
+
+                if (contLinkComplet == contLinkEsperado)
+                {
+                    var caminho = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais");
+                    string[] files = Directory.GetFiles(caminho, "*.zip");
+                    foreach (string file in files)
+                    {
+                        ZipFile.ExtractToDirectory(file, caminho);
+                        File.Delete(file);
+                    }
                 }
             }
         }
