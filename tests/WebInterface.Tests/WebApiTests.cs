@@ -28,7 +28,7 @@ namespace WebInterfaceTests
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wi-" + Guid.NewGuid().ToString("N"));
         public readonly int Http = ChildProcess.FreePort(), Devices = ChildProcess.FreePort();
-        public readonly CloudStandIn Cloud = new CloudStandIn(0, "admin@example.com", "nuvem123");
+        public readonly CloudStandIn Cloud = new CloudStandIn(0, "admin@example.com", "nu\"vem\\123");
         public readonly BlockingCollection<Evento> Queue = new BlockingCollection<Evento>();
         public readonly HttpClient Client;
         public readonly string Token;
@@ -312,8 +312,10 @@ namespace WebInterfaceTests
             var bad = Call("POST", "api/settings/cloud", new { email = "admin@example.com", password = "errada" });
             Assert.Equal("Login inválido", (string)bad.Json["message"]);
             Assert.Equal("Email inválido", (string)Call("POST", "api/settings/cloud", new { email = "admin", password = "x" }).Json["message"]);
-            Assert.Equal("ok", (string)Call("POST", "api/settings/cloud", new { email = "admin@example.com", password = "nuvem123" }).Json["message"]);
+            Assert.Equal("ok", (string)Call("POST", "api/settings/cloud", new { email = "admin@example.com", password = "nu\"vem\\123" }).Json["message"]);
             Assert.Equal("admin@example.com", (string)Call("GET", "api/settings/cloud").Json["email"]);
+            var credencial = new Lorrevio.Cloud.CloudCredential();
+            Assert.True(credencial.SetCredentials("admin@example.com", "nu\"vem\\123") && credencial.HasCredentials);
 
             using (var panel = new PanelStandIn("0A0B0C0D0E0F101112131499"))
             using (var ws = Host.Socket(host.Http, "api/ws", host.Token))

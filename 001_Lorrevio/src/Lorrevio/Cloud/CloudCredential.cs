@@ -33,7 +33,7 @@ namespace Lorrevio.Cloud
                 };
                 cred.Save();
                 // Load email and password to verify it was saved correctly
-                return Load();
+                return HasCredentials = Load();
             }
             catch (Exception e)
             {

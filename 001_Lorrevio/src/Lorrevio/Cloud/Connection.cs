@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lorrevio.CommonLib;
 using System;
@@ -78,12 +79,12 @@ namespace Lorrevio.Cloud
 
         public static string GetFirebaseRequestContent(string email, string password)
         {
-            return "{\"email\":\"" + email + "\",\"password\":\"" + password + "\",\"returnSecureToken\":true}";
+            return "{\"email\":" + JsonConvert.ToString(email) + ",\"password\":" + JsonConvert.ToString(password) + ",\"returnSecureToken\":true}";
         }
 
         public static string GetCloudAPIRequestContent(string token)
         {
-            return "{\"pin\":\"" + token + "\"}";
+            return "{\"pin\":" + JsonConvert.ToString(token) + "}";
         }
 
         public static string GetCloudToken(string ipaddress, string password)
