@@ -28,13 +28,15 @@ namespace WebReceiverService.Tests
         private readonly StringBuilder output = new StringBuilder();
         private Process process;
 
-        public ServiceHost(string mode = "moni", int disconnectionEventDelay = 5)
+        /// <summary>backup: the station stand-in is the backup server (enabled) and the main server's port is closed.</summary>
+        public ServiceHost(string mode = "moni", int disconnectionEventDelay = 5, bool backup = false)
         {
             Directory.CreateDirectory(Dir);
             File.WriteAllText(Path.Combine(Dir, "settings.json"), new JObject
             {
                 ["HttpPort"] = Http, ["HttpsPort"] = 0, ["DevicesWebsocketPort"] = Devices,
-                ["MainServer"] = "127.0.0.1", ["MainServerPort"] = Monitoring, ["SoftwareAutomacao"] = mode,
+                ["MainServer"] = "127.0.0.1", ["MainServerPort"] = backup ? ChildProcess.FreePort() : Monitoring, ["SoftwareAutomacao"] = mode,
+                ["BackupServer"] = "127.0.0.1", ["BackupServerPort"] = Monitoring, ["EnableBackupPort"] = backup,
                 ["DisconnectionEventDelay"] = disconnectionEventDelay, ["ApiKey"] = ApiKey, ["ListenAddress"] = "127.0.0.1",
                 ["CloudUrl"] = "http://127.0.0.1:" + ChildProcess.FreePort(), // outside hosts: a closed loopback port
             }.ToString());

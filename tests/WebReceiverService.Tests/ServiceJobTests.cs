@@ -130,6 +130,14 @@ namespace WebReceiverService.Tests
                 ws.Wait("status_comm", m => !(bool)m["status"]);
                 ws.Dispose();
             }
+
+            // Client mode with the backup server enabled and the main station absent: the backup gets the link.
+            using (var h = new ServiceHost(backup: true))
+            using (var panel = new PanelStandIn(Uuid))
+            {
+                Assert.True(panel.Connect("ws://127.0.0.1:" + h.Devices));
+                h.Frame("5000 180000R89901000", 0, 40000);
+            }
         }
     }
 

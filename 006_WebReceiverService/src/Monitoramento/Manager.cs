@@ -81,7 +81,8 @@ namespace WebReceiverService.Monitoramento
                     IsClient=true,
                 });
 
-            if(conn.Count>1)
+            // The backup stays only when its use is enabled.
+            if(conn.Count>1 && !Settings.GetInstance().EnableBackupPort)
                 conn.RemoveAt(1);
 
             connection = new Connection(conn);
