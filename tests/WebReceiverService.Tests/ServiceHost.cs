@@ -23,7 +23,7 @@ namespace WebReceiverService.Tests
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wrs-" + Guid.NewGuid().ToString("N"));
         public readonly int Http = ChildProcess.FreePort(), Devices = ChildProcess.FreePort(), Monitoring = ChildProcess.FreePort();
-        public readonly StationStandIn Station;
+        public StationStandIn Station;
         public const string ApiKey = "chave-de-teste";
         private readonly StringBuilder output = new StringBuilder();
         private Process process;

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using StandIns;
@@ -113,13 +115,23 @@ namespace WebReceiverService.Tests
                 n = h.Frame("5000 181234E13101006", n + 1, 10000);
                 Assert.Equal(0, Confirmacao(h, 1002));
 
-                // the undelivered event goes out again after a restart
+                // the undelivered event goes out again after a restart, to a station that accepts the connect
+                // only after more than 1 s (its accept queue is full until then): that link is kept
                 ws.Dispose();
                 h.Stop();
-                h.Station.Ack = true;
-                h.Start();
-                n = h.Frame("5000 181234E13101006", n + 1, 30000);
+                h.Station.Dispose();
+                var full = new TcpListener(IPAddress.Loopback, h.Monitoring);
+                full.Start(0);
+                using (new TcpClient("127.0.0.1", h.Monitoring))
+                {
+                    h.Start();
+                    Thread.Sleep(1500);
+                    full.Stop();
+                }
+                h.Station = new StationStandIn("moni", h.Monitoring) { Log = h.Note }.Start();
+                n = h.Frame("5000 181234E13101006", 0, 30000);
                 WaitDelivered(h, 1002);
+                Assert.Equal(1, h.Station.Links);
 
                 // idle: keep-alive "1011sssssssssss@T" as sent (s -> space, T -> 0x14), ACKed like an event
                 h.Frame("1011           @", n + 1, 70000);

@@ -364,10 +364,14 @@ namespace WebReceiverService.Monitoramento
 
                 if (!client.Connected)
                 {
-                    // EndConnect blocks until the attempt ends; a failed attempt throws here into
-                    // the outer catch, skipping Close.
-                    client.EndConnect(result);
-                    client.Close();
+                    // Waits until the attempt ends (ConnectCallback ends it): a socket that connects
+                    // late is kept, a failed one is closed and skips the wait below.
+                    result.AsyncWaitHandle.WaitOne();
+                    if (!client.Connected)
+                    {
+                        client.Close();
+                        return;
+                    }
                 }
 
                 allDone.WaitOne();
