@@ -116,7 +116,8 @@ namespace WebReceiverService.Tests
                 Assert.Equal(0, Confirmacao(h, 1002));
 
                 // the undelivered event goes out again after a restart, to a station that accepts the connect
-                // only after more than 1 s (its accept queue is full until then): that link is kept
+                // only after more than 10 s (its accept queue is full until then), past the 1 s wait and a
+                // 10 s retry tick: that one link is kept (until the keep-alive below)
                 ws.Dispose();
                 h.Stop();
                 h.Station.Dispose();
@@ -125,16 +126,16 @@ namespace WebReceiverService.Tests
                 using (new TcpClient("127.0.0.1", h.Monitoring))
                 {
                     h.Start();
-                    Thread.Sleep(1500);
+                    Thread.Sleep(11000);
                     full.Stop();
                 }
                 h.Station = new StationStandIn("moni", h.Monitoring) { Log = h.Note }.Start();
                 n = h.Frame("5000 181234E13101006", 0, 30000);
                 WaitDelivered(h, 1002);
-                Assert.Equal(1, h.Station.Links);
 
                 // idle: keep-alive "1011sssssssssss@T" as sent (s -> space, T -> 0x14), ACKed like an event
                 h.Frame("1011           @", n + 1, 70000);
+                Assert.Equal(1, h.Station.Links);
 
                 // the link to the station drops: status_comm offline pushed to the browsers
                 ws = h.OpenApiSocket();

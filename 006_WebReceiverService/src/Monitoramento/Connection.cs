@@ -55,7 +55,8 @@ namespace WebReceiverService.Monitoramento
 
             timer.Elapsed += TimeoutConnection;
             // While enabled it fires every 10 s on a thread-pool thread (AutoReset is left true),
-            // calling StartConnection again until SetConnection stops it.
+            // calling StartConnection again until SetConnection stops it; a tick that comes while
+            // a call still runs is skipped.
             timer.Interval = 10000;
             timer.Enabled = false;
 
@@ -72,43 +73,48 @@ namespace WebReceiverService.Monitoramento
 
         public void StartConnection()
         {
-            try
+            // One call at a time, so client, currentConnection and numRetries are not raced on
+            // (StartListening keeps the lock for good; no other call comes in listening mode).
+            lock (lockConn)
             {
-                // Entry 0 gets MAX_RETRIES tries per round and any other entry gets one, since a
-                // backup starts at 0 and the next decrement moves on. With two entries the order
-                // after the first round is 0,0,0,1,0,0,0,1.
-                numRetries--;
-                if (numRetries <= 0)
+                try
                 {
-                    currentConnection = (++currentConnection) % connection.Count;
-                    numRetries = currentConnection == 0 ? MAX_RETRIES : 0;
+                    // Entry 0 gets MAX_RETRIES tries per round and any other entry gets one, since a
+                    // backup starts at 0 and the next decrement moves on. With two entries the order
+                    // after the first round is 0,0,0,1,0,0,0,1.
+                    numRetries--;
+                    if (numRetries <= 0)
+                    {
+                        currentConnection = (++currentConnection) % connection.Count;
+                        numRetries = currentConnection == 0 ? MAX_RETRIES : 0;
+                    }
+
+                    // A client backup with the primary's URL and port is skipped, with no attempt on
+                    // this call.
+                    if (currentConnection > 0 && connection[currentConnection].IsClient && connection[currentConnection].Port == connection[0].Port && connection[currentConnection].Url == connection[0].Url)
+                        return;
+
+
+                    //Quando Cliente, inicia timer para reset de thread
+                    if (!timer.Enabled && connection[currentConnection].IsClient)
+                        timer.Start();
+
+                    // Both branches can block. StartListening loops on accepts for good, and
+                    // StartClient waits on allDone, which only SetConnection sets. In client mode
+                    // nothing resets allDone, so after the first connection that wait returns at once.
+                    if (connection[currentConnection].IsClient)
+                        StartClient();
+                    else
+                        StartListening();
                 }
-
-                // A client backup with the primary's URL and port is skipped, with no attempt on
-                // this call.
-                if (currentConnection > 0 && connection[currentConnection].IsClient && connection[currentConnection].Port == connection[0].Port && connection[currentConnection].Url == connection[0].Url)
-                    return;
-
-
-                //Quando Cliente, inicia timer para reset de thread
-                if (!timer.Enabled && connection[currentConnection].IsClient)
-                    timer.Start();
-
-                // Both branches can block. StartListening loops on accepts for good, and
-                // StartClient waits on allDone, which only SetConnection sets. In client mode
-                // nothing resets allDone, so after the first connection that wait returns at once.
-                if (connection[currentConnection].IsClient)
-                    StartClient();
-                else
-                    StartListening();
-            }
-            catch (SocketException e)
-            {
-                PrintDebug(e.Message);
-            }
-            catch (Exception e)
-            {
-                PrintError(e.ToString());
+                catch (SocketException e)
+                {
+                    PrintDebug(e.Message);
+                }
+                catch (Exception e)
+                {
+                    PrintError(e.ToString());
+                }
             }
         }
 
@@ -230,6 +236,9 @@ namespace WebReceiverService.Monitoramento
 
         private void TimeoutConnection(Object source, ElapsedEventArgs ea)
         {
+            // Skipped while an earlier StartConnection still runs, e.g. one blocked in a connect.
+            if (!Monitor.TryEnter(lockConn))
+                return;
             try
             {
                 if (connection[currentConnection].IsClient)
@@ -240,6 +249,10 @@ namespace WebReceiverService.Monitoramento
             catch (Exception e)
             {
                 PrintError("TimeoutConnection(): " + e.Message);
+            }
+            finally
+            {
+                Monitor.Exit(lockConn);
             }
         }
         #endregion
@@ -391,8 +404,10 @@ namespace WebReceiverService.Monitoramento
         {
             try
             {
-                // Set before EndConnect so Send and ReadCallback use this socket.
-                state.workSocket = (Socket)ar.AsyncState;
+                // Set before EndConnect so Send and ReadCallback use this socket. This local hides
+                // the client field: the callback ends the attempt of its own socket.
+                Socket client = (Socket)ar.AsyncState;
+                state.workSocket = client;
                 client.EndConnect(ar);
                 PrintSuccess("Socket connected to monitoring-server: " + client.RemoteEndPoint.ToString());
 
