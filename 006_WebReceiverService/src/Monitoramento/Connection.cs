@@ -128,7 +128,7 @@ namespace WebReceiverService.Monitoramento
         /// </summary>
         public bool IsConnected()
         {
-            return client.Connected;
+            return client != null && client.Connected;
         }
 
         public void Send(byte[] data)
@@ -312,7 +312,7 @@ namespace WebReceiverService.Monitoramento
         #region Connections
         /// <summary>
         /// listener is static and is created once; while it is non-null a later call returns at
-        /// once. The backlog is 1.
+        /// once. A bind that fails sets it back to null. The backlog is 1.
         /// </summary>
         private void StartListening()
         {
@@ -339,6 +339,9 @@ namespace WebReceiverService.Monitoramento
             catch (Exception e)
             {
                 PrintDebug("StartListening(): " + e.Message);
+                // A failed bind leaves no listener behind, so a later call binds again.
+                listener?.Close();
+                listener = null;
             }
         }
 
@@ -486,6 +489,8 @@ namespace WebReceiverService.Monitoramento
                     SetDisconnection();
                     state.workSocket.Close();
                 }
+                // Lets the accept loop issue the next BeginAccept.
+                allDone.Set();
             }
         }
         #endregion
