@@ -215,7 +215,7 @@ namespace WebReceiverService.Models
                                 if (i > -1)
                                     CentralData.listStartDisconnection.RemoveAt(i);
                             }
-                            return;
+                            continue;
                         }
                         else
                         {

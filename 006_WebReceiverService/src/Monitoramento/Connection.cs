@@ -194,7 +194,11 @@ namespace WebReceiverService.Monitoramento
                     SetDisconnection();
 
                     if (connection[currentConnection].IsClient)
+                    {
+                        // The closed socket is released before StartClient makes a new one.
+                        state.workSocket.Close();
                         StartConnection();
+                    }
                 }
             }
             catch (Exception e)
