@@ -30,7 +30,7 @@ namespace Launcher.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"HttpPort\":" + http + ",\"HttpsPort\":0,\"DevicesWebsocketPort\":"
                 + ChildProcess.FreePort() + ",\"MainServerPort\":" + ChildProcess.FreePort() + ",\"ListenAddress\":\"127.0.0.1\"}");
-            launcher = ChildProcess.Start("mono", "Launcher.exe", Path.GetDirectoryName(ChildProcess.Built("002_Launcher", "net48", "Launcher.exe")), dir, Note);
+            launcher = ChildProcess.Start("mono", "Launcher.exe", Path.GetDirectoryName(ChildProcess.Built("Launcher", "net48", "Launcher.exe")), dir, Note);
             try
             {
                 int first = Service(0);
