@@ -33,7 +33,7 @@ finally:
         [Fact]
         public async Task ProgramMain_ServesPageAndLoginOnPort80()
         {
-            var dll = ChildProcess.Built("003_WebInterface", "net10.0", "WebInterface.dll");
+            var dll = ChildProcess.Built("WebInterface", "net10.0", "WebInterface.dll");
             var data = Directory.CreateTempSubdirectory("wi-main-").FullName;
             var psi = new ProcessStartInfo("unshare") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { "-n", "python3", "-c", Script, dll })
