@@ -77,7 +77,7 @@ namespace TestSupport
         /// <summary>The built service (006) started with dotnet from its own folder.</summary>
         public static Process StartService(string args, string dataDir, Action<string> note)
         {
-            var dll = Built("006_WebReceiverService", "net10.0", "WebReceiverService.dll");
+            var dll = Built("WebReceiverService", "net10.0", "WebReceiverService.dll");
             return Start("dotnet", ("\"" + dll + "\" " + args).Trim(), Path.GetDirectoryName(dll), dataDir, note);
         }
     }
