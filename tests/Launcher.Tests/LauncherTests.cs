@@ -14,7 +14,7 @@ using Xunit.Sdk;
 namespace Launcher.Tests
 {
     /// <summary>
-    /// J25: Launcher.exe under mono (as the README starts it) against the built service, in its own data folder
+    /// Launcher.exe under mono (as the README starts it) against the built service, in its own data folder
     /// (LORREVIO_PATH) with free loopback ports.
     /// </summary>
     public class LauncherTests

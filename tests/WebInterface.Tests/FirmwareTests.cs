@@ -65,7 +65,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J15_OnePanel_PacketsAckedWithProgressThenCommit()
+        public void OnePanel_PacketsAckedWithProgressThenCommit()
         {
             using var panel = new PanelStandIn("0A0B0C0D0E0F1011121314F1");
             using var ws = Host.Socket(host.Http, "api/ws", host.Token);
@@ -95,7 +95,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J15_Batch_OutdatedPanelsFromTheCatalogue_StatusCountsThem()
+        public void Batch_OutdatedPanelsFromTheCatalogue_StatusCountsThem()
         {
             var dir = Path.Combine(host.Dir, "fw_centrais");
             Directory.CreateDirectory(dir);

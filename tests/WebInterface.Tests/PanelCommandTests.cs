@@ -14,7 +14,7 @@ using Xunit;
 
 namespace WebInterfaceTests
 {
-    // Panel commands (J17-J22) as the browser sends them: JSON with disp_id on /api/ws -> WebSocketProcess ->
+    // Panel commands as the browser sends them: JSON with disp_id on /api/ws -> WebSocketProcess ->
     // WebReceiver.SendCommand -> panel stand-in on loopback -> the receiver's decoder -> the reply on the socket.
     [Collection("web")]
     public sealed class PanelCommandTests : IDisposable
@@ -87,7 +87,7 @@ namespace WebInterfaceTests
         private static string[] Status(JObject r) => r["result"].Select(x => (string)x["status"]).ToArray();
 
         [Fact]
-        public void J17_Partitions_StatusOneAndAll_ArmAndDisarm()
+        public void Partitions_StatusOneAndAll_ArmAndDisarm()
         {
             using var p = Painel("1A0B0C0D0E0F101112131415");
             var todas = Cmd(p, "{'cmd':'get_particoes'}", "get_status_particoes");
@@ -119,7 +119,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J18_Zones_StatusOneZoneAndBypass()
+        public void Zones_StatusOneZoneAndBypass()
         {
             using var p = Painel("1B0B0C0D0E0F101112131415");
             var zonas = Cmd(p, "{'cmd':'get_zonas'}", "get_status_zonas");
@@ -132,7 +132,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J19_Pgm_GetAndSet()
+        public void Pgm_GetAndSet()
         {
             using var p = Painel("1C0B0C0D0E0F101112131415");
             var pgms = Cmd(p, "{'cmd':'get_pgm'}", "get_pgm");
@@ -142,7 +142,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J20_StatusVoltagesToken_ThenDisconnect()
+        public void StatusVoltagesToken_ThenDisconnect()
         {
             using var p = Painel("1D0B0C0D0E0F101112131415");
             var status = Cmd(p, "{'cmd':'get_status'}", "get_status");
@@ -159,7 +159,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J21_ConfigGets_EachAreaDecoded()
+        public void ConfigGets_EachAreaDecoded()
         {
             using var p = Painel("1F0B0C0D0E0F101112131415");
             // Zone 4 (a 915 MHz magnetic sensor) answers with the shortest reply: 31 bytes, the name last.
@@ -192,7 +192,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J21_ConfigSetsAndResets_ReachThePanel_ValuesReadBack()
+        public void ConfigSetsAndResets_ReachThePanel_ValuesReadBack()
         {
             using var p = Painel("200B0C0D0E0F101112131415");
             Assert.Equal("ok", (string)Cmd(p, "{'cmd':'config_zona_set','zona':2,'tipo':'temporizada','particao':1,'nome':'Porta'}", "config_zona_set")["result"]);
@@ -221,7 +221,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J21_ConfigSetsAndResets_EveryArea_ReplyComesBack()
+        public void ConfigSetsAndResets_EveryArea_ReplyComesBack()
         {
             using var p = Painel("260B0C0D0E0F101112131415");
             (string req, string resposta)[] casos =
@@ -245,7 +245,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J21_Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoKey34Set()
+        public void Monitoring_Product2Fw0_4_5_OneGetAfterTheWholeChain_NoKey34Set()
         {
             using var p = Painel("240B0C0D0E0F101112131415", 2);
             Central.GetCentral(p.Uuid)[0].VersaoFW = "0.4.5";
@@ -258,7 +258,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J22_ParadoxModule_LoginThenArmZonesBypass()
+        public void ParadoxModule_LoginThenArmZonesBypass()
         {
             using var p = Painel("210B0C0D0E0F101112131415", 3, 3);
             Assert.EndsWith("(Paradox MG/SP)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);
@@ -277,7 +277,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J22_DralelinModule_PartitionsArmZones()
+        public void DralelinModule_PartitionsArmZones()
         {
             using var p = Painel("220B0C0D0E0F101112131415", 3, 2);
             var modelo = p.Replies[(0, 2)];
@@ -295,7 +295,7 @@ namespace WebInterfaceTests
         }
 
         [Fact]
-        public void J22_ContactIdModule_PgmThroughThePanel_RestAnsweredLocally()
+        public void ContactIdModule_PgmThroughThePanel_RestAnsweredLocally()
         {
             using var p = Painel("230B0C0D0E0F101112131415", 3, 0);
             Assert.EndsWith("(Contact ID)", (string)Cmd(p, "{'cmd':'get_model'}", "get_model")["model"]);

@@ -19,7 +19,7 @@ namespace WebReceiverService.Tests
         }
 
         [Fact]
-        public void J2_PanelLogsIn_IsRegisteredAndOnline_WrongPasswordRefused_CloseGoesOffline()
+        public void PanelLogsIn_IsRegisteredAndOnline_WrongPasswordRefused_CloseGoesOffline()
         {
             using (var h = new ServiceHost())
             using (var ws = h.OpenApiSocket())
@@ -74,7 +74,7 @@ namespace WebReceiverService.Tests
         }
 
         [Fact]
-        public void J3_EventReachesStation_AckMarksDelivered_UnackedResentAndSurvivesRestart_KeepAliveWhenIdle()
+        public void EventReachesStation_AckMarksDelivered_UnackedResentAndSurvivesRestart_KeepAliveWhenIdle()
         {
             // Server mode ("sigma"): the station connects to the service; frames carry the "500000" prefix.
             using (var h = new ServiceHost("sigma"))
@@ -157,7 +157,7 @@ namespace WebReceiverService.Tests
     public class DisconnectionEventTests
     {
         [Fact]
-        public void J4_PanelOfflineLongerThanTheDelay_YieldsE899_ThenR899OnReturn()
+        public void PanelOfflineLongerThanTheDelay_YieldsE899_ThenR899OnReturn()
         {
             using (var h = new ServiceHost(disconnectionEventDelay: 1))
             {
