@@ -143,8 +143,6 @@ namespace Lorrevio.Database
         /// </summary>
         public static void LoadEventsFromDB(BlockingCollection<Evento> queue)
         {
-            var aux = 0;
-
             try
             {
                 using (var cmd = DatabaseAccess.GetInstance().GetConnection().CreateCommand())
@@ -158,10 +156,9 @@ namespace Lorrevio.Database
                     {
                         while (reader.Read())
                         {
-                            aux++;
-                            IEvento evt = new Evento();
+                            Evento evt = new Evento();
                             MountEvent(reader, evt);
-                            queue.Add((Evento)evt);
+                            queue.Add(evt);
                         }
                     }
                 }
