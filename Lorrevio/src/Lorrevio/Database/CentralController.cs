@@ -186,9 +186,7 @@ namespace Lorrevio.Database
         private static CentralConnection ProcessQuery(SQLiteDataReader reader)
         {
             try {
-                var version = reader["versaoFirm"].ToString();
-
-                CentralConnection centralDB = new CentralConnection()
+                return new CentralConnection()
                 {
                     IdCentral = int.Parse(reader["idCentral"].ToString()),
                     Central = new CentralObject()
@@ -203,8 +201,6 @@ namespace Lorrevio.Database
                         LastConnection = (reader["lastConnection"] != DBNull.Value) ? Convert.ToDateTime(reader["lastConnection"]) : (DateTime?)null
                     }
                 };
-                
-                return centralDB;
             }
             catch (Exception ex)
             {
@@ -330,14 +326,13 @@ namespace Lorrevio.Database
                     {
                         while (reader.Read())
                         {
-                            var des = new ContaCentral()
+                            list.Add(new ContaCentral()
                             {
                                 IdCentral = Convert.ToInt32(reader["idCentral"]),
                                 Conta = reader["conta"].ToString(),
                                 Particao = Convert.ToUInt32(reader["particao"]),
                                 LastEvent = Convert.ToDateTime(reader["estampa"]),
-                            };
-                            list.Add(des);
+                            });
                         }
                         return true;
                     }
@@ -614,7 +609,7 @@ namespace Lorrevio.Database
                     contLinkEsperado = 0;
                     webClient = null;
                     
-                    using (StreamReader r = File.OpenText(@path))
+                    using (StreamReader r = File.OpenText(path))
                     {
                         string line, jsonString = "";
 
@@ -632,7 +627,6 @@ namespace Lorrevio.Database
                             var countCentral = centraisfw["centrais"].Count();
                             for (int j = 0; j < countCentral; j++)
                             {
-                                var centralAtual = (string)centraisfw["centrais"][j]["modelo"];
                                 if (modelos[i] == (string)centraisfw["centrais"][j]["modelo"])
                                 {
                                     foundIndex = j;
@@ -739,8 +733,7 @@ namespace Lorrevio.Database
                     }
                 }
                 json.centrais = array;
-                var path2 = Path.Combine(caminho, "fw_centrais.json");
-                using (var file = System.IO.File.CreateText(path2))
+                using (var file = System.IO.File.CreateText(path))
                 {
                     file.WriteLine(JsonConvert.SerializeObject(json));
                     file.Close();
