@@ -484,11 +484,11 @@ namespace Lorrevio.Database
                 {
                     try
                     {
-                        var t = Path.GetTempPath() + Guid.NewGuid() + ".log";
-                        var c = GetCentral(id);
+                        var tempFile = Path.GetTempPath() + Guid.NewGuid() + ".log";
+                        var central = GetCentral(id);
 
-                        BackupCentral(t, id);
-                        Console.WriteLine(t);
+                        BackupCentral(tempFile, id);
+                        Console.WriteLine(tempFile);
 
                         ContaController.DeleteContas(id, transaction);
                         EventController.DeleteEventosFromCentral(id, transaction);
@@ -498,14 +498,14 @@ namespace Lorrevio.Database
                         var backupDir = Path.Combine(DatabaseAccess.GetInstance().Path, "backup");
 
 
-                        var name = "central " + c.IdCentral + " - " + c.Central.MacAddr.Replace(":", "-") + " " + timestamp + ".log";
+                        var name = "central " + central.IdCentral + " - " + central.Central.MacAddr.Replace(":", "-") + " " + timestamp + ".log";
 
                         if (!Directory.Exists(backupDir))
                         {
                             Directory.CreateDirectory(backupDir);
                         }
 
-                        File.Move(t, Path.Combine(backupDir, name));
+                        File.Move(tempFile, Path.Combine(backupDir, name));
 
                         transaction.Commit();
 
@@ -548,7 +548,7 @@ namespace Lorrevio.Database
 
                 // Verifica no site e pega o link para download das versões dos firmwares de cada equip
                 dynamic json = new JObject();
-                dynamic array = new JArray();
+                dynamic centrais = new JArray();
                 for (int i = 0; i < Utils.linkCentraisSite.Length; i++)
                 {
                     var httpsLinkLorrevio = global::Lorrevio.Cloud.Connection.Url("https://www.vendor.example");
@@ -582,21 +582,21 @@ namespace Lorrevio.Database
                         var checkVersion = linkZip[i].Substring(pIni, pFin);
                         fwVersion[i] = checkVersion.Replace("v", "").Replace('r', '.').Replace('p', '.'); //Retorna apenas a versão do firmware
 
-                        dynamic json1 = new JObject();
-                        json1.modelo = modelos[i];
-                        json1.fwVersion = fwVersion[i];
-                        json1.linkRad = linkZip[i];
-                        json1.arqRad = arqRad[i];
-                        array.Add(json1);
+                        dynamic entrada = new JObject();
+                        entrada.modelo = modelos[i];
+                        entrada.fwVersion = fwVersion[i];
+                        entrada.linkRad = linkZip[i];
+                        entrada.arqRad = arqRad[i];
+                        centrais.Add(entrada);
                     }
                     catch
                     {
-                        dynamic json1 = new JObject();
-                        json1.modelo = modelos[i];
-                        json1.fwVersion = "null";
-                        json1.linkRad = "null";
-                        json1.arqRad = "null";
-                        array.Add(json1);
+                        dynamic entrada = new JObject();
+                        entrada.modelo = modelos[i];
+                        entrada.fwVersion = "null";
+                        entrada.linkRad = "null";
+                        entrada.arqRad = "null";
+                        centrais.Add(entrada);
                         Utils.PrintError("GetVersionFWCentrais() - Falha ao montar link - Modelo: " + modelos[i]);
                         continue;
                     }
@@ -691,7 +691,7 @@ namespace Lorrevio.Database
                                 else
                                 {
                                     // Atualiza as informções no json novo pelas do json antigo
-                                    var entrada = ((JArray)array).First(c => (string)c["modelo"] == modelos[i]);
+                                    var entrada = ((JArray)centrais).First(c => (string)c["modelo"] == modelos[i]);
                                     entrada["fwVersion"] = (string)centraisfw["centrais"][foundIndex]["fwVersion"];
                                     entrada["linkRad"] = (string)centraisfw["centrais"][foundIndex]["linkRad"];
                                     entrada["arqRad"] = (string)centraisfw["centrais"][foundIndex]["arqRad"];
@@ -732,7 +732,7 @@ namespace Lorrevio.Database
                         Console.WriteLine("Download : " + link + " - Dest: " + dest);
                     }
                 }
-                json.centrais = array;
+                json.centrais = centrais;
                 using (var file = System.IO.File.CreateText(path))
                 {
                     file.WriteLine(JsonConvert.SerializeObject(json));
@@ -782,15 +782,15 @@ namespace Lorrevio.Database
         {
             try
             {
-                string path2 = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais", "fw_centrais.json");
+                string path = Path.Combine(DatabaseAccess.GetInstance().Path, "fw_centrais", "fw_centrais.json");
 
-                if (!File.Exists(path2))
+                if (!File.Exists(path))
                 {
                     GetVersionFWCentrais();
                     return;
                 }
 
-                using (StreamReader r = File.OpenText(@path2))
+                using (StreamReader r = File.OpenText(path))
                 {
                     string line, jsonString = "";
 
