@@ -212,19 +212,17 @@ namespace Lorrevio.Database
 
                 int dataCount = 1;
                 command.CommandText = "SELECT COUNT(*) FROM UsuariosMonitoramento";
-                using (SQLiteDataReader rdrReadConta = command.ExecuteReader())
+                using (SQLiteDataReader reader = command.ExecuteReader())
                 {
-                    if (rdrReadConta.HasRows)
+                    if (reader.HasRows)
                     {
-                        rdrReadConta.Read();
-                        dataCount = Convert.ToInt32(rdrReadConta["COUNT(*)"]);
+                        reader.Read();
+                        dataCount = Convert.ToInt32(reader["COUNT(*)"]);
                     }
                 }
 
                 if (dataCount == 0)
                 {
-                    command.CommandText = "";
-
                     command.CommandText = "INSERT INTO UsuariosMonitoramento( tipoUsuario, login, senhaCriptografada, nome)" +
                     "VALUES (@tipoUser , @login, @senha, @nome)";
 
