@@ -28,11 +28,11 @@ namespace Lorrevio.Cloud
             return cloudUrl.TrimEnd('/') + url.Substring(new Uri(url).GetLeftPart(UriPartial.Authority).Length);
         }
 
-        public static async Task<string> SendPostRequest(string Url, string content)
+        public static async Task<string> SendPostRequest(string url, string content)
         {
-            return await SendPostRequest(Url, content, string.Empty);
+            return await SendPostRequest(url, content, string.Empty);
         }
-        public static async Task<string> SendPostRequest(string Url, string content, string authorization)
+        public static async Task<string> SendPostRequest(string url, string content, string authorization)
         {
             var buffer = new StringContent(content, Encoding.UTF8, "application/json");
 
@@ -44,7 +44,7 @@ namespace Lorrevio.Cloud
                 HttpResponseMessage response;
                 try
                 {
-                    response = await client.PostAsync(Url, buffer);
+                    response = await client.PostAsync(url, buffer);
                 }
                 catch (Exception e)
                 {
