@@ -114,7 +114,7 @@ namespace WebReceiverCore
             // The payload is 0x00 followed by the counter little-endian. For example, 258 gives 00
             // 02 01 00 00.
             var data = new byte[5];
-            data[0] = (byte)(0x00);
+            data[0] = 0x00;
             data[1] = (byte)(eventCounter & 0xFF);
             data[2] = (byte)((eventCounter >> 8) & 0xFF);
             data[3] = (byte)((eventCounter >> 16) & 0xFF);

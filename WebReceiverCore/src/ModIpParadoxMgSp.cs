@@ -30,8 +30,8 @@ namespace WebReceiverCore
 
                 // Partition 1 status is in bytes 24–25 and partition 2 in bytes 28–29. The first
                 // byte holds the arm mode and triggered bits; the second holds the delay bits.
-                byte[] byte_status_1 = new[] { (byte)data[24], (byte)data[25] };
-                byte[] byte_status_2 = new[] { (byte)data[28], (byte)data[29] };
+                byte[] byte_status_1 = new[] { data[24], data[25] };
+                byte[] byte_status_2 = new[] { data[28], data[29] };
 
                 JArray result = new JArray { };
 
@@ -133,7 +133,7 @@ namespace WebReceiverCore
                 // If a database lookup throws, the reply keeps the status fields already set and
                 // gains an error.
                 var cen_id = Lorrevio.Database.CentralController.GetIdCentral(central.Uuid);
-                response.conta = Lorrevio.Database.CentralController.GetContaPartCentral(cen_id, (int) central.ParadoxGetPartitionInProcess);
+                response.conta = Lorrevio.Database.CentralController.GetContaPartCentral(cen_id, central.ParadoxGetPartitionInProcess);
 
                 return response;
 
@@ -247,7 +247,7 @@ namespace WebReceiverCore
                     dynamic cmd = new JObject();
                     cmd.cmd = "bypass";
                     cmd.zona = central.ParadoxCmdBypassInProcess + 1;
-                    cmd.bypassed = central.ParadoxMascZonesBypass[(int) central.ParadoxCmdBypassInProcess];
+                    cmd.bypassed = central.ParadoxMascZonesBypass[central.ParadoxCmdBypassInProcess];
                     cmd.disp_id = Lorrevio.Database.CentralController.GetIdCentral(central.Uuid);
                     JsonProcess.CommandCallback?.Invoke(cmd);
 
@@ -336,7 +336,7 @@ namespace WebReceiverCore
                 {
                     central.ParadoxMascPGMs = new bool[16];
                 }
-                int pgm = ((int)data[10]);
+                int pgm = data[10];
                 response.cmd = "update_pgm";
                 response.pgm = pgm + 1;
                 // Only the value 50 switches the output on; every other value switches it off.
@@ -375,7 +375,7 @@ namespace WebReceiverCore
                 {
                     central.ParadoxMascPGMs = new bool[16];
                 }
-                int pgm = ((int)data[10]);
+                int pgm = data[10];
                 response.cmd = "update_pgm";
                 response.pgm = pgm + 1;
                 if (data[9] == 50)

@@ -96,7 +96,7 @@ namespace WebReceiverCore
                     dynamic tempResponse = new JObject();
                     tempResponse.id = i + 1;
                     if (data[7 + i + 1] != 0x00)
-                        tempResponse.status = Const.PARTITION_CALLBACK[(int)data[8 + i]];
+                        tempResponse.status = Const.PARTITION_CALLBACK[data[8 + i]];
                     else
                         tempResponse.status = Const.STATUS_PARTITION_SCMD[central.LastCmdMask];
 

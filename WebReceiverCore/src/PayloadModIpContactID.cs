@@ -14,7 +14,7 @@ namespace WebReceiverCore
 			{
 				// A nonzero status byte indexes PGM_CALLBACK; an index outside the table throws,
 				// and Process answers "wrong_cmd".
-				response.error = Const.PGM_CALLBACK[(int)data[7]];
+				response.error = Const.PGM_CALLBACK[data[7]];
 				if (response.error == "wrong password") response.cmd = "password";
 			}
 			else
@@ -37,7 +37,7 @@ namespace WebReceiverCore
 			response.cmd = "update_pgm";
 			if (data[7] != 0)
 			{
-				response.error = Const.PGM_CALLBACK[(int)data[7]];
+				response.error = Const.PGM_CALLBACK[data[7]];
 				if (response.error == "wrong password") response.cmd = "password";
 			}
 			else if (data[9] == 0xFF)

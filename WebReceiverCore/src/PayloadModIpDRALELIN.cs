@@ -73,10 +73,10 @@ namespace WebReceiverCore
                             break;
                         case 0xCA: // GET IP
                             // The counts are stored on the central before RespGetModel runs.
-                            central.DRALELINNumParticoes = (byte)(data[11]);
-                            central.DRALELINNumPGM = (byte)(data[12]);
-                            central.DRALELINNumZonas = (byte)(data[13]);
-                            central.DRALELINNumElitrificador = (byte)(data[14]);
+                            central.DRALELINNumParticoes = data[11];
+                            central.DRALELINNumPGM = data[12];
+                            central.DRALELINNumZonas = data[13];
+                            central.DRALELINNumElitrificador = data[14];
 
                             ModIpDRALELIN.RespGetModel(central, central.DRALELINRespGetInfo, ref retorno);
                             break;

@@ -65,13 +65,13 @@ namespace WebReceiverCore
                     // The high nibble of byte 7 classifies the packet. 0x70 outside a login marks
                     // the session inactive, which holds queued commands until the next successful
                     // login.
-                    if ((byte)((data[7]) & 0xF0) == 0x70 && !central.CmdLoginInProcess)
+                    if ((data[7] & 0xF0) == 0x70 && !central.CmdLoginInProcess)
                     {
                         central.CmdLoginActive = false;
                     }
 
                     //LANÇA COMANDO DE LOGIN DE NOVO
-                    if ((byte)((data[7]) & 0xF0) == 0x00 && central.CmdLoginInProcess)
+                    if ((data[7] & 0xF0) == 0x00 && central.CmdLoginInProcess)
                         cmdLoginParadox2(central, data);
 
                     //LOGIN COM SUCESSO
@@ -134,7 +134,7 @@ namespace WebReceiverCore
 
                     #region pLogged >> Payload 0x50
                     // For 0x50 packets, byte 10 selects the reply type.
-                    if ((byte)((data[7]) & 0xF0) == 0x50)
+                    if ((data[7] & 0xF0) == 0x50)
                     {
                         switch (data[10])
                         {
@@ -184,7 +184,7 @@ namespace WebReceiverCore
 
                     #region pLogged >> Payload 0x40
                     // For 0x40 packets, byte 9 echoes the command being confirmed.
-                    if ((byte)((data[7]) & 0xF0) == 0x40)
+                    if ((data[7] & 0xF0) == 0x40)
                     {
                         switch (data[9])
                         {

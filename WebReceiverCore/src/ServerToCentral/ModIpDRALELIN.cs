@@ -25,9 +25,9 @@ namespace WebReceiverCore.ServerToCentral
                 msg[1] = command;
                 // Password bytes 1, 2 and 3 must stay in this order and come right after the
                 // command byte.
-                msg[2] = (byte)CoreUtils.RetornaByteSenha(1, central.Password, "DRALELIN");
-                msg[3] = (byte)CoreUtils.RetornaByteSenha(2, central.Password, "DRALELIN");
-                msg[4] = (byte)CoreUtils.RetornaByteSenha(3, central.Password, "DRALELIN");
+                msg[2] = CoreUtils.RetornaByteSenha(1, central.Password, "DRALELIN");
+                msg[3] = CoreUtils.RetornaByteSenha(2, central.Password, "DRALELIN");
+                msg[4] = CoreUtils.RetornaByteSenha(3, central.Password, "DRALELIN");
                 int checksum = 0;
                 for (int i = 0; i < msg.Length - 1; ++i)
                 {
@@ -66,9 +66,9 @@ namespace WebReceiverCore.ServerToCentral
                 List<byte> msg = new List<byte>();
                 msg.Add(0x07);
                 msg.Add(command);
-                msg.Add((byte)CoreUtils.RetornaByteSenha(1, central.Password, "DRALELIN"));
-                msg.Add((byte)CoreUtils.RetornaByteSenha(2, central.Password, "DRALELIN"));
-                msg.Add((byte)CoreUtils.RetornaByteSenha(3, central.Password, "DRALELIN"));
+                msg.Add(CoreUtils.RetornaByteSenha(1, central.Password, "DRALELIN"));
+                msg.Add(CoreUtils.RetornaByteSenha(2, central.Password, "DRALELIN"));
+                msg.Add(CoreUtils.RetornaByteSenha(3, central.Password, "DRALELIN"));
                 if (param0 != null) msg.Add((byte)param0);
                 if (param1 != null) msg.Add((byte)param1);
                 // The length byte is written only after the optional parameters are added. It

@@ -15,7 +15,7 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
+                byte[] obj = Utils.HexToByteArray((string)json.password);
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(10, 2, obj.Length, central);
 
                 Array.Copy(obj, 0, msg, 7, obj.Length);
@@ -38,8 +38,8 @@ namespace WebReceiverCore.ServerToCentral
             {
                 byte[] buff = new byte[5];
 
-                byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
-                Array.Copy(obj, (byte[])buff, obj.Length);
+                byte[] obj = Utils.HexToByteArray((string)json.password);
+                Array.Copy(obj, buff, obj.Length);
                 buff[3] = (byte)(json.pgm - 1);
                 buff[4] = (byte)((bool)json.ativar ? 1 : 0);
 

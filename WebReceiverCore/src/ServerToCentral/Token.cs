@@ -15,7 +15,7 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
+                byte[] obj = Utils.HexToByteArray((string)json.password);
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(4, 0, obj.Length, central);
 
                 Array.Copy(obj, 0, msg, 7, obj.Length);

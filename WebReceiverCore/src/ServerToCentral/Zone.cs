@@ -16,10 +16,10 @@ namespace WebReceiverCore.ServerToCentral
             {
                 byte[] buff = new byte[1 + 3];
 
-                byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
+                byte[] obj = Utils.HexToByteArray((string)json.password);
                 // A password longer than 3 bytes throws here and is rethrown as
                 // InvalidCommandException.
-                Array.Copy(obj, 0, (byte[])buff, 1, obj.Length);
+                Array.Copy(obj, 0, buff, 1, obj.Length);
                 buff[0] = (byte)(json.zona - 1);
 
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 4, buff.Length, central);
@@ -41,7 +41,7 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = (byte[])Utils.HexToByteArray((string)json.password);
+                byte[] obj = Utils.HexToByteArray((string)json.password);
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 0, obj.Length, central);
 
                 Array.Copy(obj, 0, msg, 7, obj.Length);
@@ -64,8 +64,8 @@ namespace WebReceiverCore.ServerToCentral
             {
                 byte[] buff = new byte[1 + 3];
 
-                byte[] senha = (byte[])Utils.HexToByteArray((string)json.password);
-                Array.Copy(senha, 0, (byte[])buff, 1, senha.Length);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
+                Array.Copy(senha, 0, buff, 1, senha.Length);
                 buff[0] = (byte)(json.id_zona - 1);
 
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 1, buff.Length, central);
