@@ -21,37 +21,37 @@ namespace WebReceiverCore.ServerToCentral
                     return zero;
                 }
 
-                var stay = new byte[37];
-                stay[0] = 64;
-                stay[1] = 0;
+                var frame = new byte[37];
+                frame[0] = 64;
+                frame[1] = 0;
                 // Input ids are 1-based and frame indices 0-based, so id 1 becomes 0.
                 if (json["id"] == 255)
-                    stay[3] = 2;
+                    frame[3] = 2;
                 else
-                    stay[3] = (byte)(((byte)json.id & byte.MaxValue) - 1);
+                    frame[3] = (byte)(((byte)json.id & byte.MaxValue) - 1);
 
                 // Disarm ignores "modo". With no "modo" the partition is fully armed, and an
                 // unknown "modo" is rejected.
                 if (json["cmd"] == "desarma_particao")
-                    stay[2] = 5;
+                    frame[2] = 5;
                 else if (!Utils.HasOwnProperty(json, "modo"))
-                    stay[2] = 4;
+                    frame[2] = 4;
                 else if (json["modo"] == "stay")
-                    stay[2] = 2;
+                    frame[2] = 2;
                 else if (json["modo"] == "sleep")
-                    stay[2] = 3;
+                    frame[2] = 3;
                 else
                 {
                     ErrorCmd(central, "update_partition", "wrong_cmd");
                     return zero;
                 }
 
-                stay = CoreUtils.CalcChecksumParadox(stay);
-                var array = CoreUtils.CmdCabecalhoModIp(central);
+                frame = CoreUtils.CalcChecksumParadox(frame);
+                var msg = CoreUtils.CmdCabecalhoModIp(central);
                 // The header must hold at least 7 + 37 bytes, since the checksummed body is copied
                 // in after its first 7.
-                Array.Copy(stay, 0, array, 7, stay.Length);
-                return array;
+                Array.Copy(frame, 0, msg, 7, frame.Length);
+                return msg;
             }
             catch
             {

@@ -15,8 +15,8 @@ namespace WebReceiverCore.ServerToCentral
                     // partition request (code 0x01) is sent at once.
                     central.ParadoxCmd = 0xFF;
                     central.ParadoxCmdParam0 = 0xFF;
-                    var rAuth = sendParadoxCommand_Get(central, 0x01);
-                    central.Send(rAuth);
+                    var toSend = sendParadoxCommand_Get(central, 0x01);
+                    central.Send(toSend);
                 }
                 else
                 {
@@ -46,8 +46,8 @@ namespace WebReceiverCore.ServerToCentral
                 {
                     central.ParadoxCmd = 0xFF;
                     central.ParadoxCmdParam0 = 0xFF;
-                    var rAuth = sendParadoxCommand_Get(central, 0x00);
-                    central.Send(rAuth);
+                    var toSend = sendParadoxCommand_Get(central, 0x00);
+                    central.Send(toSend);
                 }
                 else
                 {

@@ -12,12 +12,12 @@ namespace WebReceiverCore.ServerToCentral
             {
                 central.ParadoxCmdBypassInProcess = -1;
 
-                var cmd = json.zona;
+                var zona = json.zona;
                 // Only zones 1 to 32 are accepted. The zone is sent zero-based, so zone 1 becomes
                 // 0 and zone 32 becomes 31.
-                if (!(cmd < 1 || cmd > 32))
+                if (!(zona < 1 || zona > 32))
                 {
-                    var param = (byte)(cmd - 1);
+                    var param = (byte)(zona - 1);
 
                     if (CoreUtils.LoginAtivoParadox(central))
                     {
@@ -26,9 +26,9 @@ namespace WebReceiverCore.ServerToCentral
                         central.ParadoxCmd = 255;
                         central.ParadoxCmdParam0 = 255;
 
-                        var json8 = sendParadoxCommand_Set(central, 16, param);
+                        var toSend = sendParadoxCommand_Set(central, 16, param);
 
-                        central.Send(json8);
+                        central.Send(toSend);
                     }
                     else
                     {
@@ -58,11 +58,11 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                var cmd = json.pgm;
+                var pgm = json.pgm;
                 // Only PGMs 1 to 16 are accepted. PGM 16 is sent as 15.
-                if (!(cmd < 1 || cmd > 16))
+                if (!(pgm < 1 || pgm > 16))
                 {
-                    var param = (byte)(cmd - 1);
+                    var param = (byte)(pgm - 1);
                     if (central.ParadoxMascPGMs == null) { central.ParadoxMascPGMs = new bool[16]; }
 
                     byte paradoxCmd;
@@ -83,9 +83,9 @@ namespace WebReceiverCore.ServerToCentral
                         central.ParadoxCmd = 255;
                         central.ParadoxCmdParam0 = 255;
 
-                        var json8 = sendParadoxCommand_Set(central, paradoxCmd, param);
+                        var toSend = sendParadoxCommand_Set(central, paradoxCmd, param);
 
-                        central.Send(json8);
+                        central.Send(toSend);
                     }
                     else
                     {

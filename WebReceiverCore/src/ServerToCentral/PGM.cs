@@ -15,10 +15,10 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = Utils.HexToByteArray((string)json.password);
-                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(10, 2, obj.Length, central);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
+                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(10, 2, senha.Length, central);
 
-                Array.Copy(obj, 0, msg, 7, obj.Length);
+                Array.Copy(senha, 0, msg, 7, senha.Length);
 
                 central.Send(msg);
             }
@@ -38,8 +38,8 @@ namespace WebReceiverCore.ServerToCentral
             {
                 byte[] buff = new byte[5];
 
-                byte[] obj = Utils.HexToByteArray((string)json.password);
-                Array.Copy(obj, buff, obj.Length);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
+                Array.Copy(senha, buff, senha.Length);
                 buff[3] = (byte)(json.pgm - 1);
                 buff[4] = (byte)((bool)json.ativar ? 1 : 0);
 

@@ -15,10 +15,10 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = Utils.HexToByteArray((string)json.password);
-                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(4, 0, obj.Length, central);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
+                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(4, 0, senha.Length, central);
 
-                Array.Copy(obj, 0, msg, 7, obj.Length);
+                Array.Copy(senha, 0, msg, 7, senha.Length);
 
                 central.Send(msg);
             }

@@ -16,10 +16,10 @@ namespace WebReceiverCore.ServerToCentral
             {
                 byte[] buff = new byte[1 + 3];
 
-                byte[] obj = Utils.HexToByteArray((string)json.password);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
                 // A password longer than 3 bytes throws here and is rethrown as
                 // InvalidCommandException.
-                Array.Copy(obj, 0, buff, 1, obj.Length);
+                Array.Copy(senha, 0, buff, 1, senha.Length);
                 buff[0] = (byte)(json.zona - 1);
 
                 byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 4, buff.Length, central);
@@ -41,10 +41,10 @@ namespace WebReceiverCore.ServerToCentral
         {
             try
             {
-                byte[] obj = Utils.HexToByteArray((string)json.password);
-                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 0, obj.Length, central);
+                byte[] senha = Utils.HexToByteArray((string)json.password);
+                byte[] msg = CoreUtils.CmdCabecalhoLorrevio(1, 0, senha.Length, central);
 
-                Array.Copy(obj, 0, msg, 7, obj.Length);
+                Array.Copy(senha, 0, msg, 7, senha.Length);
 
                 central.Send(msg);
             }
