@@ -126,22 +126,22 @@ namespace WebReceiverCore.ServerToCentral
             {
                 // Every field holds a fixed value; nothing here is read from the panel.
                 dynamic json = new JObject();
-                JArray arrayNO = new JArray();
-                JArray arrayNE = new JArray();
-                JArray arrayZOD = new JArray();
-                JArray arrayZBD = new JArray();
-                JArray arrayIHM = new JArray();
-                JArray arrayAL = new JArray();
-                arrayIHM.Add("ok");
-                arrayZBD.Add("no battery");
-                arrayAL.Add("ok");
+                JArray arrayZoneSupervision = new JArray();
+                JArray arrayZoneBattery = new JArray();
+                JArray arrayZoneTamper = new JArray();
+                JArray arraySystemBattery = new JArray();
+                JArray arrayCommunication = new JArray();
+                JArray arrayBell = new JArray();
+                arrayCommunication.Add("ok");
+                arraySystemBattery.Add("no battery");
+                arrayBell.Add("ok");
                 json["cmd"] = "get_status";
-                json["zoneSupervision"] = arrayNO;
-                json["zoneBattery"] = arrayNE;
-                json["zoneTamper"] = arrayZOD;
-                json["systemBattery"] = arrayZBD;
-                json["communication"] = arrayIHM;
-                json["bell"] = arrayAL;
+                json["zoneSupervision"] = arrayZoneSupervision;
+                json["zoneBattery"] = arrayZoneBattery;
+                json["zoneTamper"] = arrayZoneTamper;
+                json["systemBattery"] = arraySystemBattery;
+                json["communication"] = arrayCommunication;
+                json["bell"] = arrayBell;
                 json["powerSupply"] = "ok";
 
                 json["device"] = central.Uuid;

@@ -57,23 +57,23 @@ namespace WebReceiverCore.ServerToCentral
             {
                 dynamic json_out = new JObject();
 
-                dynamic unobserved = new JArray();
+                dynamic supervision_zone = new JArray();
                 dynamic battery_zone = new JArray();
                 dynamic tamper_zone = new JArray();
-                dynamic bad_comm = new JArray();
-                dynamic broken_system = new JArray();
-                dynamic battery_system = new JArray();
-                bad_comm.Add("ok");
-                broken_system.Add("no battery");
-                battery_system.Add("ok");
+                dynamic communication = new JArray();
+                dynamic system_battery = new JArray();
+                dynamic bell = new JArray();
+                communication.Add("ok");
+                system_battery.Add("no battery");
+                bell.Add("ok");
 
                 json_out.cmd = "get_status";
-                json_out.zoneSupervision = unobserved;
+                json_out.zoneSupervision = supervision_zone;
                 json_out.zoneBattery = battery_zone;
                 json_out.zoneTamper = tamper_zone;
-                json_out.systemBattery = broken_system;
-                json_out.communication = bad_comm;
-                json_out.bell = battery_system;
+                json_out.systemBattery = system_battery;
+                json_out.communication = communication;
+                json_out.bell = bell;
                 json_out.powerSupply = "ok";
 
                 //DEVICE
