@@ -73,10 +73,10 @@ namespace WebReceiverCore.ServerToCentral
 
                 // The callback is read into a local once, so the null check and the call see the
                 // same delegate.
-                CommandCallback discon = JsonProcess.CommandCallback;
-                if (discon != null)
+                CommandCallback commandCallback = JsonProcess.CommandCallback;
+                if (commandCallback != null)
                 {
-                    discon(r);
+                    commandCallback(r);
                 }
             }
             catch
@@ -97,10 +97,10 @@ namespace WebReceiverCore.ServerToCentral
                 // The result is always an empty array.
                 r["result"] = partitions;
                 r["device"] = central.Uuid;
-                CommandCallback discon = JsonProcess.CommandCallback;
-                if (discon != null)
+                CommandCallback commandCallback = JsonProcess.CommandCallback;
+                if (commandCallback != null)
                 {
-                    discon(r);
+                    commandCallback(r);
                 }
             }
             catch
@@ -118,10 +118,10 @@ namespace WebReceiverCore.ServerToCentral
                 JArray zones = new JArray();
                 r["result"] = zones;
                 r["device"] = central.Uuid;
-                CommandCallback discon = JsonProcess.CommandCallback;
-                if (discon != null)
+                CommandCallback commandCallback = JsonProcess.CommandCallback;
+                if (commandCallback != null)
                 {
-                    discon(r);
+                    commandCallback(r);
                 }
             }
             catch
@@ -160,10 +160,10 @@ namespace WebReceiverCore.ServerToCentral
 
                 r["device"] = central.Uuid;
 
-                CommandCallback discon = JsonProcess.CommandCallback;
-                if (discon != null)
+                CommandCallback commandCallback = JsonProcess.CommandCallback;
+                if (commandCallback != null)
                 {
-                    discon(r);
+                    commandCallback(r);
                 }
             }
             catch
@@ -181,10 +181,10 @@ namespace WebReceiverCore.ServerToCentral
             r["cmd"] = cmd;
             r["error"] = error;
             r["device"] = central.Uuid;
-            CommandCallback discon = JsonProcess.CommandCallback;
-            if (discon != null)
+            CommandCallback commandCallback = JsonProcess.CommandCallback;
+            if (commandCallback != null)
             {
-                discon(r);
+                commandCallback(r);
             }
         }
 
