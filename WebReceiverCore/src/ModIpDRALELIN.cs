@@ -457,15 +457,15 @@ namespace WebReceiverCore
                 {
                     for (int j = 0; j < 8; j++)
                     {
-                        int index_zona_aberta = i * 8 + j;
+                        int index_zona_disparada = i * 8 + j;
 
-                        if (index_zona_aberta >= central.DRALELINNumZonas)
+                        if (index_zona_disparada >= central.DRALELINNumZonas)
                             break;
 
                         if ((data[10 + i] & (1 << j)) != 0)
-                            central.DRALELINMascZonesDisp[index_zona_aberta] = true;
+                            central.DRALELINMascZonesDisp[index_zona_disparada] = true;
                         else
-                            central.DRALELINMascZonesDisp[index_zona_aberta] = false;
+                            central.DRALELINMascZonesDisp[index_zona_disparada] = false;
                     }
                 }
 

@@ -35,23 +35,23 @@ namespace WebReceiverCore
 
             while (byteIndex < (Model.ProductParams[(int)central.ProductID.Value].zones / 2))
             {
-                var b3 = data[8 + byteIndex];
+                var zoneByte = data[8 + byteIndex];
 
                 do
                 {
-                    if ((b3 & 8) == 8)
+                    if ((zoneByte & 8) == 8)
                     {
                         dynamic zone = new JObject();
 
                         zone.zona = address;
-                        zone.disparada = (b3 & 1) == 1;
-                        zone.bypass = (b3 & 2) == 2;
-                        zone.status = (b3 & 4) == 4 ? "aberta" : "fechada";
+                        zone.disparada = (zoneByte & 1) == 1;
+                        zone.bypass = (zoneByte & 2) == 2;
+                        zone.status = (zoneByte & 4) == 4 ? "aberta" : "fechada";
                         allZones.Add(zone);
                     }
 
                     address++;
-                    b3 >>= 4;
+                    zoneByte >>= 4;
 
                 } while (address % 2 == 0);
 
@@ -77,22 +77,22 @@ namespace WebReceiverCore
                 for (int j = 0; j < quantZones; j += 8)
                 {
                     var btByte32Ok = bitByte + (j / 8) % 4 + (j / 32) * 4;
-                    var btByte32Supervision = bitByte + 4 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
-                    var btByte32Battery = bitByte + 8 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
-                    var btByte32Command = bitByte + 12 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
+                    var btByte32Tamper = bitByte + 4 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
+                    var btByte32Supervision = bitByte + 8 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
+                    var btByte32Battery = bitByte + 12 * (quantZones / 32) + (j / 8) % 4 + (j / 32) * 4;
 
                     for (int k = 0; k < 8; k++)
                     {
                         if (((data[btByte32Ok] >> k) & 1) == 1)
                             okZones.Add(k + 1 + j);
 
-                        if (((data[btByte32Supervision] >> k) & 1) == 1)
+                        if (((data[btByte32Tamper] >> k) & 1) == 1)
                             tamperZones.Add(k + 1 + j);
 
-                        if (((data[btByte32Battery] >> k) & 1) == 1)
+                        if (((data[btByte32Supervision] >> k) & 1) == 1)
                             supervisionZones.Add(k + 1 + j);
 
-                        if (((data[btByte32Command] >> k) & 1) == 1)
+                        if (((data[btByte32Battery] >> k) & 1) == 1)
                             batteryZones.Add(k + 1 + j);
                     }
                 }
