@@ -118,10 +118,8 @@ namespace WebReceiverCore
                      central.ProductID == 4 && Lorrevio.CommonLib.Utils.ConvertFwVersionToInt(central.VersaoFW) <= 65794 ||
                      central.ProductID == 7 && Lorrevio.CommonLib.Utils.ConvertFwVersionToInt(central.VersaoFW) <= 65536))
                 {
-                    byte[] _pass;
-                    byte[] _package;
-                    _pass = Lorrevio.CommonLib.Utils.HexToByteArray(central.Password);
-                    _package = CoreUtils.CmdCabecalhoLorrevio(0x0C, 0x00, _pass.Length, central);
+                    byte[] _pass = Lorrevio.CommonLib.Utils.HexToByteArray(central.Password);
+                    byte[] _package = CoreUtils.CmdCabecalhoLorrevio(0x0C, 0x00, _pass.Length, central);
                     Array.Copy(_pass, 0, _package, 7, _pass.Length);
                     central.Send(_package);
                     return;
