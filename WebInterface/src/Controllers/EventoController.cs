@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
-using NewtonGson = Newtonsoft.Json.JsonConvert;
+using Newtonsoft.Json;
 
 namespace WebInterface.Controllers
 {
