@@ -129,7 +129,7 @@ namespace WebInterfaceTests
 
             // The outdated online panels, from a catalogue that lists the model twice: each panel once.
             File.WriteAllText(Path.Combine(dir, "fw_centrais.json"), "{'centrais':[{'modelo':'CHR-128','fwVersion':'2.0.5'},{'modelo':'CHR-128','fwVersion':'2.0.5'}]}");
-            var outdated = WebInterface.Controllers.CentralData.GeFwList(new List<CentralConnection>());
+            var outdated = WebInterface.Controllers.CentralData.GetFwList(new List<CentralConnection>());
             Assert.Equal(new[] { ia, ib }.OrderBy(i => i), outdated.Select(c => c.IdCentral).Where(i => i == ia || i == ib).OrderBy(i => i));
         }
     }

@@ -81,7 +81,7 @@ namespace WebInterface.Controllers
         /// Adds panels whose firmware is older than the settings-file version for their model to
         /// the given list.
         /// </summary>
-        public static List<CentralConnection> GeFwList(List<CentralConnection> list)
+        public static List<CentralConnection> GetFwList(List<CentralConnection> list)
         {
             List<CentralConnection> listSelec = new List<CentralConnection>();
             List<CentralConnection> temp = new List<CentralConnection>();
