@@ -141,7 +141,7 @@ namespace WebInterface.Controllers
                 
                 // Only server mode listens on this port, so only then must it be free. Client mode
                 // connects out and skips the check.
-                if (!isClient && !Settings.GetInstance().CheckPort(SERVER_PORT.Monitoring, (ushort)monitoringPort))
+                if (!isClient && !Settings.GetInstance().CheckPort(SERVER_PORT.Monitoring, monitoringPort))
                 {
                     throw new InternalException("Porta do software de Monitoramento em uso");
                 }

@@ -11,7 +11,7 @@ namespace WebInterface.WebSocketComm
         {
             try
             {
-                var central = CentralController.GetCentral(((IEvento)evento).Uuid);
+                var central = CentralController.GetCentral(evento.Uuid);
 
                 // Each property set on this dynamic JObject becomes a JSON field with that exact
                 // name, so renaming one changes the message the dashboard receives.
@@ -21,12 +21,12 @@ namespace WebInterface.WebSocketComm
                 mensagem.idCentral = central.IdCentral;
                 mensagem.apelido = central.Central.Apelido;
                 mensagem.macAddr = central.Central.MacAddr;
-                mensagem.timestamp = ((IEvento)evento).Timestamp;
-                mensagem.idEvento = ((IEvento)evento).IdEvento;
-                mensagem.conta = ((IEvento)evento).Conta;
-                mensagem.evento = ((IEvento)evento).Event;
-                mensagem.particao = ((IEvento)evento).Particao;
-                mensagem.zona = ((IEvento)evento).Zona;
+                mensagem.timestamp = evento.Timestamp;
+                mensagem.idEvento = evento.IdEvento;
+                mensagem.conta = evento.Conta;
+                mensagem.evento = evento.Event;
+                mensagem.particao = evento.Particao;
+                mensagem.zona = evento.Zona;
 
                 WebSocketConnection.GetInstance().SendToWebPage(mensagem);
             }
