@@ -55,12 +55,12 @@ namespace WebInterface.Controllers {
                 }
 
                 bool iniciaWindows;
-                bool decarta412;
-                bool decarta354;
+                bool descarta412;
+                bool descarta354;
                 try {
                     iniciaWindows = (bool)json.inicializaWebxWin;
-                    decarta412 = (bool)json.descartaEvt412Paradox;
-                    decarta354 = (bool)json.descartaEvt354Paradox;
+                    descarta412 = (bool)json.descartaEvt412Paradox;
+                    descarta354 = (bool)json.descartaEvt354Paradox;
                 } catch (Exception) {
                     throw new InternalException("JSON inválido");
                 }
@@ -71,8 +71,8 @@ namespace WebInterface.Controllers {
                 configChanged |= !(Settings.GetInstance().InicializaWbxWin == iniciaWindows);
 
                 Settings.GetInstance().InicializaWbxWin = iniciaWindows;
-                Settings.GetInstance().DescartaEvt412Paradox = decarta412;
-                Settings.GetInstance().DescartaEvt354Paradox = decarta354;
+                Settings.GetInstance().DescartaEvt412Paradox = descarta412;
+                Settings.GetInstance().DescartaEvt354Paradox = descarta354;
 
                 // All three values are committed together; a failed commit rolls back all three in
                 // the catch.

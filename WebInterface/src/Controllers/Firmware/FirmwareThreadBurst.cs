@@ -28,7 +28,7 @@ namespace WebInterface.Controllers.Firmware
 
         private int numOfThreadsAtu;
 
-        public FirmwareThreadBurst(byte[] file, int centralId, string uuid, WebSocketObject ws, int numThreadAtu, int numOfTreadsIni)
+        public FirmwareThreadBurst(byte[] file, int centralId, string uuid, WebSocketObject ws, int numThreadAtu, int numOfThreadsIni)
         {
             numOfThreadsAtu = numThreadAtu;
 
@@ -42,10 +42,10 @@ namespace WebInterface.Controllers.Firmware
 
             numberOfThreads = Process.GetCurrentProcess().Threads.Count;
 
-            // Wait while the process has more than 10 threads above numOfTreadsIni, or more than
+            // Wait while the process has more than 10 threads above numOfThreadsIni, or more than
             // 900 in total. On timeout the constructor reports fw_update_error to the page and
             // returns before the upload is listed or started.
-            while (numberOfThreads > numOfTreadsIni + NUM_THREADS_SIMULTANEAS || numberOfThreads > NUM_MAX_THREADS)
+            while (numberOfThreads > numOfThreadsIni + NUM_THREADS_SIMULTANEAS || numberOfThreads > NUM_MAX_THREADS)
             {
                 System.Threading.Thread.Sleep(numThreadAtu * 10000);
 
