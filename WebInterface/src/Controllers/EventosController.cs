@@ -12,7 +12,7 @@ namespace WebInterface.Controllers
     {
         [HttpPost("delete")]
         [Authorize(Roles = "Administrador")]
-        public IActionResult SetPassword([FromBody] dynamic json)
+        public IActionResult DeleteEvents([FromBody] dynamic json)
         {
             try
             {
