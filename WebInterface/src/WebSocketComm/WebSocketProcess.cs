@@ -54,8 +54,7 @@ namespace WebInterface.WebSocketComm
             List<CentralConnection> list = new List<CentralConnection>();
             CentralData.GetList(list);
 
-            string tes = JsonConvert.SerializeObject(list, global::WebInterface.Controllers.JsonSettings.JsonFormat);
-            json.result = JArray.Parse(tes);
+            json.result = JArray.Parse(JsonConvert.SerializeObject(list, global::WebInterface.Controllers.JsonSettings.JsonFormat));
 
             WebSocketConnection.SendToSocket(webSocket, json);
 
