@@ -61,8 +61,8 @@ namespace WebInterface.Controllers
                 }
                 // Accounts are rebuilt on every call, one entry per partition.
                 list[i].Contas = new List<CentralConnection.ContasCentral>();
-                var temp = ContaController.GetContas(list[i].IdCentral);
-                foreach (var conta in temp)
+                var contas = ContaController.GetContas(list[i].IdCentral);
+                foreach (var conta in contas)
                 {
                     list[i].Contas.Add(new CentralConnection.ContasCentral
                     {
@@ -84,8 +84,8 @@ namespace WebInterface.Controllers
         public static List<CentralConnection> GetFwList(List<CentralConnection> list)
         {
             List<CentralConnection> listSelec = new List<CentralConnection>();
-            List<CentralConnection> temp = new List<CentralConnection>();
-            CentralController.GetList(temp);
+            List<CentralConnection> centralList = new List<CentralConnection>();
+            CentralController.GetList(centralList);
 
             string json_str = Utils.ReadFwCentraisJsonStr();
             if (json_str == null)
@@ -101,7 +101,7 @@ namespace WebInterface.Controllers
                 var productId = Model.GetProductIdByModel(modelo);
                 // The comparison is strict, so a panel already on the configured version is left
                 // out. A model listed twice in the file adds each panel once.
-                List<CentralConnection> selected = temp.FindAll(c => c.Central.ProductID == productId && Utils.ConvertFwVersionToInt(c.Central.VersaoFW) < fwInt && !listSelec.Contains(c));
+                List<CentralConnection> selected = centralList.FindAll(c => c.Central.ProductID == productId && Utils.ConvertFwVersionToInt(c.Central.VersaoFW) < fwInt && !listSelec.Contains(c));
                 listSelec.AddRange(selected);
             }
 

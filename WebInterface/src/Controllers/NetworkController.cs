@@ -19,18 +19,18 @@ namespace WebInterface.Controllers
             try
             {
                 Settings settings = Settings.GetInstance();
-                dynamic valid = new JObject();
-                valid.httpPort = settings.HttpPort;
-                valid.httpsEnabled = false;
+                dynamic json = new JObject();
+                json.httpPort = settings.HttpPort;
+                json.httpsEnabled = false;
                 // A stored HTTPS port of 0 means HTTPS is disabled, and httpsPort and
                 // httpsRedirection are then left out of the response.
                 if (settings.HttpsPort > 0)
                 {
-                    valid.httpsEnabled = true;
-                    valid.httpsPort = settings.HttpsPort;
-                    valid.httpsRedirection = settings.HttpsRedirection;
+                    json.httpsEnabled = true;
+                    json.httpsPort = settings.HttpsPort;
+                    json.httpsRedirection = settings.HttpsRedirection;
                 }
-                return Ok(valid);
+                return Ok(json);
             }
             catch (InternalException ex)
             {

@@ -62,8 +62,8 @@ namespace WebInterface.Controllers.Firmware
             JObject fwObject = JObject.Parse(fwPath);
             if (json.atuFwIdCen.Count > 0)
             {
-                int[] PidCen = new int[0];
-                int[] pidd = new int[0];
+                int[] centralIds = new int[0];
+                int[] productIds = new int[0];
                 dynamic tmpJson = new JObject();
                 tmpJson.cmd = "fw_listIdIini";
                 tmpJson.listIdCenAtuIni = new JArray();
@@ -71,15 +71,15 @@ namespace WebInterface.Controllers.Firmware
                 FirmwareThreadBurst.SendReportToWebPageListIni(webSocketObject, tmpJson);
                 if (json.atuFwIdCen.Count > 0)
                 {
-                    PidCen = new int[json.atuFwIdCen.Count];
-                    pidd = new int[json.atuFwIdCen.Count];
+                    centralIds = new int[json.atuFwIdCen.Count];
+                    productIds = new int[json.atuFwIdCen.Count];
                     for (int i = 0; i < json.atuFwIdCen.Count; i++)
                     {
                         int idCen = (int) json.atuFwIdCen[i];
-                        PidCen[i] = idCen;
+                        centralIds[i] = idCen;
                         // A panel no longer registered matches no model (-1) and is skipped.
                         CentralConnection central = centralList.FirstOrDefault(c => c.IdCentral == idCen);
-                        pidd[i] = central == null ? -1 : (int)central.Central.ProductID;
+                        productIds[i] = central == null ? -1 : (int)central.Central.ProductID;
                     }
                 }
 
@@ -91,13 +91,13 @@ namespace WebInterface.Controllers.Firmware
                     Central central = null;
                     arqFulFilePath = (string)fwObject["centrais"][i]["arqRad"];
                     fileFulFw = Utils.ReturnFwRadInByteArray(arqFulFilePath);
-                    if (pid != -1 && Array.IndexOf(pidd, pid) > -1)
+                    if (pid != -1 && Array.IndexOf(productIds, pid) > -1)
                     {
-                        for (int j = 0; j < pidd.Length; j++)
+                        for (int j = 0; j < productIds.Length; j++)
                         {
-                            if (pidd[j] == pid)
+                            if (productIds[j] == pid)
                             {
-                                int idCentral = PidCen[j];
+                                int idCentral = centralIds[j];
                                 CentralConnection centralConn = centralList.First(c => c.IdCentral == idCentral);
                                 central = Central.GetCentralByOrigin_1_2(u: centralConn.Central.Uuid, originalConn: CommonLib.Models.CentralConn.CLIENT_1, bestConn: CommonLib.Models.CentralConn.CLIENT_2);
                                 if (central == null)
