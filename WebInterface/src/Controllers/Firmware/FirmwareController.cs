@@ -53,13 +53,13 @@ namespace WebInterface.Controllers.Firmware
             {
                 return Ok("OK");
             }
-            var fwPath = Utils.ReadFwCentraisJsonStr();
-            if (fwPath == null)
+            var fwJson = Utils.ReadFwCentraisJsonStr();
+            if (fwJson == null)
             {
                 return Ok("OK");
             }
 
-            JObject fwObject = JObject.Parse(fwPath);
+            JObject fwObject = JObject.Parse(fwJson);
             if (json.atuFwIdCen.Count > 0)
             {
                 int[] centralIds = new int[0];

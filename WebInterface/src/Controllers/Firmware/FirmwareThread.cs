@@ -17,7 +17,7 @@ namespace WebInterface.Controllers.Firmware
         private int remaining;
         private readonly int centralId;
         private readonly string uuid;
-        private readonly int packets;
+        private readonly int banks;
         private readonly byte[] file;
         private readonly WebSocketObject ws;
 
@@ -33,7 +33,7 @@ namespace WebInterface.Controllers.Firmware
             remaining = file.Length;
             // Derived bank count: a 10000-byte file gives ceil(10000/4096)=3, doubled to 6. It is
             // sent only with the first packet.
-            packets = (int)(2*Math.Ceiling(file.Length/4096.0));
+            banks = (int)(2*Math.Ceiling(file.Length/4096.0));
             // The wait event exists before the upload is registered, so an Ack(centralId) that
             // reaches it early finds the event.
             lockUpdate  = new System.Threading.ManualResetEvent(false);
@@ -156,7 +156,7 @@ namespace WebInterface.Controllers.Firmware
             msg.size       = size;
             if (ptr == 0)
             {
-                msg.banks      = packets;
+                msg.banks      = banks;
             }
             msg.disp_id    = centralId;
             return msg;

@@ -16,7 +16,7 @@ namespace WebInterface.Controllers.Firmware
         private int remaining;
         private readonly int centralId;
         private readonly string uuid;
-        private readonly int packets;
+        private readonly int banks;
         private readonly byte[] file;
         private readonly WebSocketObject ws;
         private System.Threading.ManualResetEvent lockUpdate;
@@ -69,7 +69,7 @@ namespace WebInterface.Controllers.Firmware
             this.remaining = file.Length;
             // Bank count: 2 × ceil(bytes / 128 / 32). For example, 10000 bytes gives 78.125
             // packets, 2.44 banks of 32, rounded up to 3, doubled to 6.
-            this.packets = (int)(2 * Math.Ceiling(file.Length / (double)FW_PACKET_SIZE / 32));
+            this.banks = (int)(2 * Math.Ceiling(file.Length / (double)FW_PACKET_SIZE / 32));
 
             // The wait event exists before the upload is listed, so an early Ack finds it.
             lockUpdate = new System.Threading.ManualResetEvent(false);
@@ -220,7 +220,7 @@ namespace WebInterface.Controllers.Firmware
 
             if (pos == 0)
             {
-                packet.banks = packets;
+                packet.banks = banks;
             }
 
             packet.disp_id = centralId;
