@@ -41,8 +41,8 @@ namespace WebInterface.Controllers
             dynamic resLogin = new JObject();
             resLogin.cmd = "token";
             resLogin.device = device;
-            // The token request needs the panel's master password (004 Token.GetToken); the server adds it to
-            // the commands it sends itself, as 005 CommandProcess.SendJSON does.
+            // The token request needs the panel's master password (WebReceiverCore Token.GetToken); the server adds it to
+            // the commands it sends itself, as WebReceiverLegacy CommandProcess.SendJSON does.
             resLogin.password = CommonLib.Settings.Settings.GetInstance().GetPassword();
             WebReceiver.GetInstance().SendCommand(resLogin);
 
