@@ -26,7 +26,7 @@ namespace WebReceiverLegacy
                             // With no partition in the reply, a disarmed reply for the partition
                             // last requested (cmdPart) is built. Its account comes from the
                             // database, so the chain continues.
-                            if ((bool)(json.particao == null))
+                            if (json.particao == null)
                             {
                                 dynamic defaultJson = new Newtonsoft.Json.Linq.JObject();
                                 defaultJson.cmd = "get_particao";
@@ -49,9 +49,9 @@ namespace WebReceiverLegacy
                                     this.controlePart1 = 1;
                                     // State byte: 1 means disarmed or no status given, and 2 means
                                     // any status other than "desarmada".
-                                    if ((bool)json.ContainsKey("status"))
+                                    if (json.ContainsKey("status"))
                                     {
-                                        dralelinResponse[27] = (byte)(((string)json.status != "desarmada") ? (byte)(2) : (byte)(1));
+                                        dralelinResponse[27] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
                                         this.controlePart1 = 2;
                                     }
 
@@ -79,8 +79,8 @@ namespace WebReceiverLegacy
                                 try
                                 {
                                     dralelinResponse[28] = 1;
-                                    if ((bool)json.ContainsKey("status"))
-                                        dralelinResponse[28] = (byte)(((string)json.status != "desarmada") ? (byte)(2) : (byte)(1));
+                                    if (json.ContainsKey("status"))
+                                        dralelinResponse[28] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -114,8 +114,8 @@ namespace WebReceiverLegacy
                                 try
                                 {
                                     dralelinResponse[29] = 1;
-                                    if ((bool)json.ContainsKey("status"))
-                                        dralelinResponse[29] = (byte)((json.status != "desarmada") ? (byte)(2) : (byte)(1));
+                                    if (json.ContainsKey("status"))
+                                        dralelinResponse[29] = (byte)((json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -139,8 +139,8 @@ namespace WebReceiverLegacy
                                 try
                                 {
                                     dralelinResponse[30] = 1;
-                                    if ((bool)json.ContainsKey("status"))
-                                        dralelinResponse[30] = (byte)((json.status != "desarmada") ? (byte)(2) : (byte)(1));
+                                    if (json.ContainsKey("status"))
+                                        dralelinResponse[30] = (byte)((json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -210,12 +210,12 @@ namespace WebReceiverLegacy
                                     byte estadoZona;
                                     // Priority is bypass (0x81), then triggered (0x82), then open
                                     // (0x87), else 0x88.
-                                    if ((bool)(zona.bypass == true))
+                                    if (zona.bypass == true)
                                         {
                                         estadoZona = 0x81;
                                         this.bypassZonas[(int)zona.zona - 1] = 0x80; //Habilita bypass
                                         }
-                                    else if ((bool)(zona.disparada == true))
+                                    else if (zona.disparada == true)
                                         estadoZona = 0x82;
                                     else
                                         estadoZona = (byte)((zona.status == "aberta") ? (0x87) : (0x88));
@@ -247,18 +247,18 @@ namespace WebReceiverLegacy
                                 // For product IDs other than 3, only the first entry is read, and
                                 // it is always encoded as PGM 1.
                                 if (this.dralelinConnection.Central.ProductID != 3)
-                                    this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? (byte)(17) : (byte)(16));
+                                    this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 17 : 16);
                                 else
                                 {
                                     if (json.result.Count == 1)
                                     {
                                         if ((int)json.result[0].pgm == 1)
                                         {
-                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? (byte)(17) : (byte)(16));
+                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 17 : 16);
                                         }
                                         else if ((int)json.result[0].pgm == 2)
                                         {
-                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? (byte)(33) : (byte)(32));
+                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 33 : 32);
                                         }
                                     }
 
@@ -272,12 +272,12 @@ namespace WebReceiverLegacy
                                                 // its state. With both present and active, 16+1+32+2
                                                 // = 51 (0x33). With both present and off, 48 (0x30).
                                                 statePGM += 16;
-                                                statePGM += (byte)((bool)json.result[i].ativada ? (byte)1 : (byte)0);
+                                                statePGM += (byte)((bool)json.result[i].ativada ? 1 : 0);
                                             }
                                             else if ((int)(json.result[i].pgm) == 2)
                                             {
                                                 statePGM += 32;
-                                                statePGM += (byte)((bool)json.result[i].ativada ? (byte)2 : (byte)0);
+                                                statePGM += (byte)((bool)json.result[i].ativada ? 2 : 0);
                                             }
                                         }
 
@@ -313,10 +313,9 @@ namespace WebReceiverLegacy
                                 if (conta == "0000")
                                 {
                                     string cont_temp = Lorrevio.Database.CentralController.GetContaPartCentral(id_central, 1);
-                                    var newCommand = new byte[2];
-                                    newCommand = Lorrevio.CommonLib.Utils.HexToByteArray(cont_temp);
-                                    this.dralelinResponse[19] = newCommand[0];
-                                    this.dralelinResponse[20] = newCommand[1];
+                                    var contaBytes = Lorrevio.CommonLib.Utils.HexToByteArray(cont_temp);
+                                    this.dralelinResponse[19] = contaBytes[0];
+                                    this.dralelinResponse[20] = contaBytes[1];
                                 }
 
                                 byte checksum = 0;

@@ -41,8 +41,7 @@ namespace WebReceiverLegacy
         {
             // If the first log write fails, write permissions are set on the path and the
             // separator is logged again.
-            var indRes = Utils.PrintError("-----------------------------------------------------");
-            if (!indRes)
+            if (!Utils.PrintError("-----------------------------------------------------"))
             {
                 Utils.SetPermissionWritePath();
                 Utils.PrintError("-----------------------------------------------------");
