@@ -76,11 +76,11 @@ namespace WebReceiverLegacy
                         {
                             for(int j = 0; j < 8; j++)
                             {
-                                byte b = (byte)((data[3+i] >> j) & 0x01);
+                                byte bit = (byte)((data[3+i] >> j) & 0x01);
 
                                 // The entry becomes 1 when the incoming bit differs from bit 7 of
                                 // its current value, otherwise 0.
-                                if(bypassZonas[8*i+j] >> 7 != b)
+                                if(bypassZonas[8*i+j] >> 7 != bit)
                                 {
                                     bypassZonas[8*i+j] = 1;
                                 }

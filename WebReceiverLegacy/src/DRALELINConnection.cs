@@ -310,23 +310,23 @@ namespace WebReceiverLegacy {
                         for (int i = 0; i < json.contas.Count; i++) {
                             uint particao = (uint)json.contas[i].particao;
                             string conta = json.contas[i].conta;
-                            dynamic json1 = new JObject();
-                            json1.conta = conta;
+                            dynamic jsonConta = new JObject();
+                            jsonConta.conta = conta;
                             // Every account is stored, but only the first two are placed in the
                             // handshake.
                             if (i < 2)
                                 contasHandshake[i] = conta;
 
-                            json1.particao = particao;
-                            contasAux.Add(json1);
+                            jsonConta.particao = particao;
+                            contasAux.Add(jsonConta);
                             ContaController.UpdateConta(centralConnection.IdCentral, particao, conta);
                         }
 
                         // When the panel lists no accounts, "0000" is stored on partition 1.
                         if (contasAux.Count == 0) {
-                            dynamic json1 = new JObject();
-                            json1.conta = "0000";
-                            json1.particao = 1u;
+                            dynamic jsonConta = new JObject();
+                            jsonConta.conta = "0000";
+                            jsonConta.particao = 1u;
                             ContaController.UpdateConta(centralConnection.IdCentral, 1, "0000");
                         }
                     }
