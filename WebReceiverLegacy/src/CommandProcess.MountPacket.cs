@@ -45,13 +45,13 @@ namespace WebReceiverLegacy
                             {
                                 try
                                 {
-                                    dralelinResponse[27] = 1;
+                                    dralelinResponse[(int)PKT.PART_1] = 1;
                                     this.controlePart1 = 1;
                                     // State byte: 1 means disarmed or no status given, and 2 means
                                     // any status other than "desarmada".
                                     if (json.ContainsKey("status"))
                                     {
-                                        dralelinResponse[27] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
+                                        dralelinResponse[(int)PKT.PART_1] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
                                         this.controlePart1 = 2;
                                     }
 
@@ -68,8 +68,8 @@ namespace WebReceiverLegacy
                                 {
                                     Lorrevio.CommonLib.Utils.PrintError(ex.Message);
                                 }
-                                this.dralelinResponse[19] = cmdResponse[0];
-                                this.dralelinResponse[20] = cmdResponse[1];
+                                this.dralelinResponse[(int)PKT.H_CONTA_A] = cmdResponse[0];
+                                this.dralelinResponse[(int)PKT.L_CONTA_A] = cmdResponse[1];
                                 RequestPartition(2);
                                 cmdPart = 2;
 
@@ -78,9 +78,9 @@ namespace WebReceiverLegacy
                             {
                                 try
                                 {
-                                    dralelinResponse[28] = 1;
+                                    dralelinResponse[(int)PKT.PART_2] = 1;
                                     if (json.ContainsKey("status"))
-                                        dralelinResponse[28] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
+                                        dralelinResponse[(int)PKT.PART_2] = (byte)(((string)json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -92,8 +92,8 @@ namespace WebReceiverLegacy
                                     Lorrevio.CommonLib.Utils.PrintError(ex.Message);
                                     cmdResponse = new byte[2];
                                 }
-                                this.dralelinResponse[21] = cmdResponse[0];
-                                this.dralelinResponse[22] = cmdResponse[1];
+                                this.dralelinResponse[(int)PKT.H_CONTA_B] = cmdResponse[0];
+                                this.dralelinResponse[(int)PKT.L_CONTA_B] = cmdResponse[1];
                                 // Only product IDs 0 and 4 ask for partitions 3 and 4. Other
                                 // panels go straight to get_status after partition 2.
                                 switch (this.dralelinConnection.Central.ProductID)
@@ -113,9 +113,9 @@ namespace WebReceiverLegacy
                             {
                                 try
                                 {
-                                    dralelinResponse[29] = 1;
+                                    dralelinResponse[(int)PKT.PART_3] = 1;
                                     if (json.ContainsKey("status"))
-                                        dralelinResponse[29] = (byte)((json.status != "desarmada") ? 2 : 1);
+                                        dralelinResponse[(int)PKT.PART_3] = (byte)((json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -127,8 +127,8 @@ namespace WebReceiverLegacy
                                     Lorrevio.CommonLib.Utils.PrintError(ex.Message);
                                     cmdResponse = new byte[2];
                                 }
-                                this.dralelinResponse[23] = cmdResponse[0];
-                                this.dralelinResponse[24] = cmdResponse[1];
+                                this.dralelinResponse[(int)PKT.H_CONTA_C] = cmdResponse[0];
+                                this.dralelinResponse[(int)PKT.L_CONTA_C] = cmdResponse[1];
                                 RequestPartition(4);
                                 cmdPart = 4;
                             }
@@ -138,9 +138,9 @@ namespace WebReceiverLegacy
                                 // 4.
                                 try
                                 {
-                                    dralelinResponse[30] = 1;
+                                    dralelinResponse[(int)PKT.PART_4] = 1;
                                     if (json.ContainsKey("status"))
-                                        dralelinResponse[30] = (byte)((json.status != "desarmada") ? 2 : 1);
+                                        dralelinResponse[(int)PKT.PART_4] = (byte)((json.status != "desarmada") ? 2 : 1);
 
                                     if (json.ContainsKey("conta") == true && ((string)json.conta).Length == 4)
                                     {
@@ -152,8 +152,8 @@ namespace WebReceiverLegacy
                                     Lorrevio.CommonLib.Utils.PrintError(ex.Message);
                                     cmdResponse = new byte[2];
                                 }
-                                this.dralelinResponse[25] = cmdResponse[0];
-                                this.dralelinResponse[26] = cmdResponse[1];
+                                this.dralelinResponse[(int)PKT.H_CONTA_D] = cmdResponse[0];
+                                this.dralelinResponse[(int)PKT.L_CONTA_D] = cmdResponse[1];
                                 e.cmd = "get_status";
                                 SendJSON(e);
                             }
@@ -174,18 +174,18 @@ namespace WebReceiverLegacy
                                 // 0x2a if any entry is "low", or 0. A missing or malformed field
                                 // also gives 0.
                                 if (json.systemBattery[0] == "ok")
-                                    this.dralelinResponse[9] = 0x34;
+                                    this.dralelinResponse[(int)PKT.BAT] = 0x34;
                                 else
                                 {
-                                    this.dralelinResponse[9] = 0;
+                                    this.dralelinResponse[(int)PKT.BAT] = 0;
                                     for (int i = 0; i < json.systemBattery.Count; i++)
                                         if ((string)json.systemBattery[i] == "low")
-                                            this.dralelinResponse[9] = 0x2a;
+                                            this.dralelinResponse[(int)PKT.BAT] = 0x2a;
                                 }
                             }
                             catch
                             {
-                                this.dralelinResponse[9] = 0x00;
+                                this.dralelinResponse[(int)PKT.BAT] = 0x00;
                             }
 
                             e.cmd = "get_zonas";
@@ -219,7 +219,7 @@ namespace WebReceiverLegacy
                                         estadoZona = 0x82;
                                     else
                                         estadoZona = (byte)((zona.status == "aberta") ? (0x87) : (0x88));
-                                    this.dralelinResponse[31 + (int)zona.zona - 1] = estadoZona;
+                                    this.dralelinResponse[(int)PKT.STATUS_ZONAS + (int)zona.zona - 1] = estadoZona;
                                 }
                             }
 
@@ -247,18 +247,18 @@ namespace WebReceiverLegacy
                                 // For product IDs other than 3, only the first entry is read, and
                                 // it is always encoded as PGM 1.
                                 if (this.dralelinConnection.Central.ProductID != 3)
-                                    this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 17 : 16);
+                                    this.dralelinResponse[(int)PKT.PGM] = (byte)((bool)json.result[0].ativada ? 17 : 16);
                                 else
                                 {
                                     if (json.result.Count == 1)
                                     {
                                         if ((int)json.result[0].pgm == 1)
                                         {
-                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 17 : 16);
+                                            this.dralelinResponse[(int)PKT.PGM] = (byte)((bool)json.result[0].ativada ? 17 : 16);
                                         }
                                         else if ((int)json.result[0].pgm == 2)
                                         {
-                                            this.dralelinResponse[14] = (byte)((bool)json.result[0].ativada ? 33 : 32);
+                                            this.dralelinResponse[(int)PKT.PGM] = (byte)((bool)json.result[0].ativada ? 33 : 32);
                                         }
                                     }
 
@@ -281,7 +281,7 @@ namespace WebReceiverLegacy
                                             }
                                         }
 
-                                        this.dralelinResponse[14] = statePGM;
+                                        this.dralelinResponse[(int)PKT.PGM] = statePGM;
                                     }
                                 }
                             }
@@ -289,15 +289,15 @@ namespace WebReceiverLegacy
                             // Hour to year occupy bytes 3-8. The year is stored as years since
                             // 2000.
                             var agora = System.DateTime.Now;
-                            this.dralelinResponse[3] = ToBCD((byte)agora.Hour);
-                            this.dralelinResponse[4] = ToBCD((byte)agora.Minute);
-                            this.dralelinResponse[5] = ToBCD((byte)agora.Second);
-                            this.dralelinResponse[6] = ToBCD((byte)agora.Day);
-                            this.dralelinResponse[7] = ToBCD((byte)agora.Month);
-                            this.dralelinResponse[8] = ToBCD((byte)(agora.Year - 2000));
+                            this.dralelinResponse[(int)PKT.HORA] = ToBCD((byte)agora.Hour);
+                            this.dralelinResponse[(int)PKT.MIN] = ToBCD((byte)agora.Minute);
+                            this.dralelinResponse[(int)PKT.SEG] = ToBCD((byte)agora.Second);
+                            this.dralelinResponse[(int)PKT.DIA] = ToBCD((byte)agora.Day);
+                            this.dralelinResponse[(int)PKT.MES] = ToBCD((byte)agora.Month);
+                            this.dralelinResponse[(int)PKT.ANO] = ToBCD((byte)(agora.Year - 2000));
                             int id_central = Lorrevio.Database.CentralController.GetIdCentral(this.dralelinConnection.Central.Uuid);
 
-                            string conta = this.dralelinResponse[19].ToString("X2") + this.dralelinResponse[20].ToString("X2");
+                            string conta = this.dralelinResponse[(int)PKT.H_CONTA_A].ToString("X2") + this.dralelinResponse[(int)PKT.L_CONTA_A].ToString("X2");
                             // If the panel is not in the database, nothing is sent and
                             // controlePart1 stays set.
                             if (id_central == -1)
@@ -314,8 +314,8 @@ namespace WebReceiverLegacy
                                 {
                                     string cont_temp = Lorrevio.Database.CentralController.GetContaPartCentral(id_central, 1);
                                     var contaBytes = Lorrevio.CommonLib.Utils.HexToByteArray(cont_temp);
-                                    this.dralelinResponse[19] = contaBytes[0];
-                                    this.dralelinResponse[20] = contaBytes[1];
+                                    this.dralelinResponse[(int)PKT.H_CONTA_A] = contaBytes[0];
+                                    this.dralelinResponse[(int)PKT.L_CONTA_A] = contaBytes[1];
                                 }
 
                                 byte checksum = 0;

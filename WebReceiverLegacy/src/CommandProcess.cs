@@ -20,10 +20,10 @@ namespace WebReceiverLegacy
             dralelinResponse[0] = 0x36;
             dralelinResponse[1] = 0xA2;
             dralelinResponse[2] = 0x02;
-            dralelinResponse[9] = 0x00;
-            dralelinResponse[17] = 7;
-            dralelinResponse[29] = 0x01;
-            dralelinResponse[30] = 0x01;
+            dralelinResponse[(int)PKT.BAT] = 0x00;
+            dralelinResponse[(int)PKT.IP1] = 7;
+            dralelinResponse[(int)PKT.PART_3] = 0x01;
+            dralelinResponse[(int)PKT.PART_4] = 0x01;
         }
 
         private byte ToBCD(byte value)
