@@ -16,31 +16,31 @@ namespace WebReceiverService
     {
         static void Main(string[] args)
         {
-            // 1. Pasta de dados, banco e configurações
+            // Pasta de dados, banco e configurações
             Directory.CreateDirectory(Utils.Path);
             new DatabaseAccess(Utils.Path, "WebReceiver.db").Init();
             Settings.GetInstance();
             Utils.PrintDebug("WebReceiverService iniciado - pasta de dados: " + Utils.Path);
 
-            // 2. Eventos ainda não entregues ao monitoramento voltam para a fila
+            // Eventos ainda não entregues ao monitoramento voltam para a fila
             EventController.LoadEventsFromDB(MessageQueue.GetInstance().GetQueue());
 
-            // 3. Servidor das centrais (WebSocket) com a chave da senha de comunicação
+            // Servidor das centrais (WebSocket) com a chave da senha de comunicação
             var webReceiver = new WebReceiver(Settings.GetInstance().DevicesWebsocketPort, Settings.GetInstance().HashPassword);
             webReceiver.UpdateDefaultPassword(Settings.GetInstance().PasswordDefault);
 
-            // 4. Modo 1 (3.X): eventos guardados no banco e enviados ao monitoramento; modo 2 (2.X, argumento
-            // "legacy"): cada central com seu próprio link ao monitoramento (005), sem Manager
+            // Modo 1 (3.X): eventos guardados no banco e enviados ao monitoramento; modo 2 (2.X, argumento
+            // "legacy"): cada central com seu próprio link ao monitoramento (WebReceiverLegacy), sem Manager
             bool legado = Array.IndexOf(args, "legacy") >= 0;
             if (legado)
                 new DRALELINProcessEvento(webReceiver).SetSettings(Settings.GetInstance(), global::WebInterface.WebSocketComm.WebSocketConnection.GetInstance());
             else
                 new ProcessEvento(webReceiver);
 
-            // 7. Interface web (criada aqui porque as respostas das centrais também vão para ela)
+            // Interface web (criada aqui porque as respostas das centrais também vão para ela)
             var webInterface = new global::WebInterface.WebInterface(Reiniciar);
 
-            // 5. Eventos das centrais e respostas aos comandos (cada destino recebe sua cópia)
+            // Eventos das centrais e respostas aos comandos (cada destino recebe sua cópia)
             PacketProcess.EventCallback = evt => IProcessConnection.GetInstance().GetEvento(evt);
             WebReceiver.CommandCallback respostaCentral = json =>
             {
@@ -50,11 +50,11 @@ namespace WebReceiverService
             PacketProcess.CommandCallback = respostaCentral;
             JsonProcess.CommandCallback = respostaCentral;
 
-            // 6. Modo 1: link com o monitoramento e as filas de eventos e keep-alive
+            // Modo 1: link com o monitoramento e as filas de eventos e keep-alive
             if (!legado)
                 new Manager();
 
-            // 7. Interface web na porta HTTP (e HTTPS quando houver certificado)
+            // Interface web na porta HTTP (e HTTPS quando houver certificado)
             webInterface.SetCurrentFolder(AppContext.BaseDirectory);
             webInterface.SetDatabaseAccess(DatabaseAccess.GetInstance());
             webInterface.SetEventQueue(MessageQueue.GetInstance().GetQueue());
@@ -68,7 +68,7 @@ namespace WebReceiverService
         }
 
         /// <summary>
-        /// 8. Reinício pedido pela interface web (configuração alterada): sai com código diferente de zero um pouco
+        /// Reinício pedido pela interface web (configuração alterada): sai com código diferente de zero um pouco
         /// depois, para a resposta HTTP ainda sair; o Launcher reinicia o serviço com as novas configurações.
         /// </summary>
         static void Reiniciar()
