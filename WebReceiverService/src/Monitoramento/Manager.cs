@@ -68,7 +68,7 @@ namespace WebReceiverService.Monitoramento
                 new ConnectionObject()
                 {
                     Url = Settings.GetInstance().MainServer,
-                    Port = (int)Settings.GetInstance().MainServerPort,
+                    Port = Settings.GetInstance().MainServerPort,
                     IsClient = Settings.GetInstance().IsClient(),
                 }
             };
@@ -77,7 +77,7 @@ namespace WebReceiverService.Monitoramento
                 conn.Add(new ConnectionObject()
                 {
                     Url = Settings.GetInstance().BackupServer,
-                    Port = (int)Settings.GetInstance().BackupServerPort,
+                    Port = Settings.GetInstance().BackupServerPort,
                     IsClient=true,
                 });
 
