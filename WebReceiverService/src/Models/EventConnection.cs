@@ -134,7 +134,7 @@ namespace WebReceiverService.Models
         private void InsertEvent(StatusCentral st, ConnectionStatus status)
         {
             string account = "0000";
-            int idCentral = GetIdCentral(st.Uuid); ;
+            int idCentral = GetIdCentral(st.Uuid);
 
             if ( idCentral > 0)
                 account = AccountProcess.GetInstance().GetConta(idCentral, 1);
@@ -204,13 +204,13 @@ namespace WebReceiverService.Models
                     // the changes below apply there.
                     foreach (StatusCentral st in list)
                     {
-                        List<Central> l = Central.GetListInstance().FindAll(c => st.Uuid == c.Uuid);
+                        List<Central> connections = Central.GetListInstance().FindAll(c => st.Uuid == c.Uuid);
 
-                        if (l.Count > 0)
+                        if (connections.Count > 0)
                         {
-                            for (int j = 0; j < l.Count; j++)
+                            for (int j = 0; j < connections.Count; j++)
                             {
-                                st.Status[(int)l[j].Origin] = ConnectionStatus.CONNECTED;
+                                st.Status[(int)connections[j].Origin] = ConnectionStatus.CONNECTED;
                                 i = CentralData.listStartDisconnection.FindIndex(r => r == st.Uuid);
                                 if (i > -1)
                                     CentralData.listStartDisconnection.RemoveAt(i);
