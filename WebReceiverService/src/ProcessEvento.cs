@@ -396,10 +396,10 @@ namespace WebReceiverService
                 {
                     uint particao = json.contas[j].particao;
                     string conta = json.contas[j].conta;
-                    dynamic obj = new Newtonsoft.Json.Linq.JObject();
-                    obj.conta = conta;
-                    obj.particao = particao;
-                    contas.Add(obj);
+                    dynamic jsonConta = new Newtonsoft.Json.Linq.JObject();
+                    jsonConta.conta = conta;
+                    jsonConta.particao = particao;
+                    contas.Add(jsonConta);
                     ContaController.UpdateConta(central.IdCentral, particao, conta);
                 }
 
@@ -407,15 +407,15 @@ namespace WebReceiverService
                 // partition as Key and the account as Value.
                 if (contas.Count == 0)
                 {
-                    var _modelo = ContaController.GetContas(central.Central.Uuid);
-                    if (_modelo.Count > 0)
+                    var contasSalvas = ContaController.GetContas(central.Central.Uuid);
+                    if (contasSalvas.Count > 0)
                     {
-                        foreach (var item in _modelo)
+                        foreach (var item in contasSalvas)
                         {
-                            dynamic obj = new Newtonsoft.Json.Linq.JObject();
-                            obj.conta = item.Value;
-                            obj.particao = item.Key;
-                            contas.Add(obj);
+                            dynamic jsonConta = new Newtonsoft.Json.Linq.JObject();
+                            jsonConta.conta = item.Value;
+                            jsonConta.particao = item.Key;
+                            contas.Add(jsonConta);
                         }
                     }
                 }
