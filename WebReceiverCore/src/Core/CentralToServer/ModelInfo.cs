@@ -156,7 +156,7 @@ namespace WebReceiverCore.Core.CentralToServer
             try
             {
                 central.IdModIpCentral = data[12];
-                central.CentralModIP = Model.GetModelModuloIp((int)central.IdModIpCentral);
+                central.CentralModIP = Model.GetModelModuloIp(central.IdModIpCentral);
                 CentralController.UpdateIdModIpCentral(central);
 
                 dataRetorno["cmd"] = "get_model";

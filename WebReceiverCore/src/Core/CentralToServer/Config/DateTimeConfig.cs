@@ -11,7 +11,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             dynamic res = new JObject();
             res.cmd = "config_privilege_get";
             // Privilege codes missing from the table fall back to entry 0 instead of throwing.
-            res.privilege = Const.USER_PRIVILEGE.TryGetValue((int)data[7], out string value) ? value : Const.USER_PRIVILEGE[0];
+            res.privilege = Const.USER_PRIVILEGE.TryGetValue(data[7], out string value) ? value : Const.USER_PRIVILEGE[0];
 
             return res;
         }

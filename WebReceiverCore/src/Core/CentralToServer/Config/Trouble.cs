@@ -200,7 +200,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
 
             // Only frames whose byte 1 is zero are decoded; any other frame returns an empty
             // object.
-            if (data[1] == (byte)0x00)
+            if (data[1] == 0x00)
                 GetTrouble(data, ref response);
 
 

@@ -22,7 +22,7 @@ namespace WebReceiverCore.Core.CentralToServer.Config
             for (byte bitPos = 0; bitPos < 8; bitPos++)
             {
                 // Bit n of byte 8 means partition n+1, so 0x05 gives [1, 3].
-                if (((byte)((data[8] >> bitPos) & 1) == 1))
+                if (((data[8] >> bitPos) & 1) == 1)
                 {
                     json.partitions.Add(bitPos + 1);
                 }

@@ -48,9 +48,9 @@ namespace WebReceiverCore.Core.CentralToServer.Config
                 cfg.anularTamper = true;
             }
             cfg.particao = data[10] + 1;
-            cfg.tipoSensor = Const.DISP_TIPO_ARRAY[(int)data[11]];
+            cfg.tipoSensor = Const.DISP_TIPO_ARRAY[data[11]];
             // 24-bit little-endian id: bytes 0x01, 0x02, 0x03 give 0x030201 = 197121.
-            cfg.sensorId = (int)data[12] | (int)data[13] << 8 | (int)data[14] << 16;
+            cfg.sensorId = data[12] | data[13] << 8 | data[14] << 16;
             if ((data.Length > 32) && ((cfg.zonaPorFio != "nao") || ((string)cfg.tipoSensor).Contains("pir")))
             {
                 cfg.zonaVinculada = data[32];

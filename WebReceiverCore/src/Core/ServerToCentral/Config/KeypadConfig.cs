@@ -70,7 +70,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     // Bits 0 to 2 of idleBacklight become option bits 3 to 5, so 5 gives 0x08 |
                     // 0x20 = 0x28. Higher bits are ignored, and rsv3 and rsv4 OR into the same
                     // bits 4 and 5.
-                    options |= (label & (0x01 << i)) != 0 ? (byte)((byte)0x08 << i) : (byte)0;
+                    options |= (label & (0x01 << i)) != 0 ? (byte)(0x08 << i) : (byte)0;
                 }
                 modified = true;
 			}
@@ -177,17 +177,15 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 				byte[] msg = new byte[SIZE_OPTIONS << 4];
 				if (json.ContainsKey("displayMsgLine1"))
 				{
-					Encoding asciiEncoding = Encoding.ASCII;
 					// Encoding.ASCII turns non-ASCII characters into '?'.
-					byte[] buffer = asciiEncoding.GetBytes((string)json.displayMsgLine1);
+					byte[] buffer = Encoding.ASCII.GetBytes((string)json.displayMsgLine1);
 					Buffer.BlockCopy(buffer, 0, msg, 0, buffer.Length > 16 ? 16 : buffer.Length);
 				}
 
 				// Carrega a mensagem da linha 2
 				if (json.ContainsKey("displayMsgLine2"))
 				{
-					Encoding asciiEncoding = Encoding.ASCII;
-					byte[] buffer = asciiEncoding.GetBytes((string)json.displayMsgLine2);
+					byte[] buffer = Encoding.ASCII.GetBytes((string)json.displayMsgLine2);
 					Buffer.BlockCopy(buffer, 0, msg, 16, buffer.Length > 16 ? 16 : buffer.Length);
 				}
 

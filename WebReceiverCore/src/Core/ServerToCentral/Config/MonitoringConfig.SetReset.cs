@@ -38,8 +38,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     {
                         continue;
                     }
-                    byte[] mesg = null;
-                    mesg = Set_Monitoring(keys[j], json, configUtils, central);
+                    byte[] mesg = Set_Monitoring(keys[j], json, configUtils, central);
 
                     // A null payload means this key is not sent and nothing is waited for.
                     if (mesg != null)

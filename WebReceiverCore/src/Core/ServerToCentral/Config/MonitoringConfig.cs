@@ -55,8 +55,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
             try
             {
                 var newPassword = Utils.HexToByteArray((string)json.password);
-                var cmdLen = newPassword.Length;
-                var resp = CoreUtils.CmdCabecalhoLorrevio(133, 0, cmdLen, central);
+                var resp = CoreUtils.CmdCabecalhoLorrevio(133, 0, newPassword.Length, central);
 
                 // Password bytes are written starting at offset 7 of the returned buffer.
                 Array.Copy(newPassword, 0, resp, 7, newPassword.Length);

@@ -130,7 +130,6 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     }
                     if (cu.HasField("tcpKeepalive", (int)MASK.TCP_KA))
                     {
-                        int ka = (int)json.tcpKeepalive;
                         // Keepalive is clamped to 1..60, so 0 is sent as 1 and 90 as 60.
                         if ((int)json.tcpKeepalive < 1)
                             json.tcpKeepalive = 1;

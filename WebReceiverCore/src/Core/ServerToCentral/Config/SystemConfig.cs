@@ -257,8 +257,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
         public static void Process(Central central, dynamic json)
         {
-            dynamic cast = json;
-            switch ((string)cast.cmd)
+            switch ((string)json.cmd)
             {
                 case "config_system_get":
                     SystemConfig.Get(central, json);

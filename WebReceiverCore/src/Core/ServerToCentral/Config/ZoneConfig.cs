@@ -52,9 +52,8 @@ namespace WebReceiverCore.Core.ServerToCentral.Config {
                 refresh = true;
             }
 
-            var productID = central.ProductID;
             // Only product 4 can set the wired-zone bit, 0x08.
-            if (productID == 4u && config.HasField("zonaPorFio", SIZE_NAME)) {
+            if (central.ProductID == 4u && config.HasField("zonaPorFio", SIZE_NAME)) {
                 var zoneWire = Const.ZONE_WIRE_MODE.First(v => v.Value == (string) config.GetJson().zonaPorFio).Key;
                 // Key 0 leaves the wired-zone bit clear.
                 zoneOptions |= (byte) (zoneWire > 0 ? WIRE_ZONE : 0);
