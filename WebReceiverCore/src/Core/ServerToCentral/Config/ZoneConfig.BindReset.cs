@@ -15,10 +15,10 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 // Byte 0 holds the zone and bytes 1 to 3 the password. A password that decodes to
                 // more than three bytes makes Array.Copy throw, so nothing is sent.
-                Array.Copy(password, 0, buffer, 1, password.Length);
+                Array.Copy(password, 0, buffer, POS_USER_PASS, password.Length);
 
                 // Zones arrive 1-based and go out 0-based, so zona 1 is sent as 0.
-                buffer[0] = (byte)(json.zona - 1);
+                buffer[POS_ZONE_ID] = (byte)(json.zona - 1);
 
                 Byte[] data = CoreUtils.CmdCabecalhoLorrevio(0x80, 0x02, buffer.Length, central);
 
@@ -41,15 +41,15 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
             {
                 Int32 dataRoute;
 
-                ConfigUtils buffer = new ConfigUtils(json, 4);
-                Int32 index = 8;
+                ConfigUtils buffer = new ConfigUtils(json, POS_MASK);
+                Int32 index = INIT_POS_CONFIG;
 
                 Byte[] password = Utils.HexToByteArray(json.password);
 
-                buffer.SetArray(password, 0, 1, password.Length);
-                buffer.SetByte(0, (byte)((int)json.zona - 1));
+                buffer.SetArray(password, 0, POS_USER_PASS, password.Length);
+                buffer.SetByte(POS_ZONE_ID, (byte)((int)json.zona - 1));
 
-                buffer.SetMask(0x200);
+                buffer.SetMask((int)MASK.SENSOR_TYPE);
 
                 // Any other sensor type rejects the command before anything is sent.
                 switch ((string)json.tipoSensor)
@@ -69,7 +69,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 // and bits above 24 are dropped.
                 Byte[] sensorId = new byte[] { (byte)(dataRoute & 0xFF), (byte)(dataRoute >> 8), (byte)(dataRoute >> 16) };
 
-                buffer.SetMask(0x400);
+                buffer.SetMask((int)MASK.SENSOR_ID);
                 buffer.SetArray(sensorId, 0, index, sensorId.Length);
 
                 index += sensorId.Length;
@@ -95,9 +95,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 Byte[] password = Utils.HexToByteArray(json.password);
 
-                Array.Copy(password, 0, buffer, 1, password.Length);
+                Array.Copy(password, 0, buffer, POS_USER_PASS, password.Length);
 
-                buffer[0] = (byte)(json.zona - 1);
+                buffer[POS_ZONE_ID] = (byte)(json.zona - 1);
 
                 Byte[] data = CoreUtils.CmdCabecalhoLorrevio(0x80, 0x04, buffer.Length, central);
 
@@ -120,7 +120,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 Byte[] password = Utils.HexToByteArray(json.password);
 
                 // No zone byte here, so byte 0 stays 0.
-                Array.Copy(password, 0, buffer, 1, password.Length);
+                Array.Copy(password, 0, buffer, POS_USER_PASS, password.Length);
 
                 Byte[] data = CoreUtils.CmdCabecalhoLorrevio(0x80, 0x05, buffer.Length, central);
 

@@ -16,9 +16,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 byte[] password = Utils.HexToByteArray((string)json.password);
                 // The password must decode to at most 3 bytes because it fills cmd[1..3]. Longer
                 // input makes Array.Copy throw, which is reported as an invalid command.
-                Array.Copy(password, 0, cmd, 1, password.Length);
+                Array.Copy(password, 0, cmd, POS_USER_PASS, password.Length);
                 // JSON zones are 1-based and the device is 0-based, so zone 1 is sent as 0.
-                cmd[0] = (byte)(json.zona - 1);
+                cmd[POS_ZONE_ID] = (byte)(json.zona - 1);
                 byte[] buffer = CoreUtils.CmdCabecalhoLorrevio(0x80, 0, cmd.Length, central);
                 // The payload starts at offset 7, right after the header.
                 Array.Copy(cmd, 0, buffer, 7, cmd.Length);
@@ -34,16 +34,16 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                ConfigUtils configUtils = new ConfigUtils(json, 4);
+                ConfigUtils configUtils = new ConfigUtils(json, POS_MASK);
 
                 // Optional fields start at offset 8 in this fixed order. Each present field
                 // advances index, so reordering steps shifts every later offset.
-                int index = 8;
+                int index = INIT_POS_CONFIG;
                 byte[] password = Utils.HexToByteArray((string)json.password);
-                configUtils.SetArray(password, 0, 1, password.Length);
-                configUtils.SetByte(0, (byte)((int)json.zona - 1));
+                configUtils.SetArray(password, 0, POS_USER_PASS, password.Length);
+                configUtils.SetByte(POS_ZONE_ID, (byte)((int)json.zona - 1));
 
-                if (configUtils.HasField("tipo", 1))
+                if (configUtils.HasField("tipo", (int)MASK.TYPE))
                 {
                     // First throws when tipo matches no entry, which surfaces as an invalid
                     // command.
@@ -53,13 +53,13 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 SetZoneOptions1(central, configUtils, ref index);
 
-                if (configUtils.HasField("particao", 256))
+                if (configUtils.HasField("particao", (int)MASK.PARTITION))
                 {
                     configUtils.SetByte(index, (byte)(json.particao - 1));
                     index++;
                 }
 
-                if (configUtils.HasField("nome", 2048))
+                if (configUtils.HasField("nome", (int)MASK.NAME))
                 {
                     // Encoding.ASCII turns non-ASCII characters into '?'.
                     byte[] buffer = Encoding.ASCII.GetBytes((string)json.nome);
@@ -71,7 +71,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 SetMagOptions(configUtils, ref index);
 
-                if (configUtils.HasField("zonaVinculada", 32768))
+                if (configUtils.HasField("zonaVinculada", (int)MASK.BIND_ZONE))
                 {
                     configUtils.SetByte(index, (byte)json.zonaVinculada);
                     index++;
@@ -99,18 +99,18 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                ConfigUtils configUtils = new ConfigUtils(json, 4);
+                ConfigUtils configUtils = new ConfigUtils(json, POS_MASK);
 
-                int index = 8;
+                int index = INIT_POS_CONFIG;
                 byte[] password = Utils.HexToByteArray((string)json.password);
-                configUtils.SetArray(password, 0, 1, password.Length);
-                configUtils.SetByte(0, (byte)((int)json.zona - 1));
-                configUtils.SetMask(512);
+                configUtils.SetArray(password, 0, POS_USER_PASS, password.Length);
+                configUtils.SetByte(POS_ZONE_ID, (byte)((int)json.zona - 1));
+                configUtils.SetMask((int)MASK.SENSOR_TYPE);
                 configUtils.SetByte(index, 0);
                 index++;
 
-                byte[] buf = new byte[3];
-                configUtils.SetMask(1024);
+                byte[] buf = new byte[SIZE_SENSOR_ID];
+                configUtils.SetMask((int)MASK.SENSOR_ID);
                 configUtils.SetArray(buf, 0, index, buf.Length);
                 index += buf.Length;
 

@@ -13,26 +13,26 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 return;
             }
 
-            if (config.HasField(config.GetJson().magnetico, "anularExterno", 0x1000))
+            if (config.HasField(config.GetJson().magnetico, "anularExterno", (int)MASK.BYPASS_EXTERNAL))
             {
                 // Bit 0x01 is set only when the external input is not annulled, so a field that is
                 // present but true leaves the bit clear.
-                value |= (byte)(config.GetJson().magnetico.anularExterno == false ? 0x01 : 0x00);
+                value |= (byte)(config.GetJson().magnetico.anularExterno == false ? BYPASS_EXTERNAL : 0x00);
                 setGot = true;
             }
 
             //Em alguns casos o reed vem possuir skewness e acaba sendo ativado de forma inadequada, esse field impede que  reedswitch atue na tarifacao
-            if (config.HasField(config.GetJson().magnetico, "anularReedSwitch", 0x2000))
+            if (config.HasField(config.GetJson().magnetico, "anularReedSwitch", (int)MASK.BYPASS_INTERNAL))
             {
-                value |= (byte)(config.GetJson().magnetico.anularReedSwitch == false ? 0x02 : 0x00);
+                value |= (byte)(config.GetJson().magnetico.anularReedSwitch == false ? BYPASS_INTERNAL : 0x00);
                 setGot = true;
             }
 
-            if (config.HasField(config.GetJson().magnetico, "contato", 0x4000))
+            if (config.HasField(config.GetJson().magnetico, "contato", (int)MASK.EXTERNAL_CONTACT_TYPE))
             {
                 // Only the exact string "NA" sets 0x04; for example, anularExterno false with
                 // contato "NA" gives 0x05.
-                value |= (byte)(config.GetJson().magnetico.contato == "NA" ? 0x04 : 0x00);
+                value |= (byte)(config.GetJson().magnetico.contato == "NA" ? CONTACT_TYPE : 0x00);
                 setGot = true;
             }
 

@@ -11,7 +11,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 return;
 
             // bit 6 e 7 - Sensibilidade dos Sensores
-            if (config.HasField(config.GetJson().pir, "pirSensibilidade", 0x400000))
+            if (config.HasField(config.GetJson().pir, "pirSensibilidade", (int)MASK.PIR_SENSIBILITY))
             {
                 // Sensitivity 2 shifted by 6 gives 0x80.
                 zoneByteOptions |= (byte)((int)config.GetJson().pir.pirSensibilidade << 6);
@@ -26,7 +26,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 if (!(bool)config.GetJson().pir.pirNeverSleep)
                 {
                     // bit 4 e 5 - Número de disparos para considerar alarme
-                    if (config.HasField(config.GetJson().pir, "pirDisparos", 0x800000))
+                    if (config.HasField(config.GetJson().pir, "pirDisparos", (int)MASK.PIR_NUM_ALARMS))
                     {
                         zoneByteOptions |= (byte)((int)config.GetJson().pir.pirDisparos << 4);
 
@@ -34,7 +34,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     }
 
                     // bit 2 e 3 - Janela de tempo que serão considerados os disparos
-                    if (config.HasField(config.GetJson().pir, "pirJanela", 0x1000000))
+                    if (config.HasField(config.GetJson().pir, "pirJanela", (int)MASK.PIR_ALARMS_WINDOW))
                     {
                         zoneByteOptions |= (byte)((int)config.GetJson().pir.pirJanela << 2);
 
@@ -42,7 +42,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     }
 
                     // bit 0 e 1 - Tempo de inatividade para alterar o estado da zona baseado no PIR
-                    if (config.HasField(config.GetJson().pir, "pirInatividade", 0x2000000))
+                    if (config.HasField(config.GetJson().pir, "pirInatividade", (int)MASK.PIR_SLEEP_INTERVAL))
                     {
                         // Stored as the JSON value plus one, so inactivity 0 writes 1 and 2 writes
                         // 3.
@@ -53,7 +53,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 }
                 else
                 {
-                    if (config.HasField(config.GetJson().pir, "pirNeverSleep", 0x2000000))
+                    if (config.HasField(config.GetJson().pir, "pirNeverSleep", (int)MASK.PIR_SLEEP_INTERVAL))
                     {
                         // With pirNeverSleep true the byte is still written, holding only the
                         // sensitivity bits.

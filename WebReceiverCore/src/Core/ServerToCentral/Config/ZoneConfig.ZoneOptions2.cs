@@ -33,12 +33,12 @@ namespace WebReceiverCore.Core.ServerToCentral.Config {
 
             if (config.GetJson().ContainsKey("pir"))
             {
-                if (config.HasField(config.GetJson().pir, "pirSmartMode", 131072))
+                if (config.HasField(config.GetJson().pir, "pirSmartMode", (int)MASK.PIR_SMART_MODE))
                 {
                     value |= (byte)((config.GetJson().pir.pirSmartMode == true) ? 2 : 0);
                     configSet = true;
                 }
-                if (config.HasField(config.GetJson().pir, "pirSempreArmado", 262144))
+                if (config.HasField(config.GetJson().pir, "pirSempreArmado", (int)MASK.PIR_ALWAYS_ARMED))
                 {
                     // Shares mask 4 with the magnetic sensor, so either one set true turns it on.
                     value |= (byte)((config.GetJson().pir.pirSempreArmado == true) ? 4 : 0);

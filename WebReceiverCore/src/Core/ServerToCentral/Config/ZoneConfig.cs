@@ -37,23 +37,23 @@ namespace WebReceiverCore.Core.ServerToCentral.Config {
             // cleared.
             var zoneOptions = (byte)0;
 
-            if (config.HasField("bypassable", 2)) {
+            if (config.HasField("bypassable", (int)MASK.BYPASSABLE)) {
                 zoneOptions |= (byte) (config.GetJson().bypassable == true ? BYPASSABLE : 0);
                 refresh = true;
             }
 
-            if (config.HasField("intelizone", 4)) {
+            if (config.HasField("intelizone", (int)MASK.INTELLIZONE)) {
                 zoneOptions |= (byte) (config.GetJson().intelizone == true ? INTELLIZONE : 0);
                 refresh = true;
             }
 
-            if (config.HasField("forcible", 8)) {
+            if (config.HasField("forcible", (int)MASK.FORCIBLE)) {
                 zoneOptions |= (byte) (config.GetJson().forcible == true ? FORCIBLE : 0);
                 refresh = true;
             }
 
             // Only product 4 can set the wired-zone bit, 0x08.
-            if (central.ProductID == 4u && config.HasField("zonaPorFio", SIZE_NAME)) {
+            if (central.ProductID == 4u && config.HasField("zonaPorFio", (int)MASK.WIRE_ZONE)) {
                 var zoneWire = Const.ZONE_WIRE_MODE.First(v => v.Value == (string) config.GetJson().zonaPorFio).Key;
                 // Key 0 leaves the wired-zone bit clear.
                 zoneOptions |= (byte) (zoneWire > 0 ? WIRE_ZONE : 0);
@@ -70,7 +70,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config {
                 refresh = true;
             }
 
-            if (config.HasField("alarmMode", 1 << 5)) {
+            if (config.HasField("alarmMode", (int)MASK.ALARM_MODE)) {
                 // First throws if no entry matches the received string, and then no byte is
                 // written.
                 var alarmMode = Const.ZONE_ALARM_MODE.First(v => v.Value == (string) config.GetJson().alarmMode).Key;
