@@ -97,11 +97,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray(json.password);
                 // A password longer than 3 bytes makes this copy throw. A shorter one leaves the
                 // trailing bytes zero.
-                System.Array.Copy(password, 0, cmdGetConfig, 1, password.Length);
+                System.Array.Copy(password, 0, cmdGetConfig, POS_USER_PASS, password.Length);
 
                 // Bells are numbered from 1 in the JSON and from 0 on the wire, so bell 1 is sent
                 // as 0.
-                cmdGetConfig[0] = ((byte)(json.bell - 1));
+                cmdGetConfig[POS_BELL_ID] = ((byte)(json.bell - 1));
 
                 byte[] send = CoreUtils.CmdCabecalhoLorrevio(0x8B, 0x00, cmdGetConfig.Length, central);
                 System.Array.Copy(cmdGetConfig, 0, send, 7, cmdGetConfig.Length);
@@ -192,9 +192,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 byte[] cmdBind = new byte[4];
 
                 byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray(json.password);
-                System.Array.Copy(password, 0, cmdBind, 1, password.Length);
+                System.Array.Copy(password, 0, cmdBind, POS_USER_PASS, password.Length);
 
-                cmdBind[0] = ((byte)(json.bell - 1));
+                cmdBind[POS_BELL_ID] = ((byte)(json.bell - 1));
 
                 byte[] send = CoreUtils.CmdCabecalhoLorrevio(0x8B, 0x02, cmdBind.Length, central);
                 System.Array.Copy(cmdBind, 0, send, 7, cmdBind.Length);
@@ -223,7 +223,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 // A value that is not numeric throws here and is reported as
                 // InvalidCommandException.
                 int id = System.Convert.ToInt32(json.deviceID);
-                byte[] deviceID = new byte[3];
+                byte[] deviceID = new byte[SIZE_DEVICE_ID];
                 // Little-endian in 3 bytes, and bits above 23 are dropped. For example, 0x123456
                 // is sent as 56 34 12.
                 deviceID[0] = (byte)((id >> 0) & 0xFF);
@@ -252,9 +252,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 byte[] cmdResetDefault = new byte[4];
 
                 byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray(json.password);
-                System.Array.Copy(password, 0, cmdResetDefault, 1, password.Length);
+                System.Array.Copy(password, 0, cmdResetDefault, POS_USER_PASS, password.Length);
 
-                cmdResetDefault[0] = (byte)(json.bell - 1);
+                cmdResetDefault[POS_BELL_ID] = (byte)(json.bell - 1);
 
                 byte[] send = CoreUtils.CmdCabecalhoLorrevio(0x8B, 0x04, cmdResetDefault.Length, central);
                 System.Array.Copy(cmdResetDefault, 0, send, 7, cmdResetDefault.Length);
@@ -274,7 +274,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 byte[] cmdResetDefault = new byte[4];
 
                 byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray(json.password);
-                System.Array.Copy(password, 0, cmdResetDefault, 1, password.Length);
+                System.Array.Copy(password, 0, cmdResetDefault, POS_USER_PASS, password.Length);
 
                 // Byte 0 is never set here, so no bell index is sent, only the password.
                 byte[] send = CoreUtils.CmdCabecalhoLorrevio(0x8B, 0x05, cmdResetDefault.Length, central);

@@ -212,7 +212,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 		{
 			try
 			{
-				ConfigUtils config = new ConfigUtils(json, 4);
+				ConfigUtils config = new ConfigUtils(json, POS_MASK);
 				//
 				int pos = INIT_POS_CONFIG;
 
@@ -255,7 +255,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 		{
 			try
 			{
-				ConfigUtils config = new ConfigUtils(json, 4);
+				ConfigUtils config = new ConfigUtils(json, POS_MASK);
 				//
 				int pos = INIT_POS_CONFIG;
 
@@ -268,7 +268,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 				// ID do device zerado
 				byte[] data = new byte[SIZE_DEVICE_ID];
 				// An all-zero device ID is sent under the DEVICE_ID mask bit.
-				config.SetMask(0x80);
+				config.SetMask((int)MASK.DEVICE_ID);
 
 				config.SetArray(data, 0, pos, data.Length);
 				pos += data.Length;
@@ -311,7 +311,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 		{
 			try
 			{
-				ConfigUtils config = new ConfigUtils(json, 4);
+				ConfigUtils config = new ConfigUtils(json, POS_MASK);
 				//
 				int pos = INIT_POS_CONFIG;
 
@@ -326,8 +326,8 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 				// The device ID goes little-endian in three bytes: 0x123456 is sent as 56 34 12.
 				// Bits above 24 are dropped.
 				byte[] data = new byte[SIZE_DEVICE_ID] { (byte)(value & 0x00FF), (byte)(value >> 8), (byte)(value >> 16) };
-				// 0x80 is MASK.DEVICE_ID and marks the three-byte device ID block at pos.
-				config.SetMask(0x80);
+				// MASK.DEVICE_ID marks the three-byte device ID block at pos.
+				config.SetMask((int)MASK.DEVICE_ID);
 
 				config.SetArray(data, 0, pos, data.Length);
 				pos += data.Length;

@@ -80,11 +80,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 // tcpKeepalive set it ends at 7 + 1 + 1 = 9.
                 int cv = INIT_POS_CONFIG;
                 byte[] c = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
-                cu.SetArray(c, POS_USER_PASS, 0, c.Length);
+                cu.SetArray(c, 0, POS_USER_PASS, c.Length);
                 if (json.ContainsKey("dhcp"))
                 {
                     json.dhcp = (json.dhcp == true) ? 1 : 0;
-                    cu.SetByte("dhcp", SIZE_DHCP, ref cv);
+                    cu.SetByte("dhcp", (int)MASK.DHCP, ref cv);
                 }
                 // Address fields and keepalive are written only in this branch, while ethDisable
                 // is written in every case. Since cv advances in write order, moving a block

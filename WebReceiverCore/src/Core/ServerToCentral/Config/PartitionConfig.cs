@@ -123,7 +123,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 // + 16 = 29 bytes.
                 int size = INIT_POS_CONFIG;
 
-                ConfigUtils section = new ConfigUtils(json, SIZE_MASK);
+                ConfigUtils section = new ConfigUtils(json, POS_MASK);
 
                 byte[] passwordArray = Utils.HexToByteArray((string)json.password);
                 section.SetArray(passwordArray, 0, POS_USER_PASS, passwordArray.Length);

@@ -120,7 +120,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                ConfigUtils config = new ConfigUtils(json, SIZE_MASK);
+                ConfigUtils config = new ConfigUtils(json, POS_MASK);
 
                 // Fields are appended from here in mask-bit order, and pos advances only for
                 // fields present, so the call order below sets the byte layout. Reordering calls

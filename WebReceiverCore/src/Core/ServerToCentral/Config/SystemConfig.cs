@@ -86,7 +86,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 int frameSize = INIT_POS_CONFIG;
 
                 byte[] passwordArray = Utils.HexToByteArray((string)newJson.password);
-                config.SetArray(passwordArray, POS_USER_PASS, POS_USER_PASS, passwordArray.Length);
+                config.SetArray(passwordArray, 0, POS_USER_PASS, passwordArray.Length);
 
                 config.SetByte("bellInterval", (int)MASK.BELL_INTERVAL, ref frameSize);
                 config.SetByte("bellTestInterval", (int)MASK.BELL_TEST_INTERVAL, ref frameSize);

@@ -64,7 +64,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         public static void Set(Central central, dynamic json)
         {
             try {
-                var util = new ConfigUtils(json, SIZE_MASK);
+                var util = new ConfigUtils(json, POS_MASK);
                 // Fields are appended in mask-bit order, and pos moves only for the fields
                 // present. Moving a block shifts every later field. REMOTE_TYPE and REMOTE_ID are
                 // written only by SetBind and Unbind.
@@ -246,9 +246,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 var cmdByte = new byte[4];
 
                 var pass = Utils.HexToByteArray(json.password);
-                Array.Copy(pass, 0, cmdByte, 1, pass.Length);
+                Array.Copy(pass, 0, cmdByte, POS_USER_PASS, pass.Length);
 
-                cmdByte[0] = (byte)(json.user - 1);
+                cmdByte[POS_USER_ID] = (byte)(json.user - 1);
 
                 var cmd = CoreUtils.CmdCabecalhoLorrevio(0x82, 0x00, cmdByte.Length, central);
                 Array.Copy(cmdByte, 0, cmd, 7, cmdByte.Length);
@@ -265,7 +265,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                var util = new ConfigUtils(json, SIZE_MASK);
+                var util = new ConfigUtils(json, POS_MASK);
                 var pos = INIT_POS_CONFIG;
 
                 var pass = Utils.HexToByteArray(json.password);
@@ -299,7 +299,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                var util = new ConfigUtils(json, SIZE_MASK);
+                var util = new ConfigUtils(json, POS_MASK);
                 var pos = INIT_POS_CONFIG;
 
                 var pass = Utils.HexToByteArray(json.password);
@@ -354,9 +354,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 var cmdByte = new byte[4];
 
                 var pass = Utils.HexToByteArray(json.password);
-                Array.Copy(pass, 0, cmdByte, 1, pass.Length);
+                Array.Copy(pass, 0, cmdByte, POS_USER_PASS, pass.Length);
 
-                cmdByte[0] = (byte)(json.user - 1);
+                cmdByte[POS_USER_ID] = (byte)(json.user - 1);
 
                 // Subcommand 0x02 uses the same 4-byte payload as Get (0x00).
                 var cmd = CoreUtils.CmdCabecalhoLorrevio(0x82, 0x02, cmdByte.Length, central);
@@ -377,9 +377,9 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 var cmdByte = new byte[4];
 
                 var pass = Utils.HexToByteArray(json.password);
-                Array.Copy(pass, 0, cmdByte, 1, pass.Length);
+                Array.Copy(pass, 0, cmdByte, POS_USER_PASS, pass.Length);
 
-                cmdByte[0] = (byte)(json.user - 1);
+                cmdByte[POS_USER_ID] = (byte)(json.user - 1);
 
                 // Subcommand 0x04 uses the same 4-byte payload as Get and Bind.
                 var cmd = CoreUtils.CmdCabecalhoLorrevio(0x82, 0x04, cmdByte.Length, central);
