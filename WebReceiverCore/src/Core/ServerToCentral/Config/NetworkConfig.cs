@@ -57,11 +57,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                byte[] c = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
+                byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
 
 
-                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 0, c.Length, central);
-                Array.Copy(c, 0, buff, 7, c.Length);
+                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 0, password.Length, central);
+                Array.Copy(password, 0, buff, 7, password.Length);
                 central.Send(buff);
             }
             catch (Exception e)
@@ -76,56 +76,56 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
             try
             {
                 ConfigUtils cu = new ConfigUtils(json, POS_MASK);
-                // cv is the write cursor and also the final payload length. With only dhcp and
+                // pos is the write cursor and also the final payload length. With only dhcp and
                 // tcpKeepalive set it ends at 7 + 1 + 1 = 9.
-                int cv = INIT_POS_CONFIG;
-                byte[] c = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
-                cu.SetArray(c, 0, POS_USER_PASS, c.Length);
+                int pos = INIT_POS_CONFIG;
+                byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
+                cu.SetArray(password, 0, POS_USER_PASS, password.Length);
                 if (json.ContainsKey("dhcp"))
                 {
                     json.dhcp = (json.dhcp == true) ? 1 : 0;
-                    cu.SetByte("dhcp", (int)MASK.DHCP, ref cv);
+                    cu.SetByte("dhcp", (int)MASK.DHCP, ref pos);
                 }
                 // Address fields and keepalive are written only in this branch, while ethDisable
-                // is written in every case. Since cv advances in write order, moving a block
+                // is written in every case. Since pos advances in write order, moving a block
                 // shifts the offsets of every later field.
                 if (json.dhcp == false)
                 {
                     if (cu.HasField("ip", (int)MASK.IP))
                     {
-                        int[] i = Array.ConvertAll(((string)json.ip).Split('.'), int.Parse);
+                        int[] octets = Array.ConvertAll(((string)json.ip).Split('.'), int.Parse);
                         for (int c0 = 3; c0 >= 0; c0--)
                         {
                             // The byte cast keeps only the low 8 bits, so 300 is written as 44.
-                            cu.SetByte(cv, (byte)i[c0]);
-                            cv++;
+                            cu.SetByte(pos, (byte)octets[c0]);
+                            pos++;
                         }
                     }
                     if (cu.HasField("mask", (int)MASK.MASK))
                     {
-                        int[] i = Array.ConvertAll(((string)json.mask).Split('.'), int.Parse);
+                        int[] octets = Array.ConvertAll(((string)json.mask).Split('.'), int.Parse);
                         for (int c0 = 3; c0 >= 0; c0--)
                         {
-                            cu.SetByte(cv, (byte)i[c0]);
-                            cv++;
+                            cu.SetByte(pos, (byte)octets[c0]);
+                            pos++;
                         }
                     }
                     if (cu.HasField("gateway", (int)MASK.GATEWAY))
                     {
-                        int[] i = Array.ConvertAll(((string)json.gateway).Split('.'), int.Parse);
+                        int[] octets = Array.ConvertAll(((string)json.gateway).Split('.'), int.Parse);
                         for (int c0 = 3; c0 >= 0; c0--)
                         {
-                            cu.SetByte(cv, (byte)i[c0]);
-                            cv++;
+                            cu.SetByte(pos, (byte)octets[c0]);
+                            pos++;
                         }
                     }
                     if (cu.HasField("dns", (int)MASK.DNS))
                     {
-                        int[] i = Array.ConvertAll(((string)json.dns).Split('.'), int.Parse);
+                        int[] octets = Array.ConvertAll(((string)json.dns).Split('.'), int.Parse);
                         for (int c0 = 3; c0 >= 0; c0--)
                         {
-                            cu.SetByte(cv, (byte)i[c0]);
-                            cv++;
+                            cu.SetByte(pos, (byte)octets[c0]);
+                            pos++;
                         }
                     }
                     if (cu.HasField("tcpKeepalive", (int)MASK.TCP_KA))
@@ -136,21 +136,21 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                         if((int)json.tcpKeepalive > 60)
                             json.tcpKeepalive = 60;
 
-                        cu.SetByte(cv, (byte)json.tcpKeepalive);
-                        cv++;
+                        cu.SetByte(pos, (byte)json.tcpKeepalive);
+                        pos++;
                     }
                 }
 
 
                 if (cu.HasField("ethDisable", (int)MASK.ETH_DISABLE))
                 {
-                    cu.SetByte(cv, (byte)((json.ethDisable == true) ? 1 : 0));
-                    cv++;
+                    cu.SetByte(pos, (byte)((json.ethDisable == true) ? 1 : 0));
+                    pos++;
                 }
 
                 // Subcommand 1 of 0x84 sets values, 0 reads them and 2 resets to defaults.
-                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 1, cv, central);
-                Array.Copy(cu.GetArray(), 0, buff, 7, cv);
+                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 1, pos, central);
+                Array.Copy(cu.GetArray(), 0, buff, 7, pos);
                 central.Send(buff);
 
 
@@ -166,10 +166,10 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                byte[] c = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
+                byte[] password = Lorrevio.CommonLib.Utils.HexToByteArray((string)json.password);
 
-                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 2, c.Length, central);
-                Array.Copy(c, 0, buff, 7, c.Length);
+                byte[] buff = CoreUtils.CmdCabecalhoLorrevio(0x84, 2, password.Length, central);
+                Array.Copy(password, 0, buff, 7, password.Length);
                 central.Send(buff);
             }
             catch (Exception e)
