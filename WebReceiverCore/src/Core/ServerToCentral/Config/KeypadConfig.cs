@@ -64,13 +64,13 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 			}
 			if (config.HasField("idleBacklight", (int)MASK.IDLE_BACKLIGHT))
 			{
-                int label = config.GetJson().idleBacklight;
+                int idleBacklight = config.GetJson().idleBacklight;
                 for (int i = 0; i < 3; i++)
                 {
                     // Bits 0 to 2 of idleBacklight become option bits 3 to 5, so 5 gives 0x08 |
                     // 0x20 = 0x28. Higher bits are ignored, and rsv3 and rsv4 OR into the same
                     // bits 4 and 5.
-                    options |= (label & (0x01 << i)) != 0 ? (byte)(0x08 << i) : (byte)0;
+                    options |= (idleBacklight & (0x01 << i)) != 0 ? (byte)(0x08 << i) : (byte)0;
                 }
                 modified = true;
 			}

@@ -150,20 +150,20 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     if (Utils.ConvertFwVersionToInt(central.VersaoFW) >= 792)
                     {
                         byte field = 0x00;
-                        bool flag = false;
+                        bool hasFields = false;
                         if (config.HasField("resetLock", (int)MASK.RESET_LOCK) == true)
                         {
                             field |= (byte)((config.GetJson().resetLock == true) ? 0x01 : 0x00);
-                            flag = true;
+                            hasFields = true;
                         }
 
                         if (config.HasField("lorrevioMode433", (int)MASK.FSK_MODE) == true)
                         {
                             field |= (byte)((config.GetJson().lorrevioMode433 == true) ? 0x02 : 0x00);
-                            flag = true;
+                            hasFields = true;
                         }
 
-                        if (flag == true)
+                        if (hasFields == true)
                         {
                             config.SetByte(frameSize, field);
                             frameSize++;
@@ -176,21 +176,21 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     config.SetByte("bindedZonesInterval", (int)MASK.BINDED_ZONES_INTERVAL_128, ref frameSize);
                     
                     byte field = 0x00;
-                    bool flag = false;
+                    bool hasFields = false;
 
                     if (config.HasField("resetLock", (int)MASK.RESET_LOCK) == true)
                     {
                         field |= (byte)((config.GetJson().resetLock == true) ? 0x01 : 0x00);
-                        flag = true;
+                        hasFields = true;
                     }
 
                     if (config.HasField("lorrevioMode433", (int)MASK.FSK_MODE) == true)
                     {
                         field |= (byte)((config.GetJson().lorrevioMode433 == true) ? 0x02 : 0x00);
-                        flag = true;
+                        hasFields = true;
                     }
 
-                    if (flag == true)
+                    if (hasFields == true)
                     {
                         config.SetByte(frameSize, field);
                         frameSize++;

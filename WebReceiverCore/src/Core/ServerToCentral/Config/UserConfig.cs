@@ -77,15 +77,15 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 if (util.HasField("partitions", (int)MASK.PARTITIONS))
                 {
-                    var partionsByte = new byte[SIZE_PARTITIONS];
+                    var partitionsByte = new byte[SIZE_PARTITIONS];
                     for(int i = 0; i < (int)json.partitions.Count; i++)
                     {
                         // Partition n sets bit n-1, so [1, 3] gives 0x05. Only partitions 1 to 8
                         // fit, because the byte cast drops higher bits.
-                        partionsByte[1] |= (byte)(1 << (int)(json.partitions[i] - 1));
+                        partitionsByte[1] |= (byte)(1 << (int)(json.partitions[i] - 1));
                     }
-                    partionsByte[0] = 0xff;
-                    util.SetArray(partionsByte, 0, pos, partionsByte.Length);
+                    partitionsByte[0] = 0xff;
+                    util.SetArray(partitionsByte, 0, pos, partitionsByte.Length);
                     pos += SIZE_PARTITIONS;
                 }
 
@@ -332,10 +332,10 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                 int remoteId = Convert.ToInt32(json.sensorId);
                 // The id goes out as 3 bytes, low byte first: 0x123456 becomes 56 34 12. Bits
                 // above 24 are dropped.
-                byte[] remoteButtonPartition = { (byte)(remoteId & 0x00ff), (byte)(remoteId >> 8), (byte)(remoteId >> 16) };
+                byte[] remoteIdBytes = { (byte)(remoteId & 0x00ff), (byte)(remoteId >> 8), (byte)(remoteId >> 16) };
                 util.SetMask((int)MASK.REMOTE_ID);
-                util.SetArray(remoteButtonPartition, 0, pos, remoteButtonPartition.Length);
-                pos += remoteButtonPartition.Length;
+                util.SetArray(remoteIdBytes, 0, pos, remoteIdBytes.Length);
+                pos += remoteIdBytes.Length;
 
 
                 var cmd = CoreUtils.CmdCabecalhoLorrevio(0x82, 0x01, pos, central);

@@ -39,7 +39,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         {
             try
             {
-                Int32 dataRoute;
+                Int32 id;
 
                 ConfigUtils buffer = new ConfigUtils(json, POS_MASK);
                 Int32 index = INIT_POS_CONFIG;
@@ -63,11 +63,11 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
 
                 index++;
 
-                dataRoute = Convert.ToInt32(json.sensorId);
+                id = Convert.ToInt32(json.sensorId);
 
                 // Sensor id goes out as three bytes, low byte first: 0x123456 becomes 56 34 12,
                 // and bits above 24 are dropped.
-                Byte[] sensorId = new byte[] { (byte)(dataRoute & 0xFF), (byte)(dataRoute >> 8), (byte)(dataRoute >> 16) };
+                Byte[] sensorId = new byte[] { (byte)(id & 0xFF), (byte)(id >> 8), (byte)(id >> 16) };
 
                 buffer.SetMask((int)MASK.SENSOR_ID);
                 buffer.SetArray(sensorId, 0, index, sensorId.Length);

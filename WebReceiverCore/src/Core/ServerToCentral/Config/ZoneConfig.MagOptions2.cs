@@ -10,7 +10,7 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
         private static void SetMagOptions2(ConfigUtils config, ref int pos)
         {
             bool changed = false;
-            byte By = 0;
+            byte value = 0;
 
             if (!config.GetJson().ContainsKey("magnetico"))
                 return;
@@ -23,17 +23,17 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     {
                         // Example: disparos 2, janela 1, inatividade 0 gives 0x20 | 0x04 | 0x01 =
                         // 0x25.
-                        By |= (byte)((int)config.GetJson().magnetico.magDisparos << 4);
+                        value |= (byte)((int)config.GetJson().magnetico.magDisparos << 4);
                         changed = true;
                     }
                     if (config.HasField(config.GetJson().magnetico, "magJanela", 16777216))
                     {
-                        By |= (byte)((int)config.GetJson().magnetico.magJanela << 2);
+                        value |= (byte)((int)config.GetJson().magnetico.magJanela << 2);
                         changed = true;
                     }
                     if (config.HasField(config.GetJson().magnetico, "magInatividade", 33554432))
                     {
-                        By |= (byte)((int)config.GetJson().magnetico.magInatividade + 1);
+                        value |= (byte)((int)config.GetJson().magnetico.magInatividade + 1);
                         changed = true;
                     }
                 }
@@ -41,10 +41,10 @@ namespace WebReceiverCore.Core.ServerToCentral.Config
                     changed = true;
             }
 
-            // For never sleep, By stays 0, so a zero byte is written.
+            // For never sleep, value stays 0, so a zero byte is written.
             if (changed)
             {
-                config.SetByte(pos, By);
+                config.SetByte(pos, value);
                 pos += 1;
             }
         }
